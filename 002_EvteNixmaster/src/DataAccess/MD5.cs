@@ -1,0 +1,13 @@
+using System.Runtime.InteropServices;
+
+[StructLayout(LayoutKind.Sequential)]
+internal struct ABCDStruct
+{
+    public uint A;
+
+    public uint B;
+
+    public uint C;
+
+    public uint D;
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace EvteNix.Entities
+{
+    public class ErrorLog
+    {
+        public String ErrorResult{ get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvteNix.Entities
+{
+    public class Config
+    {
+        public string UrlBaseStorage { get; set; }
+    }
+}

@@ -1,0 +1,538 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Threading.Tasks;
+using DDay.iCal;
+using EvteNix.Entities;
+using EvteNix.Properties;
+using EvteNix.Repository;
+using EvteNix.Utils;
+using Newtonsoft.Json;
+using RecurrenceBuilderPortable.Enums;
+using RecurrenceBuilderPortable.Model;
+using RecurrenceBuilderPortable.Utils;
+using System.Linq;
+using EvteNix.StaticClass;
+using RecurrenceBuilderPortable.Helpers;
+using System.ComponentModel;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Runtime.CompilerServices;
+using SQLite.Net;
+using PCLStorage;
+
+namespace EvteNix.ViewModels
+{
+    public partial class MainViewModel : INotifyPropertyChanged
+    {
+        
+        private async Task<ObservableCollection<Reuniones>> ObtieneReunionesPersonasUser()
+        {
+            using (DataBase = new SQLite.Net.SQLiteConnection(Platform, Path, SQLite.Net.Interop.SQLiteOpenFlags.ReadWrite | SQLite.Net.Interop.SQLiteOpenFlags.Create))
+            {
+
+                DataBase.BeginTransaction();
+                ObservableCollection<Reuniones> reuniones = null;
+                if (!Conexion || local)
+                {
+                    List<Reuniones> rList = new List<Reuniones>();
+                    List<Reuniones> rListPeriodicas = new List<Reuniones>();
+                    try
+                    {
+                        foreach (var usuarioEx in ObtenerUsuariosPersonaLoggeadaWithoutDb())
+                        {
+                            if (usuarioEx.ReunionesVisibility.Value)
+                            {
+                                reuniones = new ObservableCollection<Reuniones>(
+                                   DataBase.Table<Reuniones>().Where(s => s.PadreId == usuarioEx.PersonaId));
+
+                                if (reuniones != null && reuniones.Count > 0)
+                                {
+
+                                    foreach (var reunion in reuniones)
+                                    {
+                                        reunion.EventoPersonalPeriodicidad = DataBase.Table<EventoPersonalPeriodicidad>()
+                                            .Where(s => s.ReunionId == reunion.ReunionPadreId && s.PadreId ==usuarioEx.PersonaId).FirstOrDefault();
+                                    }
+
+                                    rList.AddRange(reuniones);
+
+                                    rList = rList.OrderBy(reu => reu.FechaInicio).ToList();
+                                }
+                            }
+                        }
+                        
+
+                        Usuario.Reuniones = new ObservableCollection<Reuniones>(rList);
+                        return new ObservableCollection<Reuniones>(rList);
+                    }
+                    catch
+                    {
+                        return new ObservableCollection<Reuniones>();
+                    }
+                }
+
+
+               
+                try
+                {
+                    FechasSincro fechasSincro;
+                    List<Reuniones> rList = new List<Reuniones>();
+                    List<Reuniones> rListPeriodicas = new List<Reuniones>();
+                    foreach (var usuarioEx in ObtenerUsuariosPersonaLoggeadaWithoutDb())
+                    {
+                        if (usuarioEx.ReunionesVisibility.Value)
+                        {
+                            fechasSincro = DataBase.Table<FechasSincro>().Where(fe => fe.PersonaId == usuarioEx.PersonaId).FirstOrDefault();
+                        
+                            EstadoReuniones reu = null;
+                            if (fechasSincro != null && fechasSincro.FechaSincroReunionesPadre != DateTime.MinValue && System.DateTime.Now.Subtract(fechasSincro.FechaSincroReunionesPadre).Days < 15)
+                            {
+                                string url = string.Format(Resources.UrlObtenerEstadoReuniones + "?fecha={0}", FormatDate(fechasSincro.FechaSincroReunionesPadre));
+                                var content = await CallURL<EstadoReuniones>(url, "GET", usuarioEx);
+                                reu = content;
+
+                                if (reu != null)
+                                {
+
+                                    #region nuevas
+                                    if (reu.ReunionesNuevas != null && reu.ReunionesNuevas.Count > 0)
+                                    {
+
+                                        foreach (var item in reu.ReunionesNuevas)
+                                        {
+                                            try
+                                            {
+                                                DataBase.CreateCommand("DELETE FROM Asistente where ReunionId = ? AND PadreId = ?", item.Id, usuarioEx.PersonaId).ExecuteNonQuery();
+                                                DataBase.CreateCommand("DELETE FROM EventoPersonalPeriodicidad where ReunionId = ? AND PadreId = ?", item.Id, usuarioEx.PersonaId).ExecuteNonQuery();
+                                                DataBase.CreateCommand("DELETE FROM Reuniones where Id = ? AND PadreId = ?", item.Id, usuarioEx.PersonaId).ExecuteNonQuery();
+                                                DataBase.CreateCommand("DELETE FROM Reuniones where ReunionPadreId = ? AND PadreId = ?", item.Id, usuarioEx.PersonaId).ExecuteNonQuery();
+
+                                                item.PadreId = usuarioEx.PersonaId;
+                                                item.ReunionPadreId = item.Id;
+
+                                                if (item.EventoPersonalPeriodicidad != null)
+                                                {
+                                                    item.EventoPersonalPeriodicidad.ReunionId = item.Id;
+                                                    item.EventoPersonalPeriodicidad.PadreId = usuarioEx.PersonaId;
+                                                    DataBase.Insert(item.EventoPersonalPeriodicidad);
+
+
+                                                    if (item.EventoPersonalPeriodicidad.IFinalizacionPorFecha.HasValue && !item.EventoPersonalPeriodicidad.IFinalizacionPorFecha.Value)
+                                                    {
+                                                        IList<Occurrence> r1Occurences = null;
+                                                        if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
+                                                        {
+                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
+
+                                                        }
+                                                        else
+                                                        {
+                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
+
+                                                        }
+                                                        foreach (var occurrence in r1Occurences)
+                                                        {
+
+                                                            DateTime fechaSinArfoOrig = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
+                                                            bool rechazado = false;
+                                                            DateTime? reu2 = null;
+                                                            if (item.FechasRechazadas != null && item.FechasRechazadas.Count > 0)
+                                                            {
+                                                                reu2 = item.FechasRechazadas.Where(fec => fec.Date == fechaSinArfoOrig.Date).FirstOrDefault();
+                                                            }
+                                                            if (reu2 != null && reu2.Value != DateTime.MinValue)
+                                                            {
+                                                                rechazado = true;
+                                                            }
+                                                            else
+                                                            {
+                                                                rechazado = false;
+
+                                                            }
+                                                            var repet = item.Clone();
+                                                            repet.FechaInicio = fechaSinArfoOrig;
+
+                                                            repet.Rechazado = rechazado;
+                                                            repet.Id = ObtenerGuidAleatorio();
+                                                            repet.ReunionPadreId = item.Id;
+                                                            rListPeriodicas.Add(repet);
+                                                            DataBase.Insert(repet);
+
+                                                        }
+
+                                                    }
+                                                    else if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
+                                                    {
+
+
+                                                        IList<Occurrence> r1Occurences = null;
+                                                        if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
+                                                        {
+                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
+
+                                                        }
+                                                        else
+                                                        {
+                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
+
+                                                        }
+                                                        foreach (var occurrence in r1Occurences)
+                                                        {
+
+                                                            DateTime fechaSinArfoOrig = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
+                                                            bool rechazado = false;
+                                                            DateTime? reu2 = null;
+                                                            if (item.FechasRechazadas != null && item.FechasRechazadas.Count > 0)
+                                                            {
+                                                                reu2 = item.FechasRechazadas.Where(fec => fec.Date == fechaSinArfoOrig.Date).FirstOrDefault();
+                                                            }
+                                                            if (reu2 != null && reu2.Value != DateTime.MinValue)
+                                                            {
+                                                                rechazado = true;
+                                                            }
+                                                            else
+                                                            {
+                                                                rechazado = false;
+
+                                                            }
+                                                            var repet = item.Clone();
+                                                            repet.FechaInicio = fechaSinArfoOrig;
+
+                                                            repet.Rechazado = rechazado;
+                                                            repet.Id = ObtenerGuidAleatorio();
+                                                            repet.ReunionPadreId = item.Id;
+                                                            rListPeriodicas.Add(repet);
+                                                            DataBase.Insert(repet);
+
+                                                        }
+
+
+                                                    }
+
+                                                }
+
+                                                DataBase.Insert(item);
+                                            }
+                                            catch (Exception ex)
+                                            {
+                                            }
+
+                                        }
+                                    }
+
+
+                                    #endregion
+                                    #region editadas
+                                    if (reu.ReunionesEditadas != null && reu.ReunionesEditadas.Count > 0)
+                                    {
+
+                                        foreach (var item in reu.ReunionesEditadas)
+                                        {
+
+                                            try
+                                            {
+                                                DataBase.CreateCommand("DELETE FROM Asistente where ReunionId = ? AND PadreId = ?", item.Id, usuarioEx.PersonaId).ExecuteNonQuery();
+                                                DataBase.CreateCommand("DELETE FROM EventoPersonalPeriodicidad where ReunionId = ? AND PadreId = ?", item.Id, usuarioEx.PersonaId).ExecuteNonQuery();
+                                                DataBase.CreateCommand("DELETE FROM Reuniones where Id = ? AND PadreId = ?", item.Id, usuarioEx.PersonaId).ExecuteNonQuery();
+                                                DataBase.CreateCommand("DELETE FROM Reuniones where ReunionPadreId = ? AND PadreId = ?", item.Id, usuarioEx.PersonaId).ExecuteNonQuery();
+
+                                                item.PadreId = usuarioEx.PersonaId;
+                                                item.ReunionPadreId = item.Id;
+
+                                                if (item.EventoPersonalPeriodicidad != null)
+                                                {
+                                                    item.EventoPersonalPeriodicidad.ReunionId = item.Id;
+                                                    item.EventoPersonalPeriodicidad.PadreId = usuarioEx.PersonaId;
+                                                    DataBase.Insert(item.EventoPersonalPeriodicidad);
+
+                                                    if (item.EventoPersonalPeriodicidad.IFinalizacionPorFecha.HasValue && !item.EventoPersonalPeriodicidad.IFinalizacionPorFecha.Value)
+                                                    {
+                                                        IList<Occurrence> r1Occurences = null;
+                                                        if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
+                                                        {
+                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
+
+                                                        }
+                                                        else
+                                                        {
+                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
+
+                                                        }
+                                                        foreach (var occurrence in r1Occurences)
+                                                        {
+                                                            DateTime fechaSinArfoOrig = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
+                                                            bool rechazado = false;
+                                                            DateTime? reu2 = null;
+                                                            if (item.FechasRechazadas != null && item.FechasRechazadas.Count > 0)
+                                                            {
+                                                                reu2 = item.FechasRechazadas.Where(fec => fec.Date == fechaSinArfoOrig.Date).FirstOrDefault();
+                                                            }
+                                                            if (reu2 != null && reu2.Value != DateTime.MinValue)
+                                                            {
+                                                                rechazado = true;
+                                                            }
+                                                            else
+                                                            {
+                                                                rechazado = false;
+
+                                                            }
+                                                            var repet = item.Clone();
+                                                            repet.FechaInicio = fechaSinArfoOrig;
+
+                                                            repet.Rechazado = rechazado;
+                                                            repet.Id = ObtenerGuidAleatorio();
+                                                            repet.ReunionPadreId = item.Id;
+                                                            rListPeriodicas.Add(repet);
+                                                            DataBase.Insert(repet);
+                                                        }
+
+                                                    }
+                                                    else if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
+                                                    {
+
+
+                                                        IList<Occurrence> r1Occurences = null;
+                                                        if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
+                                                        {
+                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
+
+                                                        }
+                                                        else
+                                                        {
+                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
+
+                                                        }
+                                                        foreach (var occurrence in r1Occurences)
+                                                        {
+
+                                                            DateTime fechaSinArfoOrig = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
+                                                            bool rechazado = false;
+                                                            DateTime? reu2 = null;
+                                                            if (item.FechasRechazadas != null && item.FechasRechazadas.Count > 0)
+                                                            {
+                                                                reu2 = item.FechasRechazadas.Where(fec => fec.Date == fechaSinArfoOrig.Date).FirstOrDefault();
+                                                            }
+                                                            if (reu2 != null && reu2.Value != DateTime.MinValue)
+                                                            {
+                                                                rechazado = true;
+                                                            }
+                                                            else
+                                                            {
+                                                                rechazado = false;
+
+                                                            }
+                                                            var repet = item.Clone();
+                                                            repet.FechaInicio = fechaSinArfoOrig;
+
+                                                            repet.Rechazado = rechazado;
+                                                            repet.Id = ObtenerGuidAleatorio();
+                                                            repet.ReunionPadreId = item.Id;
+                                                            rListPeriodicas.Add(repet);
+                                                            DataBase.Insert(repet);
+
+                                                        }
+
+
+                                                    }
+
+                                                }
+
+                                                DataBase.Insert(item);
+                                            }
+                                            catch (Exception ex)
+                                            {
+
+                                            }
+
+                                        }
+                                    }
+                                    #endregion
+                                    #region eliminadas
+                                    if (reu.ReunionesEliminadas != null && reu.ReunionesEliminadas.Count > 0)
+                                    {
+
+                                        foreach (var item in reu.ReunionesEliminadas)
+                                        {
+
+
+                                            DataBase.CreateCommand("DELETE FROM Asistente where ReunionId = ? AND PadreId = ?", item, usuarioEx.PersonaId).ExecuteNonQuery();
+                                            DataBase.CreateCommand("DELETE FROM EventoPersonalPeriodicidad where ReunionId = ? AND PadreId = ?", item, usuarioEx.PersonaId).ExecuteNonQuery();
+                                            DataBase.CreateCommand("DELETE FROM Reuniones where Id = ? AND PadreId = ?", item, usuarioEx.PersonaId).ExecuteNonQuery();
+                                            DataBase.CreateCommand("DELETE FROM Reuniones where ReunionPadreId = ? AND PadreId = ?", item, usuarioEx.PersonaId).ExecuteNonQuery();
+                                        }
+                                    }
+                                    #endregion
+                                    fechasSincro.FechaSincroReunionesPadre = DateTime.Now;
+                                    DataBase.Update(fechasSincro);
+                                    DataBase.Commit();
+                                }
+
+
+                                reuniones = new ObservableCollection<Reuniones>(
+                                    DataBase.Table<Reuniones>().Where(s => s.PadreId == usuarioEx.PersonaId));
+
+                                if (reuniones != null && reuniones.Count > 0)
+                                {
+                                    foreach (var reunion in reuniones)
+                                    {
+                                        reunion.EventoPersonalPeriodicidad = DataBase.Table<EventoPersonalPeriodicidad>()
+                                            .Where(s => s.ReunionId == reunion.ReunionPadreId && s.PadreId == usuarioEx.PersonaId).FirstOrDefault();
+                                    }
+
+                                    rList.AddRange(reuniones);
+
+                                    rList = rList.OrderBy(r => r.FechaInicio).ToList();
+                                }
+                            }
+                            else
+                            {
+                                string url = string.Format(Resources.UrlObtenerReuniones + "?fecha={0}", FormatDate(DateTime.Now));
+                                var content = await CallURL<ObservableCollection<Reuniones>>(url, "GET", usuarioEx);
+                                reuniones = content;
+
+                                if (reuniones != null && reuniones.Count > 0)
+                                {
+                                    foreach (var item in reuniones)
+                                    {
+                                        item.PadreId = usuarioEx.PersonaId;
+                                        item.ReunionPadreId = item.Id;
+                                        DataBase.Insert(item);
+
+                                        try
+                                        {
+                                            if (item.EventoPersonalPeriodicidad != null)
+                                            {
+                                                item.EventoPersonalPeriodicidad.ReunionId = item.Id;
+                                                item.EventoPersonalPeriodicidad.PadreId = usuarioEx.PersonaId;
+                                                DataBase.Insert(item.EventoPersonalPeriodicidad);
+
+                                                if (item.EventoPersonalPeriodicidad.IFinalizacionPorFecha.HasValue && !item.EventoPersonalPeriodicidad.IFinalizacionPorFecha.Value)
+                                                {
+                                                    IList<Occurrence> r1Occurences = null;
+                                                    if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
+                                                    {
+                                                        r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
+
+                                                    }
+                                                    else
+                                                    {
+                                                        r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
+
+                                                    }
+                                                    foreach (var occurrence in r1Occurences)
+                                                    {
+                                                        DateTime fechaSinArfoOrig = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
+                                                        bool rechazado = false;
+                                                        DateTime? reu2 = null;
+                                                        if (item.FechasRechazadas != null && item.FechasRechazadas.Count > 0)
+                                                        {
+                                                            reu2 = item.FechasRechazadas.Where(fec => fec.Date == fechaSinArfoOrig.Date).FirstOrDefault();
+                                                        }
+                                                        if (reu2 != null && reu2.Value != DateTime.MinValue)
+                                                        {
+                                                            rechazado = true;
+                                                        }
+                                                        else
+                                                        {
+                                                            rechazado = false;
+
+                                                        }
+                                                        var repet = item.Clone();
+                                                        repet.FechaInicio = fechaSinArfoOrig;
+
+                                                        repet.Rechazado = rechazado;
+                                                        repet.Id = ObtenerGuidAleatorio();
+                                                        repet.ReunionPadreId = item.Id;
+                                                        rListPeriodicas.Add(repet);
+                                                        DataBase.Insert(repet);
+                                                    }
+
+                                                }
+                                                else if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
+                                                {
+                                                    IList<Occurrence> r1Occurences = null;
+                                                    if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
+                                                    {
+                                                        r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
+
+                                                    }
+                                                    else
+                                                    {
+                                                        r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
+
+                                                    }
+                                                    foreach (var occurrence in r1Occurences)
+                                                    {
+                                                        DateTime fechaSinArfoOrig = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
+                                                        bool rechazado = false;
+                                                        DateTime? reu2 = null;
+                                                        if (item.FechasRechazadas != null && item.FechasRechazadas.Count > 0)
+                                                        {
+                                                            reu2 = item.FechasRechazadas.Where(fec => fec.Date == fechaSinArfoOrig.Date).FirstOrDefault();
+                                                        }
+                                                        if (reu2 != null && reu2.Value != DateTime.MinValue)
+                                                        {
+                                                            rechazado = true;
+                                                        }
+                                                        else
+                                                        {
+                                                            rechazado = false;
+
+                                                        }
+                                                        var repet = item.Clone();
+                                                        repet.FechaInicio = fechaSinArfoOrig;
+
+                                                        repet.Rechazado = rechazado;
+                                                        repet.Id = ObtenerGuidAleatorio();
+                                                        repet.ReunionPadreId = item.Id;
+                                                        rListPeriodicas.Add(repet);
+                                                        DataBase.Insert(repet);
+                                                    }
+                                                }
+                                            }
+                                        }
+                                        catch (Exception ex)
+                                        {
+                                        }
+                                    }
+
+                                    rList.AddRange(reuniones);
+                                    rList.AddRange(rListPeriodicas);
+
+                                    rList = rList.OrderBy(r => r.FechaInicio).ToList();
+                                }
+
+                                if (reuniones != null)
+                                {
+                                    if (fechasSincro != null)
+                                    {
+                                        fechasSincro.FechaSincroReunionesPadre = DateTime.Now;
+                                        DataBase.Update(fechasSincro);
+                                    }
+                                    else
+                                    {
+                                        fechasSincro = new FechasSincro();
+                                        fechasSincro.PersonaId = usuarioEx.PersonaId;
+                                        fechasSincro.FechaSincroReunionesPadre = DateTime.Now;
+                                        DataBase.Insert(fechasSincro);
+                                    }
+                                }
+                            }
+                        }
+
+                    }
+                    DataBase.Commit();
+                 
+                    Usuario.Reuniones = new ObservableCollection<Reuniones>(rList);
+                    return new ObservableCollection<Reuniones>(rList);
+                }
+                catch (Exception ex)
+                {
+                    return new ObservableCollection<Reuniones>();
+                }
+            }
+        }
+    }
+}
