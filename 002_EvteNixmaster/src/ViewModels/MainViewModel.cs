@@ -1,6 +1,4 @@
 using System;
-using Sockets.Plugin;
-using Sockets.Plugin.Abstractions;
 using System.IO;
 using System.Collections.ObjectModel;
 using System.Collections.Generic;

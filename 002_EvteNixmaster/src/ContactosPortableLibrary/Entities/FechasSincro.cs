@@ -199,6 +199,8 @@ namespace EvteNix.Entities
 
       public DateTime FechaSincroActividadesHijo { get; set; }
 
+      public String UltimaSincroTareas { get; set; }
+
       [PrimaryKey]
       public String PersonaId { get; set; }
 

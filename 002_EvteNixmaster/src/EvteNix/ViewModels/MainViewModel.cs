@@ -1,6 +1,7 @@
 using EvteNix.Entities;
 using EvteNix.Models;
 using EvteNix.Providers;
+using EvteNix.StaticClass;
 using EvteNix.Utils;
 using Newtonsoft.Json;
 using PCLStorage;
@@ -22,7 +23,7 @@ namespace EvteNix.ViewModels
 {
     public partial class MainViewModel : INotifyPropertyChanged
     {
-        NTPClient client;
+        NTPClient client = new NTPClient();
         
 
         #region Privados
@@ -72,6 +73,40 @@ namespace EvteNix.ViewModels
         private RutaAlumno _rutaSelected;
         private bool _primerIniciarSesion;
 
+        #endregion
+
+        #region Propiedades
+        public event PropertyChangedEventHandler PropertyChanged;
+        private void OnPropertyChanged(string propiedad) { PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propiedad)); }
+
+        public enum DataProvider { Local, Server, Rest, Both }
+        public static int appStatusDB;
+        private readonly object locker = new object();
+
+        public Usuario Usuario { get { return _usuario; } set { _usuario = value; OnPropertyChanged(nameof(Usuario)); } }
+        public Personas HijoSelected { get { return _hijoSelected; } set { _hijoSelected = value; OnPropertyChanged(nameof(HijoSelected)); } }
+        public SQLiteConnection DataBase { get; set; }
+        public ISQLitePlatform Platform { get { return _platform; } set { _platform = value; } }
+        public string Path { get { return _path; } set { _path = value; } }
+        public bool Conexion { get { return _conexion; } set { _conexion = value; } }
+        public CancellationTokenSource Cts { get { return _cts; } set { _cts = value; } }
+        public bool PBSendingRequest { get { return _pbSendingRequest; } set { _pbSendingRequest = value; OnPropertyChanged(nameof(PBSendingRequest)); } }
+        public bool CargandoMensajes { get { return _cargandoMensajes; } set { _cargandoMensajes = value; OnPropertyChanged(nameof(CargandoMensajes)); } }
+        public bool Synchronizing { get; set; }
+        public string BookBuilderToken { get { return Usuario?.Token; } }
+        public Usuario UsuarioConfig { get { return _usuarioSelected; } set { _usuarioSelected = value; } }
+        public bool PasswordChange { get; set; }
+        public bool ResetearDatos { get { return _resetearDatos; } set { _resetearDatos = value; } }
+        public bool GetTime { get { return _getTime; } set { _getTime = value; } }
+        public DateTime FechaSincronizacionTemp { get { return _fechaSincronizacionTemp; } set { _fechaSincronizacionTemp = value; } }
+        public int MensajesSinLeer { get { return _mensajesSinLeer; } set { _mensajesSinLeer = value; OnPropertyChanged(nameof(MensajesSinLeer)); } }
+        public int ReunionesNuevas { get { return _reunionesNuevas; } set { _reunionesNuevas = value; OnPropertyChanged(nameof(ReunionesNuevas)); } }
+        public int RecibosNuevos { get { return _recibosNuevos; } set { _recibosNuevos = value; OnPropertyChanged(nameof(RecibosNuevos)); } }
+        public int NotificacionesTotales { get { return _notificacionesTotales; } }
+        public int AnteriorPagina { get { return anteriorPagina; } set { anteriorPagina = value; } }
+        public ObservableCollection<Mensajes> AnterioresMensajes { get { return _anterioresMensajes; } set { _anterioresMensajes = value; } }
+        public ObservableCollection<Recibos> AnterioresRecibos { get { return _anterioresRecibos; } set { _anterioresRecibos = value; } }
+        public List<Group<GenericItem>> GroupTareas { get { return _groupTareas; } set { _groupTareas = value; OnPropertyChanged(nameof(GroupTareas)); } }
         #endregion
 
         #region Llamada al Webservice
@@ -254,7 +289,7 @@ namespace EvteNix.ViewModels
         #region Login
         public async Task<int> IniciarSesion(string usuario, string password, string urlAplicacion, string dominioAplicacion = "")
         {
-            var usuariosTemp = await CallURL<List<Usuario>>("api/User/GetUserExists?userCode=" + AllStatic.Encode(usuario) + "&pass=" + AllStatic.Encode(password) + "&domain=" + dominioAplicacion, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, false, false);
+            var usuariosTemp = await CallURL<List<Usuario>>("api/User/GetUserExists?userCode=" + AllStatic.Encode(usuario) + "&pass=" + AllStatic.Encode(password) + "&domain=" + dominioAplicacion, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, true, false);
             int resultado = 0;
             if (usuariosTemp != null)
             {
@@ -274,7 +309,7 @@ namespace EvteNix.ViewModels
                     Usuario usuarioHeredado = new Usuario();
                     try
                     {
-                        usuarioHeredado = await CallURL<Usuario>("api/User/Login?userCode=" + AllStatic.Encode(usuario) + "&pass=" + AllStatic.Encode(password) + "&domain=" + dominioAplicacion, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, false, false);
+                        usuarioHeredado = await CallURL<Usuario>("api/User/Login?userCode=" + AllStatic.Encode(usuario) + "&pass=" + AllStatic.Encode(password) + "&domain=" + dominioAplicacion, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, true, false);
                     }
                     catch (Exception e)
                     { }
@@ -319,14 +354,14 @@ namespace EvteNix.ViewModels
             bool resultado = true;
             try
             {
-                var usuariosTemp = await CallURL<List<Usuario>>("api/User/GetUserExists?userCode=" + AllStatic.Encode(usuario.Usercode) + "&pass=" + AllStatic.Encode(usuario.Pass) + "&domain=" + usuario.Domain, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, false, false);
+                var usuariosTemp = await CallURL<List<Usuario>>("api/User/GetUserExists?userCode=" + AllStatic.Encode(usuario.Usercode) + "&pass=" + AllStatic.Encode(usuario.Pass) + "&domain=" + usuario.Domain, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, true, false);
                 if (usuariosTemp != null)
                 {
                     var usuarioTemp = usuariosTemp.Where(s => s.UrlAplicacion.Equals(usuario.UrlAplicacion)).FirstOrDefault();
                     if (usuarioTemp != null)
                     {
                         usuario.LastUpdate = Config.LastUpdate;
-                        Usuario usuarioHeredado = await CallURL<Usuario>("api/User/LoginConUltimaActualizacion", "POST", usuario, null, false, false);
+                        Usuario usuarioHeredado = await CallURL<Usuario>("api/User/LoginConUltimaActualizacion", "POST", usuario, null, true, false);
 
                         if (usuarioHeredado != null)
                         {
@@ -342,7 +377,7 @@ namespace EvteNix.ViewModels
                                     if (usuarioHeredado.Update == false)
                                     {
                                         usuarioHeredado.LastUpdate = Config.LastUpdate;
-                                        var resultadocheck = await CallURL<SincronizationUpdate>("api/User/GetUltimaActualizacionGeneral", "POST", usuarioHeredado, null, false, false);
+                                        var resultadocheck = await CallURL<SincronizationUpdate>("api/User/GetUltimaActualizacionGeneral", "POST", usuarioHeredado, null, true, false);
                                         if (resultadocheck != null)
                                         {
                                             if (resultadocheck.Status == true)
@@ -406,7 +441,7 @@ namespace EvteNix.ViewModels
                                             Debug.WriteLine(e.ToString());
                                         }
                                         Dispath.Dispath.BeginInvokeOnMainThread(() => UsuarioActivarSincronizar(usuario));
-                                        if (Usuario.Foto != Usuario.FotoMasculina || Usuario.Foto != Usuario.FotoFemenina || Usuario.Foto != Usuario.FotoPadre || Usuario.Foto != Usuario.FotoMadre || Usuario.Foto != Usuario.FotoHombre || Usuario.Foto != Usuario.FotoMujer || Usuario.Foto != Usuario.LogoColegio)
+                                        if (Usuario.Foto?.File != Usuario.FotoMasculina || Usuario.Foto?.File != Usuario.FotoFemenina || Usuario.Foto?.File != Usuario.FotoPadre || Usuario.Foto?.File != Usuario.FotoMadre || Usuario.Foto?.File != Usuario.FotoHombre || Usuario.Foto?.File != Usuario.FotoMujer || Usuario.Foto?.File != Usuario.LogoColegio)
                                         {
                                             try
                                             {
@@ -987,7 +1022,7 @@ namespace EvteNix.ViewModels
 
         public async Task<bool> AnadirUsuarioColegioConfig(string usuario, string password, string urlAplicacion, string dominioAplicacion = "")
         {
-            var usuariosTemp = await CallURL<List<Usuario>>("api/User/GetUserExists?userCode=" + AllStatic.Encode(usuario) + "&pass=" + AllStatic.Encode(password) + "&domain=" + dominioAplicacion, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, false, false);
+            var usuariosTemp = await CallURL<List<Usuario>>("api/User/GetUserExists?userCode=" + AllStatic.Encode(usuario) + "&pass=" + AllStatic.Encode(password) + "&domain=" + dominioAplicacion, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, true, false);
             bool resultado = false;
             if (usuariosTemp != null)
             {
@@ -998,7 +1033,7 @@ namespace EvteNix.ViewModels
                 }
                 else
                 {
-                    var usuarioSeleccionado = await CallURL<Usuario>("api/User/Login?userCode=" + AllStatic.Encode(usuario) + "&pass=" + AllStatic.Encode(password) + "&domain=" + dominioAplicacion, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, false, false);
+                    var usuarioSeleccionado = await CallURL<Usuario>("api/User/Login?userCode=" + AllStatic.Encode(usuario) + "&pass=" + AllStatic.Encode(password) + "&domain=" + dominioAplicacion, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, true, false);
                     if (usuarioSeleccionado != null)
                     {
                         if (usuarioSeleccionado.Usercode.Equals(Usuario.Usercode) && usuarioSeleccionado.Pass.Equals(Usuario.Pass))
@@ -1042,7 +1077,7 @@ namespace EvteNix.ViewModels
 
         public async Task<bool> EditarUsuarioColegioConfig(string usuario, string password, string urlAplicacion, Usuario usuarioConfig, string dominioAplicacion = "")
         {
-            var usuariosTemp = await CallURL<List<Usuario>>("api/User/GetUserExists?userCode=" + AllStatic.Encode(usuario) + "&pass=" + AllStatic.Encode(password) + "&domain=" + dominioAplicacion, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, false, false);
+            var usuariosTemp = await CallURL<List<Usuario>>("api/User/GetUserExists?userCode=" + AllStatic.Encode(usuario) + "&pass=" + AllStatic.Encode(password) + "&domain=" + dominioAplicacion, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, true, false);
             bool resultado = false;
             if (usuariosTemp != null)
             {
@@ -1051,7 +1086,7 @@ namespace EvteNix.ViewModels
                     Usuario usuarioTemp = usuariosTemp.Where(s => s.Id.Equals(usuarioConfig.Id)).FirstOrDefault();
                     if (usuarioTemp != null && usuarioTemp.Value == true)
                     {
-                        Usuario usuarioSeleccionado = await CallURL<Usuario>("api/User/Login?userCode=" + AllStatic.Encode(usuario) + "&pass=" + AllStatic.Encode(password) + "&domain=" + dominioAplicacion, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, false, false);
+                        Usuario usuarioSeleccionado = await CallURL<Usuario>("api/User/Login?userCode=" + AllStatic.Encode(usuario) + "&pass=" + AllStatic.Encode(password) + "&domain=" + dominioAplicacion, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, true, false);
                         if (usuarioSeleccionado != null)
                         {
                             if (usuarioSeleccionado.Usercode.Equals(Usuario.Usercode) && usuarioSeleccionado.Pass.Equals(Usuario.Pass))
@@ -1073,7 +1108,7 @@ namespace EvteNix.ViewModels
                     }
                     else
                     {
-                        Usuario usuarioSeleccionado = await CallURL<Usuario>("api/User/Login?userCode=" + AllStatic.Encode(usuario) + "&pass=" + AllStatic.Encode(password) + "&domain=" + dominioAplicacion, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, false, false);
+                        Usuario usuarioSeleccionado = await CallURL<Usuario>("api/User/Login?userCode=" + AllStatic.Encode(usuario) + "&pass=" + AllStatic.Encode(password) + "&domain=" + dominioAplicacion, "GET", new Usuario() { Usercode = null, Pass = null, Constring = null }, null, true, false);
                         if (usuarioSeleccionado != null)
                         {
                             if (usuarioSeleccionado.Usercode.Equals(Usuario.Usercode) && usuarioSeleccionado.Pass.Equals(Usuario.Pass))
@@ -1253,6 +1288,302 @@ namespace EvteNix.ViewModels
 
         }
         #endregion
+        #endregion
+
+        #region Base de datos y sesion
+        public async Task conectarDb(ISQLitePlatform platform, string path)
+        {
+            Platform = platform;
+            Path = path;
+            _dataBase = new SQLiteConnection(platform, path);
+            foreach (var tipo in new[] { typeof(Usuario), typeof(Personas), typeof(Colegios), typeof(Contador), typeof(Tareas), typeof(Foro), typeof(FechasSincro),
+                typeof(Avisos), typeof(Circulares), typeof(Boletines), typeof(Autorizaciones), typeof(Entrevistas), typeof(Reuniones), typeof(EventoPersonalPeriodicidad),
+                typeof(IncidenciasAlumno), typeof(ActividadesPersona), typeof(Recibos), typeof(ReciboConcepto), typeof(Cumpleannos), typeof(Mensajes),
+                typeof(ModeloCalificacionesAlumnoEvaluacionMovilidad), typeof(CalificacionesCuadernoMateria), typeof(Configuracion) })
+            {
+                _dataBase.CreateTable(tipo);
+            }
+            Conexion = true;
+            var guardados = _dataBase.Table<Usuario>().ToList();
+            var usuarioGuardado = guardados.LastOrDefault(u => u.Conectado) ?? guardados.LastOrDefault(u => u.RecordarUsuario);
+            if (usuarioGuardado != null)
+            {
+                CargarDatosUsuario(usuarioGuardado);
+            }
+            await Task.CompletedTask;
+        }
+
+        private void CargarDatosUsuario(Usuario usuario)
+        {
+            usuario.PK_Persona = _dataBase.Table<Personas>().Where(p => p.PersonaId == usuario.PersonaId).FirstOrDefault();
+            usuario.PK_Colegio = _dataBase.Table<Colegios>().Where(c => c.ColegioId == usuario.ColegioId && c.PersonaId == usuario.PersonaId).FirstOrDefault() ?? new Colegios();
+            usuario.PK_Colegio.HijosColegio = new ObservableCollection<Personas>(_dataBase.Table<Personas>().Where(p => p.PadreId == usuario.PersonaId).ToList());
+            usuario.Hijos = usuario.PK_Colegio.HijosColegio;
+            Usuario = usuario;
+        }
+
+        public async Task GuardarDatosUsuario()
+        {
+            Usuario.Conectado = true;
+            if (Usuario.IdLocal == 0)
+            {
+                InsertDB(Usuario);
+            }
+            else
+            {
+                UpdateDB(Usuario);
+            }
+            if (Usuario.PK_Persona != null)
+            {
+                Usuario.PK_Persona.PersonaId = Usuario.PK_Persona.PersonaId ?? Usuario.PersonaId;
+                GuardarPersona(Usuario.PK_Persona);
+            }
+            if (Usuario.PK_Colegio != null)
+            {
+                Usuario.PK_Colegio.PersonaId = Usuario.PersonaId;
+                var colegio = _dataBase.Table<Colegios>().Where(c => c.ColegioId == Usuario.PK_Colegio.ColegioId && c.PersonaId == Usuario.PersonaId).FirstOrDefault();
+                Usuario.PK_Colegio.IdLocal = colegio != null ? colegio.IdLocal : 0;
+                if (colegio == null) InsertDB(Usuario.PK_Colegio); else UpdateDB(Usuario.PK_Colegio);
+                foreach (var hijo in Usuario.PK_Colegio.HijosColegio ?? new ObservableCollection<Personas>())
+                {
+                    hijo.PadreId = Usuario.PersonaId;
+                    GuardarPersona(hijo);
+                }
+            }
+            await Task.CompletedTask;
+        }
+
+        private void GuardarPersona(Personas persona)
+        {
+            var guardada = _dataBase.Table<Personas>().Where(p => p.PersonaId == persona.PersonaId).FirstOrDefault();
+            persona.IdLocal = guardada != null ? guardada.IdLocal : 0;
+            if (guardada == null) InsertDB(persona); else UpdateDB(persona);
+        }
+
+        public async Task CerrarSesion()
+        {
+            Usuario.Conectado = false;
+            UpdateDB(Usuario);
+            HijoSelected = null;
+            await Task.CompletedTask;
+        }
+
+        private async Task UsuariosConSesionActiva(Usuario usuario)
+        {
+            foreach (var otro in _dataBase.Table<Usuario>().Where(u => u.Conectado && u.IdLocal != usuario.IdLocal).ToList())
+            {
+                otro.Conectado = false;
+                UpdateDB(otro);
+            }
+            CargarDatosUsuario(usuario);
+            await Task.CompletedTask;
+        }
+
+        public ObservableCollection<Usuario> ObtenerUsuariosPersonaLoggeada()
+        {
+            return ObtenerUsuariosPersonaLoggeadaWithoutDb();
+        }
+
+        private ObservableCollection<Usuario> ObtenerUsuariosPersonaLoggeadaWithoutDb()
+        {
+            var usuarios = _dataBase.Table<Usuario>().Where(u => u.Usercode == Usuario.Usercode && !u.EsHijo).ToList();
+            foreach (var usuario in usuarios)
+            {
+                usuario.PK_Colegio = _dataBase.Table<Colegios>().Where(c => c.ColegioId == usuario.ColegioId && c.PersonaId == usuario.PersonaId).FirstOrDefault();
+            }
+            return new ObservableCollection<Usuario>(usuarios);
+        }
+
+        private bool eliminarEnCascada(Usuario usuario)
+        {
+            if (usuario.IdLocal == Usuario.IdLocal)
+            {
+                return false;
+            }
+            return _dataBase.Delete(usuario) == 1;
+        }
+
+        private int InsertDB(object objeto)
+        {
+            lock (locker)
+            {
+                return _dataBase.Insert(objeto);
+            }
+        }
+
+        private int UpdateDB(object objeto)
+        {
+            lock (locker)
+            {
+                return _dataBase.Update(objeto);
+            }
+        }
+
+        private void TransferInfoUsuarioHeredadoMainUsuario(Usuario usuario, Usuario usuarioHeredado)
+        {
+            usuario.Token = usuarioHeredado.Token;
+            usuario.Id = usuarioHeredado.Id;
+            usuario.PersonaId = usuarioHeredado.PersonaId;
+            usuario.UserId = usuarioHeredado.UserId;
+            usuario.UserType = usuarioHeredado.UserType;
+            usuario.ColegioId = usuarioHeredado.ColegioId;
+            usuario.IdiomaId = usuarioHeredado.IdiomaId;
+            usuario.UrlBaseStorage = usuarioHeredado.UrlBaseStorage;
+            usuario.SincronizacionStatus = usuarioHeredado.SincronizacionStatus;
+            usuario.UltimaSincronizacion = usuarioHeredado.UltimaSincronizacion;
+            usuario.Permisos = usuarioHeredado.Permisos;
+            usuario.Contadores = usuarioHeredado.Contadores;
+            usuario.HijoUsuario = usuarioHeredado.HijoUsuario;
+            usuario.PK_Persona = usuarioHeredado.PK_Persona;
+            usuario.PK_Colegio = usuarioHeredado.PK_Colegio;
+            usuario.Hijos = usuarioHeredado.PK_Colegio?.HijosColegio;
+            usuario.FotoMasculina = usuarioHeredado.FotoMasculina;
+            usuario.FotoFemenina = usuarioHeredado.FotoFemenina;
+            usuario.FotoPadre = usuarioHeredado.FotoPadre;
+            usuario.FotoMadre = usuarioHeredado.FotoMadre;
+            usuario.FotoHombre = usuarioHeredado.FotoHombre;
+            usuario.FotoMujer = usuarioHeredado.FotoMujer;
+            usuario.LogoColegio = usuarioHeredado.LogoColegio;
+            Config.LastUpdate = DateTime.Now;
+            AsignarPermisosUsuario(usuario);
+        }
+
+        private void Dispose()
+        {
+            _cts?.Dispose();
+            _cts = null;
+        }
+
+        private string getAdapter()
+        {
+            var interfaces = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces()
+                .Where(i => i.OperationalStatus == System.Net.NetworkInformation.OperationalStatus.Up)
+                .OrderBy(i => i.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback);
+            var adaptador = interfaces.FirstOrDefault();
+            return adaptador != null ? adaptador.NetworkInterfaceType.ToString() : AllStatic.NONE;
+        }
+
+        private void UsuarioActivarSincronizar(Usuario usuario)
+        {
+            usuario.Sincronizar = true;
+            if (usuario.IdLocal != 0) UpdateDB(usuario);
+        }
+
+        private void UsuarioDesactivarSincronizar(Usuario usuario)
+        {
+            if (usuario == null) return;
+            usuario.Sincronizar = false;
+            if (usuario.IdLocal != 0) UpdateDB(usuario);
+        }
+
+        private async Task<bool> ActualizarCalendarioEscolarAsync()
+        {
+            var colegio = Usuario.PK_Colegio;
+            if (colegio == null)
+            {
+                return false;
+            }
+            var guardado = _dataBase.Table<Colegios>().Where(c => c.ColegioId == colegio.ColegioId && c.PersonaId == Usuario.PersonaId).FirstOrDefault();
+            await Task.CompletedTask;
+            return guardado != null && guardado.CalendarioEscolarId != colegio.CalendarioEscolarId;
+        }
+
+        private async Task<bool> ActualizarFotosMostrarCalendarioAsync(Usuario usuario)
+        {
+            var personas = new List<Personas>();
+            if (usuario.PK_Persona != null) personas.Add(usuario.PK_Persona);
+            if (usuario.PK_Colegio?.HijosColegio != null) personas.AddRange(usuario.PK_Colegio.HijosColegio);
+            foreach (var persona in personas.Where(p => string.IsNullOrWhiteSpace(p.Foto)))
+            {
+                Foto foto = await CallURL<Foto>("api/User/GetFoto?id=" + persona.PersonaId + "&type=" + persona.TipoPersonaS + "&Token=" + usuario.Token, "GET", usuario);
+                if (foto != null && !string.IsNullOrWhiteSpace(foto.File))
+                {
+                    persona.Foto = foto.File;
+                    if (persona == usuario.PK_Persona) usuario.Foto = foto;
+                }
+            }
+            return true;
+        }
+
+        private void GetAllNotificaciones(bool traerMensajes)
+        {
+            LeerNotificacionesTotalesPadre(traerMensajes);
+        }
+
+        private void LeerNotificacionesTotalesPadre(bool contarMensajes = true)
+        {
+            int total = ReunionesNuevas + RecibosNuevos + (contarMensajes ? MensajesSinLeer : 0);
+            foreach (var hijo in Usuario?.PK_Colegio?.HijosColegio ?? new ObservableCollection<Personas>())
+            {
+                hijo.LeerNotificacionesTotales();
+                total += hijo.NotificacionesTotales;
+            }
+            _notificacionesTotales = total;
+            OnPropertyChanged(nameof(NotificacionesTotales));
+            if (Usuario?.PK_Persona != null) Usuario.PK_Persona.NotificacionesTotales = total;
+        }
+
+        private async Task<bool> enviarInformeCliente(Usuario usuario)
+        {
+            var informe = new ErrorLog() { ErrorResult = getAdapter() + "|" + (Usuario.UltimaSincronizacion?.ToString("u") ?? "") };
+            var respuesta = await CallURL<List<bool>>("api/User/GetLastLogFileStatus?id=" + usuario.PersonaId + "&Token=" + usuario.Token, "POST", usuario, informe);
+            return respuesta != null && respuesta.Count > 0 && respuesta[0];
+        }
+
+        private async Task GetUsuariosHeredados(Usuario usuario)
+        {
+            var heredados = await CallURL<ObservableCollection<Usuario>>("api/User/GetUsuariosHeredados?id=" + usuario.PersonaId + "&Token=" + usuario.Token, "GET", usuario);
+            if (heredados != null)
+            {
+                usuario.UsuariosHeredados = heredados;
+            }
+        }
+
+        private async Task KeepAliveAsync(Usuario usuarioHeredado)
+        {
+            var renovado = await CallURL<Usuario>("api/User/LoginConUltimaActualizacion", "POST", usuarioHeredado, null, true, false);
+            if (renovado != null && renovado.Token != null)
+            {
+                usuarioHeredado.Token = renovado.Token;
+            }
+        }
+
+        private async Task GetLogColegio(Usuario usuarioHeredado)
+        {
+            var colegio = await CallURL<Colegios>(EvteNix.Properties.Resources.UrlObtenerColegio + "?personaId=" + usuarioHeredado.HijoUsuario?.PersonaId, "GET", usuarioHeredado, null, true, true, usuarioHeredado.Token);
+            if (colegio != null)
+            {
+                usuarioHeredado.PK_Colegio = colegio;
+            }
+        }
+
+        private async Task ComprobarEstadoTransaccion()
+        {
+            for (int i = 0; i < 50 && _dataBase != null && _dataBase.IsInTransaction; i++)
+            {
+                await Task.Delay(100);
+            }
+        }
+
+        private void AsignarUsuarioPadre(string padreId)
+        {
+            if (string.IsNullOrEmpty(padreId) || Usuario == null || Usuario.PersonaId == padreId)
+            {
+                return;
+            }
+            var padre = _dataBase.Table<Usuario>().Where(u => u.PersonaId == padreId && !u.EsHijo).FirstOrDefault();
+            if (padre != null)
+            {
+                CargarDatosUsuario(padre);
+            }
+        }
+
+        private async Task<DateTime> getFechaSincroAviso(string alumnoId)
+        {
+            var fecha = DataBase.Table<FechasSincro>().Where(f => f.PersonaId == alumnoId).FirstOrDefault();
+            await Task.CompletedTask;
+            return fecha != null ? fecha.FechaSincroAvisosHijo : DateTime.MinValue;
+        }
         #endregion
     }
 }

@@ -23,14 +23,6 @@ namespace AndroidFamiliasV2
 
 		public static void UpdateIdValues()
 		{
-			global::PCLStorage.Resource.String.ApplicationName = global::AndroidFamiliasV2.Resource.String.ApplicationName;
-			global::PCLStorage.Resource.String.Hello = global::AndroidFamiliasV2.Resource.String.Hello;
-			global::SQLite.Net.Platform.XamarinAndroid.Resource.String.ApplicationName = global::AndroidFamiliasV2.Resource.String.ApplicationName;
-			global::SQLite.Net.Platform.XamarinAndroid.Resource.String.Hello = global::AndroidFamiliasV2.Resource.String.Hello;
-			global::SQLite.Net.Platform.XamarinAndroidN.Resource.String.ApplicationName = global::AndroidFamiliasV2.Resource.String.ApplicationName;
-			global::SQLite.Net.Platform.XamarinAndroidN.Resource.String.Hello = global::AndroidFamiliasV2.Resource.String.Hello;
-			global::Yort.Ntp.Resource.String.ApplicationName = global::AndroidFamiliasV2.Resource.String.ApplicationName;
-			global::Yort.Ntp.Resource.String.Hello = global::AndroidFamiliasV2.Resource.String.Hello;
 		}
 		
 		public class Attribute
@@ -92,6 +84,9 @@ namespace AndroidFamiliasV2
 		public class Color
 		{
 			
+			// aapt resource value: 0x7f060014
+			public const int aquaMarinaColor = 2131099668;
+			
 			// aapt resource value: 0x7f06000f
 			public const int avisos_date_selector = 2131099663;
 			
@@ -101,6 +96,24 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f060010
 			public const int calificaciones_selector = 2131099664;
 			
+			// aapt resource value: 0x7f060015
+			public const int clear_orange = 2131099669;
+			
+			// aapt resource value: 0x7f060016
+			public const int color_text = 2131099670;
+			
+			// aapt resource value: 0x7f060017
+			public const int concordeLightColor = 2131099671;
+			
+			// aapt resource value: 0x7f060018
+			public const int gray_380 = 2131099672;
+			
+			// aapt resource value: 0x7f060019
+			public const int gray_680 = 2131099673;
+			
+			// aapt resource value: 0x7f06001a
+			public const int gray_850 = 2131099674;
+			
 			// aapt resource value: 0x7f06000d
 			public const int green = 2131099661;
 			
@@ -109,6 +122,9 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f060008
 			public const int header_color = 2131099656;
+			
+			// aapt resource value: 0x7f06001b
+			public const int light_green = 2131099675;
 			
 			// aapt resource value: 0x7f06000b
 			public const int menu_lateral_separator = 2131099659;
@@ -152,6 +168,9 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f060007
 			public const int status_bar_color = 2131099655;
 			
+			// aapt resource value: 0x7f06001c
+			public const int tareas_examenes = 2131099676;
+			
 			static Color()
 			{
 				global::Android.Runtime.ResourceIdManager.UpdateIdValues();
@@ -183,8 +202,14 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f090015
 			public const int configuracion_school_margin = 2131296277;
 			
+			// aapt resource value: 0x7f090018
+			public const int height_parada = 2131296280;
+			
 			// aapt resource value: 0x7f090014
 			public const int line_height = 2131296276;
+			
+			// aapt resource value: 0x7f090019
+			public const int margin3 = 2131296281;
 			
 			// aapt resource value: 0x7f090009
 			public const int notification_action_icon_size = 2131296265;
@@ -236,6 +261,9 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f090017
 			public const int roseton_mi_top_principal = 2131296279;
+			
+			// aapt resource value: 0x7f09001a
+			public const int space_actionbar_height = 2131296282;
 			
 			static Dimension()
 			{
@@ -328,6 +356,9 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f020019
 			public const int edittext_bg = 2130837529;
 			
+			// aapt resource value: 0x7f02005a
+			public const int gray = 2130837594;
+			
 			// aapt resource value: 0x7f02001a
 			public const int ic_close = 2130837530;
 			
@@ -339,6 +370,48 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f02001d
 			public const int ic_logo_sm = 2130837533;
+			
+			// aapt resource value: 0x7f02005b
+			public const int ic_menu1 = 2130837595;
+			
+			// aapt resource value: 0x7f02005c
+			public const int ic_menu10 = 2130837596;
+			
+			// aapt resource value: 0x7f02005d
+			public const int ic_menu11 = 2130837597;
+			
+			// aapt resource value: 0x7f02005e
+			public const int ic_menu12 = 2130837598;
+			
+			// aapt resource value: 0x7f02005f
+			public const int ic_menu13 = 2130837599;
+			
+			// aapt resource value: 0x7f020060
+			public const int ic_menu14 = 2130837600;
+			
+			// aapt resource value: 0x7f020061
+			public const int ic_menu2 = 2130837601;
+			
+			// aapt resource value: 0x7f020062
+			public const int ic_menu3 = 2130837602;
+			
+			// aapt resource value: 0x7f020063
+			public const int ic_menu4 = 2130837603;
+			
+			// aapt resource value: 0x7f020064
+			public const int ic_menu5 = 2130837604;
+			
+			// aapt resource value: 0x7f020065
+			public const int ic_menu6 = 2130837605;
+			
+			// aapt resource value: 0x7f020066
+			public const int ic_menu7 = 2130837606;
+			
+			// aapt resource value: 0x7f020067
+			public const int ic_menu8 = 2130837607;
+			
+			// aapt resource value: 0x7f020068
+			public const int ic_menu9 = 2130837608;
 			
 			// aapt resource value: 0x7f02001e
 			public const int ic_new_familias = 2130837534;
@@ -369,6 +442,9 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f020027
 			public const int icono_menu_usuarios_80x80 = 2130837543;
+			
+			// aapt resource value: 0x7f020069
+			public const int img_control_advertencia = 2130837609;
 			
 			// aapt resource value: 0x7f020028
 			public const int issue_check_checked = 2130837544;
@@ -445,6 +521,39 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f02003e
 			public const int notify_panel_notification_icon_bg = 2130837566;
 			
+			// aapt resource value: 0x7f02006a
+			public const int ok = 2130837610;
+			
+			// aapt resource value: 0x7f02006b
+			public const int parada_blue = 2130837611;
+			
+			// aapt resource value: 0x7f02006c
+			public const int parada_blue_final = 2130837612;
+			
+			// aapt resource value: 0x7f02006d
+			public const int parada_blue_init = 2130837613;
+			
+			// aapt resource value: 0x7f02006e
+			public const int parada_green = 2130837614;
+			
+			// aapt resource value: 0x7f02006f
+			public const int parada_green_final = 2130837615;
+			
+			// aapt resource value: 0x7f020070
+			public const int parada_green_init = 2130837616;
+			
+			// aapt resource value: 0x7f020071
+			public const int parada_yellow = 2130837617;
+			
+			// aapt resource value: 0x7f020072
+			public const int parada_yellow_final = 2130837618;
+			
+			// aapt resource value: 0x7f020073
+			public const int parada_yellow_init = 2130837619;
+			
+			// aapt resource value: 0x7f020074
+			public const int profile_default = 2130837620;
+			
 			// aapt resource value: 0x7f02003f
 			public const int rechazar_icon = 2130837567;
 			
@@ -462,6 +571,9 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f020044
 			public const int reunion_lugar_icon = 2130837572;
+			
+			// aapt resource value: 0x7f020075
+			public const int reuniones_aceptar = 2130837621;
 			
 			// aapt resource value: 0x7f020045
 			public const int reuniones_alumno = 2130837573;
@@ -517,6 +629,9 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f020056
 			public const int unknown_student_photo_2 = 2130837590;
 			
+			// aapt resource value: 0x7f020076
+			public const int violet = 2130837622;
+			
 			// aapt resource value: 0x7f020057
 			public const int wallpaper_login = 2130837591;
 			
@@ -533,8 +648,17 @@ namespace AndroidFamiliasV2
 		public class Id
 		{
 			
+			// aapt resource value: 0x7f0a0102
+			public const int AutoAvalWarning = 2131362050;
+			
 			// aapt resource value: 0x7f0a00b1
 			public const int action0 = 2131361969;
+			
+			// aapt resource value: 0x7f0a0103
+			public const int action_bar_title = 2131362051;
+			
+			// aapt resource value: 0x7f0a0104
+			public const int action_buttons_container = 2131362052;
 			
 			// aapt resource value: 0x7f0a00ae
 			public const int action_container = 2131361966;
@@ -547,6 +671,51 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f0a00b0
 			public const int action_text = 2131361968;
+			
+			// aapt resource value: 0x7f0a0105
+			public const int actionbar = 2131362053;
+			
+			// aapt resource value: 0x7f0a0106
+			public const int actionbar_animate = 2131362054;
+			
+			// aapt resource value: 0x7f0a0107
+			public const int actionbar_back = 2131362055;
+			
+			// aapt resource value: 0x7f0a0108
+			public const int actionbar_back_mim_view = 2131362056;
+			
+			// aapt resource value: 0x7f0a0109
+			public const int actionbar_buttonCalendar = 2131362057;
+			
+			// aapt resource value: 0x7f0a010a
+			public const int actionbar_buttonEvents = 2131362058;
+			
+			// aapt resource value: 0x7f0a010b
+			public const int actionbar_logo_image_view = 2131362059;
+			
+			// aapt resource value: 0x7f0a010c
+			public const int actionbar_menu_image_view = 2131362060;
+			
+			// aapt resource value: 0x7f0a010d
+			public const int actionbar_settings = 2131362061;
+			
+			// aapt resource value: 0x7f0a010e
+			public const int actionbar_student_chat = 2131362062;
+			
+			// aapt resource value: 0x7f0a010f
+			public const int actionbar_subtitle = 2131362063;
+			
+			// aapt resource value: 0x7f0a0110
+			public const int actionbar_title = 2131362064;
+			
+			// aapt resource value: 0x7f0a0111
+			public const int actionbar_title_text_view = 2131362065;
+			
+			// aapt resource value: 0x7f0a0112
+			public const int actionbar_todayButton = 2131362066;
+			
+			// aapt resource value: 0x7f0a0113
+			public const int actionbar_user = 2131362067;
 			
 			// aapt resource value: 0x7f0a00be
 			public const int actions = 2131361982;
@@ -602,6 +771,9 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a0027
 			public const int ajustes_scroll_container = 2131361831;
 			
+			// aapt resource value: 0x7f0a0114
+			public const int alumno_name = 2131362068;
+			
 			// aapt resource value: 0x7f0a0006
 			public const int @async = 2131361798;
 			
@@ -619,6 +791,24 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f0a001b
 			public const int autorizaciones_download = 2131361819;
+			
+			// aapt resource value: 0x7f0a0115
+			public const int autorizaciones_list = 2131362069;
+			
+			// aapt resource value: 0x7f0a0116
+			public const int autorizaciones_list_item_date = 2131362070;
+			
+			// aapt resource value: 0x7f0a0117
+			public const int autorizaciones_list_item_title = 2131362071;
+			
+			// aapt resource value: 0x7f0a0118
+			public const int avisoAsunto = 2131362072;
+			
+			// aapt resource value: 0x7f0a0119
+			public const int avisoTexto = 2131362073;
+			
+			// aapt resource value: 0x7f0a011a
+			public const int avisosList = 2131362074;
 			
 			// aapt resource value: 0x7f0a0048
 			public const int avisos_arrow = 2131361864;
@@ -668,6 +858,15 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a0047
 			public const int avisos_titulo = 2131361863;
 			
+			// aapt resource value: 0x7f0a011b
+			public const int back = 2131362075;
+			
+			// aapt resource value: 0x7f0a011c
+			public const int backAviso = 2131362076;
+			
+			// aapt resource value: 0x7f0a011d
+			public const int back_activity = 2131362077;
+			
 			// aapt resource value: 0x7f0a000b
 			public const int back_arrow = 2131361803;
 			
@@ -682,6 +881,24 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f0a0007
 			public const int blocking = 2131361799;
+			
+			// aapt resource value: 0x7f0a011e
+			public const int boton_visto_no_visto = 2131362078;
+			
+			// aapt resource value: 0x7f0a011f
+			public const int bus_list = 2131362079;
+			
+			// aapt resource value: 0x7f0a0120
+			public const int bus_point = 2131362080;
+			
+			// aapt resource value: 0x7f0a0121
+			public const int bus_subtitle = 2131362081;
+			
+			// aapt resource value: 0x7f0a0122
+			public const int bus_title = 2131362082;
+			
+			// aapt resource value: 0x7f0a0123
+			public const int buttonEnter = 2131362083;
 			
 			// aapt resource value: 0x7f0a005e
 			public const int calificaciones_date_container = 2131361886;
@@ -701,6 +918,12 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a00b2
 			public const int cancel_action = 2131361970;
 			
+			// aapt resource value: 0x7f0a0124
+			public const int checkboxRemember = 2131362084;
+			
+			// aapt resource value: 0x7f0a0125
+			public const int childContainer = 2131362085;
+			
 			// aapt resource value: 0x7f0a0069
 			public const int child_grid_menu = 2131361897;
 			
@@ -713,8 +936,14 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a0067
 			public const int child_photo_progress = 2131361895;
 			
+			// aapt resource value: 0x7f0a0126
+			public const int child_selected_title = 2131362086;
+			
 			// aapt resource value: 0x7f0a00ba
 			public const int chronometer = 2131361978;
+			
+			// aapt resource value: 0x7f0a0127
+			public const int circularesList = 2131362087;
 			
 			// aapt resource value: 0x7f0a006b
 			public const int circulares_arrow = 2131361899;
@@ -776,6 +1005,57 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a00c8
 			public const int container = 2131361992;
 			
+			// aapt resource value: 0x7f0a0128
+			public const int container_info_autorizaciones_title = 2131362088;
+			
+			// aapt resource value: 0x7f0a0129
+			public const int container_info_date = 2131362089;
+			
+			// aapt resource value: 0x7f0a012a
+			public const int container_info_detail = 2131362090;
+			
+			// aapt resource value: 0x7f0a012b
+			public const int container_info_detail_autorización_button = 2131362091;
+			
+			// aapt resource value: 0x7f0a012c
+			public const int container_info_detail_autorización_button_text = 2131362092;
+			
+			// aapt resource value: 0x7f0a012d
+			public const int container_info_detail_confirmar_button = 2131362093;
+			
+			// aapt resource value: 0x7f0a012e
+			public const int container_info_detail_descargar_button = 2131362094;
+			
+			// aapt resource value: 0x7f0a012f
+			public const int container_info_detail_description = 2131362095;
+			
+			// aapt resource value: 0x7f0a0130
+			public const int container_info_entrevista_confirmar_button_txt = 2131362096;
+			
+			// aapt resource value: 0x7f0a0131
+			public const int container_info_entrevista_date = 2131362097;
+			
+			// aapt resource value: 0x7f0a0132
+			public const int container_info_entrevista_description = 2131362098;
+			
+			// aapt resource value: 0x7f0a0133
+			public const int container_info_entrevista_detail = 2131362099;
+			
+			// aapt resource value: 0x7f0a0134
+			public const int container_info_entrevista_sub_title = 2131362100;
+			
+			// aapt resource value: 0x7f0a0135
+			public const int container_info_entrevista_time = 2131362101;
+			
+			// aapt resource value: 0x7f0a0136
+			public const int container_info_entrevista_title = 2131362102;
+			
+			// aapt resource value: 0x7f0a0137
+			public const int container_info_entrevista_where = 2131362103;
+			
+			// aapt resource value: 0x7f0a0138
+			public const int container_info_entrevista_with = 2131362104;
+			
 			// aapt resource value: 0x7f0a00ca
 			public const int content_frame = 2131361994;
 			
@@ -791,17 +1071,65 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a006f
 			public const int cumpleanos_of = 2131361903;
 			
+			// aapt resource value: 0x7f0a0139
+			public const int date = 2131362105;
+			
 			// aapt resource value: 0x7f0a00cc
 			public const int descontinuarAppLinearLayout = 2131361996;
+			
+			// aapt resource value: 0x7f0a013a
+			public const int downArrow_image = 2131362106;
+			
+			// aapt resource value: 0x7f0a013b
+			public const int down_line = 2131362107;
 			
 			// aapt resource value: 0x7f0a00c7
 			public const int drawer_layout = 2131361991;
 			
+			// aapt resource value: 0x7f0a013c
+			public const int emptyText = 2131362108;
+			
+			// aapt resource value: 0x7f0a013d
+			public const int empty_container = 2131362109;
+			
+			// aapt resource value: 0x7f0a013e
+			public const int empty_message = 2131362110;
+			
+			// aapt resource value: 0x7f0a013f
+			public const int empty_message_layout = 2131362111;
+			
+			// aapt resource value: 0x7f0a0140
+			public const int empty_message_text = 2131362112;
+			
 			// aapt resource value: 0x7f0a00c0
 			public const int end_padder = 2131361984;
 			
+			// aapt resource value: 0x7f0a0141
+			public const int entrevistas_list = 2131362113;
+			
+			// aapt resource value: 0x7f0a0142
+			public const int entrevistas_list_item_date = 2131362114;
+			
+			// aapt resource value: 0x7f0a0143
+			public const int entrevistas_list_item_sub_title = 2131362115;
+			
+			// aapt resource value: 0x7f0a0144
+			public const int entrevistas_list_item_time = 2131362116;
+			
+			// aapt resource value: 0x7f0a0145
+			public const int entrevistas_list_item_title = 2131362117;
+			
+			// aapt resource value: 0x7f0a0146
+			public const int error_container = 2131362118;
+			
+			// aapt resource value: 0x7f0a0147
+			public const int error_textview = 2131362119;
+			
 			// aapt resource value: 0x7f0a0008
 			public const int forever = 2131361800;
+			
+			// aapt resource value: 0x7f0a0148
+			public const int forwardAviso = 2131362120;
 			
 			// aapt resource value: 0x7f0a0087
 			public const int from = 2131361927;
@@ -812,14 +1140,71 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a0089
 			public const int from_text = 2131361929;
 			
+			// aapt resource value: 0x7f0a0149
+			public const int general_loading = 2131362121;
+			
+			// aapt resource value: 0x7f0a014a
+			public const int general_message_layout = 2131362122;
+			
+			// aapt resource value: 0x7f0a014b
+			public const int general_message_text = 2131362123;
+			
+			// aapt resource value: 0x7f0a014c
+			public const int general_ok_image = 2131362124;
+			
 			// aapt resource value: 0x7f0a00ce
 			public const int goToGooglePlayLayout = 2131361998;
+			
+			// aapt resource value: 0x7f0a014d
+			public const int hamburguer_stoke = 2131362125;
+			
+			// aapt resource value: 0x7f0a014e
+			public const int header = 2131362126;
+			
+			// aapt resource value: 0x7f0a014f
+			public const int height_indicator = 2131362127;
 			
 			// aapt resource value: 0x7f0a000d
 			public const int icon = 2131361805;
 			
 			// aapt resource value: 0x7f0a00bf
 			public const int icon_group = 2131361983;
+			
+			// aapt resource value: 0x7f0a0150
+			public const int iconoAdjuntoAviso = 2131362128;
+			
+			// aapt resource value: 0x7f0a0151
+			public const int imageViewActionbarArrow = 2131362129;
+			
+			// aapt resource value: 0x7f0a0152
+			public const int imageViewActionbarMensajes = 2131362130;
+			
+			// aapt resource value: 0x7f0a0153
+			public const int imageviewActionbarMail = 2131362131;
+			
+			// aapt resource value: 0x7f0a0154
+			public const int incidencia_done = 2131362132;
+			
+			// aapt resource value: 0x7f0a0155
+			public const int incidencia_item_check_container = 2131362133;
+			
+			// aapt resource value: 0x7f0a0156
+			public const int incidencia_item_comment = 2131362134;
+			
+			// aapt resource value: 0x7f0a0157
+			public const int incidencia_item_date = 2131362135;
+			
+			// aapt resource value: 0x7f0a0158
+			public const int incidencia_item_justify = 2131362136;
+			
+			// aapt resource value: 0x7f0a0159
+			public const int incidencia_item_professor = 2131362137;
+			
+			// aapt resource value: 0x7f0a015a
+			public const int incidencia_item_text = 2131362138;
+			
+			// aapt resource value: 0x7f0a015b
+			public const int incidenciasListView = 2131362139;
 			
 			// aapt resource value: 0x7f0a008f
 			public const int incidencias_aceptar_nueva_ausencia = 2131361935;
@@ -830,6 +1215,9 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a0078
 			public const int incidencias_aceptar_nueva_ausencia3 = 2131361912;
 			
+			// aapt resource value: 0x7f0a015c
+			public const int incidencias_container_comment_justify = 2131362140;
+			
 			// aapt resource value: 0x7f0a0086
 			public const int incidencias_container_content_line = 2131361926;
 			
@@ -838,6 +1226,45 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f0a0074
 			public const int incidencias_container_content_line_issues_much = 2131361908;
+			
+			// aapt resource value: 0x7f0a015d
+			public const int incidencias_container_done = 2131362141;
+			
+			// aapt resource value: 0x7f0a015e
+			public const int incidencias_container_header_comment_professor = 2131362142;
+			
+			// aapt resource value: 0x7f0a015f
+			public const int incidencias_container_list = 2131362143;
+			
+			// aapt resource value: 0x7f0a0160
+			public const int incidencias_container_new = 2131362144;
+			
+			// aapt resource value: 0x7f0a0161
+			public const int incidencias_container_new_body = 2131362145;
+			
+			// aapt resource value: 0x7f0a0162
+			public const int incidencias_container_one = 2131362146;
+			
+			// aapt resource value: 0x7f0a0163
+			public const int incidencias_container_selected = 2131362147;
+			
+			// aapt resource value: 0x7f0a0164
+			public const int incidencias_container_text = 2131362148;
+			
+			// aapt resource value: 0x7f0a0165
+			public const int incidencias_container_text_comment_professor = 2131362149;
+			
+			// aapt resource value: 0x7f0a0166
+			public const int incidencias_container_text_date = 2131362150;
+			
+			// aapt resource value: 0x7f0a0167
+			public const int incidencias_container_text_elements_selected = 2131362151;
+			
+			// aapt resource value: 0x7f0a0168
+			public const int incidencias_container_text_justify = 2131362152;
+			
+			// aapt resource value: 0x7f0a0169
+			public const int incidencias_container_text_professor = 2131362153;
 			
 			// aapt resource value: 0x7f0a0079
 			public const int incidencias_issue_content_container = 2131361913;
@@ -856,6 +1283,12 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f0a0095
 			public const int incidencias_list_estado = 2131361941;
+			
+			// aapt resource value: 0x7f0a016a
+			public const int incidencias_list_footer = 2131362154;
+			
+			// aapt resource value: 0x7f0a016b
+			public const int incidencias_list_loading = 2131362155;
 			
 			// aapt resource value: 0x7f0a0091
 			public const int incidencias_list_text_1 = 2131361937;
@@ -896,6 +1329,12 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a0009
 			public const int italic = 2131361801;
 			
+			// aapt resource value: 0x7f0a016c
+			public const int item_asunto = 2131362156;
+			
+			// aapt resource value: 0x7f0a016d
+			public const int item_fecha = 2131362157;
+			
 			// aapt resource value: 0x7f0a008d
 			public const int justificacion = 2131361933;
 			
@@ -914,6 +1353,36 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a0077
 			public const int justificacion_text3 = 2131361911;
 			
+			// aapt resource value: 0x7f0a016e
+			public const int layoutActualizarDatos = 2131362158;
+			
+			// aapt resource value: 0x7f0a016f
+			public const int layoutAnadirColegio = 2131362159;
+			
+			// aapt resource value: 0x7f0a0170
+			public const int layoutAnadirModificarColegio = 2131362160;
+			
+			// aapt resource value: 0x7f0a0171
+			public const int layoutAntes = 2131362161;
+			
+			// aapt resource value: 0x7f0a0172
+			public const int layoutAtras = 2131362162;
+			
+			// aapt resource value: 0x7f0a0173
+			public const int layoutColeosListadoSave = 2131362163;
+			
+			// aapt resource value: 0x7f0a0174
+			public const int layoutFoto = 2131362164;
+			
+			// aapt resource value: 0x7f0a0175
+			public const int layoutInscribirMenor = 2131362165;
+			
+			// aapt resource value: 0x7f0a0176
+			public const int layoutListaColegios = 2131362166;
+			
+			// aapt resource value: 0x7f0a0177
+			public const int layoutRuletaMenu = 2131362167;
+			
 			// aapt resource value: 0x7f0a00cf
 			public const int left_drawer = 2131361999;
 			
@@ -923,11 +1392,32 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a0001
 			public const int line3 = 2131361793;
 			
+			// aapt resource value: 0x7f0a0178
+			public const int linearlayoutCalificacionesSeller = 2131362168;
+			
+			// aapt resource value: 0x7f0a0179
+			public const int linearlayoutErrorCalificacion = 2131362169;
+			
+			// aapt resource value: 0x7f0a017a
+			public const int linearlayoutPersonalizarHeader = 2131362170;
+			
+			// aapt resource value: 0x7f0a017b
+			public const int listViewCalificacionesDetalleNotas = 2131362171;
+			
+			// aapt resource value: 0x7f0a017c
+			public const int listViewCalificacionesMaterias = 2131362172;
+			
 			// aapt resource value: 0x7f0a0020
 			public const int loading = 2131361824;
 			
+			// aapt resource value: 0x7f0a017d
+			public const int loading_layout = 2131362173;
+			
 			// aapt resource value: 0x7f0a0097
 			public const int loading_message = 2131361943;
+			
+			// aapt resource value: 0x7f0a017e
+			public const int loading_view = 2131362174;
 			
 			// aapt resource value: 0x7f0a009e
 			public const int login_enter_button = 2131361950;
@@ -950,8 +1440,29 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a0099
 			public const int login_username = 2131361945;
 			
+			// aapt resource value: 0x7f0a017f
+			public const int mActividadesList = 2131362175;
+			
+			// aapt resource value: 0x7f0a0180
+			public const int mBgButton = 2131362176;
+			
+			// aapt resource value: 0x7f0a0181
+			public const int mClickAceptar = 2131362177;
+			
+			// aapt resource value: 0x7f0a0182
+			public const int mEmptyText = 2131362178;
+			
+			// aapt resource value: 0x7f0a0183
+			public const int mLayoutActividadExtendida = 2131362179;
+			
+			// aapt resource value: 0x7f0a0184
+			public const int mLoading = 2131362180;
+			
 			// aapt resource value: 0x7f0a00b4
 			public const int media_actions = 2131361972;
+			
+			// aapt resource value: 0x7f0a0185
+			public const int menu = 2131362181;
 			
 			// aapt resource value: 0x7f0a0058
 			public const int menu_lateral_line = 2131361880;
@@ -1034,8 +1545,35 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a000f
 			public const int new_icon = 2131361807;
 			
+			// aapt resource value: 0x7f0a0186
+			public const int new_incidents_calendar_from = 2131362182;
+			
+			// aapt resource value: 0x7f0a0187
+			public const int new_incidents_calendar_to = 2131362183;
+			
+			// aapt resource value: 0x7f0a0188
+			public const int new_incidents_comments_text = 2131362184;
+			
+			// aapt resource value: 0x7f0a0189
+			public const int new_incidents_date_from = 2131362185;
+			
+			// aapt resource value: 0x7f0a018a
+			public const int new_incidents_date_to = 2131362186;
+			
+			// aapt resource value: 0x7f0a018b
+			public const int new_incidents_done = 2131362187;
+			
 			// aapt resource value: 0x7f0a000c
 			public const int new_issue = 2131361804;
+			
+			// aapt resource value: 0x7f0a018c
+			public const int nextDate = 2131362188;
+			
+			// aapt resource value: 0x7f0a018d
+			public const int noHayElementos = 2131362189;
+			
+			// aapt resource value: 0x7f0a018e
+			public const int noHayElementos_tv = 2131362190;
 			
 			// aapt resource value: 0x7f0a0021
 			public const int no_content = 2131361825;
@@ -1046,6 +1584,9 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a000a
 			public const int normal = 2131361802;
 			
+			// aapt resource value: 0x7f0a018f
+			public const int notifi = 2131362191;
+			
 			// aapt resource value: 0x7f0a00bd
 			public const int notification_background = 2131361981;
 			
@@ -1054,6 +1595,21 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f0a00b6
 			public const int notification_main_column_container = 2131361974;
+			
+			// aapt resource value: 0x7f0a0190
+			public const int parada_hora = 2131362192;
+			
+			// aapt resource value: 0x7f0a0191
+			public const int parada_item_contanier = 2131362193;
+			
+			// aapt resource value: 0x7f0a0192
+			public const int parada_message = 2131362194;
+			
+			// aapt resource value: 0x7f0a0193
+			public const int parada_name = 2131362195;
+			
+			// aapt resource value: 0x7f0a0194
+			public const int prevDate = 2131362196;
 			
 			// aapt resource value: 0x7f0a00cb
 			public const int principal_child_container = 2131361995;
@@ -1069,6 +1625,9 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f0a00d6
 			public const int recibo_arrow = 2131362006;
+			
+			// aapt resource value: 0x7f0a0195
+			public const int recibo_concepto = 2131362197;
 			
 			// aapt resource value: 0x7f0a00db
 			public const int recibo_container_content_container = 2131362011;
@@ -1088,14 +1647,26 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a00e0
 			public const int recibo_content_line = 2131362016;
 			
+			// aapt resource value: 0x7f0a0196
+			public const int recibo_detalle = 2131362198;
+			
 			// aapt resource value: 0x7f0a00d9
 			public const int recibo_estado = 2131362009;
 			
 			// aapt resource value: 0x7f0a00d8
 			public const int recibo_fecha_cargo = 2131362008;
 			
+			// aapt resource value: 0x7f0a0197
+			public const int recibo_fechacargo = 2131362199;
+			
 			// aapt resource value: 0x7f0a00d7
 			public const int recibo_forma_pago = 2131362007;
+			
+			// aapt resource value: 0x7f0a0198
+			public const int recibo_formapago = 2131362200;
+			
+			// aapt resource value: 0x7f0a0199
+			public const int recibo_general_layout = 2131362201;
 			
 			// aapt resource value: 0x7f0a00d5
 			public const int recibo_nombre = 2131362005;
@@ -1106,11 +1677,29 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a00d4
 			public const int reciboconcepto_dinero = 2131362004;
 			
+			// aapt resource value: 0x7f0a019a
+			public const int recibos_concepto = 2131362202;
+			
 			// aapt resource value: 0x7f0a00e1
 			public const int recibos_concepto_list = 2131362017;
 			
+			// aapt resource value: 0x7f0a019b
+			public const int recibos_estado = 2131362203;
+			
+			// aapt resource value: 0x7f0a019c
+			public const int recibos_fechacargo = 2131362204;
+			
+			// aapt resource value: 0x7f0a019d
+			public const int recibos_formapago = 2131362205;
+			
 			// aapt resource value: 0x7f0a00da
 			public const int recibos_list = 2131362010;
+			
+			// aapt resource value: 0x7f0a019e
+			public const int relativelayoutMensualRevision = 2131362206;
+			
+			// aapt resource value: 0x7f0a019f
+			public const int relativelayoutRoseton = 2131362207;
 			
 			// aapt resource value: 0x7f0a00f2
 			public const int reunion_aceptar_rechazar = 2131362034;
@@ -1126,6 +1715,12 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f0a00ef
 			public const int reunion_asistentes = 2131362031;
+			
+			// aapt resource value: 0x7f0a01a0
+			public const int reunion_asunto = 2131362208;
+			
+			// aapt resource value: 0x7f0a01a1
+			public const int reunion_asunto_reunion = 2131362209;
 			
 			// aapt resource value: 0x7f0a00e8
 			public const int reunion_container_content_container = 2131362024;
@@ -1151,8 +1746,20 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a00e6
 			public const int reunion_estado = 2131362022;
 			
+			// aapt resource value: 0x7f0a01a2
+			public const int reunion_estado_reunion = 2131362210;
+			
 			// aapt resource value: 0x7f0a00e4
 			public const int reunion_fecha = 2131362020;
+			
+			// aapt resource value: 0x7f0a01a3
+			public const int reunion_fecha_reunion = 2131362211;
+			
+			// aapt resource value: 0x7f0a01a4
+			public const int reunion_horainicio = 2131362212;
+			
+			// aapt resource value: 0x7f0a01a5
+			public const int reunion_horario = 2131362213;
 			
 			// aapt resource value: 0x7f0a00e5
 			public const int reunion_horas = 2131362021;
@@ -1162,6 +1769,18 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f0a00e2
 			public const int reunion_nombre = 2131362018;
+			
+			// aapt resource value: 0x7f0a01a6
+			public const int reuniones_general_layout = 2131362214;
+			
+			// aapt resource value: 0x7f0a01a7
+			public const int reuniones_list = 2131362215;
+			
+			// aapt resource value: 0x7f0a01a8
+			public const int reuniones_ok = 2131362216;
+			
+			// aapt resource value: 0x7f0a01a9
+			public const int reuniones_ok_text = 2131362217;
 			
 			// aapt resource value: 0x7f0a004c
 			public const int reunions = 2131361868;
@@ -1208,8 +1827,17 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a002b
 			public const int schools = 2131361835;
 			
+			// aapt resource value: 0x7f0a01aa
+			public const int scroll = 2131362218;
+			
 			// aapt resource value: 0x7f0a0026
 			public const int scroll_ajustes = 2131361830;
+			
+			// aapt resource value: 0x7f0a01ab
+			public const int scroll_view = 2131362219;
+			
+			// aapt resource value: 0x7f0a01ac
+			public const int search = 2131362220;
 			
 			// aapt resource value: 0x7f0a0059
 			public const int settings = 2131361881;
@@ -1220,11 +1848,26 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a005b
 			public const int settings_text = 2131361883;
 			
+			// aapt resource value: 0x7f0a01ad
+			public const int spaceCalificaciones = 2131362221;
+			
 			// aapt resource value: 0x7f0a00b3
 			public const int status_bar_latest_event_content = 2131361971;
 			
 			// aapt resource value: 0x7f0a0002
 			public const int tag_transition_group = 2131361794;
+			
+			// aapt resource value: 0x7f0a01ae
+			public const int tarea_content_container = 2131362222;
+			
+			// aapt resource value: 0x7f0a01af
+			public const int tarea_description = 2131362223;
+			
+			// aapt resource value: 0x7f0a01b0
+			public const int tarea_materia = 2131362224;
+			
+			// aapt resource value: 0x7f0a01b1
+			public const int tarea_titulo = 2131362225;
 			
 			// aapt resource value: 0x7f0a0100
 			public const int tareas_actualizar = 2131362048;
@@ -1253,8 +1896,17 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a00f5
 			public const int tareas_examenes_list = 2131362037;
 			
+			// aapt resource value: 0x7f0a01b2
+			public const int tareas_examenes_materia = 2131362226;
+			
 			// aapt resource value: 0x7f0a00fa
 			public const int tareas_examenes_scroll = 2131362042;
+			
+			// aapt resource value: 0x7f0a01b3
+			public const int tareas_examenes_titulo = 2131362227;
+			
+			// aapt resource value: 0x7f0a01b4
+			public const int tareas_examenes_visto = 2131362228;
 			
 			// aapt resource value: 0x7f0a00fe
 			public const int tareas_fecha = 2131362046;
@@ -1268,6 +1920,9 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a00fd
 			public const int tareas_nombre = 2131362045;
 			
+			// aapt resource value: 0x7f0a01b5
+			public const int technical_support = 2131362229;
+			
 			// aapt resource value: 0x7f0a0003
 			public const int text = 2131361795;
 			
@@ -1277,8 +1932,80 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a0004
 			public const int text2 = 2131361796;
 			
+			// aapt resource value: 0x7f0a01b6
+			public const int textEditPassword = 2131362230;
+			
+			// aapt resource value: 0x7f0a01b7
+			public const int textEditUserName = 2131362231;
+			
 			// aapt resource value: 0x7f0a00c6
 			public const int textHora = 2131361990;
+			
+			// aapt resource value: 0x7f0a01b8
+			public const int textSchool = 2131362232;
+			
+			// aapt resource value: 0x7f0a01b9
+			public const int textViewActionbarSubtitle = 2131362233;
+			
+			// aapt resource value: 0x7f0a01ba
+			public const int textViewActionbarTitle = 2131362234;
+			
+			// aapt resource value: 0x7f0a01bb
+			public const int textViewColegioSelected = 2131362235;
+			
+			// aapt resource value: 0x7f0a01bc
+			public const int textViewContrasenaSelected = 2131362236;
+			
+			// aapt resource value: 0x7f0a01bd
+			public const int textViewDescripcionActividad = 2131362237;
+			
+			// aapt resource value: 0x7f0a01be
+			public const int textViewErrorCalificacion = 2131362238;
+			
+			// aapt resource value: 0x7f0a01bf
+			public const int textViewLimiteFecha = 2131362239;
+			
+			// aapt resource value: 0x7f0a01c0
+			public const int textViewListItemCalificacionesMateria = 2131362240;
+			
+			// aapt resource value: 0x7f0a01c1
+			public const int textViewListItemModelSeguimiento = 2131362241;
+			
+			// aapt resource value: 0x7f0a01c2
+			public const int textViewListItemModelSeguimientoFecha = 2131362242;
+			
+			// aapt resource value: 0x7f0a01c3
+			public const int textViewListItemModelSeguimientoMateria = 2131362243;
+			
+			// aapt resource value: 0x7f0a01c4
+			public const int textViewListItemModelSeguimientoProfesor = 2131362244;
+			
+			// aapt resource value: 0x7f0a01c5
+			public const int textViewListPersonalizarNombreEvaluacion = 2131362245;
+			
+			// aapt resource value: 0x7f0a01c6
+			public const int textViewListPersonalizarSeccion = 2131362246;
+			
+			// aapt resource value: 0x7f0a01c7
+			public const int textViewNombreActividadSeleccionada = 2131362247;
+			
+			// aapt resource value: 0x7f0a01c8
+			public const int textViewPersonalizarTitulo = 2131362248;
+			
+			// aapt resource value: 0x7f0a01c9
+			public const int textViewPrecio = 2131362249;
+			
+			// aapt resource value: 0x7f0a01ca
+			public const int textViewSeleccionarHijo = 2131362250;
+			
+			// aapt resource value: 0x7f0a01cb
+			public const int textViewTipoPago = 2131362251;
+			
+			// aapt resource value: 0x7f0a01cc
+			public const int textViewTitulo = 2131362252;
+			
+			// aapt resource value: 0x7f0a01cd
+			public const int textViewUsuarioSelected = 2131362253;
 			
 			// aapt resource value: 0x7f0a00b9
 			public const int time = 2131361977;
@@ -1298,6 +2025,30 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f0a008b
 			public const int to_text = 2131361931;
 			
+			// aapt resource value: 0x7f0a01ce
+			public const int up_line = 2131362254;
+			
+			// aapt resource value: 0x7f0a01cf
+			public const int updateClose = 2131362255;
+			
+			// aapt resource value: 0x7f0a01d0
+			public const int updateConstraint = 2131362256;
+			
+			// aapt resource value: 0x7f0a01d1
+			public const int updateContainer = 2131362257;
+			
+			// aapt resource value: 0x7f0a01d2
+			public const int userNotifiContainer = 2131362258;
+			
+			// aapt resource value: 0x7f0a01d3
+			public const int userPhoto = 2131362259;
+			
+			// aapt resource value: 0x7f0a01d4
+			public const int userPhotoContainer = 2131362260;
+			
+			// aapt resource value: 0x7f0a01d5
+			public const int view = 2131362261;
+			
 			// aapt resource value: 0x7f0a00c2
 			public const int view1 = 2131361986;
 			
@@ -1306,6 +2057,9 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f0a00c4
 			public const int view3 = 2131361988;
+			
+			// aapt resource value: 0x7f0a01d6
+			public const int viewAviso = 2131362262;
 			
 			static Id()
 			{
@@ -1339,14 +2093,92 @@ namespace AndroidFamiliasV2
 		public class Layout
 		{
 			
+			// aapt resource value: 0x7f03002d
+			public const int ActionBarMainView = 2130903085;
+			
+			// aapt resource value: 0x7f03002e
+			public const int ActionbarLayout = 2130903086;
+			
+			// aapt resource value: 0x7f03002f
+			public const int AutobusView = 2130903087;
+			
+			// aapt resource value: 0x7f030030
+			public const int AutorizacionesLayout = 2130903088;
+			
+			// aapt resource value: 0x7f030031
+			public const int AutorizacionesListItemLayout = 2130903089;
+			
+			// aapt resource value: 0x7f030032
+			public const int Avisos = 2130903090;
+			
+			// aapt resource value: 0x7f030033
+			public const int Avisos_item = 2130903091;
+			
+			// aapt resource value: 0x7f030034
+			public const int Circulares = 2130903092;
+			
+			// aapt resource value: 0x7f030035
+			public const int Circulares_item = 2130903093;
+			
+			// aapt resource value: 0x7f030036
+			public const int CustomActionBar = 2130903094;
+			
+			// aapt resource value: 0x7f030037
+			public const int Custom_action_bar = 2130903095;
+			
+			// aapt resource value: 0x7f030038
+			public const int EntrevistasLayout = 2130903096;
+			
+			// aapt resource value: 0x7f030039
+			public const int EntrevistasListItemLayout = 2130903097;
+			
+			// aapt resource value: 0x7f03003a
+			public const int Incidencias = 2130903098;
+			
+			// aapt resource value: 0x7f03003b
+			public const int IncidenciasItem = 2130903099;
+			
+			// aapt resource value: 0x7f03003c
+			public const int ParadaItemView = 2130903100;
+			
+			// aapt resource value: 0x7f03003d
+			public const int Principal = 2130903101;
+			
+			// aapt resource value: 0x7f03003e
+			public const int Recibos = 2130903102;
+			
+			// aapt resource value: 0x7f03003f
+			public const int Reuniones = 2130903103;
+			
+			// aapt resource value: 0x7f030040
+			public const int TareasExamenesHeaderRowView = 2130903104;
+			
+			// aapt resource value: 0x7f030041
+			public const int TareasExamenesItemRowView = 2130903105;
+			
+			// aapt resource value: 0x7f030042
+			public const int TareasExamenesView = 2130903106;
+			
 			// aapt resource value: 0x7f030000
 			public const int action_bar = 2130903040;
+			
+			// aapt resource value: 0x7f030043
+			public const int actionbar_layout = 2130903107;
+			
+			// aapt resource value: 0x7f030044
+			public const int actionbarlayout = 2130903108;
+			
+			// aapt resource value: 0x7f030045
+			public const int actividad_item = 2130903109;
 			
 			// aapt resource value: 0x7f030001
 			public const int actividades_layout = 2130903041;
 			
 			// aapt resource value: 0x7f030002
 			public const int actividades_list_layout = 2130903042;
+			
+			// aapt resource value: 0x7f030046
+			public const int activity_login = 2130903110;
 			
 			// aapt resource value: 0x7f030003
 			public const int ajustes_layout = 2130903043;
@@ -1363,8 +2195,17 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f030007
 			public const int barra_lateral_icons_layout = 2130903047;
 			
+			// aapt resource value: 0x7f030047
+			public const int calificaciones = 2130903111;
+			
 			// aapt resource value: 0x7f030008
 			public const int calificaciones_layout = 2130903048;
+			
+			// aapt resource value: 0x7f030048
+			public const int calificacionescalificacionlayout = 2130903112;
+			
+			// aapt resource value: 0x7f030049
+			public const int calificacionesmateriaslayout = 2130903113;
 			
 			// aapt resource value: 0x7f030009
 			public const int child_grid_layout = 2130903049;
@@ -1386,6 +2227,15 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f03000f
 			public const int incidencias_list_layout = 2130903055;
+			
+			// aapt resource value: 0x7f03004a
+			public const int layout_actividades = 2130903114;
+			
+			// aapt resource value: 0x7f03004b
+			public const int layout_ajustes = 2130903115;
+			
+			// aapt resource value: 0x7f03004c
+			public const int layout_item_recibo_concepto = 2130903116;
 			
 			// aapt resource value: 0x7f030010
 			public const int loading_dialog_layout = 2130903056;
@@ -1447,17 +2297,26 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f030023
 			public const int parada_layout = 2130903075;
 			
+			// aapt resource value: 0x7f03004d
+			public const int personalizacioncalificacioneslayout = 2130903117;
+			
 			// aapt resource value: 0x7f030024
 			public const int principal_layout = 2130903076;
 			
 			// aapt resource value: 0x7f030025
 			public const int recibo_conceptos_list_layout = 2130903077;
 			
+			// aapt resource value: 0x7f03004e
+			public const int recibo_element = 2130903118;
+			
 			// aapt resource value: 0x7f030026
 			public const int recibo_list_layout = 2130903078;
 			
 			// aapt resource value: 0x7f030027
 			public const int recibos_layout = 2130903079;
+			
+			// aapt resource value: 0x7f03004f
+			public const int reunion_element = 2130903119;
 			
 			// aapt resource value: 0x7f030028
 			public const int reuniones_list_layout = 2130903080;
@@ -1493,6 +2352,9 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f040000
 			public const int Hello = 2130968576;
 			
+			// aapt resource value: 0x7f040092
+			public const int accept = 2130968722;
+			
 			// aapt resource value: 0x7f040027
 			public const int aceptada = 2130968615;
 			
@@ -1505,8 +2367,26 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f040018
 			public const int activities = 2130968600;
 			
+			// aapt resource value: 0x7f040093
+			public const int alert_accept = 2130968723;
+			
+			// aapt resource value: 0x7f040094
+			public const int alert_actualizar_datos_message = 2130968724;
+			
+			// aapt resource value: 0x7f040095
+			public const int alert_actualizar_datos_title = 2130968725;
+			
+			// aapt resource value: 0x7f040096
+			public const int alert_error = 2130968726;
+			
 			// aapt resource value: 0x7f040085
 			public const int alert_message = 2130968709;
+			
+			// aapt resource value: 0x7f040097
+			public const int alert_ok = 2130968727;
+			
+			// aapt resource value: 0x7f040098
+			public const int alert_text_error = 2130968728;
 			
 			// aapt resource value: 0x7f040079
 			public const int alumno = 2130968697;
@@ -1517,6 +2397,9 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f040028
 			public const int asistentes = 2130968616;
 			
+			// aapt resource value: 0x7f040099
+			public const int atras = 2130968729;
+			
 			// aapt resource value: 0x7f040059
 			public const int ausencia = 2130968665;
 			
@@ -1526,8 +2409,17 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f04006a
 			public const int autobus_escolar = 2130968682;
 			
+			// aapt resource value: 0x7f04009a
+			public const int autorizacionWithNoDownload = 2130968730;
+			
 			// aapt resource value: 0x7f040022
 			public const int autorizaciones = 2130968610;
+			
+			// aapt resource value: 0x7f04009b
+			public const int autorizaciones_button_autorizar = 2130968731;
+			
+			// aapt resource value: 0x7f04009c
+			public const int autorizaciones_noactividades = 2130968732;
 			
 			// aapt resource value: 0x7f04003c
 			public const int autorizar = 2130968636;
@@ -1538,8 +2430,17 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f04000e
 			public const int aviso = 2130968590;
 			
+			// aapt resource value: 0x7f04009d
+			public const int avisoMensajesMessage = 2130968733;
+			
+			// aapt resource value: 0x7f04009e
+			public const int avisoWithNoDownload = 2130968734;
+			
 			// aapt resource value: 0x7f04001f
 			public const int avisos = 2130968607;
+			
+			// aapt resource value: 0x7f04009f
+			public const int avisos_not_exist = 2130968735;
 			
 			// aapt resource value: 0x7f040016
 			public const int birthdays = 2130968598;
@@ -1547,11 +2448,20 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f04008a
 			public const int boletas = 2130968714;
 			
+			// aapt resource value: 0x7f0400a0
+			public const int boletinWithNoDownload = 2130968736;
+			
+			// aapt resource value: 0x7f0400a1
+			public const int boletinWithNoDownloadLATAM = 2130968737;
+			
 			// aapt resource value: 0x7f040086
 			public const int boletines = 2130968710;
 			
 			// aapt resource value: 0x7f04001e
 			public const int califications = 2130968606;
+			
+			// aapt resource value: 0x7f0400a2
+			public const int cancel = 2130968738;
 			
 			// aapt resource value: 0x7f040081
 			public const int change_school_calendar = 2130968705;
@@ -1559,14 +2469,26 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f040082
 			public const int change_school_calendar_title = 2130968706;
 			
+			// aapt resource value: 0x7f0400a3
+			public const int circularWithNoDownload = 2130968739;
+			
 			// aapt resource value: 0x7f040020
 			public const int circulares = 2130968608;
+			
+			// aapt resource value: 0x7f0400a4
+			public const int circulares_not_exist = 2130968740;
+			
+			// aapt resource value: 0x7f0400a5
+			public const int circulares_parents = 2130968741;
 			
 			// aapt resource value: 0x7f04007a
 			public const int close = 2130968698;
 			
 			// aapt resource value: 0x7f04001a
 			public const int close_session = 2130968602;
+			
+			// aapt resource value: 0x7f0400a6
+			public const int close_session_confirm = 2130968742;
 			
 			// aapt resource value: 0x7f04001b
 			public const int close_session_confirmation = 2130968603;
@@ -1586,6 +2508,9 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f04003b
 			public const int configuration_school_delete = 2130968635;
 			
+			// aapt resource value: 0x7f0400a7
+			public const int confirm = 2130968743;
+			
 			// aapt resource value: 0x7f040090
 			public const int descontinuar_message = 2130968720;
 			
@@ -1595,11 +2520,35 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f04002a
 			public const int descripcion = 2130968618;
 			
+			// aapt resource value: 0x7f0400a8
+			public const int dialog_error_titulo = 2130968744;
+			
 			// aapt resource value: 0x7f04003d
 			public const int download_adjunto = 2130968637;
 			
+			// aapt resource value: 0x7f0400a9
+			public const int download_dialog_title = 2130968745;
+			
 			// aapt resource value: 0x7f040021
 			public const int entrevistas = 2130968609;
+			
+			// aapt resource value: 0x7f0400aa
+			public const int entrevistas_ahora_a = 2130968746;
+			
+			// aapt resource value: 0x7f0400ab
+			public const int entrevistas_button_confirm = 2130968747;
+			
+			// aapt resource value: 0x7f0400ac
+			public const int entrevistas_button_reject = 2130968748;
+			
+			// aapt resource value: 0x7f0400ad
+			public const int entrevistas_list_item_confirmada = 2130968749;
+			
+			// aapt resource value: 0x7f0400ae
+			public const int entrevistas_list_item_no_confirmada = 2130968750;
+			
+			// aapt resource value: 0x7f0400af
+			public const int entrevistas_notasks = 2130968751;
 			
 			// aapt resource value: 0x7f040012
 			public const int error = 2130968594;
@@ -1643,11 +2592,17 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f040078
 			public const int error_format_date = 2130968696;
 			
+			// aapt resource value: 0x7f0400b0
+			public const int error_inscribir_actividad = 2130968752;
+			
 			// aapt resource value: 0x7f040072
 			public const int error_inscribirse = 2130968690;
 			
 			// aapt resource value: 0x7f040011
 			public const int error_internet = 2130968593;
+			
+			// aapt resource value: 0x7f0400b1
+			public const int error_internet_connection = 2130968753;
 			
 			// aapt resource value: 0x7f04005d
 			public const int error_justificar_incidencia = 2130968669;
@@ -1660,6 +2615,12 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f04000b
 			public const int error_login_fields = 2130968587;
+			
+			// aapt resource value: 0x7f0400b2
+			public const int error_noconfirmar_message = 2130968754;
+			
+			// aapt resource value: 0x7f0400b3
+			public const int error_norechazar_message = 2130968755;
 			
 			// aapt resource value: 0x7f04003f
 			public const int error_open_autorization = 2130968639;
@@ -1694,8 +2655,26 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f040065
 			public const int examen = 2130968677;
 			
+			// aapt resource value: 0x7f0400b4
+			public const int exception = 2130968756;
+			
+			// aapt resource value: 0x7f0400b5
+			public const int failed_circular = 2130968757;
+			
+			// aapt resource value: 0x7f0400b6
+			public const int failed_circular_no_file = 2130968758;
+			
+			// aapt resource value: 0x7f0400b7
+			public const int failed_open_aviso = 2130968759;
+			
+			// aapt resource value: 0x7f0400b8
+			public const int failed_open_circular = 2130968760;
+			
 			// aapt resource value: 0x7f040031
 			public const int fecha_cargo = 2130968625;
+			
+			// aapt resource value: 0x7f0400b9
+			public const int fieldsEmpty = 2130968761;
 			
 			// aapt resource value: 0x7f040030
 			public const int forma_pago = 2130968624;
@@ -1703,11 +2682,17 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f04005a
 			public const int from = 2130968666;
 			
+			// aapt resource value: 0x7f0400ba
+			public const int gif_select_error_message = 2130968762;
+			
 			// aapt resource value: 0x7f040069
 			public const int hecho = 2130968681;
 			
 			// aapt resource value: 0x7f040032
 			public const int hora = 2130968626;
+			
+			// aapt resource value: 0x7f0400bb
+			public const int horainicio = 2130968763;
 			
 			// aapt resource value: 0x7f04006e
 			public const int ida = 2130968686;
@@ -1717,6 +2702,117 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f040035
 			public const int idioma = 2130968629;
+			
+			// aapt resource value: 0x7f0400bc
+			public const int idioma_actividades_no_hay = 2130968764;
+			
+			// aapt resource value: 0x7f0400bd
+			public const int idioma_ajustes_error_1 = 2130968765;
+			
+			// aapt resource value: 0x7f0400be
+			public const int idioma_ajustes_error_2 = 2130968766;
+			
+			// aapt resource value: 0x7f0400bf
+			public const int idioma_dialog_generic_title_error = 2130968767;
+			
+			// aapt resource value: 0x7f0400c0
+			public const int idioma_login_campo_obligatorio_colegio = 2130968768;
+			
+			// aapt resource value: 0x7f0400c1
+			public const int idioma_login_campo_obligatorio_contrasena = 2130968769;
+			
+			// aapt resource value: 0x7f0400c2
+			public const int idioma_login_campo_obligatorio_nombre = 2130968770;
+			
+			// aapt resource value: 0x7f0400c3
+			public const int idioma_text_menu_items_menu_activitis = 2130968771;
+			
+			// aapt resource value: 0x7f0400c4
+			public const int idioma_text_menu_items_menu_agenda_escolar = 2130968772;
+			
+			// aapt resource value: 0x7f0400c5
+			public const int idioma_text_menu_items_menu_calificaciones = 2130968773;
+			
+			// aapt resource value: 0x7f0400c6
+			public const int idioma_text_menu_items_menu_cobros = 2130968774;
+			
+			// aapt resource value: 0x7f0400c7
+			public const int idioma_text_menu_items_menu_colegios = 2130968775;
+			
+			// aapt resource value: 0x7f0400c8
+			public const int idioma_text_menu_items_menu_comunicados = 2130968776;
+			
+			// aapt resource value: 0x7f0400c9
+			public const int idioma_text_menu_items_menu_contacto = 2130968777;
+			
+			// aapt resource value: 0x7f0400ca
+			public const int idioma_text_menu_items_menu_empresa = 2130968778;
+			
+			// aapt resource value: 0x7f0400cb
+			public const int idioma_text_menu_items_menu_menu = 2130968779;
+			
+			// aapt resource value: 0x7f0400cc
+			public const int idioma_text_menu_items_menu_opciones = 2130968780;
+			
+			// aapt resource value: 0x7f0400cd
+			public const int idioma_text_menu_items_menu_pago_online = 2130968781;
+			
+			// aapt resource value: 0x7f0400ce
+			public const int idioma_text_menu_items_menu_recibos = 2130968782;
+			
+			// aapt resource value: 0x7f0400cf
+			public const int idioma_text_menu_items_menu_reglamento_latam = 2130968783;
+			
+			// aapt resource value: 0x7f0400d0
+			public const int idioma_text_menu_items_menu_reglamento_no_latam = 2130968784;
+			
+			// aapt resource value: 0x7f0400d1
+			public const int idioma_text_menu_items_menu_reserva_platos = 2130968785;
+			
+			// aapt resource value: 0x7f0400d2
+			public const int idioma_text_menu_items_menu_to_do_home = 2130968786;
+			
+			// aapt resource value: 0x7f0400d3
+			public const int important = 2130968787;
+			
+			// aapt resource value: 0x7f0400d4
+			public const int incidence_label_justified = 2130968788;
+			
+			// aapt resource value: 0x7f0400d5
+			public const int incidence_label_justify = 2130968789;
+			
+			// aapt resource value: 0x7f0400d6
+			public const int incidence_label_not_justify = 2130968790;
+			
+			// aapt resource value: 0x7f0400d7
+			public const int incidences_label_comments = 2130968791;
+			
+			// aapt resource value: 0x7f0400d8
+			public const int incidences_label_teacher = 2130968792;
+			
+			// aapt resource value: 0x7f0400d9
+			public const int incidencias_error_call_server = 2130968793;
+			
+			// aapt resource value: 0x7f0400da
+			public const int incidencias_error_selecteds_call_server = 2130968794;
+			
+			// aapt resource value: 0x7f0400db
+			public const int incidencias_justify_error_get_correct_date = 2130968795;
+			
+			// aapt resource value: 0x7f0400dc
+			public const int incidencias_justify_error_select_date = 2130968796;
+			
+			// aapt resource value: 0x7f0400dd
+			public const int incidencias_justify_selecteds_pre = 2130968797;
+			
+			// aapt resource value: 0x7f0400de
+			public const int incidencias_no_data = 2130968798;
+			
+			// aapt resource value: 0x7f0400df
+			public const int info_autorizaciones_title = 2130968799;
+			
+			// aapt resource value: 0x7f0400e0
+			public const int info_entrevistas_title = 2130968800;
 			
 			// aapt resource value: 0x7f040058
 			public const int informativa = 2130968664;
@@ -1735,6 +2831,9 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f04005f
 			public const int justify_issues = 2130968671;
+			
+			// aapt resource value: 0x7f0400e1
+			public const int loginBad = 2130968801;
 			
 			// aapt resource value: 0x7f040007
 			public const int login_enter = 2130968583;
@@ -1766,6 +2865,18 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f040029
 			public const int lugar = 2130968617;
 			
+			// aapt resource value: 0x7f0400e2
+			public const int menu_bus = 2130968802;
+			
+			// aapt resource value: 0x7f0400e3
+			public const int menu_configuration_incidencias = 2130968803;
+			
+			// aapt resource value: 0x7f0400e4
+			public const int message_aceptar_reunion_error = 2130968804;
+			
+			// aapt resource value: 0x7f0400e5
+			public const int message_rechazar_reunion_error = 2130968805;
+			
 			// aapt resource value: 0x7f040014
 			public const int messages = 2130968596;
 			
@@ -1777,6 +2888,12 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f04000f
 			public const int no = 2130968591;
+			
+			// aapt resource value: 0x7f0400e6
+			public const int noSchoolSelected = 2130968806;
+			
+			// aapt resource value: 0x7f0400e7
+			public const int no_acceso_internet = 2130968807;
 			
 			// aapt resource value: 0x7f040045
 			public const int no_actividades = 2130968645;
@@ -1805,8 +2922,20 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f040046
 			public const int no_entrevistas = 2130968646;
 			
+			// aapt resource value: 0x7f0400e8
+			public const int no_exist_this_circular_without_internet = 2130968808;
+			
+			// aapt resource value: 0x7f0400e9
+			public const int no_hay_evaluaciones = 2130968809;
+			
 			// aapt resource value: 0x7f04004b
 			public const int no_incidencias = 2130968651;
+			
+			// aapt resource value: 0x7f0400ea
+			public const int no_internet_alert_text = 2130968810;
+			
+			// aapt resource value: 0x7f0400eb
+			public const int no_internet_alert_title = 2130968811;
 			
 			// aapt resource value: 0x7f040057
 			public const int no_justificada = 2130968663;
@@ -1826,11 +2955,20 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f04004c
 			public const int no_tareas = 2130968652;
 			
+			// aapt resource value: 0x7f0400ec
+			public const int notas = 2130968812;
+			
+			// aapt resource value: 0x7f0400ed
+			public const int numero_recibo = 2130968813;
+			
 			// aapt resource value: 0x7f040051
 			public const int of = 2130968657;
 			
 			// aapt resource value: 0x7f04000c
 			public const int ok = 2130968588;
+			
+			// aapt resource value: 0x7f0400ee
+			public const int open_drawer = 2130968814;
 			
 			// aapt resource value: 0x7f04002d
 			public const int pagado = 2130968621;
@@ -1843,6 +2981,9 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f04002e
 			public const int pendiente = 2130968622;
+			
+			// aapt resource value: 0x7f0400ef
+			public const int profesor = 2130968815;
 			
 			// aapt resource value: 0x7f040017
 			public const int receivers = 2130968599;
@@ -1865,11 +3006,32 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f04008d
 			public const int register_by = 2130968717;
 			
+			// aapt resource value: 0x7f0400f0
+			public const int removeSchoolConfirm = 2130968816;
+			
+			// aapt resource value: 0x7f0400f1
+			public const int removeSchoolError = 2130968817;
+			
 			// aapt resource value: 0x7f040083
 			public const int reset_data = 2130968707;
 			
 			// aapt resource value: 0x7f040084
 			public const int reset_data_message = 2130968708;
+			
+			// aapt resource value: 0x7f0400f2
+			public const int reunion_aceptada = 2130968818;
+			
+			// aapt resource value: 0x7f0400f3
+			public const int reunion_aceptar = 2130968819;
+			
+			// aapt resource value: 0x7f0400f4
+			public const int reunion_rechazada = 2130968820;
+			
+			// aapt resource value: 0x7f0400f5
+			public const int reunion_rechazar = 2130968821;
+			
+			// aapt resource value: 0x7f0400f6
+			public const int reuniones = 2130968822;
 			
 			// aapt resource value: 0x7f040015
 			public const int reunions = 2130968597;
@@ -1883,8 +3045,68 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f040019
 			public const int settings = 2130968601;
 			
+			// aapt resource value: 0x7f0400f7
+			public const int si = 2130968823;
+			
+			// aapt resource value: 0x7f0400f8
+			public const int sin_registros = 2130968824;
+			
+			// aapt resource value: 0x7f0400f9
+			public const int sin_reuniones = 2130968825;
+			
 			// aapt resource value: 0x7f040002
 			public const int status_bar_notification_info_overflow = 2130968578;
+			
+			// aapt resource value: 0x7f0400fa
+			public const int str_accept = 2130968826;
+			
+			// aapt resource value: 0x7f0400fb
+			public const int str_bus_empty_message = 2130968827;
+			
+			// aapt resource value: 0x7f0400fc
+			public const int str_bus_subtitle_1 = 2130968828;
+			
+			// aapt resource value: 0x7f0400fd
+			public const int str_bus_subtitle_2 = 2130968829;
+			
+			// aapt resource value: 0x7f0400fe
+			public const int str_bus_subtitle_3 = 2130968830;
+			
+			// aapt resource value: 0x7f0400ff
+			public const int str_bus_subtitle_4 = 2130968831;
+			
+			// aapt resource value: 0x7f040100
+			public const int str_dialog_back = 2130968832;
+			
+			// aapt resource value: 0x7f040101
+			public const int str_error_change_estado_tarea = 2130968833;
+			
+			// aapt resource value: 0x7f040102
+			public const int str_menu_examenes = 2130968834;
+			
+			// aapt resource value: 0x7f040103
+			public const int str_menu_tareas = 2130968835;
+			
+			// aapt resource value: 0x7f040104
+			public const int str_tareas_examenes_empty_message = 2130968836;
+			
+			// aapt resource value: 0x7f040105
+			public const int str_tareas_examenes_no_visto = 2130968837;
+			
+			// aapt resource value: 0x7f040106
+			public const int str_tareas_examenes_title = 2130968838;
+			
+			// aapt resource value: 0x7f040107
+			public const int str_tareas_examenes_visto = 2130968839;
+			
+			// aapt resource value: 0x7f040108
+			public const int str_today = 2130968840;
+			
+			// aapt resource value: 0x7f040109
+			public const int str_tomorrow = 2130968841;
+			
+			// aapt resource value: 0x7f04010a
+			public const int str_yesterday = 2130968842;
 			
 			// aapt resource value: 0x7f040064
 			public const int tarea = 2130968676;
@@ -1907,6 +3129,12 @@ namespace AndroidFamiliasV2
 			// aapt resource value: 0x7f040068
 			public const int tomorrow = 2130968680;
 			
+			// aapt resource value: 0x7f04010b
+			public const int txtNoPdfReader = 2130968843;
+			
+			// aapt resource value: 0x7f04010c
+			public const int understood = 2130968844;
+			
 			// aapt resource value: 0x7f04003e
 			public const int unknowm_document_type = 2130968638;
 			
@@ -1918,6 +3146,9 @@ namespace AndroidFamiliasV2
 			
 			// aapt resource value: 0x7f04006f
 			public const int vuelta_mediodia = 2130968687;
+			
+			// aapt resource value: 0x7f04010d
+			public const int warningTitle = 2130968845;
 			
 			// aapt resource value: 0x7f04000d
 			public const int yes = 2130968589;

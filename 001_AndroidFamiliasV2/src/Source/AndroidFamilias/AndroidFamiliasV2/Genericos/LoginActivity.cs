@@ -13,8 +13,6 @@ using Android.Widget;
 using Android.Text.Method;
 
 using EvteNix.Entities;
-using EvteNix.Database.Sqlite;
-using EvteNix.Validations;
 using SQLite.Net.Platform.XamarinAndroid;
 using EvteNix.ViewModels;
 using System.Threading.Tasks;
@@ -143,7 +141,7 @@ namespace AndroidFamiliasV2
                     sync = await StaticMainViewModel.mainViewModel.Sincronizar();
                     resultLogin(sync);
                 }
-                else if (startSession == 0)
+                else if (startSession == 0 || startSession == 3)
                 {
                     sync = false;
                     resultLogin(sync);

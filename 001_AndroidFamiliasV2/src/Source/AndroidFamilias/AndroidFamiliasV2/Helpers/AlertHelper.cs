@@ -41,7 +41,7 @@ namespace AndroidFamiliasV2
 
         private static async Task guardarMensajeVisto()
         {
-            await StaticMainViewModel.mainViewModel.GuardarAvisoMensajeVisto();
+            await StaticMainViewModel.mainViewModel.eliminarAviso(null);
         }
         public static void showGeneralAlertDialog(Context context, int message, int acceptMessage, int title)
         
@@ -79,7 +79,7 @@ namespace AndroidFamiliasV2
                                 }
                                 else
                                 {
-                                    Usuario mUsuario = StaticMainViewModel.mainViewModel.ObtenerUsuariosPersonaLoggeada();
+                                    var mUsuario = StaticMainViewModel.mainViewModel.ObtenerUsuariosPersonaLoggeada();
                                     if (mUsuario != null)
                                     {
                                         context.refreshSchools();

@@ -1,7 +1,6 @@
 using System;
 using Android.Content;
 using Android.Net;
-using EvteNix.Validations;
 
 
 namespace AndroidFamiliasV2

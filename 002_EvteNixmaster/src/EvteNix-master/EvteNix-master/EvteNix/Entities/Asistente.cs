@@ -6,7 +6,7 @@ namespace EvteNix.Entities
     public class Asistente
     {
         [PrimaryKey, AutoIncrement, JsonIgnore]
-        private int IdLocal { get; set; }
+        public int IdLocal { get; set; }
 
         [JsonIgnore]
         public string ReunionId { get; set; }

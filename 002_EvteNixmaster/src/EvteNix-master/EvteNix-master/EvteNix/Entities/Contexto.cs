@@ -10,5 +10,6 @@ namespace EvteNix.Entities
         public Personas Persona { get; set; }
         public Config Config { get; set; }
         public List<Permisos> Permisos { get; set; }
+        public Usuario Usuario { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 
 namespace EvteNix.Entities
@@ -7,5 +8,7 @@ namespace EvteNix.Entities
         public List<Avisos> AvisosNuevos { get; set; }
         public List<Avisos> AvisosEditados { get; set; }
         public List<string> AvisosEliminados { get; set; }
+        public bool EstaRecibido { get; set; }
+        public DateTime FechaAvisos { get; set; }
     }
 }

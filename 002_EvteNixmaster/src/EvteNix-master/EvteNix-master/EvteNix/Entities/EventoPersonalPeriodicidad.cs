@@ -6,7 +6,7 @@ namespace EvteNix.Entities
     public class EventoPersonalPeriodicidad
     {
         [PrimaryKey, AutoIncrement, JsonIgnore]
-        private int IdLocal { get; set; }
+        public int IdLocal { get; set; }
 
         public string Id { get; set; }
         

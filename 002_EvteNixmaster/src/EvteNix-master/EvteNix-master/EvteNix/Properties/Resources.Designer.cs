@@ -464,5 +464,29 @@ namespace EvteNix.Properties {
                 return ResourceManager.GetString("AplicacionId", resourceCulture);
             }
         }
+            
+        internal static string UrlCambiarEstadoReunion {
+            get {
+                return ResourceManager.GetString("UrlCambiarEstadoReunion", resourceCulture);
+            }
+        }
+        
+        internal static string UrlLogin {
+            get {
+                return ResourceManager.GetString("UrlLogin", resourceCulture);
+            }
+        }
+        
+        internal static string UrlObtenerDatosAviso {
+            get {
+                return ResourceManager.GetString("UrlObtenerDatosAviso", resourceCulture);
+            }
+        }
+        
+        internal static string UrlObtenerFecha {
+            get {
+                return ResourceManager.GetString("UrlObtenerFecha", resourceCulture);
+            }
+        }
     }
 }

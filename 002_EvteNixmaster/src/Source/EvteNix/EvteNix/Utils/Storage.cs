@@ -17,7 +17,7 @@ namespace EvteNix.Utils
                 IFile file = await folder.GetFileAsync(fileName);
                 try
                 {
-                    using (Stream stream = await file.OpenAsync(FileAccess.Read))
+                    using (Stream stream = await file.OpenAsync(PCLStorage.FileAccess.Read))
                     {
                         DataContractSerializer dataContractSerializer = new DataContractSerializer(typeof(T));
                         return (T)dataContractSerializer.ReadObject(stream);
@@ -49,7 +49,7 @@ namespace EvteNix.Utils
                 CreationCollisionOption.ReplaceExisting);
             try
             {
-                using (Stream stream = await file.OpenAsync(FileAccess.ReadAndWrite))
+                using (Stream stream = await file.OpenAsync(PCLStorage.FileAccess.ReadAndWrite))
                 {
                     DataContractSerializer dataContractSerializer = new DataContractSerializer(typeof(T));
                     dataContractSerializer.WriteObject(stream, dataToSave);
@@ -69,7 +69,7 @@ namespace EvteNix.Utils
             IFolder rootFolder = FileSystem.Current.LocalStorage;
             IFolder folder = await rootFolder.GetFolderAsync(folderName);
             IFile file = await rootFolder.GetFileAsync(filepath);
-            using (Stream stream = await file.OpenAsync(FileAccess.Read))
+            using (Stream stream = await file.OpenAsync(PCLStorage.FileAccess.Read))
             {
                 toret = new StreamReader(stream).ReadToEnd();
             }

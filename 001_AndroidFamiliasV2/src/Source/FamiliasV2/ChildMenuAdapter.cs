@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Android.App;
+using Android.Views;
+using Android.Widget;
+using EvteNix.Entities;
+
+namespace AndroidFamiliasV2
+{
+    public class ChildMenuAdapter : BaseAdapter
+    {
+        // The child's screens: position in MyGridChildMenuHelper (icon and text), the screen, and its count of news.
+        public static readonly List<Tuple<int, Type, Func<Personas, int>>> mEntries = new List<Tuple<int, Type, Func<Personas, int>>>()
+        {
+        };
+        private readonly Activity mContext;
+        private readonly Personas mAlumno;
+
+        public ChildMenuAdapter(Activity context, Personas alumno)
+        {
+            mContext = context;
+            mAlumno = alumno;
+        }
+
+        public override int Count { get { return mEntries.Count; } }
+
+        public override Java.Lang.Object GetItem(int position) { return position; }
+
+        public override long GetItemId(int position) { return position; }
+
+        public Type getScreen(int position) { return mEntries[position].Item2; }
+
+        public override View GetView(int position, View convertView, ViewGroup parent)
+        {
+            View view = convertView ?? ((LayoutInflater)mContext.GetSystemService(Android.Content.Context.LayoutInflaterService)).Inflate(Resource.Layout.child_grid_layout, null);
+            var entry = mEntries[position];
+            view.FindViewById<ImageView>(Resource.Id.my_menu_grid_icon).SetImageResource(MyGridChildMenuHelper.getMenuIcon(entry.Item1));
+            view.FindViewById<TextView>(Resource.Id.my_menu_grid_text).Text = mContext.GetString(MyGridChildMenuHelper.getTextMenu(entry.Item1));
+            int count = entry.Item3(mAlumno);
+            view.FindViewById<TextView>(Resource.Id.my_menu_grid_count).Text = count > 0 ? NotificationsHelper.getRealNotifications(count.ToString()) : "";
+            return view;
+        }
+    }
+}

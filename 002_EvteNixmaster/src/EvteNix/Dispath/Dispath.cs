@@ -1,0 +1,23 @@
+using System;
+using System.Threading;
+
+namespace EvteNix.Dispath
+{
+    public static class Dispath
+    {
+        public static SynchronizationContext MainThread;
+
+        public static void BeginInvokeOnMainThread(Action accion)
+        {
+            var contexto = MainThread ?? SynchronizationContext.Current;
+            if (contexto != null)
+            {
+                contexto.Post(_ => accion(), null);
+            }
+            else
+            {
+                accion();
+            }
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvteNix.Entities
+{
+    public class ActividadesPersonaContador
+    {
+        public int ActividadesPendientes { get; set; }
+    }
+}

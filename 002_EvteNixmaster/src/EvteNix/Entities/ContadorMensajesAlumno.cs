@@ -1,0 +1,7 @@
+namespace EvteNix.Entities
+{
+    public class ContadorMensajesAlumno
+    {
+        public int MensajesNoVistos { get; set; }
+    }
+}

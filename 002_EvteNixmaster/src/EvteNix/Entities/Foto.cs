@@ -1,0 +1,7 @@
+namespace EvteNix.Entities
+{
+    public class Foto
+    {
+        public string File { get; set; }
+    }
+}

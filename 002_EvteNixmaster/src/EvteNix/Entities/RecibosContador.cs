@@ -1,0 +1,7 @@
+namespace EvteNix.Entities
+{
+    public class RecibosContador
+    {
+        public int RecibosNoVistos { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvteNix.Entities
+{
+    public class SincronizationUpdate
+    {
+        public bool Status { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvteNix.Entities
+{
+    public class StatusError
+    {
+        public int ErrorCode { get; set; }
+    }
+}

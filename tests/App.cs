@@ -1,0 +1,42 @@
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using Device;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>A fresh school service and a fresh phone for each test: the service in-process on a free port, the app's data in a new folder.</summary>
+    public abstract class App : IAsyncLifetime
+    {
+        protected Phone phone;
+        protected WebApplication service;
+
+        public Task InitializeAsync()
+        {
+            service = Server.Servicio.Iniciar("http://127.0.0.1:0/");
+            Environment.SetEnvironmentVariable("EDUCAMOS_SERVICIO_URL", Server.Servicio.Direccion(service));
+            phone = new Phone(Path.Combine(Path.GetTempPath(), "educamos-test-" + Guid.NewGuid().ToString("N")));
+            phone.Start();
+            return Task.CompletedTask;
+        }
+
+        public async Task DisposeAsync()
+        {
+            await service.StopAsync();
+        }
+
+        protected string Run(params string[] commands)
+        {
+            string screen = null;
+            foreach (var command in commands)
+            {
+                screen = phone.Execute(command);
+            }
+            return screen;
+        }
+    }
+}
