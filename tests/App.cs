@@ -19,9 +19,26 @@ namespace Tests
         {
             service = Server.Servicio.Iniciar("http://127.0.0.1:0/");
             Environment.SetEnvironmentVariable("EDUCAMOS_SERVICIO_URL", Server.Servicio.Direccion(service));
-            phone = new Phone(Path.Combine(Path.GetTempPath(), "educamos-test-" + Guid.NewGuid().ToString("N")));
-            phone.Start();
+            Restart(Path.Combine(Path.GetTempPath(), "educamos-test-" + Guid.NewGuid().ToString("N")));
             return Task.CompletedTask;
+        }
+
+        /// <summary>A new start of the app (a new process on a real phone) over the data in dataDir.</summary>
+        protected void Restart(string dataDir)
+        {
+            AndroidFamiliasV2.StaticMainViewModel.mainViewModel = null;
+            phone = new Phone(dataDir);
+            phone.Start();
+        }
+
+        protected string LogIn(string user = "padre", string password = "1234", string school = "colegio-sanjose", bool remember = false)
+        {
+            Run("type textEditUserName " + user, "type textEditPassword " + password, "type textSchool " + school);
+            if (remember)
+            {
+                Run("check checkboxRemember");
+            }
+            return Run("tap buttonEnter");
         }
 
         public async Task DisposeAsync()

@@ -21,5 +21,55 @@ namespace Tests
             Assert.DoesNotContain("Rellena todos los campos", screen);
             Assert.Contains("LoginActivity", screen);
         }
+
+        [Fact]
+        public void RightUserPasswordAndSchoolOpenTheHomeScreenWithTheSchoolsName()
+        {
+            var screen = LogIn();
+            Assert.Contains("== PrincipalActivity ==", screen);
+            Assert.Contains("school TextView: \"Colegio San José\"", screen);
+        }
+
+        [Fact]
+        public void AWrongPasswordOrSchoolShowsLoginBadAndStaysOnTheLoginScreen()
+        {
+            var screen = LogIn(password: "9999");
+            Assert.Contains("Usuario, contraseña o colegio incorrectos", screen);
+            Assert.Contains("== LoginActivity ==", Run("button positive"));
+
+            screen = LogIn(school: "colegio-otro");
+            Assert.Contains("Usuario, contraseña o colegio incorrectos", screen);
+        }
+
+        [Fact]
+        public void RememberMeFillsTheFormAfterLogoutAndAConnectedAccountLogsInByItself()
+        {
+            LogIn(remember: true);
+            var screen = Run("tap actionbar", "tap my_space");
+            Assert.Contains("== LoginActivity ==", screen);
+            Assert.Contains("textEditUserName EditText: \"padre\"", screen);
+            Assert.Contains("textSchool EditText: \"colegio-sanjose\"", screen);
+
+            LogIn(remember: false);
+            Restart(phone.DataDir);
+            screen = phone.Screen();
+            Assert.Contains("== PrincipalActivity ==", screen);
+            Assert.Contains("Colegio San José", screen);
+        }
+
+        [Fact]
+        public void OfflineTheSavedAccountOpensFromTheLocalDatabaseAndAWrongPasswordIsRefused()
+        {
+            LogIn();
+            Run("tap actionbar", "tap my_space", "offline");
+
+            var screen = LogIn(password: "0000");
+            Assert.Contains("Usuario, contraseña o colegio incorrectos", screen);
+
+            Run("button positive");
+            screen = LogIn();
+            Assert.Contains("== PrincipalActivity ==", screen);
+            Assert.Contains("Colegio San José", screen);
+        }
     }
 }

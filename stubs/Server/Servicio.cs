@@ -74,6 +74,7 @@ namespace Server
         readonly Dictionary<string, Cuenta> tokens = new Dictionary<string, Cuenta>();
         readonly Dictionary<string, string> tokenActual = new Dictionary<string, string>();
         readonly List<Cuenta> conectadas = new List<Cuenta>();
+        readonly HashSet<Cuenta> pendientes = new HashSet<Cuenta>();
         public readonly List<(string PersonaId, ErrorLog Informe, DateTime Fecha)> Informes = new List<(string, ErrorLog, DateTime)>();
 
         public Rutas(Datos datos) { d = datos; }
@@ -197,7 +198,7 @@ namespace Server
                 if (cuentas.Count == 0) return Results.Unauthorized();
                 lock (cerrojo)
                 {
-                    return Json(cuentas.Where(conectadas.Contains).Select(x => new Usuario { Id = x.Id, Usercode = x.Login, UrlAplicacion = x.Colegio, Value = true }).ToList());
+                    return Json(cuentas.Where(pendientes.Contains).Select(x => new Usuario { Id = x.Id, Usercode = x.Login, UrlAplicacion = x.Colegio, Value = true }).ToList());
                 }
             });
 
@@ -211,6 +212,7 @@ namespace Server
                 {
                     conectadas.Remove(cuenta);
                     conectadas.Add(cuenta);
+                    pendientes.Add(cuenta);
                     return Json(UsuarioBase(cuenta, Emitir(cuenta)));
                 }
             });
@@ -223,6 +225,7 @@ namespace Server
                 lock (cerrojo)
                 {
                     token = tokenActual.TryGetValue(cuenta.Id, out var t) ? t : Emitir(cuenta);
+                    pendientes.Remove(cuenta);
                 }
                 return Json(UsuarioCompleto(cuenta, token));
             });
