@@ -32,6 +32,11 @@ namespace AndroidFamiliasV2
                 mMenu.Visibility = isClicked ? ViewStates.Visible : ViewStates.Gone;
                 mActivity.resetChilds(this);
             };
+            hijo.PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == StaticMainViewModel.PROPERTY_PHOTO) loadPhoto();
+                else if (e.PropertyName == StaticMainViewModel.PROPERTY_NOTIFICATIONES_TOTALES) showAlumnoName();
+            };
             refreshAlumnoName();
             loadPhoto();
         }
@@ -39,6 +44,12 @@ namespace AndroidFamiliasV2
         public void refreshAlumnoName()
         {
             mAlumno.LeerNotificacionesTotales();
+            showAlumnoName();
+            if (mMenu.Adapter != null) ((ChildMenuAdapter)mMenu.Adapter).NotifyDataSetChanged();
+        }
+
+        private void showAlumnoName()
+        {
             FindViewById<TextView>(Resource.Id.child_name).Text = mAlumno.Nombre + (mAlumno.NotificacionesTotales > 0 ? " (" + NotificationsHelper.getRealNotifications(mAlumno.NotificacionesTotales.ToString()) + ")" : "");
         }
 

@@ -526,7 +526,8 @@ namespace EvteNix.ViewModels
                         Task<bool> tareaenviarInformeCliente = enviarInformeCliente(Usuario);
                         Task<bool> tareaContadorComprobarHerencia = ActualizarContadoresAsync(Usuario);
                         Task tareaComprobarHerencia = ComprobarUsuariosHeredados();
-                        await Task.WhenAll(tareaenviarInformeCliente, tareaContadorComprobarHerencia, tareaComprobarHerencia);
+                        Task<bool> tareaFotos = ActualizarFotosMostrarCalendarioAsync(Usuario);
+                        await Task.WhenAll(tareaenviarInformeCliente, tareaContadorComprobarHerencia, tareaComprobarHerencia, tareaFotos);
                         if (tareaComprobarHerencia.IsCompleted == true)
                         {
                             if (Usuario.UsuariosHeredados != null)
@@ -704,7 +705,7 @@ namespace EvteNix.ViewModels
                 if (mensajesLeidosNoLeidos != null)
                 {
                     MensajesSinLeer = mensajesLeidosNoLeidos.MensajesNoLeidos;
-                    usuarioHeredado.MensajesNuevos = usuarioHeredado.MensajesNuevos + mensajesLeidosNoLeidos.MensajesNoLeidos;
+                    usuarioHeredado.MensajesNuevos = mensajesLeidosNoLeidos.MensajesNoLeidos;
                     Usuario.MensajesNovistos = mensajesLeidosNoLeidos.MensajesNoLeidos + mensajesLeidosNoLeidos.MensajesNoRespondidos;
 
                 }
@@ -712,7 +713,7 @@ namespace EvteNix.ViewModels
                 EventosContador eventosLeidosNoLeidos = await CallURL<EventosContador>("api/Contador/EventosCount?id=" + usuarioHeredado.UserId + "&userType=" + usuarioHeredado.UserType + "&Token=" + usuarioHeredado.Token, "GET", usuarioHeredado);
                 if (eventosLeidosNoLeidos != null)
                 {
-                    usuarioHeredado.ReunionesNuevas = usuarioHeredado.ReunionesNuevas + eventosLeidosNoLeidos.EventosNoLeidos;
+                    usuarioHeredado.ReunionesNuevas = eventosLeidosNoLeidos.EventosNoLeidos;
                     ReunionesNuevas = usuarioHeredado.ReunionesNuevas;
                     Usuario.ReunionesNovistas = eventosLeidosNoLeidos.EventosPasados;
                 }
@@ -720,14 +721,14 @@ namespace EvteNix.ViewModels
                 RecibosContador recibosLeidosNoLeidos = await CallURL<RecibosContador>("api/Contador/RecibosCount?id=" + usuarioHeredado.UserId + "&userType=" + usuarioHeredado.UserType + "&Token=" + usuarioHeredado.Token, "GET", usuarioHeredado);
                 if (recibosLeidosNoLeidos != null)
                 {
-                    usuarioHeredado.RecibosNuevos = usuarioHeredado.RecibosNuevos + recibosLeidosNoLeidos.RecibosNoVistos;
+                    usuarioHeredado.RecibosNuevos = recibosLeidosNoLeidos.RecibosNoVistos;
                     RecibosNuevos = usuarioHeredado.RecibosNuevos;
                 }
 
                 ActividadesPersonaContador actividadesPendientes = await CallURL<ActividadesPersonaContador>("api/Contador/ActividadesCount?id=" + usuarioHeredado.UserId + "&userType=" + usuarioHeredado.UserType + "&Token=" + usuarioHeredado.Token, "GET", usuarioHeredado);
                 if (actividadesPendientes != null)
                 {
-                    usuarioHeredado.ActividadesNuevas = usuarioHeredado.ActividadesNuevas + actividadesPendientes.ActividadesPendientes;
+                    usuarioHeredado.ActividadesNuevas = actividadesPendientes.ActividadesPendientes;
                     Usuario.ActividadesCount = usuarioHeredado.ActividadesNuevas;
                 }
 
@@ -963,6 +964,7 @@ namespace EvteNix.ViewModels
                 }
 
                 hijo.LeerNotificacionesTotales();
+                LeerNotificacionesTotalesPadre();
             }
         }
         #endregion
@@ -995,6 +997,7 @@ namespace EvteNix.ViewModels
                     foreach (var usuarioHeredado in Usuario.UsuariosHeredados)
                     {
                         usuarioHeredado.IdUsuarioPadre = Usuario.Id;
+                        usuarioHeredado.HijoUsuario = Usuario.PK_Colegio?.HijosColegio?.FirstOrDefault(h => h.PersonaId == usuarioHeredado.HijoUsuario?.PersonaId) ?? usuarioHeredado.HijoUsuario;
                         if (string.IsNullOrWhiteSpace(usuarioHeredado.Usercode))
                         {
                             usuarioHeredado.Usercode = Usuario.Usercode;
@@ -1493,7 +1496,7 @@ namespace EvteNix.ViewModels
             var personas = new List<Personas>();
             if (usuario.PK_Persona != null) personas.Add(usuario.PK_Persona);
             if (usuario.PK_Colegio?.HijosColegio != null) personas.AddRange(usuario.PK_Colegio.HijosColegio);
-            foreach (var persona in personas.Where(p => string.IsNullOrWhiteSpace(p.Foto)))
+            foreach (var persona in personas)
             {
                 Foto foto = await CallURL<Foto>("api/User/GetFoto?id=" + persona.PersonaId + "&type=" + persona.TipoPersonaS + "&Token=" + usuario.Token, "GET", usuario);
                 if (foto != null && !string.IsNullOrWhiteSpace(foto.File))
