@@ -67,7 +67,7 @@ namespace Server
     }
 
     /// <summary>The endpoints and the session state (logged-in accounts, issued tokens, received reports).</summary>
-    public class Rutas
+    public partial class Rutas
     {
         readonly Datos d;
         readonly object cerrojo = new object();
@@ -272,6 +272,35 @@ namespace Server
 
             ConToken(app, "api/App/ObtenerColegio", (c, cuenta) =>
                 AlumnoVisible(c, cuenta, "personaId") is Alumno a ? Json(d.ColegioEntidad(d.Colegio(a.Colegio))) : Results.NotFound());
+
+            // Each feature's endpoints, in its own file.
+            MapearAvisos(app);
+            MapearCirculares(app);
+            MapearCalificaciones(app);
+            MapearIncidencias(app);
+            MapearActividades(app);
+            MapearAjustes(app);
+            MapearAutobus(app);
+            MapearAutorizaciones(app);
+            MapearEntrevistas(app);
+            MapearTareas(app);
+            MapearRecibos(app);
+            MapearReuniones(app);
+            MapearBiblioteca(app);
         }
+
+        partial void MapearAvisos(WebApplication app);
+        partial void MapearCirculares(WebApplication app);
+        partial void MapearCalificaciones(WebApplication app);
+        partial void MapearIncidencias(WebApplication app);
+        partial void MapearActividades(WebApplication app);
+        partial void MapearAjustes(WebApplication app);
+        partial void MapearAutobus(WebApplication app);
+        partial void MapearAutorizaciones(WebApplication app);
+        partial void MapearEntrevistas(WebApplication app);
+        partial void MapearTareas(WebApplication app);
+        partial void MapearRecibos(WebApplication app);
+        partial void MapearReuniones(WebApplication app);
+        partial void MapearBiblioteca(WebApplication app);
     }
 }

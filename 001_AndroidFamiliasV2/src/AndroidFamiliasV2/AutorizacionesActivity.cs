@@ -8,7 +8,6 @@ using Android.OS;
 using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using FFM.Portable.Helpers;
 using Android.Graphics;
 using EvteNix.ViewModels;
 using EvteNix.Entities;

@@ -1,8 +1,5 @@
 using DDay.iCal;
-using DDay.iCal.Serialization.iCalendar;
-using EvteNix.Database;
 using EvteNix.Entities;
-using EvteNix.Entities.Plataformas;
 using EvteNix.Properties;
 using EvteNix.Synchronizations;
 using Newtonsoft.Json;
@@ -19,11 +16,8 @@ using System.IO;
 using SQLite.Net.Interop;
 using System.Xml.Serialization;
 using System.Linq.Expressions;
-using EvteNix.Controls;
 
 #if DEBUG
-using Sockets.Plugin;
-using Sockets.Plugin.Abstractions;
 #endif
 
 namespace EvteNix.ViewModels

@@ -38,6 +38,8 @@ namespace EvteNix.Entities
         public DateTime LastUpdate { get; set; }
         public DateTime FechaSincro { get; set; }
         public DateTime? UltimaSincronizacion { get; set; }
+        [JsonIgnore]
+        public DateTime FechaExp { get; set; }
         public int SincronizacionStatus { get; set; }
         public bool Update { get; set; }
         public bool Sincronizar { get; set; }

@@ -6,15 +6,10 @@ using System.Threading.Tasks;
 using DDay.iCal;
 using EvteNix.Entities;
 using EvteNix.Properties;
-using EvteNix.Repository;
 using EvteNix.Utils;
 using Newtonsoft.Json;
-using RecurrenceBuilderPortable.Enums;
-using RecurrenceBuilderPortable.Model;
-using RecurrenceBuilderPortable.Utils;
 using System.Linq;
 using EvteNix.StaticClass;
-using RecurrenceBuilderPortable.Helpers;
 using System.ComponentModel;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -27,7 +22,7 @@ namespace EvteNix.ViewModels
     public partial class MainViewModel : INotifyPropertyChanged
     {
         
-        private async Task<ObservableCollection<Reuniones>> ObtieneReunionesPersonasUser()
+        private async Task<ObservableCollection<Reuniones>> ObtieneReunionesPersonasUser(bool local = false)
         {
             using (DataBase = new SQLite.Net.SQLiteConnection(Platform, Path, SQLite.Net.Interop.SQLiteOpenFlags.ReadWrite | SQLite.Net.Interop.SQLiteOpenFlags.Create))
             {

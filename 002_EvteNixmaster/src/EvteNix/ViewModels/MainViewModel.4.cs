@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using PCLStorage;
 using SQLite.Net;
 using SQLite.Net.Interop;
-using Sockets.Plugin;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -10,14 +10,11 @@ using Newtonsoft.Json;
 using System.IO;
 using System.Threading.Tasks;
 using System.Net.Http.Headers;
-using Sockets.Plugin;
 using System.Net.Http;
 using System.Collections.ObjectModel;
 using System.Net.NetworkInformation;
 using EvteNix.Properties;
 using System.Net.Sockets;
-using Sockets.Plugin.Abstractions;
-using RecurrenceLibraryPortable;
 namespace EvteNix.ViewModels
 {
     public partial class MainViewModel : INotifyPropertyChanged

@@ -1410,7 +1410,7 @@ namespace EvteNix.ViewModels
         {
             lock (locker)
             {
-                return _dataBase.Insert(objeto);
+                return (DataBase != null && DataBase.IsInTransaction ? DataBase : _dataBase).Insert(objeto);
             }
         }
 
@@ -1418,7 +1418,7 @@ namespace EvteNix.ViewModels
         {
             lock (locker)
             {
-                return _dataBase.Update(objeto);
+                return (DataBase != null && DataBase.IsInTransaction ? DataBase : _dataBase).Update(objeto);
             }
         }
 
@@ -1562,10 +1562,11 @@ namespace EvteNix.ViewModels
 
         private async Task ComprobarEstadoTransaccion()
         {
-            for (int i = 0; i < 50 && _dataBase != null && _dataBase.IsInTransaction; i++)
+            if (DataBase != null && DataBase.IsInTransaction)
             {
-                await Task.Delay(100);
+                DataBase.Commit();
             }
+            await Task.CompletedTask;
         }
 
         private void AsignarUsuarioPadre(string padreId)
@@ -1586,6 +1587,206 @@ namespace EvteNix.ViewModels
             var fecha = DataBase.Table<FechasSincro>().Where(f => f.PersonaId == alumnoId).FirstOrDefault();
             await Task.CompletedTask;
             return fecha != null ? fecha.FechaSincroAvisosHijo : DateTime.MinValue;
+        }
+        #endregion
+
+        #region Auxiliares
+        public MainViewModel()
+        {
+            EvteNix.Synchronizations.Settings.Temporizador = Sincronizartemp;
+        }
+
+        private string FormatDate(DateTime fecha)
+        {
+            return fecha.ToString("yyyy-MM-ddTHH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        private string FormatDateNormalSinHoras(DateTime fecha)
+        {
+            return fecha.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        private string FormatDateNormalEscape(DateTime fecha)
+        {
+            return Uri.EscapeDataString(fecha.ToString("dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture));
+        }
+
+        private string FormatUrlAplicacion(string urlAplicacion)
+        {
+            return urlAplicacion.Trim().ToLowerInvariant().Replace("/api/", "").TrimEnd('/');
+        }
+
+        private string ObtenerGuidAleatorio()
+        {
+            return Guid.NewGuid().ToString();
+        }
+
+        private string ObtenerStringInicioRuta()
+        {
+            return "Colegio (salida)";
+        }
+
+        private string ObtenerStringFinalRuta()
+        {
+            return "Colegio (llegada)";
+        }
+
+        private T TratarJSON<T>(object json) where T : new()
+        {
+            if (json == null)
+            {
+                return new T();
+            }
+            return JsonConvert.DeserializeObject<T>(json as string ?? JsonConvert.SerializeObject(json)) ?? new T();
+        }
+
+        private void InsertCategoriaPreferencias(string categoria)
+        {
+            if (categoria == "EstadoTareas")
+            {
+                EvteNix.IServices.CategoriaPreferencias.RealUltimaSincroTareas = DateTime.Now.ToString("u");
+            }
+        }
+
+        private async Task<DateTime?> ObtenerUltimaSincroTareas()
+        {
+            var fecha = DataBase.Table<FechasSincro>().Where(f => f.PersonaId == Usuario.PersonaId).FirstOrDefault();
+            DateTime ultima;
+            await Task.CompletedTask;
+            return fecha != null && DateTime.TryParse(fecha.UltimaSincroTareas, out ultima) ? ultima : (DateTime?)null;
+        }
+
+        private async Task<string> ObtenerTokenAzure(Usuario usuario)
+        {
+            var token = await CallURL<TokenStorageFoto>(EvteNix.Properties.Resources.UrlObtenerTokenStorage, "GET", usuario);
+            return token != null ? token.Token : "";
+        }
+
+        private void GetAzureTime() { PedirHoraNTP(); }
+
+        private void GetAppleTime() { PedirHoraNTP(); }
+
+        private void GetGoogleTime() { PedirHoraNTP(); }
+
+        private async void PedirHoraNTP()
+        {
+            GetTime = true;
+            var hora = await client.ObtenerHora(150);
+            if (hora != null && GetTime)
+            {
+                FechaSincronizacionTemp = hora.Value;
+                AllStatic.FechaNTP = hora.Value;
+                GetTime = false;
+            }
+        }
+
+        private void ObtenerFechaExp(Usuario usuario)
+        {
+            var partes = usuario.Token?.Split('.');
+            if (partes == null || partes.Length != 3)
+            {
+                return;
+            }
+            var carga = partes[1].Replace('-', '+').Replace('_', '/');
+            carga = carga.PadRight(carga.Length + (4 - carga.Length % 4) % 4, '=');
+            var exp = Newtonsoft.Json.Linq.JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(carga))).Value<long?>("exp");
+            if (exp != null)
+            {
+                usuario.FechaExp = DateTimeOffset.FromUnixTimeSeconds(exp.Value).LocalDateTime;
+            }
+        }
+
+        private Personas ObtenerDatosHijo(Personas hijo, Usuario usuarioHeredado)
+        {
+            var guardado = _dataBase.Table<Personas>().Where(p => p.PersonaId == hijo.PersonaId).FirstOrDefault();
+            if (guardado != null && string.IsNullOrEmpty(hijo.Foto))
+            {
+                hijo.Foto = guardado.Foto;
+            }
+            AsignarContadoresHijo(hijo, usuarioHeredado);
+            return hijo;
+        }
+
+        private async Task ObtenerDatosContexto(string url, Usuario usuario)
+        {
+            var contexto = await CallURL<Contexto>(url + "?aplicacionId=" + EvteNix.Properties.Resources.AplicacionId, "GET", usuario, null, true, true, usuario.Token);
+            if (contexto != null)
+            {
+                usuario.PK_Persona = contexto.Persona;
+                usuario.PK_Colegio = contexto.Colegio;
+                usuario.PersonaId = contexto.Persona?.PersonaId;
+                UpdateDB(usuario);
+                PasswordChange = true;
+            }
+        }
+
+        private void ResetDB(Usuario usuario)
+        {
+            foreach (var tabla in new[] { "Avisos", "Circulares", "Boletines", "Autorizaciones", "Entrevistas", "IncidenciasAlumno", "Tareas", "FechasSincro", "Colegios" })
+            {
+                _dataBase.Execute("DELETE FROM " + tabla);
+            }
+            ResetearDatos = false;
+        }
+
+        private void DeleteDB(Personas persona)
+        {
+            var db = DataBase != null && DataBase.IsInTransaction ? DataBase : _dataBase;
+            db.Execute("DELETE FROM Personas WHERE PersonaId = ?", persona.PersonaId);
+        }
+
+        private ObservableCollection<Entrevistas> FetchInterviews(string alumnoId, Usuario usuarioHeredado)
+        {
+            var entrevistas = new ObservableCollection<Entrevistas>(_dataBase.Table<Entrevistas>().Where(e => e.AlumnoId == alumnoId).OrderBy(e => e.FechaInicio));
+            if (HijoSelected != null && HijoSelected.PersonaId == alumnoId)
+            {
+                HijoSelected.Entrevistas = entrevistas;
+            }
+            return entrevistas;
+        }
+
+        private void LoadBulkData(List<Entrevistas> entrevistas, string alumnoId)
+        {
+            foreach (var entrevista in entrevistas ?? new List<Entrevistas>())
+            {
+                entrevista.AlumnoId = alumnoId;
+                DataBase.Execute("DELETE FROM Entrevistas WHERE Id = ? AND AlumnoId = ?", entrevista.Id, alumnoId);
+                InsertDB(entrevista);
+            }
+        }
+
+        private void DeleteInterviews(List<string> eliminadas, string alumnoId)
+        {
+            foreach (var id in eliminadas ?? new List<string>())
+            {
+                DataBase.Execute("DELETE FROM Entrevistas WHERE Id = ? AND AlumnoId = ?", id, alumnoId);
+            }
+        }
+
+        private ObservableCollection<Reuniones> FetchMeetings(Usuario usuario)
+        {
+            var reuniones = new ObservableCollection<Reuniones>(_dataBase.Table<Reuniones>().Where(r => r.PadreId == usuario.PersonaId).OrderBy(r => r.FechaInicio));
+            usuario.Reuniones = reuniones;
+            return reuniones;
+        }
+
+        private void LoadMeetingsBulkData(List<Reuniones> reuniones, Usuario usuario)
+        {
+            foreach (var reunion in reuniones ?? new List<Reuniones>())
+            {
+                reunion.PadreId = usuario.PersonaId;
+                reunion.ReunionPadreId = reunion.ReunionPadreId ?? reunion.Id;
+                DataBase.Execute("DELETE FROM Reuniones WHERE Id = ? AND PadreId = ?", reunion.Id, usuario.PersonaId);
+                InsertDB(reunion);
+            }
+        }
+
+        private void DeleteMeetings(List<string> eliminadas, string personaId)
+        {
+            foreach (var id in eliminadas ?? new List<string>())
+            {
+                DataBase.Execute("DELETE FROM Reuniones WHERE ReunionPadreId = ? AND PadreId = ?", id, personaId);
+            }
         }
         #endregion
     }

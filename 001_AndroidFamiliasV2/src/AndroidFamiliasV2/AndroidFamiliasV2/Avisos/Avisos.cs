@@ -10,7 +10,6 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using EvteNix.Entities;
-using EvteNix.ViewModel;
 using Java.IO;
 using Android.Content.PM;
 using Android.Graphics;

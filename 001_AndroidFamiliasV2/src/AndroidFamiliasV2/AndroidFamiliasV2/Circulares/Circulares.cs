@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using EvteNix.Entities;
 using Android.Content.PM;
 using System;
-using EvteNix.ViewModel;
 using Java.IO;
 using System.Linq;
 using Android.Graphics;

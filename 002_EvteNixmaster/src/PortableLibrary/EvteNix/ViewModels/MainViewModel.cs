@@ -1,7 +1,5 @@
-using EvteNix.Common;
 using EvteNix.Entities;
-using EvteNix.Helpers;
-using EvteNix.Model;
+using Item = EvteNix.Entities.GenericItem;
 using EvteNix.Properties;
 using System;
 using System.Collections.Generic;

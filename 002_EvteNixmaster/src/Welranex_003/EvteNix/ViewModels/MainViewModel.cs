@@ -7,7 +7,6 @@ using EvteNix.Entities;
 using System.Windows.Input;
 using System.Net.Http;
 using Newtonsoft.Json;
-using SQLite;
 using System.Net.Http.Headers;
 using System.Runtime.Serialization.Json;
 using System.ComponentModel;
@@ -107,7 +106,7 @@ namespace EvteNix.ViewModels
             }
         }
 
-        public async Task<bool> AsignarContadoresHijo(Personas hijo, Usuario usuarioHeredado)
+        public async Task<bool> AsignarContadoresHijoHome(Personas hijo, Usuario usuarioHeredado)
         {
             try
             {
@@ -201,7 +200,7 @@ namespace EvteNix.ViewModels
             }
         }
 
-        public async Task SincronizarUsuarioHeredado(Usuario usuarioHeredado)
+        public async Task SincronizarUsuarioHeredadoLogin(Usuario usuarioHeredado)
         {
             try
             {
@@ -218,7 +217,7 @@ namespace EvteNix.ViewModels
                     var colegio = DataBase.Table<Colegios>().Where(col => col.ColegioId == usuarioHeredado.PK_Colegio.ColegioId).FirstOrDefault();
                     var persona = DataBase.Table<Personas>().Where(col => col.PersonaId == usuarioHeredado.PersonaId).FirstOrDefault();
 
-                    Contexto contexto = await CallURL<Contexto>(Properties.Resources.UrlLogin + "/" + login.AlumnosVinculados[0].PK_Colegio.ColegioId, "POST", login);
+                    Contexto contexto = await CallURL<Contexto>(Properties.Resources.UrlLogin + "/" + login.AlumnosVinculados[0].PK_Colegio.ColegioId, "POST", login.AlumnosVinculados[0]);
                     if (contexto != null)
                     {
                         HijosColegio hijos = await CallURL<HijosColegio>(Properties.Resources.UrlObtenerHijosColegio, "GET", contexto.Usuario);

@@ -3,13 +3,10 @@ using SQLite.Net;
 using System.Linq;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
-using Sockets.Plugin;
 using EvteNix.Entities;
-using EvteNix.Helper;
 using PCLStorage;
 using System.IO;
 using EvteNix.Properties;
-using EvteNix.Services;
 using System.Threading.Tasks;
 
 

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Collections.ObjectModel;
-using RecurrenceLibraryPortable;
 using EvteNix.Entities;
 using EvteNix.Properties;
 using System.Runtime.CompilerServices;

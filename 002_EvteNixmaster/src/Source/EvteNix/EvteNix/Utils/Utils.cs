@@ -27,7 +27,7 @@ namespace EvteNix.Utils
             return false;
         }
 
-        public static IList<Occurrence> OcurrenceDates(DateTime FechaInicioEvento, string rule, DateTime FechaComprobacion, DateTime? FechaFin)
+        public static IList<Occurrence> OcurrenceDates(DateTime FechaInicioEvento, string rule, DateTime FechaComprobacion, DateTime? FechaFin = null)
         {
             if (string.IsNullOrEmpty(rule)) { return null; }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using EvteNix.Entities;
-using EvteNix.Helpers;
 using PCLStorage;
 using EvteNix.Properties;
 using Newtonsoft.Json;
@@ -10,13 +9,9 @@ using System.Net.Http.Headers;
 using System.IO;
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
-using EvteNix.Datos;
-using RecurrenceLibraryPortable.CalendarClasses;
 using System.ComponentModel;
 using SQLite.Net;
 using System.Net.NetworkInformation;
-using Sockets.Plugin;
-using Sockets.Plugin.Abstractions;
 
 namespace EvteNix.ViewModels
 {

@@ -1,0 +1,7 @@
+namespace EvteNix
+{
+    public static class App
+    {
+        public static string TokenPush { get; set; }
+    }
+}
