@@ -2,20 +2,113 @@ extern alias Tizen;
 extern alias WinPhone81;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using EvteNix.DataAccess;
 using EvteNix.Entities;
 using EvteNix.Utils;
+using EvteNix.ViewModels;
+using Microsoft.AspNetCore.Builder;
+using SQLite.Net.Platform.XamarinAndroid;
 using Newtonsoft.Json;
 using Xunit;
 
 namespace Tests
 {
     /// <summary>The library's utilities and platform heads, called as their callers would.</summary>
-    public class BibliotecaTests
+    public class BibliotecaTests : IAsyncLifetime
     {
+        WebApplication servicio;
+        MainViewModel vm;
+
+        public Task InitializeAsync()
+        {
+            servicio = Server.Servicio.Iniciar("http://127.0.0.1:0/");
+            Environment.SetEnvironmentVariable("EDUCAMOS_SERVICIO_URL", Server.Servicio.Direccion(servicio));
+            return Task.CompletedTask;
+        }
+
+        public async Task DisposeAsync()
+        {
+            await servicio.StopAsync();
+        }
+
+        /// <summary>The library used directly, as the README's example: open the database, log in, synchronize.</summary>
+        async Task IniciarSesion()
+        {
+            string carpeta = Path.Combine(Path.GetTempPath(), "educamos-lib-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(carpeta);
+            vm = new MainViewModel();
+            await vm.conectarDb(new SQLitePlatformAndroidN(), Path.Combine(carpeta, "Padres.sqlite"));
+            Assert.Equal(1, await vm.IniciarSesion("padre", "1234", "colegio-sanjose"));
+            Assert.True(await vm.Sincronizar());
+            await vm.GuardarDatosUsuario();
+        }
+
+        [Fact]
+        public async Task TheTimeComesFromTheNtpServerOfTheSettingOrElseFromTheLocalClock()
+        {
+            using (var ntp = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0)))
+            {
+                var hora = new DateTime(2031, 5, 6, 7, 8, 9, DateTimeKind.Utc);
+                var respuesta = Task.Run(async () =>
+                {
+                    var peticion = await ntp.ReceiveAsync();
+                    var datos = new byte[48];
+                    datos[0] = 0x1C;
+                    uint segundos = (uint)(hora - new DateTime(1900, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalSeconds;
+                    datos[40] = (byte)(segundos >> 24); datos[41] = (byte)(segundos >> 16); datos[42] = (byte)(segundos >> 8); datos[43] = (byte)segundos;
+                    await ntp.SendAsync(datos, datos.Length, peticion.RemoteEndPoint);
+                });
+                Environment.SetEnvironmentVariable("EDUCAMOS_NTP", "127.0.0.1:" + ((System.Net.IPEndPoint)ntp.Client.LocalEndPoint).Port);
+                try
+                {
+                    Assert.Equal(hora.ToLocalTime(), await new MainViewModel().ObtenerFechaNTP());
+                    Environment.SetEnvironmentVariable("EDUCAMOS_NTP", "127.0.0.1:9");
+                    Assert.True(Math.Abs((await new MainViewModel().ObtenerFechaNTP() - DateTime.Now).TotalSeconds) < 5);
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("EDUCAMOS_NTP", null);
+                }
+            }
+        }
+
+        [Fact]
+        public async Task MessagesComePageByPageAndAreStoredLocally()
+        {
+            await IniciarSesion();
+            var pagina1 = (await vm.obtenerMensajesUsuarioLoggeado(false, 1, 2)).Select(m => m.Asunto).ToList();
+            Assert.Equal(2, pagina1.Count);
+            var pagina2 = (await vm.obtenerMensajesUsuarioLoggeado(false, 2, 2)).Select(m => m.Asunto).ToList();
+            Assert.Equal(3, pagina2.Count);
+            Assert.Equal(pagina1, pagina2.Take(2));
+            Assert.Equal(3, (await vm.obtenerMensajesUsuarioLoggeado(true, 1, 10)).Count);
+        }
+
+        [Fact]
+        public async Task BirthdaysComeWithTheirPhotos()
+        {
+            await IniciarSesion();
+            var cumpleannos = await vm.CargarCumpleanos(false);
+            Assert.Equal(new[] { "Lucía", "Pablo" }, cumpleannos.Select(c => c.Nombre));
+            Assert.All(cumpleannos, c => Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, c.Foto.Take(4)));
+            Assert.Equal(2, (await vm.CargarCumpleanos(true)).Count);
+        }
+
+        [Fact]
+        public async Task ReportCardsAreListedAndOnesPdfDownloaded()
+        {
+            await IniciarSesion();
+            vm.HijoSelected = vm.Usuario.PK_Colegio.HijosColegio.First(h => h.PersonaId == "5101");
+            var boletines = await vm.ReadBoletines("5101", vm.Usuario);
+            Assert.Equal(new[] { "boletin-1ev-lucia.pdf", "boletin-2ev-lucia.pdf" }, boletines.Select(b => b.NombreFichero));
+            var pdf = await vm.ObtenerBoletines(boletines[0]);
+            Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
+        }
+
         [Fact]
         public async Task StorageSavesDataAndLoadsItBack()
         {

@@ -30,6 +30,7 @@ namespace Server
         public List<Mensajes> Mensajes = new();
         public List<string> SinResponder = new();
         public List<Reuniones> Reuniones = new();
+        public List<Cumpleannos> Cumpleannos = new();
         /// <summary>Ids of meetings not yet seen.</summary>
         public List<string> NoVistos = new();
     }

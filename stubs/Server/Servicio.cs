@@ -79,7 +79,7 @@ namespace Server
 
         public Rutas(Datos datos) { d = datos; }
 
-        static IResult Json(object o) => Results.Content(JsonConvert.SerializeObject(o), "application/json");
+        static IResult Json(object o) => Results.Content(JsonConvert.SerializeObject(o, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }), "application/json");
         static string Q(HttpContext c, string clave) => c.Request.Query[clave].ToString();
         static string UsuarioWS(HttpContext c)
         {
@@ -227,7 +227,9 @@ namespace Server
                     token = tokenActual.TryGetValue(cuenta.Id, out var t) ? t : Emitir(cuenta);
                     pendientes.Remove(cuenta);
                 }
-                return Json(UsuarioCompleto(cuenta, token));
+                var usuario = UsuarioCompleto(cuenta, token);
+                usuario.UrlBaseStorage = c.Request.Scheme + "://" + c.Request.Host + "/storage/";
+                return Json(usuario);
             });
 
             app.MapPost("api/User/GetUltimaActualizacionGeneral", (HttpContext c) =>

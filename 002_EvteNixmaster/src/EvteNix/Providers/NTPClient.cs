@@ -21,7 +21,8 @@ namespace EvteNix.Providers
                 {
                     var peticion = new byte[48];
                     peticion[0] = 0x1B;
-                    udp.Connect(Servidor, 123);
+                    var partes = Servidor.Split(':');
+                    udp.Connect(partes[0], partes.Length > 1 ? int.Parse(partes[1]) : 123);
                     await udp.SendAsync(peticion, peticion.Length);
                     var recibir = udp.ReceiveAsync();
                     if (await Task.WhenAny(recibir, Task.Delay(milisegundos)) != recibir)
