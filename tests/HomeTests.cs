@@ -37,5 +37,25 @@ namespace Tests
             Run("tap close_session");
             Assert.Contains("== LoginActivity ==", Run("button positive"));
         }
+    
+        [Fact]
+        public void TheMessagesNoticeOnceUnderstoodStaysAwayAfterARestart()
+        {
+            LogIn();
+            Assert.Contains("Importante", ShowMessagesNotice());
+            Run("button positive");
+
+            Restart(phone.DataDir);
+            Assert.Contains("== PrincipalActivity ==", phone.Screen());
+            Assert.DoesNotContain("Importante", ShowMessagesNotice());
+        }
+
+        string ShowMessagesNotice()
+        {
+            var alertHelper = typeof(AndroidFamiliasV2.LoginActivity).Assembly.GetType("AndroidFamiliasV2.AlertHelper");
+            phone.OnUi(() => alertHelper.GetMethod("showAlertMessages").Invoke(null, new object[] { phone.Current }));
+            phone.WaitIdle();
+            return phone.Screen();
+        }
     }
 }
