@@ -196,6 +196,8 @@ namespace SQLite.Net
 
         public void Dispose() => Close();
 
+        public bool IsClosed { get { lock (_lock) return _db == null; } }
+
         SqliteConnection Open => _db ?? throw new ObjectDisposedException(nameof(SQLiteConnection));
 
         internal List<T> Rows<T>(string sql, params object[] args)

@@ -85,7 +85,8 @@ namespace EvteNix.ViewModels
 
         public Usuario Usuario { get { return _usuario; } set { _usuario = value; OnPropertyChanged(nameof(Usuario)); } }
         public Personas HijoSelected { get { return _hijoSelected; } set { _hijoSelected = value; OnPropertyChanged(nameof(HijoSelected)); } }
-        public SQLiteConnection DataBase { get; set; }
+        private SQLiteConnection _conexionPieza;
+        public SQLiteConnection DataBase { get { return _conexionPieza != null && !_conexionPieza.IsClosed ? _conexionPieza : _dataBase; } set { _conexionPieza = value; } }
         public ISQLitePlatform Platform { get { return _platform; } set { _platform = value; } }
         public string Path { get { return _path; } set { _path = value; } }
         public bool Conexion { get { return _conexion; } set { _conexion = value; } }
@@ -1410,7 +1411,7 @@ namespace EvteNix.ViewModels
         {
             lock (locker)
             {
-                return (DataBase != null && DataBase.IsInTransaction ? DataBase : _dataBase).Insert(objeto);
+                return DataBase.Insert(objeto);
             }
         }
 
@@ -1418,7 +1419,7 @@ namespace EvteNix.ViewModels
         {
             lock (locker)
             {
-                return (DataBase != null && DataBase.IsInTransaction ? DataBase : _dataBase).Update(objeto);
+                return DataBase.Update(objeto);
             }
         }
 
@@ -1731,8 +1732,7 @@ namespace EvteNix.ViewModels
 
         private void DeleteDB(Personas persona)
         {
-            var db = DataBase != null && DataBase.IsInTransaction ? DataBase : _dataBase;
-            db.Execute("DELETE FROM Personas WHERE PersonaId = ?", persona.PersonaId);
+            DataBase.Execute("DELETE FROM Personas WHERE PersonaId = ?", persona.PersonaId);
         }
 
         private ObservableCollection<Entrevistas> FetchInterviews(string alumnoId, Usuario usuarioHeredado)
