@@ -1673,10 +1673,11 @@ namespace EvteNix.ViewModels
         {
             GetTime = true;
             var hora = await client.ObtenerHora(150);
-            if (hora != null && GetTime)
+            if (GetTime)
             {
-                FechaSincronizacionTemp = hora.Value;
-                AllStatic.FechaNTP = hora.Value;
+                // Every time server is the one of the setting: when it doesn't answer, the local clock is used at once.
+                FechaSincronizacionTemp = hora ?? DateTime.Now;
+                AllStatic.FechaNTP = FechaSincronizacionTemp;
                 GetTime = false;
             }
         }
