@@ -145,7 +145,7 @@ namespace AndroidFamiliasV2
 				mIsLoading = true;
 				Autorizaciones autorizacion = ((AutorizacionesListAdapter)mAutorizacionesList.Adapter).mAutorizaciones.ElementAt(mLastAutorizacionSelected);
 				mLoading.Visibility = ViewStates.Visible;
-				if (!await StaticMainViewModel.mainViewModel.NuevaAutorizacion(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, autorizacion))
+				if (!await StaticMainViewModel.mainViewModel.ActualizarEstadoAutorizacion(autorizacion, StaticMainViewModel.mainViewModel.HijoSelected.PersonaId))
 				{
 					AlertHelper.showGeneralAlertDialog(this, Resource.String.alert_error, Resource.String.entrevistas_button_confirm, Resource.String.alert_accept);
 				}
@@ -202,7 +202,7 @@ namespace AndroidFamiliasV2
 		{
 			mIsLoading = true;
 			mLoading.Visibility = ViewStates.Visible;
-			await StaticMainViewModel.mainViewModel.ObtenerAutorizaciones(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, StaticMainViewModel.mainViewModel.Usuario, !InternetHelper.checkInternet(this));
+			await StaticMainViewModel.mainViewModel.GetAutorizacionesHijoAsync(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, !InternetHelper.checkInternet(this), StaticMainViewModel.mainViewModel.Usuario);
 			if (StaticMainViewModel.mainViewModel.HijoSelected.Autorizaciones != null && StaticMainViewModel.mainViewModel.HijoSelected.Autorizaciones.Count > 0)
 			{
 				mAutorizacionesList.Visibility = ViewStates.Invisible;

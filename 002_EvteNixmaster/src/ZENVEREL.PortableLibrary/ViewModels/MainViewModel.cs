@@ -18,24 +18,24 @@ namespace EvteNix.ViewModels
 {
     public partial class MainViewModel : INotifyPropertyChanged
     {
-        private async Task<ObservableCollection<Autorizaciones>> GetAutorizacionesHijoAsync(string alumnoId, bool local, Usuario usuarioHeredado)
+        public async Task<ObservableCollection<Autorizaciones>> GetAutorizacionesHijoAsync(string alumnoId, bool local, Usuario usuarioHeredado)
         {
             using (DataBase = new SQLiteConnection(Platform, Path))
             {
                 await ComprobarEstadoTransaccion();
                 DataBase.BeginTransaction();
-                ObservableCollection<Autorizaciones> Autorizaciones = null;
+                ObservableCollection<Autorizaciones> autorizaciones = null;
                 if (!Conexion || local)
                 {
                     try
                     {
-                        Autorizaciones = new ObservableCollection<Autorizaciones>(DataBase.Table<Autorizaciones>().Where(s => s.AlumnoId == alumnoId));
+                        autorizaciones = new ObservableCollection<Autorizaciones>(DataBase.Table<Autorizaciones>().Where(s => s.AlumnoId == alumnoId));
                         if (HijoSelected != null)
                         {
-                            HijoSelected.Autorizaciones = Autorizaciones;
+                            HijoSelected.Autorizaciones = autorizaciones;
                         }
                         DataBase.Commit();
-                        return Autorizaciones;
+                        return autorizaciones;
                     }
                     catch (Exception)
                     {
@@ -98,13 +98,13 @@ namespace EvteNix.ViewModels
                         }
                         try
                         {
-                            Autorizaciones = new ObservableCollection<Autorizaciones>(DataBase.Table<Autorizaciones>().Where(s => s.AlumnoId == alumnoId));
+                            autorizaciones = new ObservableCollection<Autorizaciones>(DataBase.Table<Autorizaciones>().Where(s => s.AlumnoId == alumnoId));
                             if (HijoSelected != null)
                             {
-                                HijoSelected.Autorizaciones = Autorizaciones;
+                                HijoSelected.Autorizaciones = autorizaciones;
                             }
                             DataBase.Commit();
-                            return Autorizaciones;
+                            return autorizaciones;
                         }
                         catch (Exception)
                         {
@@ -116,9 +116,9 @@ namespace EvteNix.ViewModels
                     {
                         DataBase.CreateCommand("DELETE FROM Autorizaciones where AlumnoId = ?", alumnoId).ExecuteNonQuery();
                         string url = string.Format(Resources.UrlObtenerAutorizaciones + "?alumnoId={0}", alumnoId);
-                        Autorizaciones = await CallURL<ObservableCollection<Autorizaciones>>(url, "GET", usuarioHeredado,
+                        autorizaciones = await CallURL<ObservableCollection<Autorizaciones>>(url, "GET", usuarioHeredado,
                             null, true, true);
-                        if (Autorizaciones != null)
+                        if (autorizaciones != null)
                         {
                             if (sincro != null)
                             {
@@ -138,11 +138,11 @@ namespace EvteNix.ViewModels
                 catch (Exception)
                 {
                 }
-                if (Autorizaciones != null && Autorizaciones.Count > 0)
+                if (autorizaciones != null && autorizaciones.Count > 0)
                 {
                     try
                     {
-                        foreach (var autorizacion in Autorizaciones)
+                        foreach (var autorizacion in autorizaciones)
                         {
                             autorizacion.AlumnoId = alumnoId;
                             InsertDB(autorizacion);
@@ -155,9 +155,9 @@ namespace EvteNix.ViewModels
                 DataBase.Commit();
                 if (HijoSelected != null)
                 {
-                    HijoSelected.Autorizaciones = Autorizaciones;
+                    HijoSelected.Autorizaciones = autorizaciones;
                 }
-                return Autorizaciones;
+                return autorizaciones;
             }
         }
 
@@ -173,7 +173,7 @@ namespace EvteNix.ViewModels
                     {
                         lock (locker)
                         {
-                            HijoSelected.LeerAutorizacionesVistas(DataBase, autorizacion);
+                            HijoSelected.LeerAutorizacionesVistas(_dataBase, autorizacion);
                         }
                     }
                     return true;
