@@ -38,7 +38,9 @@ namespace Tests
             {
                 Run("check checkboxRemember");
             }
-            return Run("tap buttonEnter");
+            Run("tap buttonEnter");
+            phone.WaitIdle(30000);
+            return phone.Screen();
         }
 
         public async Task DisposeAsync()

@@ -1303,7 +1303,7 @@ namespace EvteNix.ViewModels
             foreach (var tipo in new[] { typeof(Usuario), typeof(Personas), typeof(Colegios), typeof(Contador), typeof(Tareas), typeof(Foro), typeof(FechasSincro),
                 typeof(Avisos), typeof(Circulares), typeof(Boletines), typeof(Autorizaciones), typeof(Entrevistas), typeof(Reuniones), typeof(EventoPersonalPeriodicidad),
                 typeof(IncidenciasAlumno), typeof(ActividadesPersona), typeof(Recibos), typeof(ReciboConcepto), typeof(Cumpleannos), typeof(Mensajes),
-                typeof(ModeloCalificacionesAlumnoEvaluacionMovilidad), typeof(CalificacionesCuadernoMateria), typeof(Configuracion) })
+                typeof(ModeloCalificacionesAlumnoEvaluacionMovilidad), typeof(ModeloEvaluacionesAlumnoCalificacionesMovilidad), typeof(CalificacionesCuadernoMateria), typeof(Configuracion) })
             {
                 _dataBase.CreateTable(tipo);
             }

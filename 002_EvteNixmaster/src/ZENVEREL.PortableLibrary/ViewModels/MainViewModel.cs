@@ -173,7 +173,7 @@ namespace EvteNix.ViewModels
                     {
                         lock (locker)
                         {
-                            HijoSelected.LeerAutorizacionesVistas(_dataBase, autorizacion);
+                            HijoSelected.LeerAutorizacionesVistas(DataBase, autorizacion);
                         }
                     }
                     return true;
