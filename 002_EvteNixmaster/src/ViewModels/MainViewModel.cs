@@ -145,6 +145,70 @@ namespace EvteNix.ViewModels
         }
 
         /// <summary>
+        /// Obtenemos las evaluaciones del alumno y las asignamos al hijo seleccionado.
+        /// Sin conexion, o si se pide en local, se obtienen de sqlite; si no, del servidor, y se guardan en sqlite.
+        /// </summary>
+        public async Task<ObservableCollection<ModeloEvaluacionesAlumnoCalificacionesMovilidad>> ObtenerEvaluacionesAlumno(string AlumnoId
+            , Usuario usuarioHeredado, bool local = false)
+        {
+            using (DataBase = new SQLiteConnection(Platform, Path))
+            {
+                await ComprobarEstadoTransaccion();
+
+                DataBase.BeginTransaction();
+
+                //Asignamos el usuario del padre al Alumno
+                if (HijoSelected.PadreId != null && HijoSelected.PadreId != "")
+                {
+                    AsignarUsuarioPadre(HijoSelected.PadreId);
+                }
+                usuarioHeredado = this.Usuario;
+                ObservableCollection<ModeloEvaluacionesAlumnoCalificacionesMovilidad> lista = null;
+
+                if (!this.Conexion || local)
+                {
+                    try
+                    {
+                        lista = new ObservableCollection<ModeloEvaluacionesAlumnoCalificacionesMovilidad>(
+                            DataBase.Table<ModeloEvaluacionesAlumnoCalificacionesMovilidad>().Where(s => s.AlumnoId == AlumnoId));
+                    }
+                    catch (Exception)
+                    {
+                        DataBase.Rollback();
+                    }
+                }
+                else
+                {
+                    string Url = String.Format(Resources.UrlObtenerEvaluacionesAlumnoCalificaciones + "?alumnoId={0}", AlumnoId);
+                    lista = await CallURL<ObservableCollection<ModeloEvaluacionesAlumnoCalificacionesMovilidad>>(Url, "GET", usuarioHeredado);
+
+                    if (lista != null)
+                    {
+                        try
+                        {
+                            //Borramos las evaluaciones guardadas y guardamos las nuevas
+                            DataBase.CreateCommand("DELETE FROM ModeloEvaluacionesAlumnoCalificacionesMovilidad where AlumnoId = ?",
+                                new object[] { AlumnoId }).ExecuteNonQuery();
+                            foreach (var evaluacion in lista)
+                            {
+                                evaluacion.AlumnoId = AlumnoId;
+                                InsertDB(evaluacion);
+                            }
+                        }
+                        catch (Exception)
+                        {
+
+                        }
+                    }
+                }
+
+                DataBase.Commit();
+                HijoSelected.Evaluaciones = lista;
+                return lista;
+            }
+        }
+
+        /// <summary>
         /// Obtenemos los correos,las carpetas de correo del usuario y 
         /// los asignamos al usuario en cuestion
         /// </summary>

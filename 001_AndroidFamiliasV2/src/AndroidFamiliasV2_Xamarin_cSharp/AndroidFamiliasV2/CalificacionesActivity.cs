@@ -318,7 +318,7 @@ namespace AndroidFamiliasV2
             FindViewById(Resource.Id.AutoAvalWarning).Visibility = ViewStates.Invisible;
             FindViewById(Resource.Id.relativelayoutMensualRevision).Visibility = ViewStates.Invisible;
 
-            var calificaciones = await StaticMainViewModel.mainViewModel.ObtenerCalificacionesAlumnoPorEvaluacion(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, mLastEvaluacionSelected?.EvaluacionId, StaticMainViewModel.mainViewModel.Usuario, !InternetHelper.checkInternet(this));
+            var calificaciones = await StaticMainViewModel.mainViewModel.getCalificacionesEvaluacion(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, mLastEvaluacionSelected?.EvaluacionId, StaticMainViewModel.mainViewModel.Usuario, !InternetHelper.checkInternet(this));
 
             if (calificaciones != null && 0 < calificaciones.Count)
             {
