@@ -52,7 +52,7 @@ namespace AndroidFamiliasV2
 				{
 					if(InternetHelper.checkInternet(this))
 					{
-						var pdfFile = await StaticMainViewModel.mainViewModel.ObtenerAviso(aviso, StaticMainViewModel.mainViewModel.HijoSelected.PersonaId);
+						var pdfFile = await StaticMainViewModel.mainViewModel.ObtenerAvisos(aviso, StaticMainViewModel.mainViewModel.HijoSelected.PersonaId);
 						if (pdfFile != null && pdfFile.Length != 0)
 						{
 							FileOutputStream os = new FileOutputStream(filePath);
@@ -208,7 +208,7 @@ namespace AndroidFamiliasV2
 		{
 			mIsLoading = true;
 			mLoading.Visibility = ViewStates.Visible;
-			var avisosList = await StaticMainViewModel.mainViewModel.ObtenerAvisos(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, StaticMainViewModel.mainViewModel.Usuario,!InternetHelper.checkInternet(this));
+			var avisosList = await StaticMainViewModel.mainViewModel.ObtenerAvisosBBDD(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, !InternetHelper.checkInternet(this));
 			if (avisosList != null && 0 < avisosList.Count)
 			{
 				configureAvisosPorFecha();

@@ -1,6 +1,7 @@
 using System;
 using SQLite.Net;
 using System.Linq;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 using EvteNix.Entities;
@@ -14,7 +15,7 @@ namespace EvteNix.ViewModels
 {
     public partial class MainViewModel : INotifyPropertyChanged
     {
-        private async Task<ObservableCollection<Avisos>> ObtenerAvisosBBDD(string AlumnoId, 
+        public async Task<ObservableCollection<Avisos>> ObtenerAvisosBBDD(string AlumnoId, 
             bool local = false)
         {
             using (this.DataBase = new SQLiteConnection(this.Platform, this.Path, SQLite.Net.Interop.SQLiteOpenFlags.Create | SQLite.Net.Interop.SQLiteOpenFlags.ReadWrite))
@@ -199,6 +200,24 @@ namespace EvteNix.ViewModels
                     HijoSelected.LeerAvisosVistos();
                 }
                 return avisos;
+            }
+        }
+
+        public ObservableCollection<Avisos> ObtenerAvisosPorFecha(DateTime fecha)
+        {
+            return new ObservableCollection<Avisos>((HijoSelected.Avisos ?? new ObservableCollection<Avisos>())
+                .Where(s => s.FechaLocalidad.Date == fecha.Date));
+        }
+
+        public async Task LeerAvisoVisto(Avisos aviso)
+        {
+            if (!aviso.Visto)
+            {
+                aviso.Visto = true;
+                UpdateDB(aviso);
+                HijoSelected.LeerAvisosVistos();
+                await CallURL<List<bool>>(string.Format("api/App/MarcarAvisoVisto?avisoId={0}&alumnoId={1}", aviso.Id, aviso.AlumnoId),
+                    "POST", Usuario, null, true, true);
             }
         }
              
