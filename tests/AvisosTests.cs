@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Xunit;
 
 namespace Tests
@@ -15,7 +16,7 @@ namespace Tests
         string AbrirAvisos()
         {
             LogIn();
-            return Run("tap actionbar", "tap child_name 0", "item child_grid_menu 0");
+            return EsperaAvisos.Abrir(phone, 0, 0);
         }
 
         static void AssertLista(string screen, DateTime dia)
@@ -70,17 +71,21 @@ namespace Tests
         [Fact]
         public void ANoticeOpenedIsReportedSeenByTheService()
         {
-            var screen = LogIn();
-            screen = Run("tap actionbar");
-            int antes = int.Parse(Regex.Match(screen, "Lucía García Martín \\((\\d+)\\)").Groups[1].Value);
-            Run("tap child_name 0", "item child_grid_menu 0", "tap date", "date " + conAdjunto.FechaLocalidad.ToString("yyyy-MM-dd"), "item avisosList 0");
+            LogIn();
+            EsperaAvisos.Esperar(phone);
+            int antes = int.Parse(Regex.Match(Run("tap actionbar"), "Lucía García Martín \\((\\d+)\\)").Groups[1].Value);
+            Run("tap child_name 0", "item child_grid_menu 0");
+            EsperaAvisos.Esperar(phone);
+            Run("tap date", "date " + conAdjunto.FechaLocalidad.ToString("yyyy-MM-dd"), "item avisosList 0");
 
             // Another phone asks the service afresh.
             Restart(Path.Combine(Path.GetTempPath(), "educamos-test-" + Guid.NewGuid().ToString("N")));
             LogIn();
-            screen = Run("tap actionbar");
-            Assert.Contains("Lucía García Martín (" + (antes - 1) + ")", screen);
-            screen = Run("tap child_name 0", "item child_grid_menu 0", "tap date", "date " + conAdjunto.FechaLocalidad.ToString("yyyy-MM-dd"));
+            EsperaAvisos.Esperar(phone);
+            Assert.Contains("Lucía García Martín (" + (antes - 1) + ")", Run("tap actionbar"));
+            Run("tap child_name 0", "item child_grid_menu 0");
+            EsperaAvisos.Esperar(phone);
+            var screen = Run("tap date", "date " + conAdjunto.FechaLocalidad.ToString("yyyy-MM-dd"));
             Assert.Contains("[0] \"" + conAdjunto.Anuncio + "\"\n", screen.Replace("\r", ""));
         }
 
@@ -92,6 +97,32 @@ namespace Tests
             var screen = Run("tap iconoAdjuntoAviso");
             Assert.Contains("Este documento no está descargado y no hay conexión a internet.", screen);
             Assert.DoesNotContain("opened:", screen);
+        }
+    }
+
+    /// <summary>Waits that hold on a slow (loaded) machine, where a pause in the app can look like idleness.</summary>
+    static class EsperaAvisos
+    {
+        /// <summary>Waits for the home screen or the list to finish loading (no loading view on screen), then for idleness.</summary>
+        public static string Esperar(Device.Phone phone)
+        {
+            phone.WaitFor(() => phone.Current?.GetType().Name != "LoginActivity");
+            for (int i = 0; i < 400 && phone.Find("loading") != null; i++)
+            {
+                Thread.Sleep(50);
+            }
+            phone.WaitIdle();
+            return phone.Screen();
+        }
+
+        /// <summary>Opens entry K of child N's menu on the home screen, and returns the screen once its list has loaded.</summary>
+        public static string Abrir(Device.Phone phone, int hijo, int entrada)
+        {
+            Esperar(phone);
+            phone.Execute("tap actionbar");
+            phone.Execute("tap child_name " + hijo);
+            phone.Execute("item child_grid_menu " + entrada);
+            return Esperar(phone);
         }
     }
 }

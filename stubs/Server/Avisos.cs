@@ -1,5 +1,5 @@
 // Stand-in for the school's web service, written for this project (the real service doesn't exist here).
-// Notices: a child's list, the changes since a date, the seen mark and the attachment's bytes.
+// Notices and circulars: a child's list, the changes since a date, the seen (read) mark and the file's bytes.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -55,6 +55,26 @@ namespace Server
             ConToken(app, "POST", "api/App/MarcarAvisoVisto", (c, cuenta) =>
                 AlumnoVisible(c, cuenta, "alumnoId") is Alumno a && a.Avisos.FirstOrDefault(x => x.Id == Q(c, "avisoId")) is Avisos aviso
                     ? Marcar(a, aviso.Id, () => aviso.Visto = true) : Task.FromResult(Results.NotFound()));
+        }
+
+        partial void MapearCirculares(WebApplication app)
+        {
+            ConToken(app, "api/App/ObtenerCirculares", (c, cuenta) =>
+                AlumnoVisible(c, cuenta, "AlumnoId") is Alumno a ? Json(a.Circulares) : Results.NotFound());
+
+            ConToken(app, "api/App/ObtenerEstadoCirculares", (c, cuenta) =>
+                AlumnoVisible(c, cuenta, "alumnoId") is Alumno a && Desde(c) is DateTime desde
+                    ? Json(new EstadoCirculares { CircularesNuevas = new List<Circulares>(), CircularesEditadas = MarcadosDesde(a, a.Circulares, x => x.Id, desde), CircularesEliminadas = new List<string>() })
+                    : Results.NotFound());
+
+            // The same circular may go to several of the account's students: its file is the same.
+            ConToken(app, "api/App/ObtenerCircular", (c, cuenta) =>
+                d.AlumnosDe(cuenta).SelectMany(a => a.Circulares).FirstOrDefault(x => x.Id == Q(c, "CircularId")) is Circulares circular
+                    && d.Fichero(circular.Fichero) is string b64 ? Json(b64) : Results.NotFound());
+
+            ConToken(app, "POST", "api/App/MarcarCircularVista", (c, cuenta) =>
+                AlumnoVisible(c, cuenta, "alumnoId") is Alumno a && a.Circulares.FirstOrDefault(x => x.Id == Q(c, "circularId")) is Circulares circular
+                    ? Marcar(a, circular.Id, () => circular.Leida = true) : Task.FromResult(Results.NotFound()));
         }
     }
 }

@@ -14,6 +14,7 @@ namespace AndroidFamiliasV2
         public static readonly List<Tuple<int, Type, Func<Personas, int>>> mEntries = new List<Tuple<int, Type, Func<Personas, int>>>()
         {
             Tuple.Create(0, typeof(AvisosActivity), (Func<Personas, int>)(h => h.AvisosVistos)),
+            Tuple.Create(3, typeof(CircularesActivity), (Func<Personas, int>)(h => h.CircularesNoLeidas)),
         };
         private readonly Activity mContext;
         private readonly Personas mAlumno;

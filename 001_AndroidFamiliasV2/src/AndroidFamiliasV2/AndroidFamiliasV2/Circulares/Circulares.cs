@@ -173,7 +173,7 @@ namespace AndroidFamiliasV2
 		{
 			mIsLoading = true;
 			mLoading.Visibility = ViewStates.Visible;
-			await StaticMainViewModel.mainViewModel.ObtenerCirculares(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, StaticMainViewModel.mainViewModel.Usuario, !InternetHelper.checkInternet(this));
+			await StaticMainViewModel.mainViewModel.ReadCirculares(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, StaticMainViewModel.mainViewModel.Usuario, !InternetHelper.checkInternet(this));
 			if (StaticMainViewModel.mainViewModel.HijoSelected.Circulares != null && 0 < StaticMainViewModel.mainViewModel.HijoSelected.Circulares.Count)
 			{
 				mCircularesList.Visibility = ViewStates.Invisible;

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Collections.Generic;
 using EvteNix.Entities;
 using PCLStorage;
 using EvteNix.Properties;
@@ -233,6 +234,18 @@ namespace EvteNix.ViewModels
 
         }
 
+
+        public async Task LeerCircularesHijo(Circulares circular, Personas hijo)
+        {
+            if (!circular.Leida)
+            {
+                circular.Leida = true;
+                UpdateDB(circular);
+                hijo.LeerCircularesVistas();
+                string url = (string.Format(Resources.UrlMarcarCircularVista + "?circularId={0}&alumnoId={1}", circular.Id, hijo.PersonaId));
+                await CallURL<List<bool>>(url, "POST", Usuario, null, true, true).ConfigureAwait(false);
+            }
+        }
 
         public async Task<ObservableCollection<Boletines>> ReadBoletines(string AlumnoId, Usuario usuarioHeredado)
         {
