@@ -13,7 +13,9 @@ namespace AndroidFamiliasV2
         // The child's screens: position in MyGridChildMenuHelper (icon and text), the screen, and its count of news.
         public static readonly List<Tuple<int, Type, Func<Personas, int>>> mEntries = new List<Tuple<int, Type, Func<Personas, int>>>()
         {
+            Tuple.Create(0, typeof(AvisosActivity), (Func<Personas, int>)(h => h.AvisosVistos)),
             Tuple.Create(1, typeof(CalificacionesActivity), (Func<Personas, int>)(h => h.CalificacionesVistas)),
+            Tuple.Create(3, typeof(CircularesActivity), (Func<Personas, int>)(h => h.CircularesNoLeidas)),
             Tuple.Create(5, typeof(AutorizacionesActivity), (Func<Personas, int>)(h => h.AutorizacionesNoVistas)),
         };
         private readonly Activity mContext;
