@@ -195,7 +195,8 @@ namespace Android.Widget
 
     public enum ScrollState { Idle = 0, TouchScroll = 1, Fling = 2 }
 
-    /// <summary>A list whose rows are all on screen: the adapter's rows (then any footers) are laid out on the UI thread after each change.</summary>
+    /// <summary>A list whose rows are all on screen: the adapter's rows (then any footers) are laid out on the UI thread after each change.
+    /// Its scroll listener is called when set and when the user scrolls to the end (ScrollToEnd), not after each change: as on a phone, the rows may overflow the screen.</summary>
     public class AbsListView : AdapterView
     {
         readonly List<View> footers = new();
@@ -228,10 +229,11 @@ namespace Android.Widget
         {
             if (layoutPending) return;
             layoutPending = true;
-            UiThread.Main.Post(() => { layoutPending = false; LayoutRows(); InvokeScroll(); });
+            UiThread.Main.Post(() => { layoutPending = false; LayoutRows(); });
         }
 
         void InvokeScroll() => scroll?.OnScroll(this, 0, Count, Count);
+        public void ScrollToEnd() => InvokeScroll();
 
         /// <summary>Lays the rows out now: GetView for each adapter row, then the footers. Returns them.</summary>
         public IList<View> LayoutRows()

@@ -85,7 +85,7 @@ namespace Device
                 case "screen": return Screen();
                 case "quit": return "";
                 case "online": case "offline": Shell.Online = verb == "online"; return Screen();
-                case "type": case "tap": case "longtap": case "check": case "item": case "button": case "date": case "time": case "back": break;
+                case "type": case "tap": case "longtap": case "check": case "item": case "scroll": case "button": case "date": case "time": case "back": break;
                 default: return "unknown command: " + command.Trim();
             }
             if (Shell.InBackground || Shell.Top == null) Shell.Reopen();
@@ -135,6 +135,7 @@ namespace Device
                     return null;
                 case "longtap": view.PerformLongClick(); return null;
                 case "check": if (view is not CompoundButton cb) return arg + " is not a check box"; cb.PerformClick(); return null;
+                case "scroll": if (view is not AbsListView scrolled) return arg + " is not a list"; scrolled.ScrollToEnd(); return null;
                 default:
                     if (view is not AbsListView list) return arg + " is not a list";
                     if (!int.TryParse(rest, out var row) || row < 0 || row >= (list.Adapter?.Count ?? 0)) return arg + " has no row " + rest;

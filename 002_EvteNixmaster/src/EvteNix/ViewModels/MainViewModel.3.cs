@@ -174,7 +174,7 @@ namespace EvteNix.ViewModels
                 if (paginaActual == 1)
                 {
                     this.Usuario.Recibos.Clear();
-                    this.AnterioresRecibos.Clear();
+                    this.AnterioresRecibos = new ObservableCollection<Recibos>();
                     if (HijoSelected != null)
                     {
                         HijoSelected.Recibos.Clear();

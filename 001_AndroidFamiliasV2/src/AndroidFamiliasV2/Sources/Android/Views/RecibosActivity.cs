@@ -183,7 +183,7 @@ namespace AndroidFamiliasV2
 
             mIsLoading              = true;
 
-            ObservableCollection<Recibos> recibos = await StaticMainViewModel.mainViewModel.ObtenerRecibosPorPaginas((StaticMainViewModel.mainViewModel.HijoSelected == null ? StaticMainViewModel.mainViewModel.Usuario.PersonaId : StaticMainViewModel.mainViewModel.HijoSelected.PersonaId), StaticMainViewModel.mainViewModel.Usuario, mActualPage, 10, (!InternetHelper.checkInternet(this)));
+            ObservableCollection<Recibos> recibos = await StaticMainViewModel.mainViewModel.ObtenerRecibosPorPaginacion(mActualPage, 10, (StaticMainViewModel.mainViewModel.HijoSelected == null ? StaticMainViewModel.mainViewModel.Usuario.PersonaId : StaticMainViewModel.mainViewModel.HijoSelected.PersonaId), StaticMainViewModel.mainViewModel.Usuario, (!InternetHelper.checkInternet(this)));
 
             if (recibos != null && 0 < recibos.Count)
             {
