@@ -17,6 +17,7 @@ namespace AndroidFamiliasV2
             Tuple.Create(1, typeof(CalificacionesActivity), (Func<Personas, int>)(h => h.CalificacionesVistas)),
             Tuple.Create(3, typeof(CircularesActivity), (Func<Personas, int>)(h => h.CircularesNoLeidas)),
             Tuple.Create(5, typeof(AutorizacionesActivity), (Func<Personas, int>)(h => h.AutorizacionesNoVistas)),
+            Tuple.Create(11, typeof(RecibosActivity), (Func<Personas, int>)(h => h.RecibosNoVistos)),
         };
         private readonly Activity mContext;
         private readonly Personas mAlumno;

@@ -1390,7 +1390,8 @@ namespace EvteNix.ViewModels
 
         private ObservableCollection<Usuario> ObtenerUsuariosPersonaLoggeadaWithoutDb()
         {
-            var usuarios = _dataBase.Table<Usuario>().Where(u => u.Usercode == Usuario.Usercode && !u.EsHijo).ToList();
+            var usuarios = _dataBase.Table<Usuario>().Where(u => u.Usercode == Usuario.Usercode && !u.EsHijo).ToList()
+                .GroupBy(u => u.UrlAplicacion).Select(cuenta => cuenta.FirstOrDefault(u => u.IdLocal == Usuario.IdLocal) ?? cuenta.Last()).ToList();
             foreach (var usuario in usuarios)
             {
                 usuario.PK_Colegio = _dataBase.Table<Colegios>().Where(c => c.ColegioId == usuario.ColegioId && c.PersonaId == usuario.PersonaId).FirstOrDefault();
