@@ -104,7 +104,7 @@ namespace AndroidFamiliasV2
 		public async Task refreshTarea(Tareas tarea) {
 			mLoading.Visibility = ViewStates.Visible;
 
-			if (!await StaticMainViewModel.mainViewModel.CambiarEstadoTareaAlumno(tarea, !tarea.Visto)) {
+			if (!await StaticMainViewModel.mainViewModel.CambiarEstadoTous(tarea, !tarea.Visto)) {
 				AlertHelper.showGeneralAlertDialog(this, Resource.String.str_error_change_estado_tarea, 
 				                                   Resource.String.str_accept, Resource.String.str_dialog_back);
 			}
@@ -133,8 +133,8 @@ namespace AndroidFamiliasV2
 			mLoading.Visibility = ViewStates.Visible;
 			mIsLoading = true;
 
-			int mPersonaId = StaticMainViewModel.mainViewModel.HijoSelected.PersonaId;
-			ObservableCollection<Tareas> mTareasObject =  await StaticMainViewModel.mainViewModel.ObtenerTareasExamenes(
+			string mPersonaId = StaticMainViewModel.mainViewModel.HijoSelected.PersonaId;
+			ObservableCollection<Tareas> mTareasObject =  await StaticMainViewModel.mainViewModel.ObtenerTareas(
 				mPersonaId, StaticMainViewModel.mainViewModel.Usuario, !InternetHelper.checkInternet(this));
 			if (mTareasObject != null && 0 < mTareasObject.Count 
 				&& 0 < StaticMainViewModel.mainViewModel.HijoSelected.TareasYExamenes.Count) {

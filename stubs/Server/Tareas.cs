@@ -1,0 +1,52 @@
+// Stand-in for the school's web service, written for this project (the real service doesn't exist here).
+// Homework and exams: the child's list, the changes since a date, and the student's seen mark.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using EvteNix.Entities;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+
+namespace Server
+{
+    public partial class Rutas
+    {
+        /// <summary>TareaId → when its seen mark last changed.</summary>
+        readonly Dictionary<string, DateTime> tareasCambiadas = new Dictionary<string, DateTime>();
+
+        partial void MapearTareas(WebApplication app)
+        {
+            ConToken(app, "api/App/ObtenerTareas", (c, cuenta) =>
+                AlumnoVisible(c, cuenta, "alumnoId") is Alumno a ? Json(a.Tareas) : Results.NotFound());
+
+            // What changed since the phone's last sync: the tasks whose seen mark changed after that date.
+            ConToken(app, "api/App/ObtenerEstadoTareas", (c, cuenta) =>
+            {
+                if (!(AlumnoVisible(c, cuenta, "alumnoId") is Alumno a) || !DateTime.TryParse(Q(c, "fecha"), out var fecha)) return Results.NotFound();
+                lock (cerrojo)
+                {
+                    return Json(new EstadoTareas
+                    {
+                        TareasNuevas = new List<Tareas>(),
+                        TareasEditadas = a.Tareas.Where(t => tareasCambiadas.TryGetValue(t.TareaId, out var cambio) && cambio >= fecha).ToList(),
+                        TareasEliminadas = new List<string>(),
+                        ServerDateTime = DateTime.Now
+                    });
+                }
+            });
+
+            // Only the student himself marks his homework as seen or not seen.
+            ConToken(app, "api/App/CambiarEstadoTareaAlumno", (c, cuenta) =>
+            {
+                var tarea = d.EsAlumno(cuenta) ? d.Alumno(cuenta.PersonaId)?.Tareas.FirstOrDefault(t => t.TareaId == Q(c, "tareaId")) : null;
+                if (tarea == null || !bool.TryParse(Q(c, "nuevoEstado"), out var visto)) return Json(new List<bool> { false });
+                lock (cerrojo)
+                {
+                    tarea.Visto = visto;
+                    tareasCambiadas[tarea.TareaId] = DateTime.Now;
+                }
+                return Json(new List<bool> { true });
+            });
+        }
+    }
+}
