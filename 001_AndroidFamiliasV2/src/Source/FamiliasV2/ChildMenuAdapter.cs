@@ -15,6 +15,7 @@ namespace AndroidFamiliasV2
         {
             Tuple.Create(0, typeof(AvisosActivity), (Func<Personas, int>)(h => h.AvisosVistos)),
             Tuple.Create(1, typeof(CalificacionesActivity), (Func<Personas, int>)(h => h.CalificacionesVistas)),
+            Tuple.Create(2, typeof(TareasExamenesActivity), (Func<Personas, int>)(h => h.TareasYExamenesVistos)),
             Tuple.Create(3, typeof(CircularesActivity), (Func<Personas, int>)(h => h.CircularesNoLeidas)),
             Tuple.Create(5, typeof(AutorizacionesActivity), (Func<Personas, int>)(h => h.AutorizacionesNoVistas)),
             Tuple.Create(11, typeof(RecibosActivity), (Func<Personas, int>)(h => h.RecibosNoVistos)),
