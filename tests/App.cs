@@ -39,6 +39,7 @@ namespace Tests
                 Run("check checkboxRemember");
             }
             Run("tap buttonEnter");
+            phone.WaitFor(() => !(phone.Current is AndroidFamiliasV2.LoginActivity) || Android.Host.Shell.Dialogs.Count > 0, 30000);
             phone.WaitIdle(30000);
             return phone.Screen();
         }
