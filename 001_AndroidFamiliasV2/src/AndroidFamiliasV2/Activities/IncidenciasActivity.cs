@@ -171,7 +171,7 @@ namespace AndroidFamiliasV2
                 mLoading.Visibility = ViewStates.Visible;
                 mIsLoading = true;
 
-                bool resultRequest =  await StaticMainViewModel.mainViewModel.JustificarEntreFechas(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, FindViewById<EditText>(Resource.Id.new_incidents_comments_text).Text, mDateFrom, mDateTo);
+                bool resultRequest =  await StaticMainViewModel.mainViewModel.JustificarIncidenciasEntreFechas(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, mDateFrom, mDateTo, FindViewById<EditText>(Resource.Id.new_incidents_comments_text).Text);
 
                 if (!resultRequest)
                 {
@@ -332,7 +332,7 @@ namespace AndroidFamiliasV2
 
             if (StaticMainViewModel.mainViewModel.HijoSelected != null && !StaticMainViewModel.mainViewModel.Usuario.EsAlumno)
             {
-                ((RelativeLayout)ActionBar.CustomView).FindViewById<TextView>(Resource.Id.actionbar_user).Text = ((Hijo)StaticMainViewModel.mainViewModel.HijoSelected).Nombre;
+                ((RelativeLayout)ActionBar.CustomView).FindViewById<TextView>(Resource.Id.actionbar_user).Text = ((Personas)StaticMainViewModel.mainViewModel.HijoSelected).Nombre;
                 ((RelativeLayout)ActionBar.CustomView).FindViewById<TextView>(Resource.Id.actionbar_user).Visibility = ViewStates.Visible;
             }
 
@@ -439,18 +439,18 @@ namespace AndroidFamiliasV2
             mIsLoading = true;
             mLoading.Visibility = ViewStates.Visible;
 
-            ObservableCollection<IncidenciasAlumno> incidenciasAlumno = await StaticMainViewModel.mainViewModel.ObtenerIncidenciasAlumno(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, StaticMainViewModel.mainViewModel.Usuario,
+            ObservableCollection<IncidenciasAlumno> incidenciasAlumno = await StaticMainViewModel.mainViewModel.IncidenciasAlumno(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId,
                         !InternetHelper.checkInternet(this));
 
             if (incidenciasAlumno != null && incidenciasAlumno.Count > 0)
             {
                 if (mIncidenciasList.Adapter == null)
                 {
-                    mIncidenciasList.Adapter = new IncidenciasListAdapter(this, ((Hijo)StaticMainViewModel.mainViewModel.HijoSelected).Incidencias.ToList());
+                    mIncidenciasList.Adapter = new IncidenciasListAdapter(this, ((Personas)StaticMainViewModel.mainViewModel.HijoSelected).Incidencias.ToList());
                 }
                 else
                 {
-                    ((IncidenciasListAdapter)mIncidenciasList.Adapter).setIndicencias(((Hijo)StaticMainViewModel.mainViewModel.HijoSelected).Incidencias.ToList());
+                    ((IncidenciasListAdapter)mIncidenciasList.Adapter).setIndicencias(((Personas)StaticMainViewModel.mainViewModel.HijoSelected).Incidencias.ToList());
                 }
 
                 FindViewById(Resource.Id.empty_message_layout).Visibility = ViewStates.Gone;
@@ -590,7 +590,7 @@ namespace AndroidFamiliasV2
                     convertView.FindViewById<TextView>(Resource.Id.incidencia_item_justify).Text = mContext.GetString(Resource.String.incidence_label_justify);
                     convertView.FindViewById<TextView>(Resource.Id.incidencia_item_justify).SetTextColor(mContext.Resources.GetColor(Resource.Color.gray_680));
 
-                    if (((Hijo)StaticMainViewModel.mainViewModel.HijoSelected).TieneGuardiaYCustodia &&
+                    if (((Personas)StaticMainViewModel.mainViewModel.HijoSelected).TieneGuardiaYCustodia &&
                         !StaticMainViewModel.mainViewModel.Usuario.EsAlumno && StaticMainViewModel.mainViewModel.HijoSelected.PermisoJustificarIncidencias)
                     {
                         convertView.FindViewById(Resource.Id.incidencia_item_check_container).Visibility = ViewStates.Visible;
@@ -610,6 +610,55 @@ namespace AndroidFamiliasV2
             convertView.Click += delegate {
                 ((IncidenciasActivity)mContext).listItemClick(position);
             };
+
+            return convertView;
+        }
+    }
+        /// <summary>
+        /// The Adapter for the ListView for when an Incidencia is added
+        /// </summary>
+        class IncidenciasListAddedAdapter : BaseAdapter
+    {
+        Context mContext;
+        public List<IncidenciasAlumno> mIncidencias;
+        public IncidenciasListAddedAdapter(Context context, List<IncidenciasAlumno> incidenciasList) : base()
+        {
+            mContext = context;
+            mIncidencias = incidenciasList;
+        }
+
+        public override long GetItemId(int position)
+        {
+            return long.Parse(position.ToString());
+        }
+
+        public override Java.Lang.Object GetItem(int position)
+        {
+            return null;
+        }
+
+        public override int Count
+        {
+            get
+            {
+                return mIncidencias.Count();
+            }
+        }
+
+        public override View GetView(int position, View convertView, ViewGroup parent)
+        {
+            convertView = (mContext.GetSystemService(Context.LayoutInflaterService) as LayoutInflater).Inflate(Resource.Layout.calificacionescalificacionlayout, null);
+            var modelo = mIncidencias.ElementAt(position);
+
+            convertView.FindViewById<TextView>(Resource.Id.textViewListItemModelSeguimiento).Visibility = ViewStates.Gone;
+
+            convertView.FindViewById<Android.Support.V4.Widget.Space>(Resource.Id.spaceCalificaciones).Visibility = ViewStates.Gone;
+
+            convertView.FindViewById<TextView>(Resource.Id.textViewListItemModelSeguimientoMateria).Text = modelo.IncidenciaNombre + ": " + modelo.MateriaNombre; ;
+
+            convertView.FindViewById<TextView>(Resource.Id.textViewListItemModelSeguimientoProfesor).TextFormatted = Html.FromHtml("<b>" + mContext.GetString(Resource.String.profesor) + ": </b>" + modelo.ProfesorNombreApellidos);
+
+            convertView.FindViewById<TextView>(Resource.Id.textViewListItemModelSeguimientoFecha).Text = DateHelper.FormatDateTimeWithoutHour(modelo.Fecha) + " - " + modelo.HoraInicioFormat;
 
             return convertView;
         }

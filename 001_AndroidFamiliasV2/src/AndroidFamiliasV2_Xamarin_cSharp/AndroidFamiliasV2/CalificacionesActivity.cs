@@ -15,55 +15,6 @@ using Android.Content;
 
 namespace AndroidFamiliasV2
 {
-        /// <summary>
-        /// The Adapter for the ListView for when an Incidencia is added
-        /// </summary>
-        class IncidenciasListAddedAdapter : BaseAdapter
-    {
-        Context mContext;
-        public List<IncidenciasAlumno> mIncidencias;
-        public IncidenciasListAddedAdapter(Context context, List<IncidenciasAlumno> incidenciasList) : base()
-        {
-            mContext = context;
-            mIncidencias = incidenciasList;
-        }
-
-        public override long GetItemId(int position)
-        {
-            return long.Parse(position.ToString());
-        }
-
-        public override Java.Lang.Object GetItem(int position)
-        {
-            return null;
-        }
-
-        public override int Count
-        {
-            get
-            {
-                return mIncidencias.Count();
-            }
-        }
-
-        public override View GetView(int position, View convertView, ViewGroup parent)
-        {
-            convertView = (mContext.GetSystemService(Context.LayoutInflaterService) as LayoutInflater).Inflate(Resource.Layout.calificacionescalificacionlayout, null);
-            var modelo = mIncidencias.ElementAt(position);
-
-            convertView.FindViewById<TextView>(Resource.Id.textViewListItemModelSeguimiento).Visibility = ViewStates.Gone;
-
-            convertView.FindViewById<Android.Support.V4.Widget.Space>(Resource.Id.spaceCalificaciones).Visibility = ViewStates.Gone;
-
-            convertView.FindViewById<TextView>(Resource.Id.textViewListItemModelSeguimientoMateria).Text = modelo.IncidenciaNombre + ": " + modelo.MateriaNombre; ;
-
-            convertView.FindViewById<TextView>(Resource.Id.textViewListItemModelSeguimientoProfesor).TextFormatted = Html.FromHtml("<b>" + mContext.GetString(Resource.String.profesor) + ": </b>" + modelo.ProfesorNombreApellidos);
-
-            convertView.FindViewById<TextView>(Resource.Id.textViewListItemModelSeguimientoFecha).Text = DateHelper.FormatDateTimeWithoutHour(modelo.Fecha) + " - " + modelo.HoraInicioFormat;
-
-            return convertView;
-        }
-    }
     /// <summary>
     /// Adapter for the ListView with the Materias
     /// </summary>

@@ -13,6 +13,7 @@ namespace AndroidFamiliasV2
         // The child's screens: position in MyGridChildMenuHelper (icon and text), the screen, and its count of news.
         public static readonly List<Tuple<int, Type, Func<Personas, int>>> mEntries = new List<Tuple<int, Type, Func<Personas, int>>>()
         {
+            Tuple.Create(4, typeof(IncidenciasActivity), (Func<Personas, int>)(h => h.IncidenciasNoVistas)),
         };
         private readonly Activity mContext;
         private readonly Personas mAlumno;

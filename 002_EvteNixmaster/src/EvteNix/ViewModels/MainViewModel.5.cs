@@ -315,6 +315,32 @@ namespace EvteNix.ViewModels
             }
             return false;
         }
+
+        /// <summary>
+        /// Marca como justificada una incidencia ya justificada en el servidor (también en la BBDD)
+        /// y recuenta las incidencias pendientes del hijo
+        /// </summary>
+        /// <param name="incidencia">incidencia justificada</param>
+        /// <param name="hijo">alumno de la incidencia</param>
+        public void LeerIncidenciaJustificada(IncidenciasAlumno incidencia, Personas hijo)
+        {
+            incidencia.Justificada = true;
+            lock (locker)
+            {
+                try
+                {
+                    using (DataBase = new SQLiteConnection(Platform, Path))
+                    {
+                        DataBase.CreateCommand("UPDATE IncidenciasAlumno SET Justificada = 1 WHERE IncidenciaAlumnoDetalleId = ? AND AlumnoId = ?",
+                            incidencia.IncidenciaAlumnoDetalleId, hijo.PersonaId).ExecuteNonQuery();
+                        hijo.JustificarIncidenciaVista(DataBase);
+                    }
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
         #endregion
      }
 }
