@@ -171,7 +171,7 @@ namespace AndroidFamiliasV2
                 mLoading.Visibility = ViewStates.Visible;
                 mIsLoading = true;
 
-                bool resultRequest =  await StaticMainViewModel.mainViewModel.JustificarEntreFechas(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, FindViewById<EditText>(Resource.Id.new_incidents_comments_text).Text, mDateFrom, mDateTo);
+                bool resultRequest =  await StaticMainViewModel.mainViewModel.JustificarIncidenciasEntreFechas(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, mDateFrom, mDateTo, FindViewById<EditText>(Resource.Id.new_incidents_comments_text).Text);
 
                 if (!resultRequest)
                 {
@@ -332,7 +332,7 @@ namespace AndroidFamiliasV2
 
             if (StaticMainViewModel.mainViewModel.HijoSelected != null && !StaticMainViewModel.mainViewModel.Usuario.EsAlumno)
             {
-                ((RelativeLayout)ActionBar.CustomView).FindViewById<TextView>(Resource.Id.actionbar_user).Text = ((Hijo)StaticMainViewModel.mainViewModel.HijoSelected).Nombre;
+                ((RelativeLayout)ActionBar.CustomView).FindViewById<TextView>(Resource.Id.actionbar_user).Text = ((Personas)StaticMainViewModel.mainViewModel.HijoSelected).Nombre;
                 ((RelativeLayout)ActionBar.CustomView).FindViewById<TextView>(Resource.Id.actionbar_user).Visibility = ViewStates.Visible;
             }
 
@@ -439,18 +439,18 @@ namespace AndroidFamiliasV2
             mIsLoading = true;
             mLoading.Visibility = ViewStates.Visible;
 
-            ObservableCollection<IncidenciasAlumno> incidenciasAlumno = await StaticMainViewModel.mainViewModel.ObtenerIncidenciasAlumno(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, StaticMainViewModel.mainViewModel.Usuario,
+            ObservableCollection<IncidenciasAlumno> incidenciasAlumno = await StaticMainViewModel.mainViewModel.IncidenciasAlumno(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId,
                         !InternetHelper.checkInternet(this));
 
             if (incidenciasAlumno != null && incidenciasAlumno.Count > 0)
             {
                 if (mIncidenciasList.Adapter == null)
                 {
-                    mIncidenciasList.Adapter = new IncidenciasListAdapter(this, ((Hijo)StaticMainViewModel.mainViewModel.HijoSelected).Incidencias.ToList());
+                    mIncidenciasList.Adapter = new IncidenciasListAdapter(this, ((Personas)StaticMainViewModel.mainViewModel.HijoSelected).Incidencias.ToList());
                 }
                 else
                 {
-                    ((IncidenciasListAdapter)mIncidenciasList.Adapter).setIndicencias(((Hijo)StaticMainViewModel.mainViewModel.HijoSelected).Incidencias.ToList());
+                    ((IncidenciasListAdapter)mIncidenciasList.Adapter).setIndicencias(((Personas)StaticMainViewModel.mainViewModel.HijoSelected).Incidencias.ToList());
                 }
 
                 FindViewById(Resource.Id.empty_message_layout).Visibility = ViewStates.Gone;
@@ -590,7 +590,7 @@ namespace AndroidFamiliasV2
                     convertView.FindViewById<TextView>(Resource.Id.incidencia_item_justify).Text = mContext.GetString(Resource.String.incidence_label_justify);
                     convertView.FindViewById<TextView>(Resource.Id.incidencia_item_justify).SetTextColor(mContext.Resources.GetColor(Resource.Color.gray_680));
 
-                    if (((Hijo)StaticMainViewModel.mainViewModel.HijoSelected).TieneGuardiaYCustodia &&
+                    if (((Personas)StaticMainViewModel.mainViewModel.HijoSelected).TieneGuardiaYCustodia &&
                         !StaticMainViewModel.mainViewModel.Usuario.EsAlumno && StaticMainViewModel.mainViewModel.HijoSelected.PermisoJustificarIncidencias)
                     {
                         convertView.FindViewById(Resource.Id.incidencia_item_check_container).Visibility = ViewStates.Visible;
