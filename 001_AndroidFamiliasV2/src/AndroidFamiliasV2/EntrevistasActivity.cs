@@ -180,7 +180,7 @@ namespace AndroidFamiliasV2
 				mEntrevistasList.Visibility = ViewStates.Invisible;
 			});
 
-			await StaticMainViewModel.mainViewModel.GetInterViews(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, StaticMainViewModel.mainViewModel.Usuario, dataProvider);
+			await StaticMainViewModel.mainViewModel.FetchInterviews(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, StaticMainViewModel.mainViewModel.Usuario, dataProvider);
 
 			int entrevistasCount = StaticMainViewModel.mainViewModel.HijoSelected.Entrevistas.Count;
 

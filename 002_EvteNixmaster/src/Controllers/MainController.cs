@@ -56,7 +56,7 @@ namespace EvteNix.ViewModels
         }
 
         #region Fetch
-        private async Task<ObservableCollection<Entrevistas>> FetchInterviews(
+        public async Task<ObservableCollection<Entrevistas>> FetchInterviews(
                string alumnoId, Usuario usuarioHeredado, DataProvider dataProvider)
         {
             if (dataProvider == DataProvider.Local)

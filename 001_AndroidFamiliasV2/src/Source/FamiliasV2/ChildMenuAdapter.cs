@@ -13,6 +13,7 @@ namespace AndroidFamiliasV2
         // The child's screens: position in MyGridChildMenuHelper (icon and text), the screen, and its count of news.
         public static readonly List<Tuple<int, Type, Func<Personas, int>>> mEntries = new List<Tuple<int, Type, Func<Personas, int>>>()
         {
+            Tuple.Create(8, typeof(EntrevistasActivity), (Func<Personas, int>)(h => h.EntrevistasNoVistas)),
         };
         private readonly Activity mContext;
         private readonly Personas mAlumno;
