@@ -114,7 +114,7 @@ namespace EvteNix.ViewModels
             }
         }
 
-        private async Task<ObservableCollection<Reuniones>> FetchMeetings(
+        public async Task<ObservableCollection<Reuniones>> FetchMeetings(
                        Usuario usuario, DataProvider dataProvider)
         {
             if (dataProvider == DataProvider.Local)

@@ -115,7 +115,7 @@ namespace AndroidFamiliasV2
             mIsLoading              = true;
             mLoading.Visibility     = ViewStates.Visible;
 
-            Boolean isOk            = await StaticMainViewModel.mainViewModel.AceptarRechazarReunion(reunion, (!reunion.Rechazado));
+            Boolean isOk            = await StaticMainViewModel.mainViewModel.AceptarRechazarReuniones(reunion, (!reunion.Rechazado));
 
             if (!isOk)
             {
@@ -181,7 +181,7 @@ namespace AndroidFamiliasV2
                 mLoading.Visibility = ViewStates.Visible;
             });
 
-            await StaticMainViewModel.mainViewModel.GetMeetings(StaticMainViewModel.mainViewModel.Usuario, dataProvider);
+            await StaticMainViewModel.mainViewModel.FetchMeetings(StaticMainViewModel.mainViewModel.Usuario, dataProvider);
 
             if (StaticMainViewModel.mainViewModel.Usuario.Reuniones != null && 0 < StaticMainViewModel.mainViewModel.Usuario.Reuniones.Count)
             {
