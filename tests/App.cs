@@ -49,6 +49,12 @@ namespace Tests
             await service.StopAsync();
         }
 
+        /// <summary>The row of a child's menu grid that opens this screen.</summary>
+        protected static int Entrada(Type screen)
+        {
+            return AndroidFamiliasV2.ChildMenuAdapter.mEntries.FindIndex(e => e.Item2 == screen);
+        }
+
         protected string Run(params string[] commands)
         {
             string screen = null;

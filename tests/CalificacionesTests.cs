@@ -7,7 +7,7 @@ namespace Tests
         string OpenGrades(int child = 0)
         {
             LogIn();
-            return Run("tap actionbar", "tap child_name " + child, "item child_grid_menu 0");
+            return Run("tap actionbar", "tap child_name " + child, "item child_grid_menu " + Entrada(typeof(AndroidFamiliasV2.CalificacionesActivity)));
         }
 
         [Fact]

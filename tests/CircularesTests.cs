@@ -17,7 +17,7 @@ namespace Tests
         string AbrirCirculares()
         {
             LogIn();
-            return EsperaAvisos.Abrir(phone, 0, 1);
+            return EsperaAvisos.Abrir(phone, 0, Entrada(typeof(AndroidFamiliasV2.CircularesActivity)));
         }
 
         static string Fila(int i, bool leida)
@@ -51,7 +51,7 @@ namespace Tests
             Assert.Equal(Convert.FromBase64String(datos.Fichero(c.Fichero)), File.ReadAllBytes(fichero));
 
             // Back and in again: still read; the PDF is on disk, so it opens without the internet.
-            Run("back", "tap actionbar", "item child_grid_menu 1");
+            Run("back", "tap actionbar", "item child_grid_menu " + Entrada(typeof(AndroidFamiliasV2.CircularesActivity)));
             screen = EsperaAvisos.Esperar(phone);
             Assert.Contains(Fila(noLeida, true), screen);
             screen = Run("offline", "item circularesList " + noLeida);

@@ -15,7 +15,7 @@ namespace Tests
         {
             LogIn();
             Until(s => s.Contains("notifi TextView"));
-            Run("tap actionbar", "tap child_name " + child, "item child_grid_menu 0");
+            Run("tap actionbar", "tap child_name " + child, "item child_grid_menu " + Entrada(typeof(AndroidFamiliasV2.IncidenciasActivity)));
             return Until(s => s.Contains("incidenciasListView ListView: (3 rows)"));
         }
 

@@ -56,7 +56,7 @@ namespace EvteNix.ViewModels
         }
 
         #region Fetch
-        private async Task<ObservableCollection<Entrevistas>> FetchInterviews(
+        public async Task<ObservableCollection<Entrevistas>> FetchInterviews(
                string alumnoId, Usuario usuarioHeredado, DataProvider dataProvider)
         {
             if (dataProvider == DataProvider.Local)
@@ -114,7 +114,7 @@ namespace EvteNix.ViewModels
             }
         }
 
-        private async Task<ObservableCollection<Reuniones>> FetchMeetings(
+        public async Task<ObservableCollection<Reuniones>> FetchMeetings(
                        Usuario usuario, DataProvider dataProvider)
         {
             if (dataProvider == DataProvider.Local)
