@@ -36,6 +36,7 @@ namespace Device
         /// <summary>Points HOME and the phone's storage into DataDir, starts the MainLauncher activity and waits until it is idle.</summary>
         public void Start()
         {
+            ThreadPool.SetMinThreads(16, 16); // the library's web calls block pool threads, as on a phone with more cores
             WaitIdle();
             foreach (var d in new[] { "Documents", ".config", ".local/share" }) Directory.CreateDirectory(Path.Combine(DataDir, d));
             Environment.SetEnvironmentVariable("HOME", DataDir);
