@@ -32,6 +32,8 @@ namespace Server
         public List<Reuniones> Reuniones = new();
         /// <summary>Ids of meetings not yet seen.</summary>
         public List<string> NoVistos = new();
+        /// <summary>The account's person's own activities (the lateral menu's).</summary>
+        public List<ActividadesPersona> Actividades = new();
     }
 
     public class Evaluacion : ModeloEvaluacionesAlumnoCalificacionesMovilidad

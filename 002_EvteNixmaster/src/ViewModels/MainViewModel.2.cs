@@ -181,7 +181,7 @@ namespace EvteNix.ViewModels
                 if (list[0])
                 {
                     try {
-                        ActividadesPersona act = DataBase.Table<ActividadesPersona>().Where(c => c.IdConcepto == actividadId && c.PersonaId == alumnoId).FirstOrDefault();
+                        ActividadesPersona act = _dataBase.Table<ActividadesPersona>().Where(c => c.IdConcepto == actividadId && c.PersonaId == alumnoId).FirstOrDefault();
                         if (act != null)
                         {
                             act.Inscrito = true;
@@ -189,7 +189,7 @@ namespace EvteNix.ViewModels
                         }
                         else
                         {
-                            act = DataBase.Table<ActividadesPersona>().Where(c => c.IdConcepto == actividadId).FirstOrDefault();
+                            act = _dataBase.Table<ActividadesPersona>().Where(c => c.IdConcepto == actividadId).FirstOrDefault();
                             if (act != null)
                             {
                                 act.Inscrito = true;
@@ -198,11 +198,11 @@ namespace EvteNix.ViewModels
                         }
                         
                         //hacemos update de los datos para guardar la config
-                        DataBase.Commit();
+                        _dataBase.Commit();
 
                         if (HijoSelected != null)
                         {
-                            HijoSelected.LeerActividadesVistas(DataBase);
+                            HijoSelected.LeerActividadesVistas(_dataBase);
                         }
                     }
                     catch (Exception ex)

@@ -70,8 +70,8 @@ namespace AndroidFamiliasV2
             ActividadesPersona actividad = ((ActividadesListAdapter)mActividadesList.Adapter).mActividades.ElementAt(mLastActividadSelected);
 
             mLoading.Visibility = ViewStates.Visible;
-            if (!await StaticMainViewModel.mainViewModel.NuevaInscripcion((StaticMainViewModel.mainViewModel.HijoSelected == null ? StaticMainViewModel.mainViewModel.Usuario.PersonaId : StaticMainViewModel.mainViewModel.HijoSelected.PersonaId), actividad.IdConcepto)) {
-                AlertHelper.showGeneralAlertDialog(this, Resource.String.error_inscribir_actividad, Resource.String.dialog_error_titulo, Resource.String.aceptar);
+            if (!await StaticMainViewModel.mainViewModel.DarseBajaEvento(actividad.IdConcepto, (StaticMainViewModel.mainViewModel.HijoSelected == null ? StaticMainViewModel.mainViewModel.Usuario.PersonaId : StaticMainViewModel.mainViewModel.HijoSelected.PersonaId))) {
+                AlertHelper.showGeneralAlertDialog(this, Resource.String.error_inscribir_actividad, Resource.String.aceptar, Resource.String.dialog_error_titulo);
             }
             mLoading.Visibility = ViewStates.Gone;
 
@@ -116,7 +116,7 @@ namespace AndroidFamiliasV2
             mIsLoading = true;
 
             mLoading.Visibility = ViewStates.Visible;
-            await StaticMainViewModel.mainViewModel.ObtenerActividadesPersona((StaticMainViewModel.mainViewModel.HijoSelected == null ? StaticMainViewModel.mainViewModel.Usuario.PersonaId : StaticMainViewModel.mainViewModel.HijoSelected.PersonaId), StaticMainViewModel.mainViewModel.Usuario, !InternetHelper.checkInternet(this));
+            await StaticMainViewModel.mainViewModel.GetEventosIndividual((StaticMainViewModel.mainViewModel.HijoSelected == null ? StaticMainViewModel.mainViewModel.Usuario.PersonaId : StaticMainViewModel.mainViewModel.HijoSelected.PersonaId), StaticMainViewModel.mainViewModel.Usuario, !InternetHelper.checkInternet(this));
 
             //Datos del usuario raíz
             if (StaticMainViewModel.mainViewModel.HijoSelected == null &&

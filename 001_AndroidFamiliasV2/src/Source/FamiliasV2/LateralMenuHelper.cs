@@ -10,6 +10,7 @@ namespace AndroidFamiliasV2
         // Each entry of the lateral menu: the row, its text and the screen it opens (null: close the session).
         private static readonly Dictionary<int, Type> mScreens = new Dictionary<int, Type>()
         {
+            { Resource.Id.activities, typeof(ActividadesActivity) },
             { Resource.Id.settings, typeof(AjustesActivity) },
             { Resource.Id.my_space, null },
         };
