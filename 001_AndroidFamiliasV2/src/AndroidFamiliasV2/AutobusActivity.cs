@@ -93,7 +93,7 @@ namespace AndroidFamiliasV2
 			mLoading.Visibility = ViewStates.Visible;
 			mIsLoading = true;
 
-			int mPersonaId = StaticMainViewModel.mainViewModel.HijoSelected.PersonaId;
+			string mPersonaId = StaticMainViewModel.mainViewModel.HijoSelected.PersonaId;
 
 			RutaAlumno mRutaAlumno = await StaticMainViewModel.mainViewModel.ObtenerRutaAlumno(mPersonaId);
 

@@ -13,6 +13,7 @@ namespace AndroidFamiliasV2
         // The child's screens: position in MyGridChildMenuHelper (icon and text), the screen, and its count of news.
         public static readonly List<Tuple<int, Type, Func<Personas, int>>> mEntries = new List<Tuple<int, Type, Func<Personas, int>>>()
         {
+            Tuple.Create(6, typeof(AutobusActivity), (Func<Personas, int>)(h => 0)),
             Tuple.Create(7, typeof(ActividadesActivity), (Func<Personas, int>)(h => h.ActividadesNoVistas)),
         };
         private readonly Activity mContext;
