@@ -19,6 +19,8 @@ namespace AndroidFamiliasV2
             Tuple.Create(3, typeof(CircularesActivity), (Func<Personas, int>)(h => h.CircularesNoLeidas)),
             Tuple.Create(4, typeof(IncidenciasActivity), (Func<Personas, int>)(h => h.IncidenciasNoVistas)),
             Tuple.Create(5, typeof(AutorizacionesActivity), (Func<Personas, int>)(h => h.AutorizacionesNoVistas)),
+            Tuple.Create(6, typeof(AutobusActivity), (Func<Personas, int>)(h => 0)),
+            Tuple.Create(7, typeof(ActividadesActivity), (Func<Personas, int>)(h => h.ActividadesNoVistas)),
             Tuple.Create(8, typeof(EntrevistasActivity), (Func<Personas, int>)(h => h.EntrevistasNoVistas)),
             Tuple.Create(11, typeof(RecibosActivity), (Func<Personas, int>)(h => h.RecibosNoVistos)),
         };
