@@ -1328,6 +1328,11 @@ namespace EvteNix.ViewModels
 
         public async Task GuardarDatosUsuario()
         {
+            foreach (var otro in _dataBase.Table<Usuario>().Where(u => u.Conectado && u.IdLocal != Usuario.IdLocal).ToList())
+            {
+                otro.Conectado = false;
+                UpdateDB(otro);
+            }
             Usuario.Conectado = true;
             if (Usuario.IdLocal == 0)
             {
@@ -1374,11 +1379,6 @@ namespace EvteNix.ViewModels
 
         private async Task UsuariosConSesionActiva(Usuario usuario)
         {
-            foreach (var otro in _dataBase.Table<Usuario>().Where(u => u.Conectado && u.IdLocal != usuario.IdLocal).ToList())
-            {
-                otro.Conectado = false;
-                UpdateDB(otro);
-            }
             CargarDatosUsuario(usuario);
             await Task.CompletedTask;
         }
