@@ -171,7 +171,7 @@ namespace Server
 
         public ActividadesPersonaContador ContarActividades(Cuenta c) => new ActividadesPersonaContador
         {
-            ActividadesPendientes = AlumnosDe(c).Sum(a => a.Actividades.Count(x => !x.Inscrito))
+            ActividadesPendientes = c.Actividades.Count(x => !x.Inscrito)
         };
 
         public ContadorMensajesAlumno ContarMensajesAlumno(Alumno a) => new ContadorMensajesAlumno { MensajesNoVistos = a.Mensajes.Count(m => !m.Leido) };
