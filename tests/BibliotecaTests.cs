@@ -110,6 +110,20 @@ namespace Tests
         }
 
         [Fact]
+        public async Task HomeworkOfTheAccountsIsStoredAndReadBackLocally()
+        {
+            await IniciarSesion();
+            var ids = new[] { "T5101-1", "T5101-2", "T5101-3", "T5101-4", "T5102-1", "T5102-2", "T5102-3", "T5102-4" };
+            var tareas = await vm.CargarTareas(vm.Usuario.PersonaId, vm.Usuario, false);
+            Assert.Equal(ids, tareas.Select(t => t.Id));
+            Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, tareas[0].FotoThumb.Take(4));
+            await vm.CargarTareas(vm.Usuario.PersonaId, vm.Usuario, false);   // a second sync replaces what the first stored
+            var guardadas = await vm.CargarTareas(vm.Usuario.PersonaId, vm.Usuario, true);
+            Assert.Equal(ids, guardadas.Select(t => t.Id));
+            Assert.Equal(tareas[0].FotoThumb, guardadas[0].FotoThumb);
+        }
+
+        [Fact]
         public async Task StorageSavesDataAndLoadsItBack()
         {
             string carpeta = "prueba-" + Guid.NewGuid().ToString("N");

@@ -142,6 +142,7 @@ namespace Server
             u.PK_Colegio = d.ColegioEntidad(colegio, c.Hijos.Select(d.Persona).Where(p => p != null));
             u.Hijos = u.PK_Colegio.HijosColegio;
             u.Permisos = PermisosDe(c);
+            u.SubidasVisibility = d.AlumnosDe(c).Any(a => a.Tareas.Count > 0);
             var mensajes = d.ContarMensajes(c);
             var eventos = d.ContarEventos(c, DateTime.Now);
             u.MensajesNuevos = mensajes.MensajesNoLeidos;

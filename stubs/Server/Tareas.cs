@@ -1,5 +1,5 @@
 // Stand-in for the school's web service, written for this project (the real service doesn't exist here).
-// Homework and exams: the child's list, the changes since a date, and the student's seen mark.
+// Homework and exams: a child's list (or all the account's), the changes since a date, and the student's seen mark.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,21 +14,28 @@ namespace Server
         /// <summary>TareaId → when its seen mark last changed.</summary>
         readonly Dictionary<string, DateTime> tareasCambiadas = new Dictionary<string, DateTime>();
 
+        /// <summary>The students whose homework is asked: the child named by alumnoId, or all the account's when it names the account itself or none (the library's sync).</summary>
+        IEnumerable<Alumno> AlumnosTareas(HttpContext c, Cuenta cuenta)
+        {
+            string id = Q(c, "alumnoId");
+            return id == "" || id == cuenta.PersonaId ? d.AlumnosDe(cuenta) : AlumnoVisible(c, cuenta, "alumnoId") is Alumno a ? new[] { a } : null;
+        }
+
         partial void MapearTareas(WebApplication app)
         {
             ConToken(app, "api/App/ObtenerTareas", (c, cuenta) =>
-                AlumnoVisible(c, cuenta, "alumnoId") is Alumno a ? Json(a.Tareas) : Results.NotFound());
+                AlumnosTareas(c, cuenta) is IEnumerable<Alumno> alumnos ? Json(alumnos.SelectMany(a => a.Tareas).ToList()) : Results.NotFound());
 
             // What changed since the phone's last sync: the tasks whose seen mark changed after that date.
             ConToken(app, "api/App/ObtenerEstadoTareas", (c, cuenta) =>
             {
-                if (!(AlumnoVisible(c, cuenta, "alumnoId") is Alumno a) || !DateTime.TryParse(Q(c, "fecha"), out var fecha)) return Results.NotFound();
+                if (!(AlumnosTareas(c, cuenta) is IEnumerable<Alumno> alumnos) || !DateTime.TryParse(Q(c, "fecha"), out var fecha)) return Results.NotFound();
                 lock (cerrojo)
                 {
                     return Json(new EstadoTareas
                     {
                         TareasNuevas = new List<Tareas>(),
-                        TareasEditadas = a.Tareas.Where(t => tareasCambiadas.TryGetValue(t.TareaId, out var cambio) && cambio >= fecha).ToList(),
+                        TareasEditadas = alumnos.SelectMany(a => a.Tareas).Where(t => tareasCambiadas.TryGetValue(t.TareaId, out var cambio) && cambio >= fecha).ToList(),
                         TareasEliminadas = new List<string>(),
                         ServerDateTime = DateTime.Now
                     });

@@ -233,7 +233,7 @@ namespace EvteNix.ViewModels
                         TratarJSON<EstadoTareas>(
                             await
                                 CallURL<EstadoTareas>(
-                                    string.Format(Resources.UrlObtenerEstadoTareas, sincroTratar), "GET",
+                                    string.Format(Resources.UrlObtenerEstadoTareas + "?fecha={0}", FormatDate(sincroTratar)), "GET",
                                     Usuario, null, true));
                     var nuevosMovimientosTareas = new EvteNix.Entities.Tareas();
                     nuevosMovimientosTareas = TratarJSON<Tareas>(nuevasTareasTemp.TareasModificadas);
@@ -290,6 +290,7 @@ namespace EvteNix.ViewModels
                                     }
                                     else
                                         tarea.FotoThumb = null;
+                                    DataBase.Execute("DELETE FROM Tareas WHERE Id = ? AND PersonaId = ?", tarea.Id, tarea.PersonaId);
                                     InsertDB(tarea);
                                 }
 
@@ -299,9 +300,9 @@ namespace EvteNix.ViewModels
 
                         CategoriaPreferencias.UltimaSincroTareas = DateTime.Now.ToString("u");
 
-                        FechasSincro tempFecha = DataBase.Table<FechasSincro>().FirstOrDefault();
+                        FechasSincro tempFecha = DataBase.Table<FechasSincro>().FirstOrDefault() ?? new FechasSincro { PersonaId = Usuario.PersonaId };
                         tempFecha.UltimaSincroTareas = nuevasTareasTemp.ServerDateTime.ToString();
-                        DataBase.Update(tempFecha);
+                        if (DataBase.Update(tempFecha) == 0) InsertDB(tempFecha);
 
                         DataBase.Commit();
 

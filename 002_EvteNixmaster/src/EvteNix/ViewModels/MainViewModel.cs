@@ -1434,6 +1434,7 @@ namespace EvteNix.ViewModels
             usuario.ColegioId = usuarioHeredado.ColegioId;
             usuario.IdiomaId = usuarioHeredado.IdiomaId;
             usuario.UrlBaseStorage = usuarioHeredado.UrlBaseStorage;
+            usuario.SubidasVisibility = usuarioHeredado.SubidasVisibility;
             usuario.SincronizacionStatus = usuarioHeredado.SincronizacionStatus;
             usuario.UltimaSincronizacion = usuarioHeredado.UltimaSincronizacion;
             usuario.Permisos = usuarioHeredado.Permisos;
