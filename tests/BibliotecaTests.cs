@@ -35,14 +35,17 @@ namespace Tests
             await servicio.StopAsync();
         }
 
+        string baseDatos;
+
         /// <summary>The library used directly, as the README's example: open the database, log in, synchronize.</summary>
-        async Task IniciarSesion()
+        async Task IniciarSesion(string colegio = "colegio-sanjose", string dominio = "")
         {
             string carpeta = Path.Combine(Path.GetTempPath(), "educamos-lib-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(carpeta);
+            baseDatos = Path.Combine(carpeta, "Padres.sqlite");
             vm = new MainViewModel();
-            await vm.conectarDb(new SQLitePlatformAndroidN(), Path.Combine(carpeta, "Padres.sqlite"));
-            Assert.Equal(1, await vm.IniciarSesion("padre", "1234", "colegio-sanjose"));
+            await vm.conectarDb(new SQLitePlatformAndroidN(), baseDatos);
+            Assert.Equal(1, await vm.IniciarSesion("padre", "1234", colegio, dominio));
             Assert.True(await vm.Sincronizar());
             await vm.GuardarDatosUsuario();
         }
@@ -153,6 +156,81 @@ namespace Tests
             {
                 await servicio.StopAsync();
             }
+        }
+
+        /// <summary>The logins linked to the logged-in one: stored with its IdLocal as their IdUsuario.</summary>
+        static List<Usuario> Vinculados(MainViewModel modelo) => modelo.DataBase.Table<Usuario>()
+            .Where(u => u.UsuarioHeredado && u.IdUsuario == modelo.Usuario.IdLocal && u.IdLocal != modelo.Usuario.IdLocal).ToList();
+
+        [Fact]
+        public async Task ObtenerLoginHeredadoLinksTheLoginOfAnotherSchoolAndListsItsChildren()
+        {
+            await IniciarSesion("colegio-montessori", "colegio-montessori");
+            Assert.Empty(vm.Usuario.PK_Colegio.HijosColegio);
+            Assert.False(await vm.ObtenerLoginHeredado("padre", "mal", "colegio-sanjose"));
+            Assert.True(await vm.ObtenerLoginHeredado("Padre", "1234", " Colegio-SanJose/"));
+            Assert.Equal(new[] { "Lucía García Martín", "Pablo García Martín" }, vm.Usuario.PK_Colegio.HijosColegio.Select(h => h.Nombre));
+            var vinculado = Assert.Single(Vinculados(vm));
+            Assert.Equal(("padre", "colegio-sanjose", "5001", 1201), (vinculado.NombreUsuario, vinculado.UrlAplicacion, vinculado.PersonaId, vinculado.ColegioId));
+            Assert.InRange((vinculado.FechaExp - DateTime.Now.AddHours(1)).TotalMinutes, -1, 1);
+            Assert.False(await vm.ObtenerLoginHeredado("padre", "1234", "colegio-sanjose"));
+        }
+
+        [Fact]
+        public async Task LoginUsuarioConfigurableLogsAConfiguredLoginInAndReadsItsContext()
+        {
+            await IniciarSesion();
+            var config = new Usuario();
+            Assert.False(await vm.LoginUsuarioConfigurable("padre", "mal", "colegio-montessori", config));
+            Assert.Null(config.Token);
+            Assert.True(await vm.LoginUsuarioConfigurable("PADRE", "1234", "colegio-montessori", config));
+            Assert.Equal(("padre", "colegio-montessori", vm.Usuario.IdLocal), (config.NombreUsuario, config.UrlAplicacion, config.IdUsuario));
+            Assert.Equal(("6001", "Colegio Montessori Los Pinos"), (config.PersonaId, config.PK_Colegio.Nombre));
+            Assert.InRange((config.FechaExp - DateTime.Now.AddHours(1)).TotalMinutes, -1, 1);
+            Assert.Empty(config.PK_Colegio.HijosColegio);
+            Assert.Equal(2, vm.Usuario.PK_Colegio.HijosColegio.Count);
+        }
+
+        [Fact]
+        public async Task listarMisContadoresAddsTheHomeCountersAndGivesEachChildHis()
+        {
+            await IniciarSesion();
+            // After the sync these hold the service's counts for the login; the home counters add them again.
+            int mensajes = vm.MensajesSinLeer, reuniones = vm.ReunionesNuevas, recibos = vm.RecibosNuevos, actividades = vm.Usuario.ActividadesCount;
+            Assert.Equal((2, 0), (mensajes, vm.Usuario.CumpleannosCount));
+            Assert.True(await vm.listarMisContadores(vm.Usuario));
+            Assert.Equal((2 * mensajes, 2 * reuniones, 2 * recibos, 2 * actividades), (vm.MensajesSinLeer, vm.ReunionesNuevas, vm.RecibosNuevos, vm.Usuario.ActividadesCount));
+            Assert.Equal(2, vm.Usuario.CumpleannosCount);
+            // Lucía: two notices unseen, one circular unread, one permission slip pending (colegio.json).
+            var lucia = vm.Usuario.PK_Colegio.HijosColegio.First(h => h.PersonaId == "5101");
+            Assert.Equal((2, 1, 1), (lucia.AvisosVistos, lucia.CircularesNoLeidas, lucia.AutorizacionesNoVistas));
+        }
+
+        [Fact]
+        public async Task SincronizarUsuariosHeredadosListsTheLinkedLoginsChildrenAgainInARestoredSession()
+        {
+            await IniciarSesion("colegio-montessori", "colegio-montessori");
+            Assert.True(await vm.ObtenerLoginHeredado("padre", "1234", "colegio-sanjose"));
+            // The app starts again over the same database: the session comes back without the linked login's children.
+            var otra = new MainViewModel();
+            await otra.conectarDb(new SQLitePlatformAndroidN(), baseDatos);
+            Assert.Equal("6001", otra.Usuario.PersonaId);
+            Assert.Empty(otra.Usuario.PK_Colegio.HijosColegio);
+            await otra.SincronizarUsuariosHeredados();
+            Assert.Equal(new[] { "5101", "5102" }, otra.Usuario.PK_Colegio.HijosColegio.Select(h => h.PersonaId));
+            Assert.Equal("5001", Assert.Single(Vinculados(otra)).PersonaId);
+        }
+
+        [Fact]
+        public async Task DataAccessEducamosCallUrlReturnsTheServicesAnswer()
+        {
+            string url = Server.Servicio.Direccion(servicio);
+            var login = await DataAccessEducamos.CallURL<Login>(url + "api/User/FijaLogin", "POST", new LoginUsuario("padre", "1234", "colegio-montessori", ""));
+            Assert.Equal(url, login.UrlSc);
+            var contexto = await DataAccessEducamos.CallURL<Contexto>(login.UrlSc + "api/App/ObtenerContexto?aplicacionId=2", "GET", null, login.Token);
+            Assert.Equal(("6001", "Colegio Montessori Los Pinos"), (contexto.Persona.PersonaId, contexto.Colegio.Nombre));
+            Assert.Null(await DataAccessEducamos.CallURL<Contexto>(url + "api/App/ObtenerContexto?aplicacionId=2", "GET", null, "token-falso"));
+            Assert.Null(await DataAccessEducamos.CallURL<Login>(url + "api/User/FijaLogin", "POST", new LoginUsuario("padre", "mal", "colegio-montessori", "")));
         }
 
         [Fact]

@@ -1555,11 +1555,8 @@ namespace EvteNix.ViewModels
 
         private async Task GetLogColegio(Usuario usuarioHeredado)
         {
-            var colegio = await CallURL<Colegios>(EvteNix.Properties.Resources.UrlObtenerColegio + "?personaId=" + usuarioHeredado.HijoUsuario?.PersonaId, "GET", usuarioHeredado, null, true, true, usuarioHeredado.Token);
-            if (colegio != null)
-            {
-                usuarioHeredado.PK_Colegio = colegio;
-            }
+            // The linked login's own sync (Proyectos/AppZENVEREL09): its token, context, school, person and children.
+            await ObtenerLoginHeredadoSincro(usuarioHeredado);
         }
 
         private async Task ComprobarEstadoTransaccion()

@@ -23,7 +23,7 @@ namespace EvteNix.ViewModels
             {
                 //Obtener STOKEN PARA EL USUARIO, ES  DECIR ESTE ES SU PRIMER LOGEO
                 var login = new LoginUsuario(usuarioHeredado.NombreUsuario, usuarioHeredado.Password, usuarioHeredado.UrlAplicacion, "");
-                var token = await CallURL<Login>(Resources.URLFijaLogin, "POST", null, login, false, false, null, null);
+                var token = await CallURL<Login>(Resources.URLFijaLogin, "POST", usuarioHeredado, login, true, false, null, null);
                 if (token != null)
                 {
                     usuarioHeredado.Token = token.Token;
@@ -41,7 +41,7 @@ namespace EvteNix.ViewModels
             //OBTENER EL CONTEXTO HIJO,CONFIGURACION Y DATOS DEL COLEGIO DEL USUARIO HEREDADO
             var urlObtenerContexto = string.Format(Resources.UrlObtenerContexto + "?aplicacionId={0}",
                 Resources.AplicacionId);
-            var contexto = await CallURL<Contexto>(urlObtenerContexto, "GET", usuarioHeredado, null, true, true, null, null);
+            var contexto = await CallURL<Contexto>(urlObtenerContexto, "GET", usuarioHeredado, null, true, true, usuarioHeredado.Token, null);
             if (contexto != null)
             {
                 //VALIDACION DE COLEGIO CONFIGURADO O CALENDARIO CON AUTORIZACIONES DIFERENTES 
@@ -145,7 +145,7 @@ namespace EvteNix.ViewModels
                 }
                 else //OBTENRE LOS DATOS DE ALUMNO DE COLEGIO
                 {
-                    var resultHijosColegios = await CallURL<HijosColegio>(Resources.UrlObtenerHijosColegio, "GET", usuarioHeredado, null, true, true, null, null);
+                    var resultHijosColegios = await CallURL<HijosColegio>(Resources.UrlObtenerHijosColegio, "GET", usuarioHeredado, null, true, true, usuarioHeredado.Token, null);
 
                     if (Usuario.PK_Colegio.HijosColegio == null)
                     {
@@ -242,7 +242,7 @@ namespace EvteNix.ViewModels
             //Obtener STOKEN PARA EL USUARIO, ES  DECIR ESTE ES SU PRIMER LOGEO
             var login = new LoginUsuario(usuario, password, urlAplicacion, "");
 
-            stoken = await CallURL<Login>(Resources.URLFijaLogin, "POST", null, login, false, false, null, null);
+            stoken = await CallURL<Login>(Resources.URLFijaLogin, "POST", usuarioHeredado, login, true, false, null, null);
             if (stoken != null)
             {
                 usuarioHeredado.Token = stoken.Token;
@@ -305,7 +305,7 @@ namespace EvteNix.ViewModels
             urlAplicacion = FormatUrlAplicacion(urlAplicacion);
             usuario = usuario.ToLower();
             var login = new LoginUsuario(usuario, password, urlAplicacion, "");
-            var signin = await CallURL<Login>(Resources.URLFijaLogin, "POST", null, login);
+            var signin = await CallURL<Login>(Resources.URLFijaLogin, "POST", usuarioConfig, login);
             if (signin != null)
             {
                 PasswordChange = false;
