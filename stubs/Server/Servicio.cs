@@ -273,9 +273,6 @@ namespace Server
             ConToken(app, "api/Contador/Tareas", (c, cuenta) =>
                 AlumnoVisible(c, cuenta) != null ? Json(new TareasContador()) : Results.NotFound());
 
-            ConToken(app, "api/App/ObtenerColegio", (c, cuenta) =>
-                AlumnoVisible(c, cuenta, "personaId") is Alumno a ? Json(d.ColegioEntidad(d.Colegio(a.Colegio))) : Results.NotFound());
-
             // Each feature's endpoints, in its own file.
             MapearAvisos(app);
             MapearCirculares(app);
