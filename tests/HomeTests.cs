@@ -57,5 +57,28 @@ namespace Tests
             phone.WaitIdle();
             return phone.Screen();
         }
+    
+        [Fact]
+        public void AReportCardOpensOnceItsPdfIsDownloaded()
+        {
+            LogIn();
+            var vm = AndroidFamiliasV2.StaticMainViewModel.mainViewModel;
+            var filesHelper = typeof(AndroidFamiliasV2.LoginActivity).Assembly.GetType("AndroidFamiliasV2.FilesHelper");
+            var boletin = phone.OnUi(() =>
+            {
+                vm.HijoSelected = vm.Usuario.PK_Colegio.HijosColegio[0];
+                return vm.ReadBoletines(vm.HijoSelected.PersonaId, vm.Usuario);
+            }).Result[0];
+            phone.OnUi(() => filesHelper.GetMethod("openBoletin").Invoke(null, new object[] { boletin, phone.Current }));
+            phone.WaitIdle();
+            Assert.Contains("no está descargado", phone.Screen());
+            Run("button positive");
+
+            byte[] pdf = phone.OnUi(() => vm.ObtenerBoletines(boletin)).Result;
+            System.IO.File.WriteAllBytes(System.IO.Path.Combine(phone.DataDir, "sdcard", "EducamosFam", boletin.NombreFichero), pdf);
+            phone.OnUi(() => filesHelper.GetMethod("openBoletin").Invoke(null, new object[] { boletin, phone.Current }));
+            phone.WaitIdle();
+            Assert.Contains("EducamosFam/" + boletin.NombreFichero + " (application/pdf)", phone.Screen());
+        }
     }
 }
