@@ -230,7 +230,7 @@ namespace Device
             ImageView i => i.ImageResource != 0 ? $"[image {AppRes.Name(i.ImageResource)}]" : i.Drawable is Android.Graphics.Drawables.BitmapDrawable b ? $"[image {b.IntrinsicWidth}x{b.IntrinsicHeight}]" : "",
             ProgressBar => "(working)",
             AbsListView l => $"({l.Adapter?.Count ?? 0} rows)",
-            _ => ""
+            _ => v.BackgroundResource != 0 ? $"[background {AppRes.Name(v.BackgroundResource)}]" : ""
         };
 
         static string Quote(TextView t) => "\"" + (t.TransformationMethod is Android.Text.Method.PasswordTransformationMethod ? new string('•', t.Text.Length) : t.Text.Replace("\n", "\\n")) + "\"" + (t.Typeface?.IsBold == true ? " (bold)" : "");
