@@ -5,11 +5,9 @@ namespace EvteNix.Dispath
 {
     public static class Dispath
     {
-        public static SynchronizationContext MainThread;
-
         public static void BeginInvokeOnMainThread(Action accion)
         {
-            var contexto = MainThread ?? SynchronizationContext.Current;
+            var contexto = SynchronizationContext.Current;
             if (contexto != null)
             {
                 contexto.Post(_ => accion(), null);
