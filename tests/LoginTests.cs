@@ -42,6 +42,25 @@ namespace Tests
         }
 
         [Fact]
+        public void AMistypedSchoolNeitherLocksTheAccountOutNorOpensTheOneLoadedBefore()
+        {
+            Assert.Contains("Usuario, contraseña o colegio incorrectos", LogIn(school: "colegio-xyz"));
+            Run("button positive");
+            var screen = LogIn();
+            Assert.Contains("== PrincipalActivity ==", screen);
+            Assert.Contains("Colegio San José", screen);
+
+            Run("tap actionbar", "tap my_space");
+            screen = LogIn(user: "alumno", school: "colegio-xyz");
+            Assert.Contains("Usuario, contraseña o colegio incorrectos", screen);
+            Assert.Contains("== LoginActivity ==", screen);
+            Run("button positive");
+            screen = LogIn(user: "alumno");
+            Assert.Contains("close_session Button", screen);
+            Assert.DoesNotContain("Pablo", screen);
+        }
+
+        [Fact]
         public void RememberMeFillsTheFormAfterLogoutAndAConnectedAccountLogsInByItself()
         {
             LogIn(remember: true);

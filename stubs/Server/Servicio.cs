@@ -120,7 +120,7 @@ namespace Server
         Usuario UsuarioBase(Cuenta c, string token) => new Usuario
         {
             Id = c.Id, Usercode = c.Login, Pass = c.Password, NombreUsuario = c.Login, Password = c.Password,
-            UrlAplicacion = c.Colegio, PersonaId = c.PersonaId, UserId = c.UserId, UserType = c.UserType,
+            UrlAplicacion = c.Colegio, Domain = c.Colegio, PersonaId = c.PersonaId, UserId = c.UserId, UserType = c.UserType,
             ColegioId = d.Colegio(c.Colegio).ColegioId, IdiomaId = 1, Token = token, Order = c.Orden
         };
 
@@ -199,7 +199,8 @@ namespace Server
                 if (cuentas.Count == 0) return Results.Unauthorized();
                 lock (cerrojo)
                 {
-                    return Json(cuentas.Where(pendientes.Contains).Select(x => new Usuario { Id = x.Id, Usercode = x.Login, UrlAplicacion = x.Colegio, Value = true }).ToList());
+                    // A login awaiting its sync, asked for by its school (the domain the login handed back).
+                    return Json(cuentas.Where(x => pendientes.Contains(x) && x.Colegio == Q(c, "domain")).Select(x => new Usuario { Id = x.Id, Usercode = x.Login, UrlAplicacion = x.Colegio, Value = true }).ToList());
                 }
             });
 

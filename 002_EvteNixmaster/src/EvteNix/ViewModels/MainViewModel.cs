@@ -326,8 +326,8 @@ namespace EvteNix.ViewModels
                                 {
                                     Usuario = usuarioInsertado;
                                     AsignarPermisosUsuario(Usuario);
+                                    resultado = 1;
                                 }
-                                resultado = 1;
                             }
                             catch
                             {
