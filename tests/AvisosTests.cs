@@ -25,6 +25,7 @@ namespace Tests
             if (avisos.Count == 0)
             {
                 Assert.Contains("No hay avisos para este día.", screen);
+                Assert.DoesNotContain("avisosList", screen);
             }
             else
             {
@@ -48,7 +49,8 @@ namespace Tests
             Assert.Contains("date picker", Run("tap date"));
             AssertLista(Run("date " + dia.ToString("yyyy-MM-dd")), dia);
             AssertLista(Run("tap nextDate"), dia.AddDays(1));
-            AssertLista(Run("tap prevDate", "tap prevDate"), dia.AddDays(-1));
+            AssertLista(Run("tap prevDate"), dia);
+            AssertLista(Run("tap prevDate"), dia.AddDays(-1));
         }
 
         [Fact]

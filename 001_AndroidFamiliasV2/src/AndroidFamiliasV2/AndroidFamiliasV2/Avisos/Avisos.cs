@@ -273,6 +273,7 @@ namespace AndroidFamiliasV2
 				FindViewById(Resource.Id.noHayElementos).Visibility = ViewStates.Visible;
 				FindViewById<TextView>(Resource.Id.noHayElementos_tv).Text = GetString(Resource.String.avisos_not_exist);
 				mLoading.Visibility = ViewStates.Gone;
+				mAvisosList.Visibility = ViewStates.Invisible;
 			}
 		}
 
