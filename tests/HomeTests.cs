@@ -6,30 +6,40 @@ namespace Tests
     public class HomeTests : App
     {
         [Fact]
-        public void TheDrawerListsBothChildrenWithTheirCountsAndTheBadgeShowsTheUnreadTotal()
+        public void TheHomeScreenListsBothChildrenWithTheirCountsAndTheActionBarTogglesTheLateralMenu()
         {
-            LogIn();
-            var screen = Run("tap actionbar");
+            var screen = LogIn();
             Assert.Contains("userPhoto ImageView: [image 4x4]", screen);
             Assert.Contains("child_name TextView: \"Lucía García Martín (15)\"", screen);
             Assert.Contains("child_name TextView: \"Pablo García Martín (18)\"", screen);
+            Assert.DoesNotContain("left_drawer", screen);
             int badge = int.Parse(Regex.Match(screen, "notifi TextView: \"(\\d+)\"").Groups[1].Value);
             Assert.True(badge >= 15 + 18, screen);
 
-            screen = Run("tap child_name 1");
-            Assert.Contains("child_grid_menu GridView", screen);
+            Assert.Contains("child_grid_menu GridView", Run("tap child_name 1"));
             screen = Run("tap actionbar");
-            Assert.DoesNotContain("child_name", screen);
+            Assert.Contains("receivers_text TextView: \"Recibos (3)\"", screen);
+            Assert.Contains("close_session_text TextView: \"Cerrar sesión\"", screen);
+            Assert.DoesNotContain("left_drawer", Run("tap actionbar"));
+            Assert.Contains("== RecibosActivity ==", Run("tap actionbar", "tap receivers"));
         }
 
         [Fact]
-        public void AStudentHasTheDrawerLockedAndClosesTheSessionAfterConfirming()
+        public void AStudentSeesTheirOwnMenuWithNoLateralMenuAndClosesTheSessionAfterConfirming()
         {
             var screen = LogIn(user: "alumno");
             Assert.Contains("close_session Button: \"Cerrar sesión\"", screen);
             Assert.DoesNotContain("notifi", screen);
-            Assert.DoesNotContain("childContainer", Run("tap actionbar"));
+            Assert.DoesNotContain("left_drawer", Run("tap actionbar"));
 
+            // Their own interviews, without the confirm or decline button of a parent.
+            Run("tap child_name 0", "item child_grid_menu " + Entrada(typeof(AndroidFamiliasV2.EntrevistasActivity)));
+            EntrevistasTests.Ver(phone, "entrevistas_list");
+            screen = Run("item entrevistas_list 1");
+            Assert.Contains("container_info_entrevista_with TextView", screen);
+            Assert.DoesNotContain("container_info_entrevista_confirmar_button_txt", screen);
+
+            Run("back", "back");
             screen = Run("tap close_session");
             Assert.Contains("¿Seguro que quieres cerrar la sesión?", screen);
             Assert.Contains("== PrincipalActivity ==", Run("button negative"));

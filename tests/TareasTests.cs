@@ -44,12 +44,14 @@ namespace Tests
             phone.WaitIdle();
         }
 
-        /// <summary>The student's own menu grid sits in the drawer, which PrincipalActivity locks closed for a student:
-        /// its entry is chosen here through the grid's own click handler.</summary>
+        /// <summary>The student's own menu grid on the home screen (opened by their name unless open already).</summary>
         string AbrirComoAlumno()
         {
-            phone.OnUi(() => phone.Current.FindViewById<Android.Widget.GridView>(Resource.Id.child_grid_menu).PerformItemClick(null, entrada, entrada));
-            return Cargada();
+            if (!phone.Screen().Contains("child_grid_menu"))
+            {
+                Run("tap child_name 0");
+            }
+            return Cargada(Run("item child_grid_menu " + entrada));
         }
 
         [Fact]
