@@ -80,15 +80,14 @@ namespace Tests
         }
 
         [Fact]
-        public async Task MessagesComePageByPageAndAreStoredLocally()
+        public async Task MessagesComePageByPageAndAreReadBackLocallyPageByPage()
         {
             await IniciarSesion();
-            var pagina1 = (await vm.obtenerMensajesUsuarioLoggeado(false, 1, 2)).Select(m => m.Asunto).ToList();
-            Assert.Equal(2, pagina1.Count);
-            var pagina2 = (await vm.obtenerMensajesUsuarioLoggeado(false, 2, 2)).Select(m => m.Asunto).ToList();
-            Assert.Equal(3, pagina2.Count);
-            Assert.Equal(pagina1, pagina2.Take(2));
-            Assert.Equal(3, (await vm.obtenerMensajesUsuarioLoggeado(true, 1, 10)).Count);
+            Assert.Equal(10, (await vm.obtenerMensajesUsuarioLoggeado(false, 1, 10)).Count);
+            var enLinea = (await vm.obtenerMensajesUsuarioLoggeado(false, 2, 10)).Select(m => m.Asunto).ToList();
+            Assert.Equal(13, enLinea.Count);
+            Assert.Equal(10, (await vm.obtenerMensajesUsuarioLoggeado(true, 1, 10)).Count);
+            Assert.Equal(enLinea, (await vm.obtenerMensajesUsuarioLoggeado(true, 2, 10)).Select(m => m.Asunto));
         }
 
         [Fact]

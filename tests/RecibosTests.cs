@@ -83,6 +83,38 @@ namespace Tests
         }
 
         [Fact]
+        public void OfflineTheStoredPagesReadBackPageByPageAsTheyCameOnline()
+        {
+            var familia = RecibosDe("5101", "5102");
+            var lucia = RecibosDe("5101");
+            AbrirRecibosDelHijo(0);
+            Esperar("scroll recibos_list", "(11 rows)");
+            Run("back", "tap actionbar");
+            Esperar("tap receivers", "(10 rows)");
+            Esperar("scroll recibos_list", "(20 rows)");
+            Esperar("scroll recibos_list", $"({familia.Count} rows)");
+
+            Run("back", "offline", "tap actionbar");
+            var screen = Esperar("tap receivers", "recibos_list ListView: (1");
+            Assert.Contains("recibos_list ListView: (10 rows)", screen);
+            Assert.Contains("recibos_list ListView: (20 rows)", Esperar("scroll recibos_list", "(20 rows)"));
+            screen = Esperar("scroll recibos_list", $"({familia.Count} rows)");
+            for (int i = 0; i < familia.Count; i++)
+            {
+                Assert.Contains($"[{i}] " + Fila(familia[i]) + "\n", screen.Replace("\r", ""));
+            }
+
+            Run("back");
+            screen = Esperar("item child_grid_menu " + ChildMenuAdapter.mEntries.FindIndex(e => e.Item2 == typeof(RecibosActivity)), "recibos_list ListView: (1");
+            Assert.Contains("recibos_list ListView: (10 rows)", screen);
+            screen = Esperar("scroll recibos_list", $"({lucia.Count} rows)");
+            for (int i = 0; i < lucia.Count; i++)
+            {
+                Assert.Contains($"[{i}] " + Fila(lucia[i]) + "\n", screen.Replace("\r", ""));
+            }
+        }
+
+        [Fact]
         public void TappingAReceiptShowsItsDetailWithTheStateInItsColourAndItsConcepts()
         {
             var recibo = RecibosDe("5102")[0];

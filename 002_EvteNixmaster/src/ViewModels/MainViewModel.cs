@@ -257,7 +257,7 @@ namespace EvteNix.ViewModels
                                 int numPaginacion= paginaActual;
                                 if (numPaginacion > 1)
                                 {
-                                    numPaginacion = numPaginacion*10;
+                                    numPaginacion = (numPaginacion - 1) * 10 + 1;
                                 }
                                 int numPaginacionMas = numPaginacion+9;
                                 if (paginaActual != AnteriorPagina)
@@ -320,7 +320,7 @@ namespace EvteNix.ViewModels
                                 if (result != null && result.Count > 0)
                                 {
                                     //Indicador
-                                    int num = Usuario.Mensajes.Count();
+                                    int num = Usuario.Mensajes.Count() + 1;
                                     
                                     if(num==0)
                                     {

@@ -69,7 +69,7 @@ namespace EvteNix.ViewModels
                                     int numPaginacion = paginaActual;
                                     if (numPaginacion > 1)
                                     {
-                                        numPaginacion = numPaginacion * 10;
+                                        numPaginacion = (numPaginacion - 1) * 10 + 1;
                                     }
                                     int numPaginacionMas = numPaginacion + 9;
 
@@ -111,7 +111,7 @@ namespace EvteNix.ViewModels
                         int numPagina = paginaActual;
                         if (numPagina > 1)
                         {
-                            numPagina = (numPagina * registrosPorPagina) - 10;
+                            numPagina = (numPagina - 1) * registrosPorPagina + 1;
                         }
                         int numPaginacionMasHijo = numPagina + 9;
                         TableQuery<Recibos> rec = DataBase.Table<Recibos>().Where(t => t.PersonaId == PersonaId &&
@@ -155,7 +155,7 @@ namespace EvteNix.ViewModels
 
                         #endregion
                         DataBase.Commit();
-                        return new ObservableCollection<Recibos>(recibos);
+                        return new ObservableCollection<Recibos>(HijoSelected?.Recibos ?? recibos);
                     }
                     catch (Exception ex)
                     {
@@ -228,12 +228,12 @@ namespace EvteNix.ViewModels
                                 {
                                     if (HijoSelected.Recibos == null)
                                         HijoSelected.Recibos = new ObservableCollection<Recibos>();
-                                    num = HijoSelected.Recibos.Count();
+                                    num = HijoSelected.Recibos.Count() + 1;
                                 }
                             }
                             else
                             {
-                                num = Usuario.Recibos.Count();
+                                num = Usuario.Recibos.Count() + 1;
                             }
 
                             if (num == 0)
