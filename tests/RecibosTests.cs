@@ -105,7 +105,7 @@ namespace Tests
             }
 
             Run("back");
-            screen = Esperar("item child_grid_menu " + ChildMenuAdapter.mEntries.FindIndex(e => e.Item2 == typeof(RecibosActivity)), "recibos_list ListView: (1");
+            screen = Esperar("item child_grid_menu " + Entrada(typeof(RecibosActivity)), "recibos_list ListView: (1");
             Assert.Contains("recibos_list ListView: (10 rows)", screen);
             screen = Esperar("scroll recibos_list", $"({lucia.Count} rows)");
             for (int i = 0; i < lucia.Count; i++)

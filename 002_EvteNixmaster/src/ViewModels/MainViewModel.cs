@@ -322,11 +322,6 @@ namespace EvteNix.ViewModels
                                     //Indicador
                                     int num = Usuario.Mensajes.Count() + 1;
                                     
-                                    if(num==0)
-                                    {
-                                        num = 1;
-                                    }
-
                                     foreach (var mensaje in result)
                                     {
                                         try

@@ -236,11 +236,6 @@ namespace EvteNix.ViewModels
                                 num = Usuario.Recibos.Count() + 1;
                             }
 
-                            if (num == 0)
-                            {
-                                num = 1;
-                            }
-
                             foreach (var recibo in recibos)
                             {
 
