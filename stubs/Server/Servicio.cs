@@ -182,6 +182,22 @@ namespace Server
         void ConToken(WebApplication app, string ruta, Func<HttpContext, Cuenta, IResult> accion) =>
             ConToken(app, "GET", ruta, (c, cuenta) => Task.FromResult(accion(c, cuenta)));
 
+        /// <summary>A login's own count: for the account of a FijaLogin token in the query's Token (a linked login's call,
+        /// which names it by nothing else), else a token call for the caller's own id.</summary>
+        void Contar(WebApplication app, string ruta, Func<Cuenta, object> contar)
+        {
+            app.MapGet(ruta, (HttpContext c) =>
+            {
+                Cuenta cuenta;
+                lock (cerrojo)
+                {
+                    if (fijos.Contains(Q(c, "Token")) && tokens.TryGetValue(Q(c, "Token"), out cuenta)) return Json(contar(cuenta));
+                }
+                cuenta = PorToken(c);
+                return cuenta == null ? Results.Unauthorized() : EsYo(c, cuenta) ? Json(contar(cuenta)) : Results.NotFound();
+            });
+        }
+
         /// <summary>The student named by the query key, if the account may see him.</summary>
         Alumno AlumnoVisible(HttpContext c, Cuenta cuenta, string clave = "id")
         {
@@ -261,10 +277,10 @@ namespace Server
                 return Json(new List<bool> { true });
             });
 
-            ConToken(app, "api/Contador/MensajesCount", (c, cuenta) => EsYo(c, cuenta) ? Json(d.ContarMensajes(cuenta)) : Results.NotFound());
-            ConToken(app, "api/Contador/EventosCount", (c, cuenta) => EsYo(c, cuenta) ? Json(d.ContarEventos(cuenta, DateTime.Now)) : Results.NotFound());
-            ConToken(app, "api/Contador/RecibosCount", (c, cuenta) => EsYo(c, cuenta) ? Json(d.ContarRecibos(cuenta)) : Results.NotFound());
-            ConToken(app, "api/Contador/ActividadesCount", (c, cuenta) => EsYo(c, cuenta) ? Json(d.ContarActividades(cuenta)) : Results.NotFound());
+            Contar(app, "api/Contador/MensajesCount", cuenta => d.ContarMensajes(cuenta));
+            Contar(app, "api/Contador/EventosCount", cuenta => d.ContarEventos(cuenta, DateTime.Now));
+            Contar(app, "api/Contador/RecibosCount", cuenta => d.ContarRecibos(cuenta));
+            Contar(app, "api/Contador/ActividadesCount", cuenta => d.ContarActividades(cuenta));
 
             ConToken(app, "api/Contador/MensajesAlumnoCount", (c, cuenta) =>
                 AlumnoVisible(c, cuenta) is Alumno a ? Json(d.ContarMensajesAlumno(a)) : Results.NotFound());
