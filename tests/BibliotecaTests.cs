@@ -196,8 +196,7 @@ namespace Tests
             Assert.True(await vm.ObtenerLoginHeredado("padre", "1234", "colegio-sanjose"));
             // San José's padre (colegio.json): 2 messages unread, 3 receipts unseen, 2 activities pending, and one meeting
             // new until it starts (R-SJ-1, this week's Thursday at 18:00).
-            var lunes = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7));
-            Assert.Equal((2, DateTime.Now < lunes.AddDays(3).AddHours(18) ? 1 : 0, 3, 2), (vm.MensajesSinLeer, vm.ReunionesNuevas, vm.RecibosNuevos, vm.Usuario.ActividadesCount));
+            Assert.Equal((2, DateTime.Now < IncidenciasTests.Lunes.AddDays(3).AddHours(18) ? 1 : 0, 3, 2), (vm.MensajesSinLeer, vm.ReunionesNuevas, vm.RecibosNuevos, vm.Usuario.ActividadesCount));
             // The same calls with a token FijaLogin did not issue, and the headers the library sends for a linked login.
             using (var http = new HttpClient())
             {

@@ -8,7 +8,7 @@ namespace Tests
     public class IncidenciasTests : App
     {
         // colegio.json's week of 2025-03-10 is moved to this week: its Monday 2025-03-03 is last Monday.
-        static readonly DateTime Lunes = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7));
+        internal static readonly DateTime Lunes = DateTime.Today.AddDays(-(((int)DateTime.Today.DayOfWeek + 6) % 7));
         static readonly DateTime LunesPasado = Lunes.AddDays(-7);
 
         string OpenIncidents(int child)
