@@ -141,6 +141,7 @@ namespace AndroidFamiliasV2
 
 		/*HELPER*/
 		public void putRoseton() {
+			FindViewById(Resource.Id.empty_container).Visibility = ViewStates.Gone;
 
 			FindViewById(Resource.Id.roseton).Visibility = ViewStates.Visible;
 			mBusList.Visibility = ViewStates.Visible;

@@ -114,9 +114,15 @@ namespace AndroidFamiliasV2
 						if (buffer != null && buffer.Length > 0)
 						{
 							Java.IO.FileOutputStream foStream = new Java.IO.FileOutputStream(filePath);
-							foStream.Write(buffer);
-							foStream.Flush();
-							foStream.Close();
+							try
+							{
+								foStream.Write(buffer);
+								foStream.Flush();
+							}
+							finally
+							{
+								foStream.Close();
+							}
 							FilesHelper.openAutorizacionDocumento(autorizacion, this);
 						}
 						else
@@ -214,11 +220,13 @@ namespace AndroidFamiliasV2
 				{
 					((AutorizacionesListAdapter)mAutorizacionesList.Adapter).setAutorizaciones(StaticMainViewModel.mainViewModel.HijoSelected.Autorizaciones.ToList());
 				}
+				FindViewById(Resource.Id.error_container).Visibility = ViewStates.Gone;
 				putRoseton();
 			}
 			else
 			{
 				mLoading.Visibility = ViewStates.Gone;
+				mAutorizacionesList.Visibility = ViewStates.Gone;
 				FindViewById(Resource.Id.error_container).Visibility = ViewStates.Visible;
 				FindViewById<TextView>(Resource.Id.error_textview).Text = GetString(Resource.String.autorizaciones_noactividades);
 			}

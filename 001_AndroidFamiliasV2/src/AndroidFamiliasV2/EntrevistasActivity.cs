@@ -89,6 +89,10 @@ namespace AndroidFamiliasV2
 			{
 				FindViewById<TextView>(Resource.Id.container_info_entrevista_description).Text = entrevista.Descripcion;
 			}
+			else
+			{
+				FindViewById<TextView>(Resource.Id.container_info_entrevista_description).Text = "";
+			}
 
 			FindViewById<TextView>(Resource.Id.container_info_entrevista_title).Typeface = entrevista.Rechazado ? Typeface.Default : Typeface.DefaultBold;
 			FindViewById<TextView>(Resource.Id.container_info_entrevista_date).Typeface = entrevista.Rechazado ? Typeface.Default : Typeface.DefaultBold;
@@ -113,11 +117,11 @@ namespace AndroidFamiliasV2
 				{
 					if (!entrevista.Rechazado)
 					{
-						AlertHelper.showGeneralAlertDialog(this, Resource.String.error_noconfirmar_message, Resource.String.entrevistas_button_confirm, Resource.String.alert_accept);
+						AlertHelper.showGeneralAlertDialog(this, Resource.String.error_norechazar_message, Resource.String.entrevistas_button_confirm, Resource.String.alert_accept);
 					}
 					else
 					{
-						AlertHelper.showGeneralAlertDialog(this, Resource.String.error_norechazar_message, Resource.String.entrevistas_button_confirm, Resource.String.alert_accept);
+						AlertHelper.showGeneralAlertDialog(this, Resource.String.error_noconfirmar_message, Resource.String.entrevistas_button_confirm, Resource.String.alert_accept);
 					}
 				}
 				mLoading.Visibility = ViewStates.Gone;
@@ -182,7 +186,7 @@ namespace AndroidFamiliasV2
 
 			await StaticMainViewModel.mainViewModel.FetchInterviews(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, StaticMainViewModel.mainViewModel.Usuario, dataProvider);
 
-			int entrevistasCount = StaticMainViewModel.mainViewModel.HijoSelected.Entrevistas.Count;
+			int entrevistasCount = StaticMainViewModel.mainViewModel.HijoSelected.Entrevistas?.Count ?? 0;
 
 			if (StaticMainViewModel.mainViewModel.HijoSelected.Entrevistas != null && StaticMainViewModel.mainViewModel.HijoSelected.Entrevistas.Count > 0)
 			{

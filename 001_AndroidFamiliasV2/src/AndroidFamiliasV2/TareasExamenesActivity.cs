@@ -209,7 +209,7 @@ namespace AndroidFamiliasV2
 				mPositionDate = mPositionToday;
 			}
 			else if (mPositionTomorrow > -1) {
-				mPositionDate = 0;
+				mPositionDate = mPositionTomorrow;
 			}
 			else {
 				mPositionDate = mPositionYesterday;

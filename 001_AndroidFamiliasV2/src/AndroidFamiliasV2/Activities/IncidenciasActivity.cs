@@ -182,7 +182,7 @@ namespace AndroidFamiliasV2
                     FindViewById(Resource.Id.incidencias_container_new).Visibility = ViewStates.Gone;
                     FindViewById(Resource.Id.incidencias_container_new_body).Visibility = ViewStates.Gone;
                     configureButtonNewIssue(true);
-                    getIncidencias();
+                    await getIncidencias();
                 }
 
                 mIsLoading = false;
@@ -479,7 +479,7 @@ namespace AndroidFamiliasV2
         {
             int lastItemVisible = mIncidenciasList.LastVisiblePosition;
 
-            if (lastItemVisible == mIncidenciasList.Count - 1 && mIncidenciasList.GetChildAt(lastItemVisible).Bottom <= mIncidenciasList.Height)
+            if (lastItemVisible == mIncidenciasList.Count - 1 && mIncidenciasList.GetChildAt(lastItemVisible - mIncidenciasList.FirstVisiblePosition).Bottom <= mIncidenciasList.Height)
                 return false;
 
             return true;

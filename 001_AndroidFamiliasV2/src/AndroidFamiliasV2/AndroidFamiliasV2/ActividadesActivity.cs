@@ -155,6 +155,7 @@ namespace AndroidFamiliasV2
         }
 
         public void putRoseton() {
+            FindViewById(Resource.Id.mEmptyText).Visibility = ViewStates.Gone;
             FindViewById(Resource.Id.layoutRuletaMenu).Visibility = ViewStates.Visible;
             mLoading.Visibility = ViewStates.Gone;
             mActividadesList.Visibility = ViewStates.Visible;

@@ -86,6 +86,7 @@ namespace AndroidFamiliasV2
         public void setCalificaciones(List<ModeloCalificacionesAlumnoEvaluacionMovilidad> calificacionesList)
         {
             mCalificaciones = calificacionesList;
+            NotifyDataSetChanged();
         }
 
         public override Java.Lang.Object GetItem(int position)
@@ -297,7 +298,7 @@ namespace AndroidFamiliasV2
                 }
 
                 configureEvaluacionSelected();
-                getCalificaciones();
+                await getCalificaciones();
             }
             else
             {

@@ -44,14 +44,14 @@ namespace AndroidFamiliasV2
             initPage();
         }
 
-        public void initPage(){
+        public async void initPage(){
             configureActionbar();
             if (StaticMainViewModel.mainViewModel.Usuario.EsAlumno){
                 mDrawerLayout.SetDrawerLockMode(DrawerLayout.LockModeLockedClosed);
             }
 
             loadChilds(false);
-            setPropertyChange();
+            await setPropertyChange();
             refreshData();
 
         }
@@ -83,7 +83,7 @@ namespace AndroidFamiliasV2
         private async Task setPropertyChange(){
             if (StaticMainViewModel.mainViewModel != null)
             {
-                System.Threading.Thread.Sleep(1000);
+                await Task.Delay(1000);
                 if (StaticMainViewModel.mainViewModel != null && 
                     StaticMainViewModel.mainViewModel.Usuario != null && 
                     StaticMainViewModel.mainViewModel.Usuario.PK_Persona != null){

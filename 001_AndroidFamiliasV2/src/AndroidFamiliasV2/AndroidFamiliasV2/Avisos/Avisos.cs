@@ -56,10 +56,16 @@ namespace AndroidFamiliasV2
 						if (pdfFile != null && pdfFile.Length != 0)
 						{
 							FileOutputStream os = new FileOutputStream(filePath);
-							os.Write(pdfFile);
-							os.Flush();
-							// close the stream
-							os.Close();
+							try
+							{
+								os.Write(pdfFile);
+								os.Flush();
+							}
+							finally
+							{
+								// close the stream
+								os.Close();
+							}
 							FilesHelper.openAviso(aviso,this);
 						}
 						else
@@ -208,18 +214,25 @@ namespace AndroidFamiliasV2
 		{
 			mIsLoading = true;
 			mLoading.Visibility = ViewStates.Visible;
-			var avisosList = await StaticMainViewModel.mainViewModel.ObtenerAvisosBBDD(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, !InternetHelper.checkInternet(this));
-			if (avisosList != null && 0 < avisosList.Count)
+			try
 			{
-				configureAvisosPorFecha();
+				var avisosList = await StaticMainViewModel.mainViewModel.ObtenerAvisosBBDD(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, !InternetHelper.checkInternet(this));
+				if (avisosList != null && 0 < avisosList.Count)
+				{
+					configureAvisosPorFecha();
+				}
+				else
+				{
+					mLoading.Visibility = ViewStates.Gone;
+					FindViewById(Resource.Id.noHayElementos).Visibility = ViewStates.Visible;
+					FindViewById<TextView>(Resource.Id.noHayElementos_tv).Text = GetString(Resource.String.avisos_not_exist);
+				}
 			}
-			else
+			finally
 			{
 				mLoading.Visibility = ViewStates.Gone;
-				FindViewById(Resource.Id.noHayElementos).Visibility = ViewStates.Visible;
-				FindViewById<TextView>(Resource.Id.noHayElementos_tv).Text = GetString(Resource.String.avisos_not_exist);
+				mIsLoading = false;
 			}
-			mIsLoading = false;
 		}
 
 		public void putRoseton()
@@ -232,7 +245,7 @@ namespace AndroidFamiliasV2
 		public bool hasListViewScroll()
 		{
 			var lastItem = mAvisosList.LastVisiblePosition;
-			if (lastItem == mAvisosList.Count - 1 && mAvisosList.GetChildAt(lastItem).Bottom <= mAvisosList.Height)
+			if (lastItem == mAvisosList.Count - 1 && mAvisosList.GetChildAt(lastItem - mAvisosList.FirstVisiblePosition).Bottom <= mAvisosList.Height)
 			{
 				return false;
 			}

@@ -56,7 +56,7 @@ namespace AndroidFamiliasV2
 				{
 					if (InternetHelper.checkInternet(this))
 					{
-						downloadCircularTask(circular);
+						await downloadCircularTask(circular);
 					}
 					else
 					{
@@ -94,9 +94,15 @@ namespace AndroidFamiliasV2
 					if (pdfFile != null && pdfFile.Length != 0)
 					{
 						FileOutputStream os = new FileOutputStream(filePath);
-						os.Write(pdfFile);
-						os.Flush();
-						os.Close();
+						try
+						{
+							os.Write(pdfFile);
+							os.Flush();
+						}
+						finally
+						{
+							os.Close();
+						}
 						if (!circular.Leida)
 						{
 							StaticMainViewModel.mainViewModel.LeerCircularesHijo(circular, StaticMainViewModel.mainViewModel.HijoSelected);
@@ -206,7 +212,7 @@ namespace AndroidFamiliasV2
 		public bool hasListViewScroll()
 		{
 			var lastItem = mCircularesList.LastVisiblePosition;
-			if (lastItem == mCircularesList.Count - 1 && mCircularesList.GetChildAt(lastItem).Bottom <= mCircularesList.Height)
+			if (lastItem == mCircularesList.Count - 1 && mCircularesList.GetChildAt(lastItem - mCircularesList.FirstVisiblePosition).Bottom <= mCircularesList.Height)
 			{
 				return false;
 			}

@@ -256,7 +256,7 @@ namespace AndroidFamiliasV2
         {
             Int32 lastItemVisible = mRecibosList.LastVisiblePosition;
 
-            if ((lastItemVisible == mRecibosList.Count - 1) && mRecibosList.GetChildAt(lastItemVisible).Bottom <= mRecibosList.Height)
+            if ((lastItemVisible == mRecibosList.Count - 1) && mRecibosList.GetChildAt(lastItemVisible - mRecibosList.FirstVisiblePosition).Bottom <= mRecibosList.Height)
             {
                 return false;
             }

@@ -96,6 +96,10 @@ namespace AndroidFamiliasV2
             {
                 FindViewById<TextView>(Resource.Id.reunion_descripcion).Text       = reunion.Descripcion;
             }
+            else
+            {
+                FindViewById<TextView>(Resource.Id.reunion_descripcion).Text       = "";
+            }
 
             FindViewById<TextView>(Resource.Id.reunion_asunto_reunion).Typeface = reunion.Rechazado ? Typeface.Default : Typeface.DefaultBold;
             FindViewById<TextView>(Resource.Id.reunion_fecha_reunion).Typeface  = reunion.Rechazado ? Typeface.Default : Typeface.DefaultBold;
@@ -233,7 +237,7 @@ namespace AndroidFamiliasV2
         {
             Int32 lastItemVisible = mReunionesList.LastVisiblePosition;
 
-            if ((lastItemVisible == mReunionesList.Count - 1) && mReunionesList.GetChildAt(lastItemVisible).Bottom <= mReunionesList.Height)
+            if ((lastItemVisible == mReunionesList.Count - 1) && mReunionesList.GetChildAt(lastItemVisible - mReunionesList.FirstVisiblePosition).Bottom <= mReunionesList.Height)
             {
                 return false;
             }

@@ -37,27 +37,27 @@ namespace AndroidFamiliasV2
             else if (idioma == 6)
             {
                 //Valencian
-                return new Locale("va").DisplayLanguage.ToUpper();
+                return new Locale("ca").DisplayLanguage.ToUpper();
             }
             else if (idioma == 7)
             {
                 //Mexico
-                return new Locale("mx").DisplayLanguage.ToUpper();
+                return new Locale("es").DisplayLanguage.ToUpper();
             }
             else if (idioma == 8)
             {
                 //Argentine
-                return new Locale("ar").DisplayLanguage.ToUpper();
+                return new Locale("es").DisplayLanguage.ToUpper();
             }
             else if (idioma == 9)
             {
                 //Chile
-                return new Locale("cl").DisplayLanguage.ToUpper();
+                return new Locale("es").DisplayLanguage.ToUpper();
             }
             else if (idioma == 10)
             {
                 //Colombia
-                return new Locale("co").DisplayLanguage.ToUpper();
+                return new Locale("es").DisplayLanguage.ToUpper();
             }
             else if (idioma == 11)
             {
