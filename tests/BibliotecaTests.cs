@@ -98,6 +98,9 @@ namespace Tests
             Assert.Equal(new[] { "Lucía", "Pablo" }, cumpleannos.Select(c => c.Nombre));
             Assert.All(cumpleannos, c => Assert.Equal(new byte[] { 0x89, 0x50, 0x4E, 0x47 }, c.Foto.Take(4)));
             Assert.Equal(2, (await vm.CargarCumpleanos(true)).Count);
+            await servicio.StopAsync();   // a sync that fails keeps the stored ones
+            await vm.CargarCumpleanos(false);
+            Assert.Equal(2, (await vm.CargarCumpleanos(true)).Count);
         }
 
         [Fact]
@@ -109,6 +112,20 @@ namespace Tests
             Assert.Equal(new[] { "boletin-1ev-lucia.pdf", "boletin-2ev-lucia.pdf" }, boletines.Select(b => b.NombreFichero));
             var pdf = await vm.ObtenerBoletines(boletines[0]);
             Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
+            await servicio.StopAsync();   // a sync that fails keeps the stored ones
+            Assert.Equal(boletines.Select(b => b.NombreFichero), (await vm.ReadBoletines("5101", vm.Usuario)).Select(b => b.NombreFichero));
+        }
+
+        [Fact]
+        public async Task AChildsListsAreReadWithNoChildSelected()
+        {
+            await IniciarSesion();
+            Assert.Null(vm.HijoSelected);
+            var lucia = Server.Datos.Cargar(Path.Combine(AppContext.BaseDirectory, "colegio.json"), DateTime.Today).Alumno("5101");
+            Assert.Equal(lucia.Boletines.Count, (await vm.ReadBoletines("5101", vm.Usuario)).Count);
+            Assert.Equal(lucia.Circulares.Count, (await vm.ReadCirculares("5101", vm.Usuario)).Count);
+            Assert.Equal(lucia.Avisos.Count, (await vm.ObtenerAvisosBBDD("5101")).Count);
+            Assert.Equal(lucia.Incidencias.Count, (await vm.IncidenciasAlumno("5101")).Count);
         }
 
         [Fact]
@@ -131,6 +148,7 @@ namespace Tests
             string carpeta = "prueba-" + Guid.NewGuid().ToString("N");
             Assert.True(await Storage.SaveData(carpeta, "colegios.xml", new List<string> { "San José", "Montessori" }));
             Assert.Equal(new[] { "San José", "Montessori" }, await Storage.LoadData<List<string>>(carpeta, "colegios.xml"));
+            Assert.Contains("<string>Montessori</string>", await Storage.ReadFile(carpeta, "colegios.xml"));
             Assert.Null(await Storage.LoadData<List<string>>(carpeta, "no-existe.xml"));
         }
 
@@ -187,6 +205,8 @@ namespace Tests
             Assert.Equal(("padre", "colegio-sanjose", "5001", 1201), (vinculado.NombreUsuario, vinculado.UrlAplicacion, vinculado.PersonaId, vinculado.ColegioId));
             Assert.InRange((vinculado.FechaExp - DateTime.Now.AddHours(1)).TotalMinutes, -1, 1);
             Assert.False(await vm.ObtenerLoginHeredado("padre", "1234", "colegio-sanjose"));
+            // Turned down, the link leaves the database as it was: what is synchronized next is read back.
+            Assert.Equal(2, (await vm.FetchMeetings(vm.Usuario, MainViewModel.DataProvider.Server)).Count);
         }
 
         [Fact]

@@ -52,6 +52,10 @@ namespace Tests
             Assert.Contains("container_info_entrevista_where TextView: \"Sala de tutorías, 2ª planta\"", screen);
             Assert.Contains("container_info_entrevista_description TextView: \"Revisión de las notas de Matemáticas.\"", screen);
             Assert.Contains("container_info_entrevista_confirmar_button_txt TextView: \"Rechazar entrevista\"", screen);
+
+            screen = Run("back", "item entrevistas_list 0");   // one with no description
+            Assert.Contains("container_info_entrevista_title TextView: \"Orientación académica\"", screen);
+            Assert.DoesNotContain("Revisión de las notas de Matemáticas.", screen);
         }
 
         [Fact]

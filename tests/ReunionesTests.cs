@@ -1,3 +1,6 @@
+using System.Net.Http;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Tests
@@ -27,6 +30,29 @@ namespace Tests
             Assert.Contains("reunion_lugar TextView: \"Salón de actos\"", screen);
             Assert.Contains("reunion_descripcion TextView: \"Presentación de la salida al Prado y de la 3ª evaluación.\"", screen);
             Assert.Contains("reuniones_ok_text TextView: \"Rechazar reunión\"", screen);
+
+            screen = Run("back", "item reuniones_list 0");   // one with no description
+            Assert.Contains("reunion_asunto_reunion TextView: \"Consejo escolar\" (bold)", screen);
+            Assert.DoesNotContain("Presentación de la salida al Prado", screen);
+        }
+
+        [Fact]
+        public async Task AMeetingDeclinedFromAnotherPhoneShowsDeclinedWhenTheMeetingsAreOpenedAgain()
+        {
+            LogIn();
+            EntrevistasTests.Ver(phone, "== PrincipalActivity ==");
+            Assert.Contains("[0] \"Consejo escolar\" (bold)", AbrirReuniones());
+            Run("back");
+            string url = Server.Servicio.Direccion(service);
+            using (var http = new HttpClient())
+            {
+                var otro = JsonConvert.DeserializeObject<EvteNix.Entities.Usuario>(await http.GetStringAsync(url + "api/User/Login?userCode=padre&pass=1234&domain="));
+                http.DefaultRequestHeaders.Add("TokenWS", otro.Token);
+                http.DefaultRequestHeaders.Add("UsuarioWS", "padre|");
+                Assert.Equal("[true]", await http.GetStringAsync(url + "api/App/CambiarEstadoReunion?idReunion=R-SJ-2&nuevo_estado=rechazar"));
+            }
+            await Task.Delay(1500);   // the meetings are opened again a while later
+            Assert.Contains("[0] \"Consejo escolar\" | \"" + EntrevistasTests.Dia("2025-03-05") + "\" | \"Horario: 17:30 - 19:00\" | \"Rechazada\"", AbrirReuniones());
         }
 
         [Fact]

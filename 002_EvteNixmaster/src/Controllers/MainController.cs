@@ -80,6 +80,7 @@ namespace EvteNix.ViewModels
                 if (fecha == null)
                 {
                     fecha = new FechasSincro();
+                    fecha.PersonaId = alumnoId;
                     fecha.FechaSincroEntrevistasHijo = DateTime.Now;
                     baseurl = Resources.UrlObtenerEntrevistas;
                 }
@@ -95,6 +96,7 @@ namespace EvteNix.ViewModels
                     var result = await CallURL<List<Entrevistas>>(
                             url, "GET", Usuario, null, true, true
                         );
+                    if (result == null) return FetchInterviews(alumnoId, usuarioHeredado);
                     LoadBulkData(result, alumnoId);
                 }
                 else
@@ -102,12 +104,13 @@ namespace EvteNix.ViewModels
                     var result = await CallURL<EstadoEntrevistas>(
                         url, "GET", Usuario, null, true, true
                     );
+                    if (result == null) return FetchInterviews(alumnoId, usuarioHeredado);
                     LoadBulkData(result?.EntrevistasNuevas, alumnoId);
                     LoadBulkData(result?.EntrevistasEditadas, alumnoId);
                     DeleteInterviews(result.EntrevistasEliminadas, alumnoId);
                 }
                 fecha.FechaSincroEntrevistasHijo = await ObtenerFechaNTP();
-                DataBase.Update(fecha);
+                if (DataBase.Update(fecha) == 0) DataBase.Insert(fecha);
                 DataBase.Commit();
 
                 return FetchInterviews(alumnoId, usuarioHeredado);
@@ -139,6 +142,7 @@ namespace EvteNix.ViewModels
                 if (fecha == null)
                 {
                     fecha = new FechasSincro();
+                    fecha.PersonaId = usuario.PersonaId;
                     fecha.FechaSincroEntrevistasHijo = DateTime.Now;
                     baseurl = Resources.UrlObtenerReuniones;
                 }
@@ -146,13 +150,14 @@ namespace EvteNix.ViewModels
                     baseurl = Resources.UrlObtenerEstadoReuniones;
 
                 string url = string.Format(baseurl + @"?fecha={0}",
-                    FormatDate(DateTime.Now));
+                    FormatDate(fecha.FechaSincroEntrevistasHijo));
 
                 if (baseurl == Resources.UrlObtenerReuniones)
                 {
                     var result = await CallURL<List<Reuniones>>(
                             url, "GET", Usuario, null, true, true
                         );
+                    if (result == null) return FetchMeetings(usuario);
                     LoadMeetingsBulkData(result, usuario);
                 }
                 else
@@ -160,13 +165,14 @@ namespace EvteNix.ViewModels
                     var result = await CallURL<EstadoReuniones>(
                         url, "GET", Usuario, null, true, true
                     );
+                    if (result == null) return FetchMeetings(usuario);
                     LoadMeetingsBulkData(result.ReunionesNuevas, usuario);
                     LoadMeetingsBulkData(result?.ReunionesEditadas, usuario);
                     DeleteMeetings(result.ReunionesEliminadas,
                                    usuario.PersonaId);
                 }
                 fecha.FechaSincroEntrevistasHijo = DateTime.Now;
-                DataBase.Update(fecha);
+                if (DataBase.Update(fecha) == 0) DataBase.Insert(fecha);
                 DataBase.Commit();
             }
 

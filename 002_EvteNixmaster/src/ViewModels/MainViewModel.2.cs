@@ -98,10 +98,9 @@ namespace EvteNix.ViewModels
                         {
                             try
                             {
-                                DataBase.CreateCommand("DELETE FROM ActividadesPersona where PersonaId = ?", usuarioEx.PersonaId).ExecuteNonQuery();
-
                                 string URL = string.Format(Resources.UrlObtenerActividadesPersona + "?PersonaId={0}", usuarioEx.PersonaId);
                                 actividadesPersona = await CallURL<ObservableCollection<ActividadesPersona>>(URL, "GET", usuarioEx, null, true);
+                                if (actividadesPersona != null) DataBase.CreateCommand("DELETE FROM ActividadesPersona where PersonaId = ?", usuarioEx.PersonaId).ExecuteNonQuery();
                             }
                             catch (Exception ex) {
 
@@ -122,7 +121,7 @@ namespace EvteNix.ViewModels
                             }
                             DataBase.Commit();
 
-                            actividadesPersona = new ObservableCollection<ActividadesPersona>(actividadesPersona.Where(act => act.Inscrito == false));
+                            actividadesPersona = new ObservableCollection<ActividadesPersona>((actividadesPersona ?? new ObservableCollection<ActividadesPersona>()).Where(act => act.Inscrito == false));
 
                             //Añadimos todas las actividades al usuario
                             Usuario.Actividades.AddRange(actividadesPersona);
@@ -133,10 +132,9 @@ namespace EvteNix.ViewModels
                 {
                     //Insertamos los eventos del alumno seleccionado en cuestion para el usuario loggeado. Eliminamos primero los existentes.
                     try {
-                        DataBase.CreateCommand("DELETE FROM ActividadesPersona where PersonaId = ?", AlumnoId).ExecuteNonQuery();
-
                         string URL = string.Format(Resources.UrlObtenerActividadesPersona + "?PersonaId={0}", AlumnoId);
                         actividadesPersona = await CallURL<ObservableCollection<ActividadesPersona>>(URL, "GET", usuarioHeredado, null, true);
+                        if (actividadesPersona != null) DataBase.CreateCommand("DELETE FROM ActividadesPersona where PersonaId = ?", AlumnoId).ExecuteNonQuery();
                     }
                     catch (Exception ex) {
                     }

@@ -242,6 +242,7 @@ namespace EvteNix.ViewModels
                             AnteriorPagina = 0;
                         }
                         
+                        bool paginaNueva = paginaActual != AnteriorPagina;
 
                         //Obtenemos los correos insertados por el server
                         foreach (var usuarioEx in this.ObtenerUsuariosPersonaLoggeadaWithoutDb())
@@ -260,7 +261,7 @@ namespace EvteNix.ViewModels
                                     numPaginacion = (numPaginacion - 1) * 10 + 1;
                                 }
                                 int numPaginacionMas = numPaginacion+9;
-                                if (paginaActual != AnteriorPagina)
+                                if (paginaNueva)
                                 {
                                     AnteriorPagina = paginaActual;
                                     
@@ -385,7 +386,9 @@ namespace EvteNix.ViewModels
                     }
                     catch (Exception)
                     {
-                        DataBase.Commit();
+                        DataBase.Rollback();
+                        PBSendingRequest = false;
+                        CargandoMensajes = false;
                         result = new ObservableCollection<Entities.Mensajes>();
                     }
 
@@ -469,7 +472,7 @@ namespace EvteNix.ViewModels
                         var querya = from s in DataBase.Table<Avisos>()
                                     where s.AlumnoId == AlumnoId
                                     select s;
-                        if(querya == null)
+                        if(!querya.Any())
                         {
                             avisos = await CallURL<ObservableCollection<Avisos>>(Resources.UrlObtenerAviso + HijoSelected.PersonaId, "GET", usuarioHeredado);
                             if (avisos != null && avisos.Count > 0)
@@ -516,6 +519,10 @@ namespace EvteNix.ViewModels
                                         throw;
                                     }
                                 }
+                            }
+                            else
+                            {
+                                avisos = new ObservableCollection<Avisos>(querya);
                             }
                         }
                     }

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using SQLite.Net.Attributes;
 using Newtonsoft.Json;
 
@@ -22,11 +23,11 @@ namespace EvteNix.Entities
       [Ignore]
       public DateTime FechaSincroReunionesPadre
       {
-         get { if (!String.IsNullOrEmpty(FechaSincroReunionesPadreString)){ return DateTime.Parse(FechaSincroReunionesPadreString); } return _fechaSincroReunionesPadre; }
+         get { if (!String.IsNullOrEmpty(FechaSincroReunionesPadreString)){ return Leer(FechaSincroReunionesPadreString); } return _fechaSincroReunionesPadre; }
          set
          {
             _fechaSincroReunionesPadre = value;
-            FechaSincroReunionesPadreString = _fechaSincroReunionesPadre.ToString();
+            FechaSincroReunionesPadreString = _fechaSincroReunionesPadre.ToString("o", CultureInfo.InvariantCulture);
          }
       }
 
@@ -47,11 +48,11 @@ namespace EvteNix.Entities
       [Ignore]
       public DateTime FechaSincroAvisosHijo
       {
-         get { if (!String.IsNullOrEmpty(FechaSincroAvisosHijoString)) { return DateTime.Parse(FechaSincroAvisosHijoString); } return _fechaSincroAvisosHijo; }
+         get { if (!String.IsNullOrEmpty(FechaSincroAvisosHijoString)) { return Leer(FechaSincroAvisosHijoString); } return _fechaSincroAvisosHijo; }
          set
          {
             _fechaSincroAvisosHijo = value;
-            FechaSincroAvisosHijoString = _fechaSincroAvisosHijo.ToString();
+            FechaSincroAvisosHijoString = _fechaSincroAvisosHijo.ToString("o", CultureInfo.InvariantCulture);
          }
       }
       public DateTime FechaSincroCalificacionesHijo { get; set; }
@@ -75,11 +76,11 @@ namespace EvteNix.Entities
       [Ignore]
       public DateTime FechaSincroTareasHijo
       {
-         get { if (!String.IsNullOrEmpty(FechaSincroTareasHijoString)) { return DateTime.Parse(FechaSincroTareasHijoString); } return _fechaSincroTareasHijo; }
+         get { if (!String.IsNullOrEmpty(FechaSincroTareasHijoString)) { return Leer(FechaSincroTareasHijoString); } return _fechaSincroTareasHijo; }
          set
          {
             _fechaSincroTareasHijo = value;
-            FechaSincroTareasHijoString = _fechaSincroTareasHijo.ToString();
+            FechaSincroTareasHijoString = _fechaSincroTareasHijo.ToString("o", CultureInfo.InvariantCulture);
          }
       }
       private String _fechaSincroCircularesHijoString;
@@ -109,22 +110,22 @@ namespace EvteNix.Entities
       [Ignore]
       public DateTime FechaSincroCircularesHijo
       {
-         get { if (!String.IsNullOrEmpty(FechaSincroCircularesHijoString)) { return DateTime.Parse(FechaSincroCircularesHijoString); } return _fechaSincroCircularesHijo; }
+         get { if (!String.IsNullOrEmpty(FechaSincroCircularesHijoString)) { return Leer(FechaSincroCircularesHijoString); } return _fechaSincroCircularesHijo; }
          set
          {
             _fechaSincroCircularesHijo = value;
-            FechaSincroCircularesHijoString = _fechaSincroCircularesHijo.ToString();
+            FechaSincroCircularesHijoString = _fechaSincroCircularesHijo.ToString("o", CultureInfo.InvariantCulture);
          }
       }
       private DateTime _fechaSincroBoletinesHijo;
       [Ignore]
       public DateTime FechaSincroBoletinesHijo
       {
-         get { if (!String.IsNullOrEmpty(FechaSincroBoletinesHijoString)) { return DateTime.Parse(FechaSincroBoletinesHijoString); } return _fechaSincroBoletinesHijo; }
+         get { if (!String.IsNullOrEmpty(FechaSincroBoletinesHijoString)) { return Leer(FechaSincroBoletinesHijoString); } return _fechaSincroBoletinesHijo; }
          set
          {
             _fechaSincroBoletinesHijo = value;
-            FechaSincroBoletinesHijoString = _fechaSincroBoletinesHijo.ToString();
+            FechaSincroBoletinesHijoString = _fechaSincroBoletinesHijo.ToString("o", CultureInfo.InvariantCulture);
          }
       }
 
@@ -143,11 +144,11 @@ namespace EvteNix.Entities
       [Ignore]
       public DateTime FechaSincroEntrevistasHijo
       {
-         get { if (!String.IsNullOrEmpty(FechaSincroEntrevistasHijoString)) { return DateTime.Parse(FechaSincroEntrevistasHijoString); } return _fechaSincroEntrevistasHijo; }
+         get { if (!String.IsNullOrEmpty(FechaSincroEntrevistasHijoString)) { return Leer(FechaSincroEntrevistasHijoString); } return _fechaSincroEntrevistasHijo; }
          set
          {
             _fechaSincroEntrevistasHijo = value;
-            FechaSincroEntrevistasHijoString = _fechaSincroEntrevistasHijo.ToString();
+            FechaSincroEntrevistasHijoString = _fechaSincroEntrevistasHijo.ToString("o", CultureInfo.InvariantCulture);
          }
       }
 
@@ -166,11 +167,11 @@ namespace EvteNix.Entities
       [Ignore]
       public DateTime FechaSincroIncidenciasHijo
       {
-         get { if (!String.IsNullOrEmpty(FechaSincroIncidenciasHijoString)) { return DateTime.Parse(FechaSincroIncidenciasHijoString); } return _fechaSincroIncidenciasHijo; }
+         get { if (!String.IsNullOrEmpty(FechaSincroIncidenciasHijoString)) { return Leer(FechaSincroIncidenciasHijoString); } return _fechaSincroIncidenciasHijo; }
          set
          {
             _fechaSincroIncidenciasHijo = value;
-            FechaSincroIncidenciasHijoString = _fechaSincroIncidenciasHijo.ToString();
+            FechaSincroIncidenciasHijoString = _fechaSincroIncidenciasHijo.ToString("o", CultureInfo.InvariantCulture);
          }
       }
 
@@ -189,11 +190,11 @@ namespace EvteNix.Entities
       [Ignore]
       public DateTime FechaSincroAutorizacionesHijo
       {
-         get { if (!String.IsNullOrEmpty(FechaSincroAutorizacionesHijoString)) { return DateTime.Parse(FechaSincroAutorizacionesHijoString); } return _fechaSincroAutorizacionesHijo; }
+         get { if (!String.IsNullOrEmpty(FechaSincroAutorizacionesHijoString)) { return Leer(FechaSincroAutorizacionesHijoString); } return _fechaSincroAutorizacionesHijo; }
          set
          {
             _fechaSincroAutorizacionesHijo = value;
-            FechaSincroAutorizacionesHijoString = _fechaSincroAutorizacionesHijo.ToString();
+            FechaSincroAutorizacionesHijoString = _fechaSincroAutorizacionesHijo.ToString("o", CultureInfo.InvariantCulture);
          }
       }
 
@@ -203,6 +204,13 @@ namespace EvteNix.Entities
 
       [PrimaryKey]
       public String PersonaId { get; set; }
+
+      /// <summary>Una fecha guardada: en formato ida y vuelta, o en el de la cultura con que se guardó antes.</summary>
+      private static DateTime Leer(String fecha)
+      {
+         DateTime leida;
+         return DateTime.TryParseExact(fecha, "o", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out leida) ? leida : DateTime.Parse(fecha);
+      }
 
    }
 }

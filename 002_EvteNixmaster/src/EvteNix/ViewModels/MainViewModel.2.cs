@@ -79,6 +79,7 @@ namespace EvteNix.ViewModels
                     {
                         if (usuarioEx.ReunionesVisibility.Value)
                         {
+                            rListPeriodicas.Clear();
                             fechasSincro = DataBase.Table<FechasSincro>().Where(fe => fe.PersonaId == usuarioEx.PersonaId).FirstOrDefault();
                         
                             EstadoReuniones reu = null;
@@ -212,6 +213,7 @@ namespace EvteNix.ViewModels
                                             }
                                             catch (Exception ex)
                                             {
+                                                throw;
                                             }
 
                                         }
@@ -338,7 +340,7 @@ namespace EvteNix.ViewModels
                                             }
                                             catch (Exception ex)
                                             {
-
+                                                throw;
                                             }
 
                                         }
@@ -362,6 +364,7 @@ namespace EvteNix.ViewModels
                                     fechasSincro.FechaSincroReunionesPadre = DateTime.Now;
                                     DataBase.Update(fechasSincro);
                                     DataBase.Commit();
+                                    DataBase.BeginTransaction();
                                 }
 
 
@@ -386,6 +389,13 @@ namespace EvteNix.ViewModels
                                 string url = string.Format(Resources.UrlObtenerReuniones + "?fecha={0}", FormatDate(DateTime.Now));
                                 var content = await CallURL<ObservableCollection<Reuniones>>(url, "GET", usuarioEx);
                                 reuniones = content;
+
+                                if (reuniones != null)
+                                {
+                                    DataBase.CreateCommand("DELETE FROM Asistente where PadreId = ?", usuarioEx.PersonaId).ExecuteNonQuery();
+                                    DataBase.CreateCommand("DELETE FROM EventoPersonalPeriodicidad where PadreId = ?", usuarioEx.PersonaId).ExecuteNonQuery();
+                                    DataBase.CreateCommand("DELETE FROM Reuniones where PadreId = ?", usuarioEx.PersonaId).ExecuteNonQuery();
+                                }
 
                                 if (reuniones != null && reuniones.Count > 0)
                                 {
@@ -490,6 +500,7 @@ namespace EvteNix.ViewModels
                                         }
                                         catch (Exception ex)
                                         {
+                                            throw;
                                         }
                                     }
 

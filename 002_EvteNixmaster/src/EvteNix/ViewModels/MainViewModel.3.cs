@@ -51,6 +51,7 @@ namespace EvteNix.ViewModels
                                 }
                                 this.AnteriorPagina = 0;
                             }
+                            bool paginaNueva = AnteriorPagina != paginaActual;
 
                             foreach (var usuarioEx in usuarios)
                             {
@@ -86,7 +87,7 @@ namespace EvteNix.ViewModels
 
                                     if (recibos != null && recibos.Count > 0)
                                     {
-                                        if (AnteriorPagina != paginaActual)
+                                        if (paginaNueva)
                                         {
                                             AnteriorPagina = paginaActual;
                                             this.Usuario.Recibos.AddRange(recibos);

@@ -68,17 +68,18 @@ namespace EvteNix.ViewModels
                         {
                             if (usuarioEx.CumpleannosVisibility.Value)
                             {
-                                cumple = new ObservableCollection<Cumpleannos>(DataBase.Table<Cumpleannos>()
-                                    .Where(s => s.PersonaId == usuarioEx.PersonaId));
-                                if (cumple != null && cumple.Count > 0)
-                                {
-                                    DataBase.CreateCommand("DELETE FROM Cumpleannos where PersonaId = ?", usuarioEx.PersonaId).ExecuteNonQuery();
-                                }
-                                cumple =
+                                var descargados =
                                     await
                                         CallURL<ObservableCollection<Cumpleannos>>(
                                             Resources.UrlObtenerCumpleannos,
                                             "GET", usuarioEx, null, true);
+                                cumple = new ObservableCollection<Cumpleannos>(DataBase.Table<Cumpleannos>()
+                                    .Where(s => s.PersonaId == usuarioEx.PersonaId));
+                                if (descargados != null && cumple != null && cumple.Count > 0)
+                                {
+                                    DataBase.CreateCommand("DELETE FROM Cumpleannos where PersonaId = ?", usuarioEx.PersonaId).ExecuteNonQuery();
+                                }
+                                cumple = descargados;
 
                                 if (cumple != null && cumple.Count > 0)
                                 {
@@ -112,7 +113,7 @@ namespace EvteNix.ViewModels
                     }
                     catch (Exception)
                     {
-                        DataBase.Commit();
+                        DataBase.Rollback();
                         return new ObservableCollection<Cumpleannos>();
                     }
                 }
@@ -245,15 +246,16 @@ namespace EvteNix.ViewModels
                         {
                             if (usuarioEx.SubidasVisibility == true)
                             {
-                                tareaTotal = await
+                                var tareasUsuario = await
                                     CallURL<ObservableCollection<Tareas>>(
                                         string.Format(Resources.UrlObtenerTareas + "?alumnoId={0}", usuarioEx.PersonaId),
                                         "GET", usuarioEx, null, true);
 
-                                if (tareaTotal != null && tareaTotal.Count > 0)
-                                    tareaTotal = new ObservableCollection<Tareas>(tareaTotal.Where(x => x.ColegioId != null && x.ColegioId == usuarioEx.ColegioId.ToString()));
-                                foreach (var tarea in tareaTotal)
+                                if (tareasUsuario != null && tareasUsuario.Count > 0)
+                                    tareasUsuario = new ObservableCollection<Tareas>(tareasUsuario.Where(x => x.ColegioId != null && x.ColegioId == usuarioEx.ColegioId.ToString()));
+                                foreach (var tarea in tareasUsuario ?? new ObservableCollection<Tareas>())
                                 {
+                                    tareaTotal.Add(tarea);
                                     tarea.PersonaId = usuarioEx.PersonaId;
                                     if (nuevasTareasTemp.IsError == false)
                                     {
@@ -274,7 +276,7 @@ namespace EvteNix.ViewModels
                                                 DataBase.Execute("DELETE FROM Tareas WHERE Id=?", nuevosMovimientosTareas.Id);
                                                 tarea.TareaLocalId = nuevosMovimientosTareas.Id;
                                             }
-                                            if (nuevosMovimientosTareas.EstadoId == 0)
+                                            if (nuevosMovimientosTareas.EstadoId == 0 && tarea.Id == nuevosMovimientosTareas.Id)
                                                 continue;
                                         }
                                     }
@@ -311,7 +313,7 @@ namespace EvteNix.ViewModels
                     }
                     catch (Exception)
                     {
-                        DataBase.Commit();
+                        DataBase.Rollback();
                         return new ObservableCollection<Tareas>();
                     }
                 }

@@ -84,7 +84,7 @@ namespace EvteNix.ViewModels
 
                 DataBase.BeginTransaction();
 
-                if (HijoSelected.PadreId != null && HijoSelected.PadreId != "")
+                if (HijoSelected != null && HijoSelected.PadreId != null && HijoSelected.PadreId != "")
                 {
                     AsignarUsuarioPadre(HijoSelected.PadreId);
                 }
@@ -214,13 +214,12 @@ namespace EvteNix.ViewModels
                         }
                     }
 
-                    this.DataBase.CreateCommand("DELETE FROM IncidenciasAlumno where AlumnoId = ?", alumnoId).ExecuteNonQuery();
-
                     string url2 = string.Format(Resources.UrlObtenerIncidenciasAlumno + "?alumnoId={0}", alumnoId);
                     lista = await CallURL<ObservableCollection<IncidenciasAlumno>>(url2, "GET", usuarioHeredado, null, true, true);
 
                     if (lista != null)
                     {
+                        this.DataBase.CreateCommand("DELETE FROM IncidenciasAlumno where AlumnoId = ?", alumnoId).ExecuteNonQuery();
                         if (incidenciasUltimaFecha != null)
                         {
                             incidenciasUltimaFecha.FechaSincroIncidenciasHijo = hoy;

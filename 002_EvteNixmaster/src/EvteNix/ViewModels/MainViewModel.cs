@@ -458,7 +458,7 @@ namespace EvteNix.ViewModels
                                         Avisos.FechaSeleccionarInicio = AllStatic.InicioSemana(Avisos.FechaSeleccionarInicio);
                                         Avisos.FechaSeleccionarFin = Avisos.FechaSeleccionarInicio.AddDays(6);
 
-                                        resultado = true;
+                                        resultado = usuarioHeredado.Token != null;
 
                                     }
                                     else
@@ -479,6 +479,10 @@ namespace EvteNix.ViewModels
                             {
                                 resultado = false;
                             }
+                        }
+                        else
+                        {
+                            resultado = false;
                         }
 
                     }
@@ -750,6 +754,11 @@ namespace EvteNix.ViewModels
                         }
 
                         Contador contadorAlumno = usuarioHeredado.Contadores.Where<Contador>(a => a.PersonaId == usuarioHeredado.HijoUsuario.PersonaId).FirstOrDefault();
+                        if (contadorAlumno == null)
+                        {
+                            contadorAlumno = new Contador { PersonaId = usuarioHeredado.HijoUsuario.PersonaId };
+                            usuarioHeredado.Contadores.Add(contadorAlumno);
+                        }
                         string jsonContadoresAGuardar = Newtonsoft.Json.JsonConvert.SerializeObject(contados, Newtonsoft.Json.Formatting.Indented);
                         if (jsonContadoresAGuardar == null)
                         {
@@ -772,6 +781,7 @@ namespace EvteNix.ViewModels
                             try
                             {
                                 var valor = _dataBase.Update(contadorAlumno);
+                                if (valor == 0) _dataBase.Insert(contadorAlumno);
                             }
                             catch
                             { }
@@ -802,6 +812,11 @@ namespace EvteNix.ViewModels
                     }
 
                     Contador contadorAlumno = usuarioHeredado.Contadores.Where<Contador>(a => a.PersonaId == hijo.PersonaId).FirstOrDefault();
+                    if (contadorAlumno == null)
+                    {
+                        contadorAlumno = new Contador { PersonaId = hijo.PersonaId };
+                        usuarioHeredado.Contadores.Add(contadorAlumno);
+                    }
                     string jsonContadoresAGuardar = Newtonsoft.Json.JsonConvert.SerializeObject(contados, Newtonsoft.Json.Formatting.Indented);
                     if (jsonContadoresAGuardar == null)
                     {
@@ -823,7 +838,7 @@ namespace EvteNix.ViewModels
                     {
                         try
                         {
-                            _dataBase.Update(contadorAlumno);
+                            if (_dataBase.Update(contadorAlumno) == 0) _dataBase.Insert(contadorAlumno);
                         }
                         catch
                         { }

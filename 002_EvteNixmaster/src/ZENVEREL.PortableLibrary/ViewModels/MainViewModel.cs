@@ -114,12 +114,12 @@ namespace EvteNix.ViewModels
                     }
                     else
                     {
-                        DataBase.CreateCommand("DELETE FROM Autorizaciones where AlumnoId = ?", alumnoId).ExecuteNonQuery();
                         string url = string.Format(Resources.UrlObtenerAutorizaciones + "?alumnoId={0}", alumnoId);
                         autorizaciones = await CallURL<ObservableCollection<Autorizaciones>>(url, "GET", usuarioHeredado,
                             null, true, true);
                         if (autorizaciones != null)
                         {
+                            DataBase.CreateCommand("DELETE FROM Autorizaciones where AlumnoId = ?", alumnoId).ExecuteNonQuery();
                             if (sincro != null)
                             {
                                 sincro.FechaSincroAutorizacionesHijo = fecha;

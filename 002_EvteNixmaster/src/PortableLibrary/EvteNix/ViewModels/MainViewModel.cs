@@ -22,7 +22,7 @@ namespace EvteNix.ViewModels
 
                 this.DataBase.BeginTransaction();
 
-                if (this.HijoSelected.PadreId != null && this.HijoSelected.PadreId != "")
+                if (this.HijoSelected != null && this.HijoSelected.PadreId != null && this.HijoSelected.PadreId != "")
                 {
                     AsignarUsuarioPadre(this.HijoSelected.PadreId);
                 }
@@ -178,13 +178,12 @@ namespace EvteNix.ViewModels
                         }                        
                     }
 
-                    DataBase.CreateCommand("DELETE FROM Tareas where AlumnoId = ?", alumnoId).ExecuteNonQuery();
-                                    
                     var urlTareas = String.Format(Resources.UrlObtenerTareas + "?alumnoId={0}", alumnoId);
                     tareasLista = await CallURL<ObservableCollection<Tareas>>(urlTareas, "GET", usuarioHeredado, null, true, true, null, null);
                     
                     if (tareasLista != null)
                     {
+                        DataBase.CreateCommand("DELETE FROM Tareas where AlumnoId = ?", alumnoId).ExecuteNonQuery();
                         if (fechasSincro != null)
                         {
                             fechasSincro.FechaSincroTareasHijo = fechaActual;
@@ -222,7 +221,7 @@ namespace EvteNix.ViewModels
 
                 DataBase.Commit();
 
-                if (HijoSelected != null)
+                if (HijoSelected != null && tareasLista != null)
                 {
                     HijoSelected.TareasYExamenes = tareasLista;
                     HijoSelected.LeerTareasYExamenesVistos();

@@ -23,7 +23,7 @@ namespace EvteNix.ViewModels
                 await ComprobarEstadoTransaccion();
                 DataBase.BeginTransaction();
 
-                if (HijoSelected.PadreId != null && HijoSelected.PadreId != "")
+                if (HijoSelected != null && HijoSelected.PadreId != null && HijoSelected.PadreId != "")
                 {
                     AsignarUsuarioPadre(HijoSelected.PadreId);
                 }
@@ -147,10 +147,6 @@ namespace EvteNix.ViewModels
                             return new ObservableCollection<Avisos>();
                         }
                     }
-                    // Borrado de la base de datos local
-                    DataBase.CreateCommand("DELETE FROM Avisos where AlumnoId = ?",AlumnoId).
-                        ExecuteNonQuery();
-
                     string url1 = Resources.UrlObtenerAvisos +
                     "?AlumnoId=" + AlumnoId;
                     avisos =
@@ -158,6 +154,9 @@ namespace EvteNix.ViewModels
                            usuarioHeredado, null, true, true);
                     if (avisos != null)
                     {
+                        // Borrado de la base de datos local
+                        DataBase.CreateCommand("DELETE FROM Avisos where AlumnoId = ?",AlumnoId).
+                            ExecuteNonQuery();
                         if (fechaSincroAvisos != null)
                         {
                             fechaSincroAvisos.FechaSincroAvisosHijo = FechaServidor;
@@ -229,7 +228,7 @@ namespace EvteNix.ViewModels
                 await ComprobarEstadoTransaccion();
                 DataBase.BeginTransaction();
 
-                if (HijoSelected.PadreId != null && HijoSelected.PadreId != "")
+                if (HijoSelected != null && HijoSelected.PadreId != null && HijoSelected.PadreId != "")
                 {
                     AsignarUsuarioPadre(HijoSelected.PadreId);
                 }
@@ -353,9 +352,6 @@ namespace EvteNix.ViewModels
                             return new ObservableCollection<Circulares>();
                         }
                     }
-                    // Borrado de la base de datos local
-                    DataBase.CreateCommand("DELETE FROM Circulares where AlumnoId = ?", AlumnoId).
-                        ExecuteNonQuery();
                     string url1 = Resources.UrlObtenerCirculares +
                     "?AlumnoId=" + AlumnoId;
                     circulares =
@@ -363,6 +359,9 @@ namespace EvteNix.ViewModels
                            usuarioHeredado, null, true, true);
                     if (circulares != null)
                     {
+                        // Borrado de la base de datos local
+                        DataBase.CreateCommand("DELETE FROM Circulares where AlumnoId = ?", AlumnoId).
+                            ExecuteNonQuery();
                         if (fechaSincroCirculares != null)
                         {
                             fechaSincroCirculares.FechaSincroCircularesHijo = FechaServidor;

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Newtonsoft.Json;
 using SQLite.Net.Attributes;
 
@@ -22,14 +23,14 @@ namespace EvteNix.Entities
             get
             {
                 if (!string.IsNullOrEmpty(FechaExpiracionUtcString))
-                    return DateTime.Parse(FechaExpiracionUtcString);
+                    return DateTime.Parse(FechaExpiracionUtcString, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
                 else
                     return _fechaExpiracionUtc;
             }
             set
             {
                 _fechaExpiracionUtc = value;
-                FechaExpiracionUtcString = _fechaExpiracionUtc.ToString();
+                FechaExpiracionUtcString = _fechaExpiracionUtc.ToString("o", CultureInfo.InvariantCulture);
             }
         }
     }

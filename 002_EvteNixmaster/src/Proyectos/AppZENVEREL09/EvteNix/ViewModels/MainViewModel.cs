@@ -231,6 +231,7 @@ namespace EvteNix.ViewModels
                 }
                 else
                 {
+                    DataBase.Rollback();
                     return false;
                 }
 

@@ -68,7 +68,7 @@ namespace EvteNix.Utils
             string toret = "";
             IFolder rootFolder = FileSystem.Current.LocalStorage;
             IFolder folder = await rootFolder.GetFolderAsync(folderName);
-            IFile file = await rootFolder.GetFileAsync(filepath);
+            IFile file = await folder.GetFileAsync(filepath);
             using (Stream stream = await file.OpenAsync(PCLStorage.FileAccess.Read))
             {
                 toret = new StreamReader(stream).ReadToEnd();

@@ -20,7 +20,7 @@ namespace EvteNix.Utils
             {
                 DateTime startLocal = o.Period.StartTime.Local;
                 DateTime startUTC = o.Period.StartTime.UTC;
-                if (FechaComprobacion.Date == startUTC.Date)
+                if (FechaComprobacion.Date == startLocal.Date)
                     return true;
             }
 

@@ -27,7 +27,7 @@ namespace EvteNix.ViewModels
                 DataBase.BeginTransaction();
 
 
-                if (HijoSelected.PadreId != null && HijoSelected.PadreId != "")
+                if (HijoSelected != null && HijoSelected.PadreId != null && HijoSelected.PadreId != "")
                 {
                     AsignarUsuarioPadre(HijoSelected.PadreId);
                 }
@@ -168,14 +168,14 @@ namespace EvteNix.ViewModels
 
                         }
                     }
-                    lock (locker)
-                    {
-                        DataBase.CreateCommand("DELETE FROM Circulares where AlumnoId = ?", AlumnoId).ExecuteNonQuery();
-                    }
                     string urlMensajes = (string.Format(Resources.UrlObtenerCirculares + "?AlumnoId={0}", AlumnoId));
                     circlSinc = await CallURL<ObservableCollection<Circulares>>(urlMensajes, "GET", Usuario).ConfigureAwait(false);
                     if (circlSinc != null)
                     {
+                        lock (locker)
+                        {
+                            DataBase.CreateCommand("DELETE FROM Circulares where AlumnoId = ?", AlumnoId).ExecuteNonQuery();
+                        }
                         if (fechasSincr != null)
                         {
                             fechasSincr.FechaSincroCircularesHijo = fecha;
@@ -256,7 +256,7 @@ namespace EvteNix.ViewModels
                 DataBase.BeginTransaction();
 
 
-                if (HijoSelected.PadreId != null && HijoSelected.PadreId != "")
+                if (HijoSelected != null && HijoSelected.PadreId != null && HijoSelected.PadreId != "")
                 {
                     AsignarUsuarioPadre(HijoSelected.PadreId);
                 }
@@ -271,14 +271,14 @@ namespace EvteNix.ViewModels
                 DateTime fecha = await ObtenerFechaNTP().ConfigureAwait(false); // Obtener fecha y hora de hoy
                 try
                 {
-                    lock (locker)
-                    {
-                        DataBase.CreateCommand("DELETE FROM Boletines where AlumnoId = ?", AlumnoId).ExecuteNonQuery();
-                    }
                     string urlMensajes = (string.Format(Resources.UrlObtenerBoletines + "?AlumnoId={0}", AlumnoId));
                     bolSinc = await CallURL<ObservableCollection<Boletines>>(urlMensajes, "GET", Usuario).ConfigureAwait(false);
                     if (bolSinc != null)
                     {
+                        lock (locker)
+                        {
+                            DataBase.CreateCommand("DELETE FROM Boletines where AlumnoId = ?", AlumnoId).ExecuteNonQuery();
+                        }
                         if (fechasSincr != null)
                         {
                             fechasSincr.FechaSincroBoletinesHijo = fecha;
