@@ -52,7 +52,7 @@ namespace AndroidFamiliasV2
                 convertView                 = inflater.Inflate(Resource.Layout.actividad_item, null);
             }
 
-            ActividadesPersona actividad    = (ActividadesPersona)mActividades.ElementAt(position);
+            ActividadesPersona actividad    = mActividades.ElementAt(position);
 
             convertView.FindViewById<TextView>(Resource.Id.item_asunto).Text        = "";
             convertView.FindViewById<TextView>(Resource.Id.item_fecha).Text         = "";

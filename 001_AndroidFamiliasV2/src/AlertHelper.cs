@@ -79,8 +79,8 @@ namespace AndroidFamiliasV2
                                 }
                                 else
                                 {
-                                    var mUsuario = StaticMainViewModel.mainViewModel.ObtenerUsuariosPersonaLoggeada();
-                                    if (mUsuario != null)
+                                    var usuarios = StaticMainViewModel.mainViewModel.ObtenerUsuariosPersonaLoggeada();
+                                    if (usuarios != null)
                                     {
                                         context.refreshSchools();
                                     }  

@@ -45,7 +45,7 @@ namespace AndroidFamiliasV2
 			mBusList = (LinearLayout)FindViewById(Resource.Id.bus_list);
 
 			mScroll = (ScrollView)FindViewById(Resource.Id.scroll_view);
-			mHeightIndicador = (View)FindViewById(Resource.Id.height_indicator);
+			mHeightIndicador = FindViewById(Resource.Id.height_indicator);
 
 			GlobalLayoutListener gll = null;
 			gll = new GlobalLayoutListener(() => {
@@ -119,10 +119,10 @@ namespace AndroidFamiliasV2
 				for(int position = 0; position < mRutaAlumno.ParadaList.Count; position++) {
 
 					LinearLayout.LayoutParams mLayoutParams = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.MatchParent, mHeightParadaView);
-					ParadaList mRutaActual = mRutaAlumno.ParadaList.ElementAt(position);
-					ParadaList mRutaAnterior = position == 0 ? null : mRutaAlumno.ParadaList.ElementAt(position - 1);
-					ParadaList mRutaPosterior = position == mRutaAlumno.ParadaList.Count - 1 ? null : mRutaAlumno.ParadaList.ElementAt(position + 1);
-					ParadaView mParadaView = new ParadaView(this, mHeightOfRutes, position, position == mRutaAlumno.ParadaList.Count - 1, mRutaActual, mRutaAnterior, mRutaPosterior);
+					ParadaList mParadaActual = mRutaAlumno.ParadaList.ElementAt(position);
+					ParadaList mParadaAnterior = position == 0 ? null : mRutaAlumno.ParadaList.ElementAt(position - 1);
+					ParadaList mParadaPosterior = position == mRutaAlumno.ParadaList.Count - 1 ? null : mRutaAlumno.ParadaList.ElementAt(position + 1);
+					ParadaView mParadaView = new ParadaView(this, mHeightOfRutes, position, position == mRutaAlumno.ParadaList.Count - 1, mParadaActual, mParadaAnterior, mParadaPosterior);
 					mParadaView.LayoutParameters = mLayoutParams;
 
 					mBusList.AddView(mParadaView);
@@ -171,14 +171,14 @@ namespace AndroidFamiliasV2
 		public ParadaList mParadaAnterior;
 		public ParadaList mParadaPosterior;
 
-		public ParadaView(Context context, int height, int position, bool isLastPosition, ParadaList ruta, ParadaList rutaAnterior, ParadaList rutaPosterior) : base(context) {
+		public ParadaView(Context context, int height, int position, bool isLastPosition, ParadaList parada, ParadaList paradaAnterior, ParadaList paradaPosterior) : base(context) {
 			this.mContext = context;
 			this.mHeight = height;
 			this.mPosition = position;
 			this.mIsLastPosition = isLastPosition;
-			this.mParada = ruta;
-			this.mParadaAnterior = rutaAnterior;
-			this.mParadaPosterior = rutaPosterior;
+			this.mParada = parada;
+			this.mParadaAnterior = paradaAnterior;
+			this.mParadaPosterior = paradaPosterior;
 			init();
 		}
 

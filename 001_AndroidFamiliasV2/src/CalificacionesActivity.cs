@@ -30,7 +30,7 @@ namespace AndroidFamiliasV2
 
         public override long GetItemId(int position)
         {
-            return long.Parse(position.ToString());
+            return position;
         }
 
         public override Java.Lang.Object GetItem(int position)
@@ -55,7 +55,7 @@ namespace AndroidFamiliasV2
 
             convertView.FindViewById<Android.Support.V4.Widget.Space>(Resource.Id.spaceCalificaciones).Visibility = ViewStates.Gone;
 
-            convertView.FindViewById<TextView>(Resource.Id.textViewListItemModelSeguimientoMateria).Text = modelo.IncidenciaNombre + ": " + modelo.MateriaNombre; ;
+            convertView.FindViewById<TextView>(Resource.Id.textViewListItemModelSeguimientoMateria).Text = modelo.IncidenciaNombre + ": " + modelo.MateriaNombre;
 
             convertView.FindViewById<TextView>(Resource.Id.textViewListItemModelSeguimientoProfesor).TextFormatted = Html.FromHtml("<b>" + mContext.GetString(Resource.String.profesor) + ": </b>" + modelo.ProfesorNombreApellidos);
 
@@ -180,7 +180,7 @@ namespace AndroidFamiliasV2
     public class CalificacionesActivity : Activity
     {
         ListView mCalificacionesList;
-        ListView mCalificacionesList2;
+        ListView mDetalleNotasList;
         View mLoading;
         public bool mIsLoading;
 
@@ -202,12 +202,12 @@ namespace AndroidFamiliasV2
         {
             mCalificacionesList = FindViewById<ListView>(Resource.Id.listViewCalificacionesMaterias);
             mCalificacionesList.ItemClick += OnListItemClick;
-            mCalificacionesList2 = FindViewById<ListView>(Resource.Id.listViewCalificacionesDetalleNotas);
+            mDetalleNotasList = FindViewById<ListView>(Resource.Id.listViewCalificacionesDetalleNotas);
             mLoading = FindViewById(Resource.Id.relativelayoutRoseton);
 
             FindViewById(Resource.Id.linearlayoutCalificacionesSeller).Click += delegate
             {
-                if (mCalificacionesList2.Visibility != ViewStates.Visible && StaticMainViewModel.mainViewModel.HijoSelected.Evaluaciones != null && 0 < StaticMainViewModel.mainViewModel.HijoSelected.Evaluaciones.Count)
+                if (mDetalleNotasList.Visibility != ViewStates.Visible && StaticMainViewModel.mainViewModel.HijoSelected.Evaluaciones != null && 0 < StaticMainViewModel.mainViewModel.HijoSelected.Evaluaciones.Count)
                 {
                     ArrayAdapter<string> arrayAdapter = new ArrayAdapter<string>(this, Android.Resource.Layout.SelectDialogSingleChoice);
                     foreach (var evaluacion in StaticMainViewModel.mainViewModel.HijoSelected.Evaluaciones)
@@ -260,10 +260,10 @@ namespace AndroidFamiliasV2
         {
             if (!mIsLoading)
             {
-                if (mCalificacionesList2.Visibility == ViewStates.Visible && mLastEvaluacionSelected != null)
+                if (mDetalleNotasList.Visibility == ViewStates.Visible && mLastEvaluacionSelected != null)
                 {
                     FindViewById(Resource.Id.linearlayoutErrorCalificacion).Visibility = ViewStates.Invisible;
-                    mCalificacionesList2.Visibility = ViewStates.Gone;
+                    mDetalleNotasList.Visibility = ViewStates.Gone;
                     mCalificacionesList.Visibility = ViewStates.Invisible;
                     mLoading.Visibility = ViewStates.Visible;
                     configureEvaluacionSelected();
@@ -352,16 +352,16 @@ namespace AndroidFamiliasV2
             var calificacionMateria = adapter.mCalificaciones.ElementAt(e.Position);
 
             mLoading.Visibility = ViewStates.Visible;
-            mCalificacionesList2.Visibility = ViewStates.Invisible;
+            mDetalleNotasList.Visibility = ViewStates.Invisible;
             mCalificacionesList.Visibility = ViewStates.Invisible;
             if (calificacionMateria.CalificacionesCuadernoMateria != null && 0 < calificacionMateria.CalificacionesCuadernoMateria.Count)
             {
-                mCalificacionesList2.Adapter = new CalificacionesCalificacionListAdapter(this, calificacionMateria.CalificacionesCuadernoMateria);
-                putRoseton(mCalificacionesList2);
+                mDetalleNotasList.Adapter = new CalificacionesCalificacionListAdapter(this, calificacionMateria.CalificacionesCuadernoMateria);
+                putRoseton(mDetalleNotasList);
             }
             else
             {
-                mCalificacionesList2.Adapter = null;
+                mDetalleNotasList.Adapter = null;
                 mLoading.Visibility = ViewStates.Gone;
                 FindViewById(Resource.Id.linearlayoutErrorCalificacion).Visibility = ViewStates.Visible;
                 FindViewById<TextView>(Resource.Id.textViewErrorCalificacion).Text = this.GetString(Resource.String.no_hay_evaluaciones);
@@ -410,7 +410,7 @@ namespace AndroidFamiliasV2
         /// </summary>
         protected override void OnResume()
         {
-            if (!mIsLoading && mIsDoOnResume && mCalificacionesList2.Visibility != ViewStates.Visible)
+            if (!mIsLoading && mIsDoOnResume && mDetalleNotasList.Visibility != ViewStates.Visible)
             {
                 getCalificaciones();
             }

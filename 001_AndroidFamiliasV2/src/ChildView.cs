@@ -35,7 +35,7 @@ namespace AndroidFamiliasV2
             hijo.PropertyChanged += (s, e) =>
             {
                 if (e.PropertyName == StaticMainViewModel.PROPERTY_PHOTO) loadPhoto();
-                else if (e.PropertyName == StaticMainViewModel.PROPERTY_NOTIFICATIONES_TOTALES) showAlumnoName();
+                else if (e.PropertyName == StaticMainViewModel.PROPERTY_NOTIFICACIONES_TOTALES) showAlumnoName();
             };
             refreshAlumnoName();
             loadPhoto();

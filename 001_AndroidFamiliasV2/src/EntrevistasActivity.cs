@@ -186,8 +186,6 @@ namespace AndroidFamiliasV2
 
 			await StaticMainViewModel.mainViewModel.FetchInterviews(StaticMainViewModel.mainViewModel.HijoSelected.PersonaId, StaticMainViewModel.mainViewModel.Usuario, dataProvider);
 
-			int entrevistasCount = StaticMainViewModel.mainViewModel.HijoSelected.Entrevistas?.Count ?? 0;
-
 			if (StaticMainViewModel.mainViewModel.HijoSelected.Entrevistas != null && StaticMainViewModel.mainViewModel.HijoSelected.Entrevistas.Count > 0)
 			{
 				RunOnUiThread(() =>

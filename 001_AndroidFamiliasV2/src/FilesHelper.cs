@@ -18,7 +18,7 @@ namespace AndroidFamiliasV2
         public static void createDedicatedFolder(Context context)
         {
 
-            File folder = new File((Android.OS.Environment.ExternalStorageState.Equals("mounted") ? Android.OS.Environment.ExternalStorageDirectory + "/EducamosFam" : context.FilesDir + "/EducamosFam"));
+            File folder = new File((Android.OS.Environment.ExternalStorageState.Equals(Android.OS.Environment.MediaMounted) ? Android.OS.Environment.ExternalStorageDirectory + "/EducamosFam" : context.FilesDir + "/EducamosFam"));
 
             if (!folder.Exists())
             {
@@ -29,20 +29,19 @@ namespace AndroidFamiliasV2
         public static bool existFile(Context context, string file)
         {
 
-            File fileCheck = new File((Android.OS.Environment.ExternalStorageState.Equals("mounted") ? Android.OS.Environment.ExternalStorageDirectory + "/EducamosFam/" + file : context.FilesDir + "/EducamosFam/" + file));
+            File fileCheck = new File((Android.OS.Environment.ExternalStorageState.Equals(Android.OS.Environment.MediaMounted) ? Android.OS.Environment.ExternalStorageDirectory + "/EducamosFam/" + file : context.FilesDir + "/EducamosFam/" + file));
 
             return fileCheck.Exists();
         }
 
         public static void openAutorizacionDocumento(Autorizaciones autorizacion, Activity activity)
         {
-            File file = new File(Android.OS.Environment.ExternalStorageState.Equals("mounted") ? Android.OS.Environment.ExternalStorageDirectory + "/EducamosFam/" + autorizacion.RutaAdjunto : activity.FilesDir + "/EducamosFam/" + autorizacion.RutaAdjunto);
+            File file = new File(Android.OS.Environment.ExternalStorageState.Equals(Android.OS.Environment.MediaMounted) ? Android.OS.Environment.ExternalStorageDirectory + "/EducamosFam/" + autorizacion.RutaAdjunto : activity.FilesDir + "/EducamosFam/" + autorizacion.RutaAdjunto);
             string extension = (autorizacion.RutaAdjunto.Substring(autorizacion.RutaAdjunto.LastIndexOf(".") + 1));
             if (existFile(activity, autorizacion.RutaAdjunto))
             {
                 try
                 {
-                    var appDataFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData).Replace(".config", "");
                     Intent intent = new Intent(Intent.ActionView);
                     Uri uri = Uri.FromFile(file);
                     string extFileStr = MimeTypeMap.GetFileExtensionFromUrl(uri.ToString());
@@ -70,13 +69,12 @@ namespace AndroidFamiliasV2
         public static async void openAviso(Avisos aviso, Activity activity)
         {
             var personaId = StaticMainViewModel.mainViewModel.HijoSelected.PersonaId;
-            File file = new File(Android.OS.Environment.ExternalStorageState.Equals("mounted") ? Android.OS.Environment.ExternalStorageDirectory + "/EducamosFam/" + aviso.RutaAdjunto : activity.FilesDir + "/EducamosFam/" + aviso.RutaAdjunto);
+            File file = new File(Android.OS.Environment.ExternalStorageState.Equals(Android.OS.Environment.MediaMounted) ? Android.OS.Environment.ExternalStorageDirectory + "/EducamosFam/" + aviso.RutaAdjunto : activity.FilesDir + "/EducamosFam/" + aviso.RutaAdjunto);
             string extension = (aviso.RutaAdjunto.Substring(aviso.RutaAdjunto.LastIndexOf(".") + 1));
             if (existFile(activity, aviso.RutaAdjunto))
             {
                 try
                 {
-                    var appDataFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData).Replace(".config", "");
                     Intent intent = new Intent(Intent.ActionView);
                     Uri uri = Uri.FromFile(file);
                     string extFileStr = MimeTypeMap.GetFileExtensionFromUrl(uri.ToString());
@@ -103,13 +101,12 @@ namespace AndroidFamiliasV2
         public static async void openBoletin(Boletines boletin, Activity activity)
         {
             var personaId = StaticMainViewModel.mainViewModel.HijoSelected.PersonaId;
-            File file = new File(Android.OS.Environment.ExternalStorageState.Equals("mounted") ? Android.OS.Environment.ExternalStorageDirectory + "/EducamosFam/" + boletin.NombreFichero : activity.FilesDir + "/EducamosFam/" + boletin.NombreFichero);
+            File file = new File(Android.OS.Environment.ExternalStorageState.Equals(Android.OS.Environment.MediaMounted) ? Android.OS.Environment.ExternalStorageDirectory + "/EducamosFam/" + boletin.NombreFichero : activity.FilesDir + "/EducamosFam/" + boletin.NombreFichero);
             string extension = (boletin.NombreFichero.Substring(boletin.NombreFichero.LastIndexOf(".") + 1));
             if (existFile(activity, boletin.NombreFichero))
             {
                 try
                 {
-                    var appDataFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData).Replace(".config", "");
                     Intent intent = new Intent(Intent.ActionView);
                     Uri uri = Uri.FromFile(file);
                     string extFileStr = MimeTypeMap.GetFileExtensionFromUrl(uri.ToString());
@@ -146,13 +143,12 @@ namespace AndroidFamiliasV2
         public static async void openCircular(Circulares circular, Activity activity)
         {
             var personaId = StaticMainViewModel.mainViewModel.HijoSelected.PersonaId;
-            File file = new File(Android.OS.Environment.ExternalStorageState.Equals("mounted") ? Android.OS.Environment.ExternalStorageDirectory + "/EducamosFam/" + circular.Fichero : activity.FilesDir + "/EducamosFam/" + circular.Fichero);
+            File file = new File(Android.OS.Environment.ExternalStorageState.Equals(Android.OS.Environment.MediaMounted) ? Android.OS.Environment.ExternalStorageDirectory + "/EducamosFam/" + circular.Fichero : activity.FilesDir + "/EducamosFam/" + circular.Fichero);
             string extension = (circular.Fichero.Substring(circular.Fichero.LastIndexOf(".") + 1));
             if (existFile(activity, circular.Fichero))
             {
                 try
                 {
-                    var appDataFolder = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData).Replace(".config", "");
                     Intent intent = new Intent(Intent.ActionView);
                     Uri uri = Uri.FromFile(file);
                     string extFileStr = MimeTypeMap.GetFileExtensionFromUrl(uri.ToString());

@@ -203,9 +203,9 @@ namespace AndroidFamiliasV2
 
                 var incidenciasSelected = new List<IncidenciasAlumno>();
 
-                foreach(var incidencia in mIssuesSelected)
+                foreach(var position in mIssuesSelected)
                 {
-                    incidenciasSelected.Add(((IncidenciasListAdapter)mIncidenciasList.Adapter).mIncidencias.ElementAt(incidencia));
+                    incidenciasSelected.Add(((IncidenciasListAdapter)mIncidenciasList.Adapter).mIncidencias.ElementAt(position));
                 }
 
                 var errors = 0;
@@ -252,7 +252,7 @@ namespace AndroidFamiliasV2
         {
             if (mDateClicked == 0)
             {
-                mDateFrom = new DateTime(year, (int)month + 1, day, mDateFrom.Hour, mDateFrom.Minute, mDateFrom.Second);
+                mDateFrom = new DateTime(year, month + 1, day, mDateFrom.Hour, mDateFrom.Minute, mDateFrom.Second);
 
                 var dialog = new TimePickerDialog(this, this, mDateFrom.Hour, mDateFrom.Minute, true);
                 dialog.SetCancelable(false);
@@ -260,7 +260,7 @@ namespace AndroidFamiliasV2
             }
             else
             {
-                mDateTo = new DateTime(year, (int)month + 1, day, mDateTo.Hour, mDateTo.Minute, mDateTo.Second);
+                mDateTo = new DateTime(year, month + 1, day, mDateTo.Hour, mDateTo.Minute, mDateTo.Second);
                 var dialog = new TimePickerDialog(this, this, mDateTo.Hour, mDateTo.Minute, true);
                 dialog.SetCancelable(false);
                 dialog.Show();
@@ -332,7 +332,7 @@ namespace AndroidFamiliasV2
 
             if (StaticMainViewModel.mainViewModel.HijoSelected != null && !StaticMainViewModel.mainViewModel.Usuario.EsAlumno)
             {
-                ((RelativeLayout)ActionBar.CustomView).FindViewById<TextView>(Resource.Id.actionbar_user).Text = ((Personas)StaticMainViewModel.mainViewModel.HijoSelected).Nombre;
+                ((RelativeLayout)ActionBar.CustomView).FindViewById<TextView>(Resource.Id.actionbar_user).Text = StaticMainViewModel.mainViewModel.HijoSelected.Nombre;
                 ((RelativeLayout)ActionBar.CustomView).FindViewById<TextView>(Resource.Id.actionbar_user).Visibility = ViewStates.Visible;
             }
 
@@ -420,9 +420,9 @@ namespace AndroidFamiliasV2
         {
             List<IncidenciasAlumno> incidencias = new List<IncidenciasAlumno>();
 
-            foreach(int incidencia in mIssuesSelected)
+            foreach(int position in mIssuesSelected)
             {
-                incidencias.Add(((IncidenciasListAdapter)mIncidenciasList.Adapter).mIncidencias.ElementAt(incidencia));
+                incidencias.Add(((IncidenciasListAdapter)mIncidenciasList.Adapter).mIncidencias.ElementAt(position));
             }
 
             configureButtonNewIssue(false);
@@ -446,11 +446,11 @@ namespace AndroidFamiliasV2
             {
                 if (mIncidenciasList.Adapter == null)
                 {
-                    mIncidenciasList.Adapter = new IncidenciasListAdapter(this, ((Personas)StaticMainViewModel.mainViewModel.HijoSelected).Incidencias.ToList());
+                    mIncidenciasList.Adapter = new IncidenciasListAdapter(this, StaticMainViewModel.mainViewModel.HijoSelected.Incidencias.ToList());
                 }
                 else
                 {
-                    ((IncidenciasListAdapter)mIncidenciasList.Adapter).setIndicencias(((Personas)StaticMainViewModel.mainViewModel.HijoSelected).Incidencias.ToList());
+                    ((IncidenciasListAdapter)mIncidenciasList.Adapter).setIncidencias(StaticMainViewModel.mainViewModel.HijoSelected.Incidencias.ToList());
                 }
 
                 FindViewById(Resource.Id.empty_message_layout).Visibility = ViewStates.Gone;
@@ -537,7 +537,7 @@ namespace AndroidFamiliasV2
             mIncidencias = incidenciasList;
         }
 
-        public void setIndicencias(List<IncidenciasAlumno> incidenciasList)
+        public void setIncidencias(List<IncidenciasAlumno> incidenciasList)
         {
             mIncidencias = incidenciasList;
 
@@ -546,7 +546,7 @@ namespace AndroidFamiliasV2
 
         public override long GetItemId(int position)
         {
-            return long.Parse(position.ToString());
+            return position;
         }
 
         public override Java.Lang.Object GetItem(int position)
@@ -590,7 +590,7 @@ namespace AndroidFamiliasV2
                     convertView.FindViewById<TextView>(Resource.Id.incidencia_item_justify).Text = mContext.GetString(Resource.String.incidence_label_justify);
                     convertView.FindViewById<TextView>(Resource.Id.incidencia_item_justify).SetTextColor(mContext.Resources.GetColor(Resource.Color.gray_680));
 
-                    if (((Personas)StaticMainViewModel.mainViewModel.HijoSelected).TieneGuardiaYCustodia &&
+                    if (StaticMainViewModel.mainViewModel.HijoSelected.TieneGuardiaYCustodia &&
                         !StaticMainViewModel.mainViewModel.Usuario.EsAlumno && StaticMainViewModel.mainViewModel.HijoSelected.PermisoJustificarIncidencias)
                     {
                         convertView.FindViewById(Resource.Id.incidencia_item_check_container).Visibility = ViewStates.Visible;

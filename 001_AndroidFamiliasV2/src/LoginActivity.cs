@@ -29,7 +29,7 @@ namespace AndroidFamiliasV2
         private EditText mTextPassword;
         private EditText mTextUserName;
         private EditText mTextSchool;
-        private CheckBox mRemeber;
+        private CheckBox mRemember;
         private Button mButtonEnter;
         private View mLoading;
 
@@ -39,7 +39,7 @@ namespace AndroidFamiliasV2
             this.mTextUserName = FindViewById<EditText>(Resource.Id.textEditUserName);
             this.mTextSchool = FindViewById<EditText>(Resource.Id.textSchool);
             this.mButtonEnter = FindViewById<Button>(Resource.Id.buttonEnter);
-            this.mRemeber = FindViewById<CheckBox>(Resource.Id.checkboxRemember);
+            this.mRemember = FindViewById<CheckBox>(Resource.Id.checkboxRemember);
             this.mLoading = FindViewById(Resource.Id.loading_layout);
             this.mTextPassword.Typeface = Typeface.Default;
             this.mTextPassword.TransformationMethod = new PasswordTransformationMethod();
@@ -57,8 +57,7 @@ namespace AndroidFamiliasV2
         private async Task initApp()
         {
             StaticMainViewModel.mainViewModel = StaticMainViewModel.mainViewModel != null ? StaticMainViewModel.mainViewModel : new MainViewModel();
-            var app = new SQLitePlatformAndroidN();
-            await StaticMainViewModel.mainViewModel.conectarDb(app, Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "Padres.sqlite"));
+            await StaticMainViewModel.mainViewModel.conectarDb(new SQLitePlatformAndroidN(), Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.Personal), "Padres.sqlite"));
             FilesHelper.createDedicatedFolder(this);
             checkedRemember();
 
@@ -93,7 +92,7 @@ namespace AndroidFamiliasV2
             {
                 this.mTextUserName.Text = mUsuario.NombreUsuario;
                 this.mTextSchool.Text = mUsuario.UrlAplicacion;
-                this.mRemeber.Checked = true;
+                this.mRemember.Checked = true;
                 this.mLoading.Visibility = ViewStates.Gone;
             }
             else if (mUsuario != null && mUsuario.Conectado)
@@ -102,7 +101,7 @@ namespace AndroidFamiliasV2
                 this.mTextUserName.Text = mUsuario.NombreUsuario;
                 this.mTextPassword.Text = mUsuario.Password;
                 this.mTextSchool.Text = mUsuario.UrlAplicacion;
-                this.mRemeber.Checked = true;
+                this.mRemember.Checked = true;
                 login();
 
             }
@@ -135,16 +134,13 @@ namespace AndroidFamiliasV2
                 var startSession = await StaticMainViewModel.mainViewModel.IniciarSesion(this.mTextUserName.Text.Trim(), 
                                                                                          this.mTextPassword.Text.Trim(),
                                                                                          this.mTextSchool.Text.Trim(), "");
-                var sync = false;
                 if (1 == startSession)
                 {
-                    sync = await StaticMainViewModel.mainViewModel.Sincronizar();
-                    resultLogin(sync);
+                    resultLogin(await StaticMainViewModel.mainViewModel.Sincronizar());
                 }
                 else if (startSession == 0 || startSession == 3)
                 {
-                    sync = false;
-                    resultLogin(sync);
+                    resultLogin(false);
                 }
                 else if (2 == startSession)
                 {
@@ -162,11 +158,11 @@ namespace AndroidFamiliasV2
             }
             else
             {
-                bool loCheck = await StaticMainViewModel.mainViewModel.IniciarSesionSinConexion(this.mTextUserName.Text.Trim(), this.mTextPassword.Text.Trim(), this.mTextSchool.Text.Trim(), "");
+                bool sesionIniciada = await StaticMainViewModel.mainViewModel.IniciarSesionSinConexion(this.mTextUserName.Text.Trim(), this.mTextPassword.Text.Trim(), this.mTextSchool.Text.Trim(), "");
 
-                if (loCheck)
+                if (sesionIniciada)
                 {
-                    StaticMainViewModel.mainViewModel.Usuario.RecordarUsuario = this.mRemeber.Checked;
+                    StaticMainViewModel.mainViewModel.Usuario.RecordarUsuario = this.mRemember.Checked;
                     await StaticMainViewModel.mainViewModel.GuardarDatosUsuario();
                     goActivityLogin();
                     this.Finish();
@@ -194,7 +190,7 @@ namespace AndroidFamiliasV2
             }
             else
             {
-                StaticMainViewModel.mainViewModel.Usuario.RecordarUsuario = this.mRemeber.Checked;
+                StaticMainViewModel.mainViewModel.Usuario.RecordarUsuario = this.mRemember.Checked;
                 await StaticMainViewModel.mainViewModel.GuardarDatosUsuario();
                 goActivityLogin();
                 this.Finish();

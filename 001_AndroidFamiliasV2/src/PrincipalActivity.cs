@@ -106,7 +106,7 @@ namespace AndroidFamiliasV2
                 {
                     loadUserPhoto();
                 }
-                else if (e.PropertyName.Equals(StaticMainViewModel.PROPERTY_NOTIFICATIONES_TOTALES))
+                else if (e.PropertyName.Equals(StaticMainViewModel.PROPERTY_NOTIFICACIONES_TOTALES))
                 { 
                     refreshNotifications();
                 }

@@ -98,7 +98,7 @@ namespace AndroidFamiliasV2
         /// </summary>
         public void configureReciboContainer()
         {
-            Recibos recibo              = (Recibos)mRecibosListAdapter.mRecibosList.ElementAt(mLastReciboSelected);
+            Recibos recibo              = mRecibosListAdapter.mRecibosList.ElementAt(mLastReciboSelected);
 
             FindViewById<TextView>(Resource.Id.recibos_concepto).Text        = "";
             FindViewById<TextView>(Resource.Id.recibos_formapago).Text       = "";

@@ -53,7 +53,7 @@ namespace AndroidFamiliasV2
                 convertView             = inflater.Inflate(Resource.Layout.recibo_element, null);
             }
 
-            Recibos recibo          = (Recibos)mRecibosList.ElementAt(position);
+            Recibos recibo          = mRecibosList.ElementAt(position);
 
             convertView.FindViewById<TextView>(Resource.Id.recibo_concepto).Text    = "";
             convertView.FindViewById<TextView>(Resource.Id.recibo_formapago).Text   = "";

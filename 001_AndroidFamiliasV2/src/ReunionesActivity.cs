@@ -64,7 +64,7 @@ namespace AndroidFamiliasV2
         /// </summary>
         public void configureViewReunion(Int32 position)
         {
-            Reuniones reunion               = (Reuniones)((ReunionesListAdapter)mReunionesList.Adapter).mReunionesList.ElementAt(position);
+            Reuniones reunion               = ((ReunionesListAdapter)mReunionesList.Adapter).mReunionesList.ElementAt(position);
 
             FindViewById<TextView>(Resource.Id.reunion_asunto_reunion).Text     = reunion.Asunto;
             FindViewById<TextView>(Resource.Id.reunion_fecha_reunion).Text      = reunion.FechaInicioFormat.Substring(0, 1).ToUpper() + reunion.FechaInicioFormat.Substring(1, reunion.FechaInicioFormat.Length - 1); 
@@ -114,7 +114,7 @@ namespace AndroidFamiliasV2
         /// <param name="position">Posicion de la lista para editar</param>
         public async Task aceptarRechazarReunion(Int32 position)
         {
-            Reuniones reunion = (Reuniones)((ReunionesListAdapter)mReunionesList.Adapter).mReunionesList.ElementAt(position);
+            Reuniones reunion = ((ReunionesListAdapter)mReunionesList.Adapter).mReunionesList.ElementAt(position);
 
             mIsLoading              = true;
             mLoading.Visibility     = ViewStates.Visible;

@@ -54,7 +54,7 @@ namespace AndroidFamiliasV2
                 convertView = inflater.Inflate(Resource.Layout.reunion_element, null);
             }
 
-            Reuniones reunion               = (Reuniones)mReunionesList.ElementAt(position);
+            Reuniones reunion               = mReunionesList.ElementAt(position);
 
             convertView.FindViewById<TextView>(Resource.Id.reunion_asunto).Text         = "";
             convertView.FindViewById<TextView>(Resource.Id.reunion_fecha).Text          = "";

@@ -6,7 +6,7 @@ namespace AndroidFamiliasV2
     {
         public static MainViewModel mainViewModel = null;
         public static string PROPERTY_PHOTO = "Foto";
-        public static string PROPERTY_NOTIFICATIONES_TOTALES = "NotificacionesTotales";
+        public static string PROPERTY_NOTIFICACIONES_TOTALES = "NotificacionesTotales";
         public static bool isOfflineSession = false;
     }
 }

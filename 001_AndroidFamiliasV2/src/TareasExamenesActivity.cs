@@ -57,7 +57,7 @@ namespace AndroidFamiliasV2
 
 		public void OnListItemClick(object sender, AdapterView.ItemClickEventArgs e) {
 
-			var mListAdapter = (TareasExamenesListAdapterListAdapter)mTareasExamenesList.Adapter;
+			var mListAdapter = (TareasExamenesListAdapter)mTareasExamenesList.Adapter;
 			if (mListAdapter.mObjects.ElementAt(e.Position) is Tareas) {
 				var mTarea = (Tareas)mListAdapter.mObjects.ElementAt(e.Position);
 
@@ -142,13 +142,13 @@ namespace AndroidFamiliasV2
 				mTareasExamenesList.Visibility = ViewStates.Invisible;
 				mDictTareasExamenes.Clear();
 
-				foreach (Tareas mCal in StaticMainViewModel.mainViewModel.HijoSelected.TareasYExamenes) {
-					DateTime mDtActual = new DateTime(mCal.Fecha.Year, mCal.Fecha.Month, mCal.Fecha.Day);
+				foreach (Tareas mTarea in StaticMainViewModel.mainViewModel.HijoSelected.TareasYExamenes) {
+					DateTime mDtActual = new DateTime(mTarea.Fecha.Year, mTarea.Fecha.Month, mTarea.Fecha.Day);
 					if (mDictTareasExamenes.ContainsKey(mDtActual)) {
-						mDictTareasExamenes[mDtActual].Add(mCal);
+						mDictTareasExamenes[mDtActual].Add(mTarea);
 					}
 					else {
-						mDictTareasExamenes.Add(mDtActual, new List<Tareas> { mCal });
+						mDictTareasExamenes.Add(mDtActual, new List<Tareas> { mTarea });
 					}
 				}
 
@@ -157,16 +157,16 @@ namespace AndroidFamiliasV2
 					var mDt = new List<DateTime>(mDictTareasExamenes.Keys)[index];
 					mFinalList.Add(new DateTime(mDt.Year, mDt.Month, mDt.Day));
 
-					foreach (Tareas mCal in mDictTareasExamenes[mDt]) {
-						mFinalList.Add(mCal);
+					foreach (Tareas mTarea in mDictTareasExamenes[mDt]) {
+						mFinalList.Add(mTarea);
 					}
 				}
 
 				if (mTareasExamenesList.Adapter == null) {
-					mTareasExamenesList.Adapter = new TareasExamenesListAdapterListAdapter(this, mFinalList);
+					mTareasExamenesList.Adapter = new TareasExamenesListAdapter(this, mFinalList);
 				} 
 				else {
-					((TareasExamenesListAdapterListAdapter)mTareasExamenesList.Adapter).setObjects(mFinalList);
+					((TareasExamenesListAdapter)mTareasExamenesList.Adapter).setObjects(mFinalList);
 				} 
 					
 				putRoseton();
@@ -221,8 +221,8 @@ namespace AndroidFamiliasV2
 				int mCounter = 0;
 				bool mIsSelectedPosition = false;
 
-				foreach (var mPos in ((TareasExamenesListAdapterListAdapter)mTareasExamenesList.Adapter).mObjects) {
-					if (mPos is DateTime && !mIsSelectedPosition) {
+				foreach (var mObject in ((TareasExamenesListAdapter)mTareasExamenesList.Adapter).mObjects) {
+					if (mObject is DateTime && !mIsSelectedPosition) {
 						if (mCountElements == mPositionDate) {
 							mPositionListView = mCounter;
 							mIsSelectedPosition = true;
@@ -279,18 +279,18 @@ namespace AndroidFamiliasV2
 		public void OnClick(View v) {
 			if (v.Tag != null) {
 				var mItemPos = Int32.Parse(v.Tag.ToString());
-				var mListAdapter = (TareasExamenesListAdapterListAdapter)mTareasExamenesList.Adapter;
+				var mListAdapter = (TareasExamenesListAdapter)mTareasExamenesList.Adapter;
 				refreshTarea((Tareas)mListAdapter.mObjects.ElementAt(mItemPos));
 			}
 		}
 	}
 
-	class TareasExamenesListAdapterListAdapter : BaseAdapter {
+	class TareasExamenesListAdapter : BaseAdapter {
 
 		private readonly Context mContext;
 		public List<object> mObjects;
 
-		public TareasExamenesListAdapterListAdapter(Context context, List<object> objectList) {
+		public TareasExamenesListAdapter(Context context, List<object> objectList) {
 			mContext = context;
 			mObjects = objectList;
 		}
@@ -320,9 +320,9 @@ namespace AndroidFamiliasV2
 
 				convertView = ((LayoutInflater)mContext.GetSystemService(Context.LayoutInflaterService)).Inflate(Resource.Layout.TareasExamenesHeaderRowView, null);
 
-				DateTime mCal = (DateTime)obj;
+				DateTime mFecha = (DateTime)obj;
 				TextView mTextView = convertView.FindViewById<TextView>(Resource.Id.header);
-				mTextView.Text = getHeaderName(mCal);
+				mTextView.Text = getHeaderName(mFecha);
 			}
 			else if (obj is Tareas) {
 
@@ -383,11 +383,11 @@ namespace AndroidFamiliasV2
 				return mContext.GetString(Resource.String.str_tomorrow);
 			}
 			else {
-				string mToday = string.Format("{0:D}", dt);
-				if (!String.IsNullOrEmpty(mToday) && 0 < mToday.Length) {
-					mToday = mToday.Substring(0, 1).ToUpper() + mToday.Substring(1, mToday.Length - 1);
+				string mFecha = string.Format("{0:D}", dt);
+				if (!String.IsNullOrEmpty(mFecha) && 0 < mFecha.Length) {
+					mFecha = mFecha.Substring(0, 1).ToUpper() + mFecha.Substring(1, mFecha.Length - 1);
 				}
-				return mToday;
+				return mFecha;
 			}
 		}
 	}
