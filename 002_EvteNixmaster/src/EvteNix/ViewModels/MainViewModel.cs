@@ -1571,7 +1571,7 @@ namespace EvteNix.ViewModels
 
         private async Task GetLogColegio(Usuario usuarioHeredado)
         {
-            // The linked login's own sync (Proyectos/AppZENVEREL09): its token, context, school, person and children.
+            // The linked login's own sync: its token, context, school, person and children.
             await ObtenerLoginHeredadoSincro(usuarioHeredado);
         }
 
