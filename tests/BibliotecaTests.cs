@@ -220,7 +220,7 @@ namespace Tests
             // The same calls with a token FijaLogin did not issue, and the headers the library sends for a linked login.
             using (var http = new HttpClient())
             {
-                http.DefaultRequestHeaders.Add("TokenWS", vm.BookBuilderToken);
+                http.DefaultRequestHeaders.Add("TokenWS", vm.TokenUsuario);
                 http.DefaultRequestHeaders.Add("UsuarioWS", "|");
                 foreach (string contador in new[] { "Mensajes", "Eventos", "Recibos", "Actividades" })
                 {

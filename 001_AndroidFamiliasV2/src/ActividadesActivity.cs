@@ -70,7 +70,7 @@ namespace AndroidFamiliasV2
             ActividadesPersona actividad = ((ActividadesListAdapter)mActividadesList.Adapter).mActividades.ElementAt(mLastActividadSelected);
 
             mLoading.Visibility = ViewStates.Visible;
-            if (!await StaticMainViewModel.mainViewModel.DarseBajaEvento(actividad.IdConcepto, (StaticMainViewModel.mainViewModel.HijoSelected == null ? StaticMainViewModel.mainViewModel.Usuario.PersonaId : StaticMainViewModel.mainViewModel.HijoSelected.PersonaId))) {
+            if (!await StaticMainViewModel.mainViewModel.InscribirseEvento(actividad.IdConcepto, (StaticMainViewModel.mainViewModel.HijoSelected == null ? StaticMainViewModel.mainViewModel.Usuario.PersonaId : StaticMainViewModel.mainViewModel.HijoSelected.PersonaId))) {
                 AlertHelper.showGeneralAlertDialog(this, Resource.String.error_inscribir_actividad, Resource.String.aceptar, Resource.String.dialog_error_titulo);
             }
             mLoading.Visibility = ViewStates.Gone;

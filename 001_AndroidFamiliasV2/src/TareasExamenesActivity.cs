@@ -104,7 +104,7 @@ namespace AndroidFamiliasV2
 		public async Task refreshTarea(Tareas tarea) {
 			mLoading.Visibility = ViewStates.Visible;
 
-			if (!await StaticMainViewModel.mainViewModel.CambiarEstadoTous(tarea, !tarea.Visto)) {
+			if (!await StaticMainViewModel.mainViewModel.CambiarEstadoTarea(tarea, !tarea.Visto)) {
 				AlertHelper.showGeneralAlertDialog(this, Resource.String.str_error_change_estado_tarea, 
 				                                   Resource.String.str_accept, Resource.String.str_dialog_back);
 			}

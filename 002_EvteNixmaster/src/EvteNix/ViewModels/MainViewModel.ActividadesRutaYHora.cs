@@ -17,9 +17,6 @@ using SQLite.Net.Interop;
 using System.Xml.Serialization;
 using System.Linq.Expressions;
 
-#if DEBUG
-#endif
-
 namespace EvteNix.ViewModels
 {
     public partial class MainViewModel : INotifyPropertyChanged
@@ -167,7 +164,7 @@ namespace EvteNix.ViewModels
 
         #region Métodos para actividades
 
-        public async Task<bool> DarseBajaEvento(string actividadId, string alumnoId)
+        public async Task<bool> InscribirseEvento(string actividadId, string alumnoId)
         {
             //Necesaria la inscripción al evento
             NuevaInscripcion nuevaInscripcion = new NuevaInscripcion(alumnoId, actividadId);

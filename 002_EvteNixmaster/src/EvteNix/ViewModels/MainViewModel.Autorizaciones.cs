@@ -163,8 +163,8 @@ namespace EvteNix.ViewModels
 
         public async Task<bool> ActualizarEstadoAutorizacion(Entities.Autorizaciones autorizacion, string alumnoId)
         {
-            var leidaDto = new NuevaAutorizacion(autorizacion.ActividadId, alumnoId);
-            List<bool> resultadoOk = await CallURL<List<bool>>(Resources.UrlNuevaAutorizacion, "POST", Usuario, leidaDto, true, true);
+            var nuevaAutorizacion = new NuevaAutorizacion(autorizacion.ActividadId, alumnoId);
+            List<bool> resultadoOk = await CallURL<List<bool>>(Resources.UrlNuevaAutorizacion, "POST", Usuario, nuevaAutorizacion, true, true);
             if (resultadoOk != null && resultadoOk.Count > 0)
             {
                 if (resultadoOk[0])

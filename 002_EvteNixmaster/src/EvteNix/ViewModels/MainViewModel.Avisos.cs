@@ -147,10 +147,10 @@ namespace EvteNix.ViewModels
                             return new ObservableCollection<Avisos>();
                         }
                     }
-                    string url1 = Resources.UrlObtenerAvisos +
+                    string urlAvisos = Resources.UrlObtenerAvisos +
                     "?AlumnoId=" + AlumnoId;
                     avisos =
-                        await CallURL<ObservableCollection<Avisos>>(url1, "GET",
+                        await CallURL<ObservableCollection<Avisos>>(urlAvisos, "GET",
                            usuarioHeredado, null, true, true);
                     if (avisos != null)
                     {
@@ -352,10 +352,10 @@ namespace EvteNix.ViewModels
                             return new ObservableCollection<Circulares>();
                         }
                     }
-                    string url1 = Resources.UrlObtenerCirculares +
+                    string urlCirculares = Resources.UrlObtenerCirculares +
                     "?AlumnoId=" + AlumnoId;
                     circulares =
-                        await CallURL<ObservableCollection<Circulares>>(url1, "GET",
+                        await CallURL<ObservableCollection<Circulares>>(urlCirculares, "GET",
                            usuarioHeredado, null, true, true);
                     if (circulares != null)
                     {

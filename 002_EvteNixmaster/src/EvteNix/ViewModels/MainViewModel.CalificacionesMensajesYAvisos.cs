@@ -50,13 +50,13 @@ namespace EvteNix.ViewModels
                     try
                     {
                         //Obtenemos las calficaciones del alumno,escuela y evaluacion
-                        var lnp = from s in DataBase.Table<ModeloCalificacionesAlumnoEvaluacionMovilidad>()
+                        var calificacionesGuardadas = from s in DataBase.Table<ModeloCalificacionesAlumnoEvaluacionMovilidad>()
                                   where s.AlumnoId == AlumnoId
                                   && s.EvaluacionId == evaluacionId
                                   select s;
-                        if(lnp!=null)
+                        if(calificacionesGuardadas!=null)
                         {
-                            lista = new ObservableCollection<ModeloCalificacionesAlumnoEvaluacionMovilidad>(lnp);
+                            lista = new ObservableCollection<ModeloCalificacionesAlumnoEvaluacionMovilidad>(calificacionesGuardadas);
                             
                             foreach (var calificacion in lista)
                             {
@@ -265,11 +265,11 @@ namespace EvteNix.ViewModels
                                 {
                                     AnteriorPagina = paginaActual;
                                     
-                                    var queeMail = DataBase.Table<Entities.Mensajes>().Where(me => me.PersonaId == usuarioEx.PersonaId 
+                                    var mensajesPagina = DataBase.Table<Entities.Mensajes>().Where(me => me.PersonaId == usuarioEx.PersonaId 
                                     && me.Num >= numPaginacion && me.Num <= numPaginacionMas).ToList();
-                                    if (queeMail != null && queeMail.Count() > 0)
+                                    if (mensajesPagina != null && mensajesPagina.Count() > 0)
                                     {
-                                        Usuario.Mensajes.AddRange(queeMail);
+                                        Usuario.Mensajes.AddRange(mensajesPagina);
                                     }
                                 }
                                 
@@ -426,8 +426,6 @@ namespace EvteNix.ViewModels
 
                 DataBase.BeginTransaction();
 
-                FechasSincro fecha = null;
-
                 DateTime fechaUltimaSincro = await getFechaSincroAviso(AlumnoId);
                 ObservableCollection<Avisos> avisos = null;
 
@@ -469,10 +467,10 @@ namespace EvteNix.ViewModels
                 {
                     try
                     {
-                        var querya = from s in DataBase.Table<Avisos>()
+                        var avisosGuardados = from s in DataBase.Table<Avisos>()
                                     where s.AlumnoId == AlumnoId
                                     select s;
-                        if(!querya.Any())
+                        if(!avisosGuardados.Any())
                         {
                             avisos = await CallURL<ObservableCollection<Avisos>>(Resources.UrlObtenerAviso + HijoSelected.PersonaId, "GET", usuarioHeredado);
                             if (avisos != null && avisos.Count > 0)
@@ -522,7 +520,7 @@ namespace EvteNix.ViewModels
                             }
                             else
                             {
-                                avisos = new ObservableCollection<Avisos>(querya);
+                                avisos = new ObservableCollection<Avisos>(avisosGuardados);
                             }
                         }
                     }

@@ -168,8 +168,8 @@ namespace EvteNix.ViewModels
 
                         }
                     }
-                    string urlMensajes = (string.Format(Resources.UrlObtenerCirculares + "?AlumnoId={0}", AlumnoId));
-                    circlSinc = await CallURL<ObservableCollection<Circulares>>(urlMensajes, "GET", Usuario).ConfigureAwait(false);
+                    string urlCirculares = (string.Format(Resources.UrlObtenerCirculares + "?AlumnoId={0}", AlumnoId));
+                    circlSinc = await CallURL<ObservableCollection<Circulares>>(urlCirculares, "GET", Usuario).ConfigureAwait(false);
                     if (circlSinc != null)
                     {
                         lock (locker)
@@ -271,8 +271,8 @@ namespace EvteNix.ViewModels
                 DateTime fecha = await ObtenerFechaNTP().ConfigureAwait(false); // Obtener fecha y hora de hoy
                 try
                 {
-                    string urlMensajes = (string.Format(Resources.UrlObtenerBoletines + "?AlumnoId={0}", AlumnoId));
-                    bolSinc = await CallURL<ObservableCollection<Boletines>>(urlMensajes, "GET", Usuario).ConfigureAwait(false);
+                    string urlBoletines = (string.Format(Resources.UrlObtenerBoletines + "?AlumnoId={0}", AlumnoId));
+                    bolSinc = await CallURL<ObservableCollection<Boletines>>(urlBoletines, "GET", Usuario).ConfigureAwait(false);
                     if (bolSinc != null)
                     {
                         lock (locker)

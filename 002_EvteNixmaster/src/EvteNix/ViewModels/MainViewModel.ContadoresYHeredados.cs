@@ -21,10 +21,10 @@ namespace EvteNix.ViewModels
         {
             try
             {
-                Contador contMensajeSinLeer = null;
+                Contador contadoresUsuario = null;
                 ObservableCollection<EstadosInt> estadosContadores = null;
                 EstadosInt contMensajesSinLeer = null;
-                EstadosInt contActividadNuevaProfesor = null;
+                EstadosInt contReunionesNuevas = null;
                 EstadosInt contNacimiento = null;
                 EstadosInt contActividades = null;
                 EstadosInt contRecibos = null;
@@ -33,10 +33,10 @@ namespace EvteNix.ViewModels
 
                 if (usuarioHeredado.Contadores != null && usuarioHeredado.Contadores.Count > 0)
                 {
-                    contMensajeSinLeer = usuarioHeredado.Contadores.Where(cont => cont.Key == (int)UsuariosPropiedades.ContMensajesSinLeer).FirstOrDefault();
-                    if (contMensajeSinLeer != null)
+                    contadoresUsuario = usuarioHeredado.Contadores.Where(cont => cont.Key == (int)UsuariosPropiedades.ContMensajesSinLeer).FirstOrDefault();
+                    if (contadoresUsuario != null)
                     {
-                        estadosContadores = new ObservableCollection<EstadosInt>(contMensajeSinLeer.Contadores);
+                        estadosContadores = new ObservableCollection<EstadosInt>(contadoresUsuario.Contadores);
                     }
                 }
 
@@ -52,12 +52,12 @@ namespace EvteNix.ViewModels
 
                 if (estadosContadores != null)
                 {
-                    contActividadNuevaProfesor = estadosContadores.Where(con => con.Key == (int)EstadosContadores.ReunionNueva).FirstOrDefault();
+                    contReunionesNuevas = estadosContadores.Where(con => con.Key == (int)EstadosContadores.ReunionNueva).FirstOrDefault();
                 }
 
-                if (contActividadNuevaProfesor != null)
+                if (contReunionesNuevas != null)
                 {
-                    ReunionesNuevas += contActividadNuevaProfesor.Value;
+                    ReunionesNuevas += contReunionesNuevas.Value;
                 }
 
                 if (estadosContadores != null)
@@ -114,16 +114,16 @@ namespace EvteNix.ViewModels
 
                 ObservableCollection<EstadosInt> estadosContadores = null;
                 EstadosInt contMensajesSinLeer = null;
-                EstadosInt contActividadNuevaProfesor = null;
+                EstadosInt contReunionesNuevas = null;
                 EstadosInt contNacimiento = null;
                 EstadosInt contActividades = null;
                 EstadosInt contRecibos = null;
 
-                Contador contMensajeSinLeer = usuarioHeredado.Contadores.Where(cont => cont.Key == (int)UsuariosPropiedades.ContMensajesSinLeer).FirstOrDefault();
+                Contador contadoresUsuario = usuarioHeredado.Contadores.Where(cont => cont.Key == (int)UsuariosPropiedades.ContMensajesSinLeer).FirstOrDefault();
 
-                if (contMensajeSinLeer != null)
+                if (contadoresUsuario != null)
                 {
-                    estadosContadores = new ObservableCollection<EstadosInt>(contMensajeSinLeer.Contadores);
+                    estadosContadores = new ObservableCollection<EstadosInt>(contadoresUsuario.Contadores);
                 }
 
                 if (estadosContadores != null)
@@ -138,12 +138,12 @@ namespace EvteNix.ViewModels
 
                 if (estadosContadores != null)
                 {
-                    contActividadNuevaProfesor = estadosContadores.Where(con => con.Key == (int)EstadosContadores.ReunionNueva).FirstOrDefault();
+                    contReunionesNuevas = estadosContadores.Where(con => con.Key == (int)EstadosContadores.ReunionNueva).FirstOrDefault();
                 }
 
-                if (contActividadNuevaProfesor != null && hijo != null)
+                if (contReunionesNuevas != null && hijo != null)
                 {
-                    hijo.ReunionesNuevas += contActividadNuevaProfesor.Value;
+                    hijo.ReunionesNuevas += contReunionesNuevas.Value;
                 }
 
                 if (estadosContadores != null)
@@ -220,7 +220,7 @@ namespace EvteNix.ViewModels
                     Contexto contexto = await CallURL<Contexto>(Properties.Resources.UrlLogin + "/" + login.AlumnosVinculados[0].PK_Colegio.ColegioId, "POST", login.AlumnosVinculados[0]);
                     if (contexto != null)
                     {
-                        HijosColegio hijos = await CallURL<HijosColegio>(Properties.Resources.UrlObtenerHijosColegio, "GET", contexto.Usuario);
+                        await CallURL<HijosColegio>(Properties.Resources.UrlObtenerHijosColegio, "GET", contexto.Usuario);
                     }
                 }
             }

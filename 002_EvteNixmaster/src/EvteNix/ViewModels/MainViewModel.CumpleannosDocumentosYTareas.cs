@@ -127,8 +127,7 @@ namespace EvteNix.ViewModels
                 AsignarUsuarioPadre(HijoSelected.PadreId);
             }
             var url = string.Format(Resources.UrlObtenerCircular + "?CircularId={0}", Circular.Id);
-            var tempCircular = await CallURL<byte[]>(url, "GET", Usuario, null, true);
-            return tempCircular;
+            return await CallURL<byte[]>(url, "GET", Usuario, null, true);
         }
 
         public async Task<byte[]> ObtenerBoletines(Boletines boletin)
@@ -138,8 +137,7 @@ namespace EvteNix.ViewModels
                 AsignarUsuarioPadre(HijoSelected.PadreId);
             }
             var url = string.Format(Resources.UrlObtenerBoletin + "?boletinId={0}", boletin.ClaseAlumnoBoletinId);
-            var tempBoletin = await CallURL<byte[]>(url, "GET", Usuario, null, true);
-            return tempBoletin;
+            return await CallURL<byte[]>(url, "GET", Usuario, null, true);
         }
 
         public async Task<byte[]> ObtenerAvisos(Avisos aviso, string alumnoId)
@@ -149,8 +147,7 @@ namespace EvteNix.ViewModels
                 AsignarUsuarioPadre(HijoSelected.PadreId);
             }
             var url = string.Format(Resources.UrlObtenerAviso + "?avisoId={0}&alumnoId={1}", aviso.Id, alumnoId);
-            var tempAvisos = await CallURL<byte[]>(url, "GET", Usuario, null, true);
-            return tempAvisos;
+            return await CallURL<byte[]>(url, "GET", Usuario, null, true);
         }
 
         public async Task<byte[]> ObtenerAutorizacion(string ActividadId)
@@ -160,8 +157,7 @@ namespace EvteNix.ViewModels
                 AsignarUsuarioPadre(HijoSelected.PadreId);
             }
             var url = string.Format(Resources.UrlObtenerAutorizacion + "?AutorizacionId={0}", ActividadId);
-            var tempAvisos = await CallURL<byte[]>(url, "GET", Usuario, null, true);
-            return tempAvisos;
+            return await CallURL<byte[]>(url, "GET", Usuario, null, true);
         }
 
         public async Task<ObservableCollection<Tareas>> CargarTareas(string alumnoId, Usuario usuarioHeredado, bool local)
@@ -215,7 +211,6 @@ namespace EvteNix.ViewModels
                 {
                     var sincroTratar = new DateTime();
                     var FechaSincro = CategoriaPreferencias.UltimaSincroTareas;
-                    var FechaSincroReal = CategoriaPreferencias.RealUltimaSincroTareas;
                     var FechaSincroServer = await ObtenerUltimaSincroTareas();
                     if (FechaSincro != "NO" && FechaSincroServer == null)
                     {
@@ -229,15 +224,13 @@ namespace EvteNix.ViewModels
                         }
                     }
                     InsertCategoriaPreferencias("EstadoTareas");
-                    var nuevasTareasTemp = new EstadoTareas();
-                    nuevasTareasTemp =
+                    var nuevasTareasTemp =
                         TratarJSON<EstadoTareas>(
                             await
                                 CallURL<EstadoTareas>(
                                     string.Format(Resources.UrlObtenerEstadoTareas + "?fecha={0}", FormatDate(sincroTratar)), "GET",
                                     Usuario, null, true));
-                    var nuevosMovimientosTareas = new EvteNix.Entities.Tareas();
-                    nuevosMovimientosTareas = TratarJSON<Tareas>(nuevasTareasTemp.TareasModificadas);
+                    var nuevosMovimientosTareas = TratarJSON<Tareas>(nuevasTareasTemp.TareasModificadas);
 
                     var tareaTotal = new ObservableCollection<Tareas>();
                     try

@@ -69,9 +69,8 @@ namespace EvteNix.ViewModels
         {
             using (DataBase = new SQLiteConnection(
                        Platform, Path,
-                       (SQLite.Net.Interop.SQLiteOpenFlags)(
-                            SQLiteOpenFlags.ReadWrite |
-                            SQLiteOpenFlags.Create)))
+                       SQLiteOpenFlags.ReadWrite |
+                       SQLiteOpenFlags.Create))
             {
                 DataBase.BeginTransaction();
                 var fecha = DataBase.Table<FechasSincro>().Where(
@@ -130,9 +129,8 @@ namespace EvteNix.ViewModels
         {
             using (DataBase = new SQLiteConnection(
                        Platform, Path,
-                       (SQLite.Net.Interop.SQLiteOpenFlags)(
-                           SQLiteOpenFlags.ReadWrite |
-                           SQLiteOpenFlags.Create)))
+                       SQLiteOpenFlags.ReadWrite |
+                       SQLiteOpenFlags.Create))
             {
                 DataBase.BeginTransaction();
                 var fecha = DataBase.Table<FechasSincro>().Where(
@@ -185,9 +183,8 @@ namespace EvteNix.ViewModels
 		{
             using (DataBase = new SQLiteConnection(
                        Platform, Path,
-                       (SQLite.Net.Interop.SQLiteOpenFlags)(
-                          SQLiteOpenFlags.ReadWrite |
-                          SQLiteOpenFlags.Create)))
+                       SQLiteOpenFlags.ReadWrite |
+                       SQLiteOpenFlags.Create))
             {
                 await ComprobarEstadoTransaccion();
 				DataBase.BeginTransaction();

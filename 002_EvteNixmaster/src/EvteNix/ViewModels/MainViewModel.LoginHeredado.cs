@@ -59,12 +59,10 @@ namespace EvteNix.ViewModels
                 }
 
                 //OBTENER DATOS DE LA PERSONA
-                var persona = new Personas();
-                persona = contexto.Persona;
+                var persona = contexto.Persona;
 
                 //OBTENER DATOS DEL COLEGIO CONFIGURADO
-                var colegio = new Colegios();
-                colegio = contexto.Colegio;
+                var colegio = contexto.Colegio;
                 colegio.PersonaId = persona.PersonaId;
 
                 //ASIGNAR CALENDARIO ESCOLAR ID A USUARIO
@@ -118,7 +116,7 @@ namespace EvteNix.ViewModels
                 usuarioHeredado.PK_Persona.Colegios = new ObservableCollection<Colegios>(colegios);
 
                 //VALIDAR QUE SI ES PADRE O ALUMNO
-                if (usuarioHeredado.PK_Persona.TipoUsuario == 3 || usuarioHeredado.PK_Persona.TipoUsuario == 5)
+                if (usuarioHeredado.PK_Persona.TipoUsuario == (int)TiposPersona.Alumno || usuarioHeredado.PK_Persona.TipoUsuario == (int)TiposPersona.AlumnoColaborador)
                 {
                     usuarioHeredado.EsAlumno = true;
                 }
@@ -215,8 +213,7 @@ namespace EvteNix.ViewModels
 
             try
             {
-                var us = DataBase.Table<Usuario>().Where(p => p.NombreUsuario == usuario && p.Password == password && p.UrlAplicacion == urlAplicacion).FirstOrDefault();
-                usuarioHeredado = us;
+                usuarioHeredado = DataBase.Table<Usuario>().Where(p => p.NombreUsuario == usuario && p.Password == password && p.UrlAplicacion == urlAplicacion).FirstOrDefault();
             }
             catch (Exception e)
             {

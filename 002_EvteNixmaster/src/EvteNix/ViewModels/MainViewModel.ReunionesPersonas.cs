@@ -86,8 +86,7 @@ namespace EvteNix.ViewModels
                             if (fechasSincro != null && fechasSincro.FechaSincroReunionesPadre != DateTime.MinValue && System.DateTime.Now.Subtract(fechasSincro.FechaSincroReunionesPadre).Days < 15)
                             {
                                 string url = string.Format(Resources.UrlObtenerEstadoReuniones + "?fecha={0}", FormatDate(fechasSincro.FechaSincroReunionesPadre));
-                                var content = await CallURL<EstadoReuniones>(url, "GET", usuarioEx);
-                                reu = content;
+                                reu = await CallURL<EstadoReuniones>(url, "GET", usuarioEx);
 
                                 if (reu != null)
                                 {
@@ -117,28 +116,28 @@ namespace EvteNix.ViewModels
 
                                                     if (item.EventoPersonalPeriodicidad.IFinalizacionPorFecha.HasValue && !item.EventoPersonalPeriodicidad.IFinalizacionPorFecha.Value)
                                                     {
-                                                        IList<Occurrence> r1Occurences = null;
+                                                        IList<Occurrence> ocurrencias = null;
                                                         if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
                                                         {
-                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
+                                                            ocurrencias = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
 
                                                         }
                                                         else
                                                         {
-                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
+                                                            ocurrencias = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
 
                                                         }
-                                                        foreach (var occurrence in r1Occurences)
+                                                        foreach (var occurrence in ocurrencias)
                                                         {
 
-                                                            DateTime fechaSinArfoOrig = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
+                                                            DateTime fechaOcurrencia = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
                                                             bool rechazado = false;
-                                                            DateTime? reu2 = null;
+                                                            DateTime? fechaRechazada = null;
                                                             if (item.FechasRechazadas != null && item.FechasRechazadas.Count > 0)
                                                             {
-                                                                reu2 = item.FechasRechazadas.Where(fec => fec.Date == fechaSinArfoOrig.Date).FirstOrDefault();
+                                                                fechaRechazada = item.FechasRechazadas.Where(fec => fec.Date == fechaOcurrencia.Date).FirstOrDefault();
                                                             }
-                                                            if (reu2 != null && reu2.Value != DateTime.MinValue)
+                                                            if (fechaRechazada != null && fechaRechazada.Value != DateTime.MinValue)
                                                             {
                                                                 rechazado = true;
                                                             }
@@ -148,7 +147,7 @@ namespace EvteNix.ViewModels
 
                                                             }
                                                             var repet = item.Clone();
-                                                            repet.FechaInicio = fechaSinArfoOrig;
+                                                            repet.FechaInicio = fechaOcurrencia;
 
                                                             repet.Rechazado = rechazado;
                                                             repet.Id = ObtenerGuidAleatorio();
@@ -163,28 +162,28 @@ namespace EvteNix.ViewModels
                                                     {
 
 
-                                                        IList<Occurrence> r1Occurences = null;
+                                                        IList<Occurrence> ocurrencias = null;
                                                         if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
                                                         {
-                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
+                                                            ocurrencias = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
 
                                                         }
                                                         else
                                                         {
-                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
+                                                            ocurrencias = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
 
                                                         }
-                                                        foreach (var occurrence in r1Occurences)
+                                                        foreach (var occurrence in ocurrencias)
                                                         {
 
-                                                            DateTime fechaSinArfoOrig = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
+                                                            DateTime fechaOcurrencia = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
                                                             bool rechazado = false;
-                                                            DateTime? reu2 = null;
+                                                            DateTime? fechaRechazada = null;
                                                             if (item.FechasRechazadas != null && item.FechasRechazadas.Count > 0)
                                                             {
-                                                                reu2 = item.FechasRechazadas.Where(fec => fec.Date == fechaSinArfoOrig.Date).FirstOrDefault();
+                                                                fechaRechazada = item.FechasRechazadas.Where(fec => fec.Date == fechaOcurrencia.Date).FirstOrDefault();
                                                             }
-                                                            if (reu2 != null && reu2.Value != DateTime.MinValue)
+                                                            if (fechaRechazada != null && fechaRechazada.Value != DateTime.MinValue)
                                                             {
                                                                 rechazado = true;
                                                             }
@@ -194,7 +193,7 @@ namespace EvteNix.ViewModels
 
                                                             }
                                                             var repet = item.Clone();
-                                                            repet.FechaInicio = fechaSinArfoOrig;
+                                                            repet.FechaInicio = fechaOcurrencia;
 
                                                             repet.Rechazado = rechazado;
                                                             repet.Id = ObtenerGuidAleatorio();
@@ -246,27 +245,27 @@ namespace EvteNix.ViewModels
 
                                                     if (item.EventoPersonalPeriodicidad.IFinalizacionPorFecha.HasValue && !item.EventoPersonalPeriodicidad.IFinalizacionPorFecha.Value)
                                                     {
-                                                        IList<Occurrence> r1Occurences = null;
+                                                        IList<Occurrence> ocurrencias = null;
                                                         if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
                                                         {
-                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
+                                                            ocurrencias = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
 
                                                         }
                                                         else
                                                         {
-                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
+                                                            ocurrencias = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
 
                                                         }
-                                                        foreach (var occurrence in r1Occurences)
+                                                        foreach (var occurrence in ocurrencias)
                                                         {
-                                                            DateTime fechaSinArfoOrig = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
+                                                            DateTime fechaOcurrencia = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
                                                             bool rechazado = false;
-                                                            DateTime? reu2 = null;
+                                                            DateTime? fechaRechazada = null;
                                                             if (item.FechasRechazadas != null && item.FechasRechazadas.Count > 0)
                                                             {
-                                                                reu2 = item.FechasRechazadas.Where(fec => fec.Date == fechaSinArfoOrig.Date).FirstOrDefault();
+                                                                fechaRechazada = item.FechasRechazadas.Where(fec => fec.Date == fechaOcurrencia.Date).FirstOrDefault();
                                                             }
-                                                            if (reu2 != null && reu2.Value != DateTime.MinValue)
+                                                            if (fechaRechazada != null && fechaRechazada.Value != DateTime.MinValue)
                                                             {
                                                                 rechazado = true;
                                                             }
@@ -276,7 +275,7 @@ namespace EvteNix.ViewModels
 
                                                             }
                                                             var repet = item.Clone();
-                                                            repet.FechaInicio = fechaSinArfoOrig;
+                                                            repet.FechaInicio = fechaOcurrencia;
 
                                                             repet.Rechazado = rechazado;
                                                             repet.Id = ObtenerGuidAleatorio();
@@ -290,28 +289,28 @@ namespace EvteNix.ViewModels
                                                     {
 
 
-                                                        IList<Occurrence> r1Occurences = null;
+                                                        IList<Occurrence> ocurrencias = null;
                                                         if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
                                                         {
-                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
+                                                            ocurrencias = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
 
                                                         }
                                                         else
                                                         {
-                                                            r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
+                                                            ocurrencias = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
 
                                                         }
-                                                        foreach (var occurrence in r1Occurences)
+                                                        foreach (var occurrence in ocurrencias)
                                                         {
 
-                                                            DateTime fechaSinArfoOrig = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
+                                                            DateTime fechaOcurrencia = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
                                                             bool rechazado = false;
-                                                            DateTime? reu2 = null;
+                                                            DateTime? fechaRechazada = null;
                                                             if (item.FechasRechazadas != null && item.FechasRechazadas.Count > 0)
                                                             {
-                                                                reu2 = item.FechasRechazadas.Where(fec => fec.Date == fechaSinArfoOrig.Date).FirstOrDefault();
+                                                                fechaRechazada = item.FechasRechazadas.Where(fec => fec.Date == fechaOcurrencia.Date).FirstOrDefault();
                                                             }
-                                                            if (reu2 != null && reu2.Value != DateTime.MinValue)
+                                                            if (fechaRechazada != null && fechaRechazada.Value != DateTime.MinValue)
                                                             {
                                                                 rechazado = true;
                                                             }
@@ -321,7 +320,7 @@ namespace EvteNix.ViewModels
 
                                                             }
                                                             var repet = item.Clone();
-                                                            repet.FechaInicio = fechaSinArfoOrig;
+                                                            repet.FechaInicio = fechaOcurrencia;
 
                                                             repet.Rechazado = rechazado;
                                                             repet.Id = ObtenerGuidAleatorio();
@@ -387,8 +386,7 @@ namespace EvteNix.ViewModels
                             else
                             {
                                 string url = string.Format(Resources.UrlObtenerReuniones + "?fecha={0}", FormatDate(DateTime.Now));
-                                var content = await CallURL<ObservableCollection<Reuniones>>(url, "GET", usuarioEx);
-                                reuniones = content;
+                                reuniones = await CallURL<ObservableCollection<Reuniones>>(url, "GET", usuarioEx);
 
                                 if (reuniones != null)
                                 {
@@ -415,27 +413,27 @@ namespace EvteNix.ViewModels
 
                                                 if (item.EventoPersonalPeriodicidad.IFinalizacionPorFecha.HasValue && !item.EventoPersonalPeriodicidad.IFinalizacionPorFecha.Value)
                                                 {
-                                                    IList<Occurrence> r1Occurences = null;
+                                                    IList<Occurrence> ocurrencias = null;
                                                     if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
                                                     {
-                                                        r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
+                                                        ocurrencias = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
 
                                                     }
                                                     else
                                                     {
-                                                        r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
+                                                        ocurrencias = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
 
                                                     }
-                                                    foreach (var occurrence in r1Occurences)
+                                                    foreach (var occurrence in ocurrencias)
                                                     {
-                                                        DateTime fechaSinArfoOrig = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
+                                                        DateTime fechaOcurrencia = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
                                                         bool rechazado = false;
-                                                        DateTime? reu2 = null;
+                                                        DateTime? fechaRechazada = null;
                                                         if (item.FechasRechazadas != null && item.FechasRechazadas.Count > 0)
                                                         {
-                                                            reu2 = item.FechasRechazadas.Where(fec => fec.Date == fechaSinArfoOrig.Date).FirstOrDefault();
+                                                            fechaRechazada = item.FechasRechazadas.Where(fec => fec.Date == fechaOcurrencia.Date).FirstOrDefault();
                                                         }
-                                                        if (reu2 != null && reu2.Value != DateTime.MinValue)
+                                                        if (fechaRechazada != null && fechaRechazada.Value != DateTime.MinValue)
                                                         {
                                                             rechazado = true;
                                                         }
@@ -445,7 +443,7 @@ namespace EvteNix.ViewModels
 
                                                         }
                                                         var repet = item.Clone();
-                                                        repet.FechaInicio = fechaSinArfoOrig;
+                                                        repet.FechaInicio = fechaOcurrencia;
 
                                                         repet.Rechazado = rechazado;
                                                         repet.Id = ObtenerGuidAleatorio();
@@ -457,27 +455,27 @@ namespace EvteNix.ViewModels
                                                 }
                                                 else if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
                                                 {
-                                                    IList<Occurrence> r1Occurences = null;
+                                                    IList<Occurrence> ocurrencias = null;
                                                     if (item.EventoPersonalPeriodicidad.IFechaFinalizacion != null)
                                                     {
-                                                        r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
+                                                        ocurrencias = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.EventoPersonalPeriodicidad.IFechaFinalizacion));
 
                                                     }
                                                     else
                                                     {
-                                                        r1Occurences = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
+                                                        ocurrencias = Utils.Utils.OcurrenceDates(item.FechaInicio, item.EventoPersonalPeriodicidad.ReglaRecurrencia, DateTime.Parse(item.FechaFin).AddYears(1));
 
                                                     }
-                                                    foreach (var occurrence in r1Occurences)
+                                                    foreach (var occurrence in ocurrencias)
                                                     {
-                                                        DateTime fechaSinArfoOrig = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
+                                                        DateTime fechaOcurrencia = DateTime.Parse(string.Format("{0:yyyy-MM-ddTHH:mm:ss}", occurrence.Period.StartTime));
                                                         bool rechazado = false;
-                                                        DateTime? reu2 = null;
+                                                        DateTime? fechaRechazada = null;
                                                         if (item.FechasRechazadas != null && item.FechasRechazadas.Count > 0)
                                                         {
-                                                            reu2 = item.FechasRechazadas.Where(fec => fec.Date == fechaSinArfoOrig.Date).FirstOrDefault();
+                                                            fechaRechazada = item.FechasRechazadas.Where(fec => fec.Date == fechaOcurrencia.Date).FirstOrDefault();
                                                         }
-                                                        if (reu2 != null && reu2.Value != DateTime.MinValue)
+                                                        if (fechaRechazada != null && fechaRechazada.Value != DateTime.MinValue)
                                                         {
                                                             rechazado = true;
                                                         }
@@ -487,7 +485,7 @@ namespace EvteNix.ViewModels
 
                                                         }
                                                         var repet = item.Clone();
-                                                        repet.FechaInicio = fechaSinArfoOrig;
+                                                        repet.FechaInicio = fechaOcurrencia;
 
                                                         repet.Rechazado = rechazado;
                                                         repet.Id = ObtenerGuidAleatorio();

@@ -29,7 +29,7 @@ namespace EvteNix.ViewModels
 
                 usuarioHeredado = this.Usuario;
                 ObservableCollection<Tareas> tareasLista = null;
-                List<GenericItem> TareasLista = new List<GenericItem>();
+                List<GenericItem> itemsTareas = new List<GenericItem>();
 
                 if (!Conexion || local)
                 {
@@ -53,10 +53,10 @@ namespace EvteNix.ViewModels
                                 nuevaTarea.Detail = string.Format("{0:D}", tarea.Fecha);
                                 nuevaTarea.Tag = tarea;
                                 nuevaTarea.Fecha = tarea.Fecha;
-                                TareasLista.Add(nuevaTarea);
+                                itemsTareas.Add(nuevaTarea);
                             }
 
-                            GroupTareas = GenericItemKeyGroup<Item>.GetGenericItemGroupsByKey(TareasLista);
+                            GroupTareas = GenericItemKeyGroup<Item>.GetGenericItemGroupsByKey(itemsTareas);
 
                             GroupTareas = GroupTareas.OrderBy(gr => gr[0].Fecha).ToList();
                         }
@@ -160,10 +160,10 @@ namespace EvteNix.ViewModels
                                     nuevaTarea.Detail = string.Format("{0:D}", tarea.Fecha);
                                     nuevaTarea.Tag = tarea;
                                     nuevaTarea.Fecha = tarea.Fecha;                                        
-                                    TareasLista.Add(nuevaTarea);
+                                    itemsTareas.Add(nuevaTarea);
                                 }
 
-                                GroupTareas = GenericItemKeyGroup<Item>.GetGenericItemGroupsByKey(TareasLista);
+                                GroupTareas = GenericItemKeyGroup<Item>.GetGenericItemGroupsByKey(itemsTareas);
 
                                 GroupTareas = GroupTareas.OrderBy(gr => gr[0].Fecha).ToList();
                             }
@@ -198,7 +198,7 @@ namespace EvteNix.ViewModels
                         }
                     }
                 }
-                catch (Exception ExLocal)
+                catch (Exception)
                 {
                 }                
 
@@ -214,7 +214,7 @@ namespace EvteNix.ViewModels
                         }
                     }
                 }
-                catch (Exception ExListaTares)
+                catch (Exception)
                 {
 
                 }
@@ -234,11 +234,11 @@ namespace EvteNix.ViewModels
                         nuevaTarea.Detail = string.Format("{0:D}", tarea.Fecha);
                         nuevaTarea.Tag = tarea;
                         nuevaTarea.Fecha = tarea.Fecha;
-                        TareasLista.Add(nuevaTarea);
+                        itemsTareas.Add(nuevaTarea);
                     }
 
 
-                    GroupTareas = GenericItemKeyGroup<Item>.GetGenericItemGroupsByKey(TareasLista);
+                    GroupTareas = GenericItemKeyGroup<Item>.GetGenericItemGroupsByKey(itemsTareas);
 
                     GroupTareas = GroupTareas.OrderBy(gr => gr[0].Fecha).ToList();
                 }
@@ -247,7 +247,7 @@ namespace EvteNix.ViewModels
             }
         }
 
-        public async Task<bool> CambiarEstadoTous(Tareas tarea, bool nuevoEstado)
+        public async Task<bool> CambiarEstadoTarea(Tareas tarea, bool nuevoEstado)
         {
             var url = string.Format(Resources.UrlCambiarEstadoTareaAlumno + "?tareaId={0}&nuevoEstado={1}", tarea.TareaId, nuevoEstado);
             var respuesta = await CallURL<List<bool>>(url, "GET", Usuario, null, true, true, null, null);

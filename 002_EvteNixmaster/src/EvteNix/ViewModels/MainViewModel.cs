@@ -85,8 +85,8 @@ namespace EvteNix.ViewModels
 
         public Usuario Usuario { get { return _usuario; } set { _usuario = value; OnPropertyChanged(nameof(Usuario)); } }
         public Personas HijoSelected { get { return _hijoSelected; } set { _hijoSelected = value; OnPropertyChanged(nameof(HijoSelected)); } }
-        private SQLiteConnection _conexionPieza;
-        public SQLiteConnection DataBase { get { return _conexionPieza != null && !_conexionPieza.IsClosed ? _conexionPieza : _dataBase; } set { _conexionPieza = value; } }
+        private SQLiteConnection _conexionOperacion;
+        public SQLiteConnection DataBase { get { return _conexionOperacion != null && !_conexionOperacion.IsClosed ? _conexionOperacion : _dataBase; } set { _conexionOperacion = value; } }
         public ISQLitePlatform Platform { get { return _platform; } set { _platform = value; } }
         public string Path { get { return _path; } set { _path = value; } }
         public bool Conexion { get { return _conexion; } set { _conexion = value; } }
@@ -94,7 +94,7 @@ namespace EvteNix.ViewModels
         public bool PBSendingRequest { get { return _pbSendingRequest; } set { _pbSendingRequest = value; OnPropertyChanged(nameof(PBSendingRequest)); } }
         public bool CargandoMensajes { get { return _cargandoMensajes; } set { _cargandoMensajes = value; OnPropertyChanged(nameof(CargandoMensajes)); } }
         public bool Synchronizing { get; set; }
-        public string BookBuilderToken { get { return Usuario?.Token; } }
+        public string TokenUsuario { get { return Usuario?.Token; } }
         public Usuario UsuarioConfig { get { return _usuarioSelected; } set { _usuarioSelected = value; } }
         public bool PasswordChange { get; set; }
         public bool ResetearDatos { get { return _resetearDatos; } set { _resetearDatos = value; } }
@@ -156,7 +156,7 @@ namespace EvteNix.ViewModels
                             {
                                 if (token == null)
                                 {
-                                    token = BookBuilderToken;
+                                    token = TokenUsuario;
                                 }
                                 if (usuario.UsercodePruebas == true)
                                 {
@@ -405,14 +405,14 @@ namespace EvteNix.ViewModels
 
                                                 if (hijo.Sexo == "Femenino")
                                                 {
-                                                    string templ = null;
+                                                    string fotoSinEspacios = null;
                                                     if (hijo.Foto != null)
                                                     {
-                                                        templ = string.Concat(hijo.Foto.Where(
+                                                        fotoSinEspacios = string.Concat(hijo.Foto.Where(
                                                         c => !Char.IsWhiteSpace(c)));
                                                     }
 
-                                                    byte[] sByte = Encoding.UTF8.GetBytes(hijo.Persona + templ);
+                                                    byte[] sByte = Encoding.UTF8.GetBytes(hijo.Persona + fotoSinEspacios);
                                                     bytesHijos = bytesHijos != null ? bytesHijos.Concat(sByte) : sByte;
                                                 }
                                             }
@@ -446,8 +446,8 @@ namespace EvteNix.ViewModels
                                         {
                                             try
                                             {
-                                                var guardado = _dataBase.Insert(Usuario);
-                                                var valor = _dataBase.Update(Usuario);
+                                                _dataBase.Insert(Usuario);
+                                                _dataBase.Update(Usuario);
                                             }
                                             catch { }
                                         }
@@ -529,10 +529,10 @@ namespace EvteNix.ViewModels
                     if (adapter != AllStatic.NONE)
                     {
                         Task<bool> tareaenviarInformeCliente = enviarInformeCliente(Usuario);
-                        Task<bool> tareaContadorComprobarHerencia = ActualizarContadoresAsync(Usuario);
+                        Task<bool> tareaContador = ActualizarContadoresAsync(Usuario);
                         Task tareaComprobarHerencia = ComprobarUsuariosHeredados();
                         Task<bool> tareaFotos = ActualizarFotosMostrarCalendarioAsync(Usuario);
-                        await Task.WhenAll(tareaenviarInformeCliente, tareaContadorComprobarHerencia, tareaComprobarHerencia, tareaFotos);
+                        await Task.WhenAll(tareaenviarInformeCliente, tareaContador, tareaComprobarHerencia, tareaFotos);
                         if (tareaComprobarHerencia.IsCompleted == true)
                         {
                             if (Usuario.UsuariosHeredados != null)
@@ -580,7 +580,7 @@ namespace EvteNix.ViewModels
         #region Fotos
         private async Task<bool> ActualizarFotosHijoAsync(Usuario usuarioHeredado)
         {
-            bool thread = false;
+            bool resultado = false;
             try
             {
                 if (usuarioHeredado.Foto == null)
@@ -631,7 +631,7 @@ namespace EvteNix.ViewModels
                                 var guardado = _dataBase.Insert(tarea);
                                 if (guardado != 1)
                                 {
-                                    var valor = _dataBase.Update(tarea);
+                                    _dataBase.Update(tarea);
                                 }
                             }
                             catch
@@ -660,7 +660,7 @@ namespace EvteNix.ViewModels
                                 var guardado = _dataBase.Insert(foro);
                                 if (guardado != 1)
                                 {
-                                    var valor = _dataBase.Update(foro);
+                                    _dataBase.Update(foro);
                                 }
                             }
                             catch
@@ -669,11 +669,11 @@ namespace EvteNix.ViewModels
                     }
                 }
 
-                thread = true;
-                return thread;
+                resultado = true;
+                return resultado;
             }
             catch { }
-            return thread;
+            return resultado;
         }
 
 
@@ -700,7 +700,7 @@ namespace EvteNix.ViewModels
         }
         private async Task<bool> ActualizarContadoresAsync(Usuario usuarioHeredado)
         {
-            bool thread = false;
+            bool resultado = false;
             try
             {
 
@@ -791,16 +791,16 @@ namespace EvteNix.ViewModels
 
                     }
                 }
-                thread = true;
-                return thread;
+                resultado = true;
+                return resultado;
             }
             catch { }
-            return thread;
+            return resultado;
         }
 
         private async Task<bool> ActualizarContadoresHijoAsync(Personas hijo, Usuario usuarioHeredado)
         {
-            bool thread = false;
+            bool resultado = false;
             try
             {
                 Contadores contados = await CallURL<Contadores>("api/Contador/ContadoresAprendizaje?id=" + hijo.PersonaId + "&Token=" + usuarioHeredado.Token, "GET", usuarioHeredado);
@@ -846,11 +846,11 @@ namespace EvteNix.ViewModels
 
                     AsignarContadoresHijo(hijo, usuarioHeredado);
                 }
-                thread = true;
-                return thread;
+                resultado = true;
+                return resultado;
             }
             catch { }
-            return thread;
+            return resultado;
         }
 
         private void AsignarContadoresHijo(Personas hijo, Usuario usuarioHeredado)
@@ -905,7 +905,7 @@ namespace EvteNix.ViewModels
                 EstadosInt recibos = null;
                 if (valoresContadores != null)
                 {
-                    recibos = valoresContadores.Where<EstadosInt>(con => con.Key == 304).FirstOrDefault();
+                    recibos = valoresContadores.Where<EstadosInt>(con => con.Key == (int)EstadosContadores.ReciboSinLeer).FirstOrDefault();
                 }
 
                 if (recibos != null)
@@ -971,7 +971,7 @@ namespace EvteNix.ViewModels
                 EstadosInt actividades = null;
                 if (valoresContadores != null)
                 {
-                    actividades = valoresContadores.Where<EstadosInt>(con => con.Key == 305).FirstOrDefault();
+                    actividades = valoresContadores.Where<EstadosInt>(con => con.Key == (int)EstadosContadores.ActividadSinFirmar).FirstOrDefault();
                 }
 
                 if ((actividades != null) && (hijo.ActividadesNoVistas < 1))
@@ -1064,7 +1064,7 @@ namespace EvteNix.ViewModels
                                 var guardado = _dataBase.Insert(Usuario);
                                 if (guardado == 1)
                                 {
-                                    var valor = _dataBase.Update(Usuario);
+                                    _dataBase.Update(Usuario);
                                     var enviarUsuario = _dataBase.Table<Usuario>().Where(a => a.Id == Usuario.Id).FirstOrDefault();
                                     if (enviarUsuario != null)
                                     {
@@ -1114,7 +1114,7 @@ namespace EvteNix.ViewModels
                                 Usuario.DominioAplicacion = dominioAplicacion;
                                 try
                                 {
-                                    var valor = _dataBase.Update(Usuario);
+                                    _dataBase.Update(Usuario);
                                     {
                                         resultado = true;
                                     }
@@ -1136,7 +1136,7 @@ namespace EvteNix.ViewModels
                                 Usuario.DominioAplicacion = dominioAplicacion;
                                 try
                                 {
-                                    var valor = _dataBase.Update(Usuario);
+                                    _dataBase.Update(Usuario);
                                     {
                                         resultado = true;
                                     }
@@ -1198,7 +1198,7 @@ namespace EvteNix.ViewModels
 
                     try
                     {
-                        var mensajesPermiso = usuarioHeredado.Permisos.Where(c => c.Key == 174).FirstOrDefault();
+                        var mensajesPermiso = usuarioHeredado.Permisos.Where(c => c.Key == (int)EstadosContadores.MensajeNuevo).FirstOrDefault();
                         if (mensajesPermiso != null && mensajesPermiso.Value != null && mensajesPermiso.Value.Count > 0)
                         {
 
@@ -1218,7 +1218,7 @@ namespace EvteNix.ViewModels
 
                     try
                     {
-                        var reunionesPermiso = usuarioHeredado.Permisos.Where(c => c.Key == 155).FirstOrDefault();
+                        var reunionesPermiso = usuarioHeredado.Permisos.Where(c => c.Key == (int)EstadosContadores.ReunionNueva).FirstOrDefault();
                         if (reunionesPermiso != null && reunionesPermiso.Value != null && reunionesPermiso.Value.Count > 0)
                         {
                             usuarioHeredado.ReunionesVisibility = reunionesPermiso.Value[0];
@@ -1237,7 +1237,7 @@ namespace EvteNix.ViewModels
 
                     try
                     {
-                        var cumpleanosPermiso = usuarioHeredado.Permisos.Where(c => c.Key == 306).FirstOrDefault();
+                        var cumpleanosPermiso = usuarioHeredado.Permisos.Where(c => c.Key == (int)EstadosContadores.CumpleannosSinRevisar).FirstOrDefault();
                         if (cumpleanosPermiso != null && cumpleanosPermiso.Value != null && cumpleanosPermiso.Value.Count > 0)
                         {
                             usuarioHeredado.CumpleannosVisibility = cumpleanosPermiso.Value[0];
@@ -1256,7 +1256,7 @@ namespace EvteNix.ViewModels
 
                     try
                     {
-                        var recibosPermiso = usuarioHeredado.Permisos.Where(c => c.Key == 304).FirstOrDefault();
+                        var recibosPermiso = usuarioHeredado.Permisos.Where(c => c.Key == (int)EstadosContadores.ReciboSinLeer).FirstOrDefault();
                         if (recibosPermiso != null && recibosPermiso.Value != null && recibosPermiso.Value.Count > 0)
                         {
                             usuarioHeredado.RecibosVisibility = recibosPermiso.Value[0];
@@ -1275,7 +1275,7 @@ namespace EvteNix.ViewModels
 
                     try
                     {
-                        var actividadesPermiso = usuarioHeredado.Permisos.Where(c => c.Key == 305).FirstOrDefault();
+                        var actividadesPermiso = usuarioHeredado.Permisos.Where(c => c.Key == (int)EstadosContadores.ActividadSinFirmar).FirstOrDefault();
                         if (actividadesPermiso != null && actividadesPermiso.Value != null && actividadesPermiso.Value.Count > 0)
                         {
                             usuarioHeredado.ActividadesVisibility = actividadesPermiso.Value[0];
