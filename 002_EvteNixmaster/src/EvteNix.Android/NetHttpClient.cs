@@ -76,7 +76,7 @@ namespace EvteNix
         public static bool IsVpnActiveNougat()
         {
             Context ctx = Xamarin.Forms.Forms.Context;
-            bool isVps = false;
+            bool isVpn = false;
             if (Build.VERSION.SdkInt >= BuildVersionCodes.Nougat)
             {
                 ConnectivityManager cm = (ConnectivityManager)ctx.GetSystemService(Context.ConnectivityService);
@@ -89,11 +89,11 @@ namespace EvteNix
 
                     if (capabilities.HasTransport(TransportType.Vpn))
                     {
-                        isVps = true;
+                        isVpn = true;
                     }
                 }
             }
-            return isVps;
+            return isVpn;
         }
     }
 }

@@ -28,8 +28,7 @@ namespace EvteNix.DataAccess
                     using (var reader = new JsonTextReader(sr))
                     {
                         var serializer = new JsonSerializer();
-                        T val = serializer.Deserialize<T>(reader);
-                        return val;
+                        return serializer.Deserialize<T>(reader);
                     }
                 }
                 else if (tipo.ToUpper().Equals("POST"))
@@ -84,8 +83,7 @@ namespace EvteNix.DataAccess
                             response.EnsureSuccessStatusCode();
                         }
                         catch (Exception) { /* If there are errors in the request, just ignore it. */return null; }
-                        byte[] result = await response.Content.ReadAsByteArrayAsync();
-                        return result;
+                        return await response.Content.ReadAsByteArrayAsync();
                     }
                     catch (HttpRequestException) { }
                     catch (IOException) { }

@@ -175,15 +175,15 @@ namespace EvteNix.Entities
          }
       }
 
-      private String __fechaSincroAutorizacionesHijoString;
+      private String _fechaSincroAutorizacionesHijoString;
 
       [JsonIgnore]
       public String FechaSincroAutorizacionesHijoString
       {
-         get { return __fechaSincroAutorizacionesHijoString; }
+         get { return _fechaSincroAutorizacionesHijoString; }
          set
          {
-            __fechaSincroAutorizacionesHijoString = value;
+            _fechaSincroAutorizacionesHijoString = value;
          }
       }
       private DateTime _fechaSincroAutorizacionesHijo;

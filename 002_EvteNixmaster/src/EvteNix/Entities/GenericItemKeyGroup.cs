@@ -13,9 +13,7 @@ namespace EvteNix.Entities
 
         public static List<Group<GenericItem>> GetGenericItemGroupsByKey(List<GenericItem> items)
         {
-            var GenericItemList = GenericItemKeyGroup<T>.GetGenericItemList(items);
-
-            return GenericItemKeyGroup<T>.GetItemGroups<GenericItem>(GenericItemList, c => c.Fecha);
+            return GenericItemKeyGroup<T>.GetItemGroups<GenericItem>(GenericItemKeyGroup<T>.GetGenericItemList(items), c => c.Fecha);
         }
 
         public static List<Group<T>> GetItemGroups<T>(IEnumerable<T> itemList, Func<T, DateTime> getKeyFunc)

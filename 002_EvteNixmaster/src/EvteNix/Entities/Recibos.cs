@@ -13,16 +13,16 @@ namespace EvteNix.Entities
 		[PrimaryKey, AutoIncrement ]
 		public int IdLocal { get; set; }
 		public string ReciboId { get; set; }
-		private String __fechaCargoString;
+		private String _fechaCargoString;
 		private DateTime _fechaCargo;
 
 		[JsonIgnore]
 		public String FechaCargoString
 		{
-			get { return __fechaCargoString; }
+			get { return _fechaCargoString; }
 			set
 			{
-				__fechaCargoString = value;
+				_fechaCargoString = value;
 			}
 		}
 

@@ -19,7 +19,6 @@ namespace EvteNix.Utils
             foreach (Occurrence o in occurrences)
             {
                 DateTime startLocal = o.Period.StartTime.Local;
-                DateTime startUTC = o.Period.StartTime.UTC;
                 if (FechaComprobacion.Date == startLocal.Date)
                     return true;
             }

@@ -30,9 +30,9 @@ namespace EvteNix.Utils
             {
                 MemoryStream memoryStream = new MemoryStream();
                 XmlSerializer xs = new XmlSerializer(typeof(T));
-                StreamWriter xmlTextWriter = new StreamWriter(memoryStream, Encoding.UTF8);
-                xs.Serialize(xmlTextWriter, obj);
-                return UTF8ByteArrayToString(((MemoryStream)xmlTextWriter.BaseStream).ToArray());
+                StreamWriter streamWriter = new StreamWriter(memoryStream, Encoding.UTF8);
+                xs.Serialize(streamWriter, obj);
+                return UTF8ByteArrayToString(memoryStream.ToArray());
             }
             catch
             {
@@ -44,8 +44,8 @@ namespace EvteNix.Utils
         {
             XmlSerializer xs = new XmlSerializer(typeof(T));
             MemoryStream memoryStream = new MemoryStream(StringToUTF8ByteArray(xml));
-            StreamReader xmlTextReader = new StreamReader(memoryStream, Encoding.UTF8);
-            return (T)xs.Deserialize(xmlTextReader);
+            StreamReader streamReader = new StreamReader(memoryStream, Encoding.UTF8);
+            return (T)xs.Deserialize(streamReader);
         }
     }
 }
