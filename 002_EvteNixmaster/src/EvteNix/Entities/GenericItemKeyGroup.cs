@@ -13,7 +13,7 @@ namespace EvteNix.Entities
 
         public static List<Group<GenericItem>> GetGenericItemGroupsByKey(List<GenericItem> items)
         {
-            return GenericItemKeyGroup<T>.GetItemGroups<GenericItem>(GenericItemKeyGroup<T>.GetGenericItemList(items), c => c.Fecha);
+            return GetItemGroups<GenericItem>(GetGenericItemList(items), c => c.Fecha);
         }
 
         public static List<Group<T>> GetItemGroups<T>(IEnumerable<T> itemList, Func<T, DateTime> getKeyFunc)
